@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Talderex.Net
+{
+    public class StapHeaderCollection : Dictionary<string,string>
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using Jalmevik.Forest;
+using SybaseString;
+
+
+namespace Jalmevik.OnlinePay
+{
+    /// <summary>
+    /// 工行 继承DX的代码
+    /// </summary>
+    public class n_onlinepay_hmq4 : n_onlinepay_dx
+    {
+
+        public n_onlinepay_hmq4()
+        {
+        }
+
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
+using Gma.QrCodeNet.Encoding.Windows.Render;
+
+namespace Jalmevik.Forest
+{
+	public static class Util
+	{
+		public static void qrcodetopngstream(string code, int width, System.IO.Stream stream)
+		{
+			var qrEncoder = new Gma.QrCodeNet.Encoding.QrEncoder(Gma.QrCodeNet.Encoding.ErrorCorrectionLevel.H);
+			Gma.QrCodeNet.Encoding.QrCode qrCode;
+			// Error correction level H tolerates the most damage to the code, but it also gives
+			// the lowest capacity, so long text can fail to encode.
+			if (!qrEncoder.TryEncode(code, out qrCode)) throw new Exception("(1546)");
+
+			// The requested width is raised to at least the module count, so each module is at
+			// least one pixel wide.
+			var render = new Gma.QrCodeNet.Encoding.Windows.Render.GraphicsRenderer(new myRender(Math.Max(width, qrCode.Matrix.Width)));
+
+			render.WriteToStream(qrCode.Matrix, ImageFormat.Png, stream);
+
+
+		}
+	}
+
+
+
+	internal class myRender : Gma.QrCodeNet.Encoding.Windows.Render.ISizeCalculation
+	{
+		private int _width;
+		public myRender() : this(240)
+		{
+		}
+		public myRender(int width)
+		{
+			_width = width;
+		}
+		public DrawingSize GetSize(int width)
+		{
+			// The width argument is ignored; the fixed width set in the constructor is used, with
+			// no quiet zone around the code.
+			return new DrawingSize(5, _width, Gma.QrCodeNet.Encoding.Windows.Render.QuietZoneModules.Zero);
+		}
+	}
+}

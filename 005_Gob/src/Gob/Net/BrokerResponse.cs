@@ -1,0 +1,15 @@
+using System.Collections.Specialized;
+
+namespace Gob.Net
+{
+    /// <summary>
+    /// Headers is virtual with no setter, so it is null unless a subclass overrides it, as
+    /// TeroBrokerResponse does not.
+    /// </summary>
+    public abstract class BrokerResponse
+    {
+        public abstract void Write(string text);
+        public abstract void WriteFile(string filename);
+        public virtual NameValueCollection Headers { get; }
+    }
+}
