@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Sybase.DataWindow;
-using Maxshop;
 using System.Data;
 using System.Windows.Forms;
 
@@ -96,7 +95,6 @@ namespace Jalmevik.Forest
                             ld_amount = base.IsItemNull(i, "amount", bf, false) ? 0 : base.GetItemDecimal(i, "amount", bf, false);
                             ld_costprice = base.IsItemNull(i, "costprice", bf, false) ? 0 : base.GetItemDecimal(i, "costprice", bf, false);
                             ld_sum_cost = base.IsItemNull(i, "sum_cost", bf, false) ? 0 : base.GetItemDecimal(i, "sum_cost", bf, false);
-                            if (Jalmevik.Base.base_function.IsNumber(ls_colname))
                                 if (Math.Abs(ld_sum_cost - ld_amount * ld_costprice) > 0.02m)
                                     base.SetItemDecimal(i, "sum_cost", Math.Round(ld_amount * ld_costprice, 2));
                         }

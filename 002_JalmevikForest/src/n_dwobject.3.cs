@@ -20,14 +20,14 @@ namespace Jalmevik.Forest
 				{
 					if (is_FirstColumn == string.Empty)
 					{
-						ls_findStr = "isnull(" + FirstColumn + ")";
+						ls_findStr = "1<>1";
 					}
 					else
 					{
 						ls_coltype = Describe(is_FirstColumn + ".coltype");
 						// Strips the parentheses from the type text so it can be matched in the
 						// switch below.
-						ls_coltype = ls_coltype.Replace("(", "").Replace(")", "");
+						if (ls_coltype.IndexOf("(") > 0) ls_coltype = ls_coltype.Substring(0, ls_coltype.IndexOf("("));
 						switch (ls_coltype)
 						{
 							case "char" :
@@ -122,7 +122,7 @@ namespace Jalmevik.Forest
 			}
 			
 			// The end row is capped at the primary buffer's row count, whichever buffer is read.
-			if( li_endrow > base.RowCount)
+			if( bf == Sybase.DataWindow.DataBuffer.Primary && li_endrow > base.RowCount)
 				li_endrow = RowCount;
 			
 			if(option != string.Empty)
@@ -518,7 +518,7 @@ namespace Jalmevik.Forest
 					{
 						sbColumn.AppendLine(s);
 						ls_temp = s.Substring(0,li_pos) + ",";
-						sbCompute.AppendLine(ls_temp);
+						sbCompute.Append(ls_temp).Append("\r\n");
 					}
 				}
 				else
@@ -539,7 +539,7 @@ namespace Jalmevik.Forest
 					{
 						sbColumn.AppendLine(s);
 						ls_temp = s;
-						sbCompute.AppendLine(ls_temp);
+						sbCompute.Append(ls_temp).Append("\r\n");
 					}
 					
 				}

@@ -965,7 +965,7 @@ namespace Jalmevik.Forest
                         // With Left Shift held, the selection extends from the nearest selected
                         // row above to the current row. If no row above is selected, it extends
                         // down to the nearest selected row below.
-                        if ((GetKeyState(VK_LSHIFT) < 0))
+                        if (((Control.ModifierKeys & Keys.Shift) != 0))
                         {
                             int minrow = FindRow("isSelected()", 1, il_CurrentRow);
                             int maxrow = 0;
@@ -1082,7 +1082,7 @@ namespace Jalmevik.Forest
             if (ContextMenuStrip.Items.Count > 0)
             {
                 Point LMouseLocPt;
-                GetCursorPos(out LMouseLocPt);
+                LMouseLocPt = Cursor.Position;
                 this.ContextMenuStrip.Show(LMouseLocPt);
                 // The menu is shown once at the cursor and then detached, so it does not open
                 // again by default on the next right-click.

@@ -15,7 +15,6 @@ using System.Reflection;
 using Sybase.DataWindow;
 
 using Jalmevik;
-using Maxshop;
 
 using g;
 
@@ -125,8 +124,8 @@ namespace Jalmevik.Forest
                 if((__UpdateTable == null || __UpdateTable == string.Empty))
                 {
                     lst_update = string.Empty;
-                    if (this.LibraryList == string.Empty) return string.Empty;
-                    if (this.DataWindowObject == string.Empty) return string.Empty;
+                    if (this.LibraryList == string.Empty && CreateFs != "Syntax") return string.Empty;
+                    if (this.DataWindowObject == string.Empty && CreateFs != "Syntax") return string.Empty;
                     try
                     {
                         lst_update = this.Describe("DataWindow.Table.UpdateTable").ToLower();
@@ -157,7 +156,7 @@ namespace Jalmevik.Forest
                     // value stays null, so the search runs again on the next read.
                     if (kcline != null && kcline.Count > 0) __is_KeyColumn = string.Join(",", kcline.Select(d => d.GetString("name")));
                 }
-                return __is_KeyColumn;
+                return __is_KeyColumn ?? string.Empty;
             }
         }
 
@@ -175,7 +174,7 @@ namespace Jalmevik.Forest
                     // This is computed only while the status is null or the text "null", and only
                     // once an object is loaded. "yes" needs an update table longer than three
                     // characters. Any exception leaves the current value unchanged.
-                    if ((LibraryList != string.Empty) && (DataWindowObject != string.Empty) && (__UpdateStatus == null || __UpdateStatus == "null"))
+                    if ((CreateFs == "Syntax" || (LibraryList != string.Empty) && (DataWindowObject != string.Empty)) && (__UpdateStatus == null || __UpdateStatus == "null"))
                         __UpdateStatus = (is_UpdateTable != "?" && is_UpdateTable.Length > 3) ? "yes" : "no";
                 }
                 catch { }
@@ -251,7 +250,7 @@ namespace Jalmevik.Forest
                     try
                     {
                         ls_describe = Describe("DataWindow.Table.Procedure");
-                        __is_QueryType = "procedure";
+                        if (ls_describe.Length > 1) __is_QueryType = "procedure";
                     }
                     catch { }
                 }
@@ -575,8 +574,8 @@ namespace Jalmevik.Forest
         }
         public void Create(string Syntax)
         {
-            base.Create(Syntax);
             CreateFs = "Syntax";
+            base.Create(Syntax);
             if (is_Style == "1")
             {
                 try

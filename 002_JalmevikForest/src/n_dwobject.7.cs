@@ -8,8 +8,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
 using Jalmevik;
-using Jalviza;
-using Sybase.PowerBuilder;
 using Sybase.DataWindow;
 using g;
 namespace Jalmevik.Forest
@@ -96,7 +94,7 @@ namespace Jalmevik.Forest
                         if (CurrentBand == BandType.Detail)
                         {
                             ls_currentCol = CurrentObject;
-                            li_new_row = 1;
+                            li_new_row = il_CurrentRow;
                             try
                             {
                                 this.SetRedrawOff();
@@ -740,7 +738,7 @@ namespace Jalmevik.Forest
                         // The column's title is taken from the companion text object named
                         // <column>_t when one exists. Otherwise the column name itself is used.
                         ValueReturn = aColumn + "_t";
-                        if (ObjectList.IndexOf("," + ValueReturn + ",") > 0)
+                        if (ObjectList.IndexOf("," + ValueReturn + ",") >= 0)
                         {
                             ValueReturn = Describe(aColumn + "_t.text");
                         }

@@ -218,7 +218,7 @@ namespace Jalmevik.Forest
 
                 // This is a plain substring test on the lowercased column name, so a column "id"
                 // is marked as a key when the list contains "shopid".
-                if (ls_keycols.IndexOf(dic.GetString("name").ToLower()) >= 0)
+                if (("," + ls_keycols.ToLower() + ",").IndexOf("," + dic.GetString("name").ToLower() + ",") >= 0)
                     dic["KeyColumn"] = "yes";
                 else dic["KeyColumn"] = "no";
             }
@@ -316,7 +316,7 @@ namespace Jalmevik.Forest
                 default:
                     // Single quotes are doubled so the value stays one SQL string literal.
                     // Example: O'Neil becomes 'O''Neil'.
-                    ls_data = ls_data.Replace("'", "''");
+                    ls_data = ls_data.Replace("'", "''").Replace("\\", "\\\\");
                     ls_data = "'" + ls_data + "'";
                     break;
             }
@@ -417,9 +417,9 @@ namespace Jalmevik.Forest
             int li_x = int.Parse(Describe(ls_column + "_t.X")) + (int.Parse(Describe(ls_column + "_t.Width")) - 50);
             int li_y = int.Parse(Describe(ls_column + "_t.Y")) + (int.Parse(Describe(ls_column + "_t.Height")) - 34) / 2;
             
-            string ls_pb = string.Format("create bitmap(band=foreground filename='{0}' x='{1}~tInteger(describe('{2}_t.x')) + (Integer(describe('{2}_t.Width')) - 50)\r\n\t\t\t\ty={3} height='33' width='51' border='0' name=p_sort_picture visible='1')",ps_sortfile,li_x.ToString(),ls_column,li_y.ToString());
+            string ls_pb = string.Format("create bitmap(band=foreground filename='{0}' x='{1}~tInteger(describe(~'{2}_t.x~')) + (Integer(describe(~'{2}_t.Width~')) - 50)' y='{3}' height='33' width='51' border='0' name=p_sort_picture visible='1')",ps_sortfile,li_x.ToString(),ls_column,li_y.ToString());
 
-			string ls_sortstr= ls_column + " "+as_type;
+			string ls_sortstr= ls_column + " "+as_type.Trim().Substring(0,1).ToUpper();
             // The sort expression is the column name followed by the type as given, so "a" and "d"
             // are passed on unchanged.
             SetSort(ls_sortstr);

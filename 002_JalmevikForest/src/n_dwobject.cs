@@ -336,12 +336,12 @@ namespace Jalmevik.Forest
                             ls_item = this.IsItemNull(li_i, where_column, DataBuffer.Delete, true) ? "null" : this.GetItemDateTime(li_i, where_column, DataBuffer.Delete, true).ToString("yyyy-MM-dd HH:mm:ss");
                             break;
                         default:                            
-                            ls_item = this.IsItemNull(li_i, where_column, DataBuffer.Delete, true) ? "null" : this.GetItemString(li_i, where_column, DataBuffer.Delete, true);
+                            ls_item = this.IsItemNull(li_i, where_column, DataBuffer.Delete, true) ? null : this.GetItemString(li_i, where_column, DataBuffer.Delete, true);
                             break;
                     }
                     ls_item = TextGenerateSQL(ls_item, ls_coltype);
 
-                    ls_a += string.Format(" and {0} = {1} ", where_column, ls_item);
+                    ls_a += string.Format(ls_item == "null" ? " and {0} is null " : " and {0} = {1} ", where_column, ls_item);
 
                 }
                 // If no key column contributed a condition, null is returned instead of a "where
@@ -473,7 +473,7 @@ namespace Jalmevik.Forest
                         // sum_cost is rewritten only when it differs from amount × costprice by
                         // more than 0.02, rounded to 2 places. For example, amount 3 and price
                         // 1.335 give 4.01.
-                        if (base_function.IsNumber(ls_data) && Math.Abs(sc - am * price) > 0.02m) this.SetItemDecimal(li_i, "sum_cost", Math.Round((decimal)(am * price), 2));
+                        if (Math.Abs(sc - am * price) > 0.02m) this.SetItemDecimal(li_i, "sum_cost", Math.Round((decimal)(am * price), 2));
                     }
 
                     if (lstitem.GetString("update").ToLower() != "yes") continue;
@@ -613,7 +613,7 @@ namespace Jalmevik.Forest
                     sbcolvalues.Insert(0, ls_Values ).Append(ls_returnSQLEnt);
                 }
 
-                rtsb.Append(sbcolvalues).AppendLine();
+                rtsb.Append(sbcolvalues).Append("\r\n");
             }
 
             if (rtsb.Length > 0)
@@ -781,7 +781,7 @@ namespace Jalmevik.Forest
                 if (ls_bool == true) continue;
                 sbcolvalues.Length--;
                 sbcolvalues.Insert(0, "(").Append("),");
-                rtsb.Append(sbcolvalues).AppendLine();
+                rtsb.Append(sbcolvalues).Append("\r\n");
             }
 
             if (rtsb.Length > 0)

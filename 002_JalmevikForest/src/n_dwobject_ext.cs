@@ -71,7 +71,7 @@ namespace Jalmevik.Forest
                         // one is in the object list. Otherwise, or if reading it fails, the object
                         // name doubles as the title.
                         ls_tmp2 = ls_name + "_t";
-                        if (ls_objects.IndexOf("," + ls_tmp2 + ",") > 0)
+                        if (ls_objects.IndexOf("," + ls_tmp2 + ",") >= 0)
                         {
                             ls_tmp2 = idwc_child.Describe(ls_name + "_t.text");
                         }
@@ -533,9 +533,9 @@ namespace Jalmevik.Forest
                 {
                     // A list string of six characters or fewer, counting its surrounding commas,
                     // is treated as no filter. An unset list becomes ",," and so filters nothing.
-                    if (export_columnname.Length > 6 && export_columnname.IndexOf("," + column_name + ",") < 0) //在导出的字段以外
+                    if (export_columnname.Length > 2 && export_columnname.IndexOf("," + column_name + ",") < 0) //在导出的字段以外
                         continue;
-                    if (exclude_columnname.Length > 6 && exclude_columnname.IndexOf("," + column_name + ",") >= 0) // 导出时需要排除的列
+                    if (exclude_columnname.Length > 2 && exclude_columnname.IndexOf("," + column_name + ",") >= 0) // 导出时需要排除的列
                         continue;
                     try
                     {
@@ -549,7 +549,7 @@ namespace Jalmevik.Forest
                     // Null non-char values are left out unless exportnull=yes, in which case the
                     // key is present with a null value. Null char values are exported as empty
                     // strings.
-                    if (idwc_child.IsItemNull(rowno, column_name) && ls_colnum != "char")
+                    if (idwc_child.IsItemNull(rowno, column_name) && !ls_colnum.StartsWith("char"))
                     {
                         if (export_null) json_object[column_name] = null;
                         continue;

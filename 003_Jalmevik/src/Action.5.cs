@@ -10,7 +10,7 @@ using System.Web;
 using Jalmevik;
 using Jalmevik.Forest;
 using Jalmevik.OnlinePay;
-using Jalmevik.NoName;
+using static Jalmevik.NoName;
 using Jalmevik.Data;
 
 using g;

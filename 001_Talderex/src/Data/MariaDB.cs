@@ -145,6 +145,7 @@ namespace Talderex.Data
                     if (Username != null) cs += "User ID=" + Username + ";";
                     if (Password != null) cs += "Password=" + Password + ";";
                     if (Database != null) cs += "Database=" + Database + ";";
+                    if (Option != null) cs += Option;
                     base.ConnectionString = cs;
                 }
                 return base.ConnectionString;
@@ -193,7 +194,7 @@ namespace Talderex.Data
             string outputfilepath = string.IsNullOrEmpty(datafilename) ? Path.GetTempFileName() : datafilename;
 
             // 打开文件，设置10M的大尺寸缓存。
-            StreamWriter sw = new StreamWriter(outputfilepath, false, Snow.DefaultEncoding, 1024 * 1024 * 10);
+            StreamWriter sw = new StreamWriter(outputfilepath, false, new UTF8Encoding(false), 1024 * 1024 * 10);
 
             while (dr.Read())
             {
@@ -219,7 +220,7 @@ namespace Talderex.Data
                     {
                         // 输出除BIT外的所有字段。
                         sw.Write('\'');
-                        string str = dr[i].ToString();
+                        string str = dr[i] is DateTime ? ((DateTime)dr[i]).ToString("yyyy-MM-dd HH:mm:ss.ffffff") : Convert.ToString(dr[i], System.Globalization.CultureInfo.InvariantCulture);
                         // 先处理\用\\，避免转义冲突。
                         str = str.
                             Replace(@"\", @"\\").
@@ -248,7 +249,7 @@ namespace Talderex.Data
             Execute(@"
 LOAD DATA INFILE '{0}'
 REPLACE INTO TABLE `{1}`
-CHARACTER SET gbk
+CHARACTER SET utf8mb4
 FIELDS TERMINATED BY ',' ENCLOSED BY '''' ESCAPED BY '\\'
 LINES TERMINATED BY '\n'
 ({2})

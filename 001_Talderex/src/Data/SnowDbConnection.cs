@@ -307,6 +307,32 @@ namespace Talderex.Data
             }
         }
 
+        /// <summary>指示<paramref name="type"/>类型的名为<paramref name="name"/>的数据库对象是否存在
+        /// </summary>
+        /// <param name="name">对象名</param>
+        /// <param name="type">对象类型。table是表，view是视图</param>
+        /// <returns>如果存在返回true，否则返回false</returns>
+        public virtual bool ExistsObject(string name, string type)
+        {
+            // information_schema 中表的类型为 BASE TABLE，视图为 VIEW。
+            using (DbCommand command = this.BaseConnection.CreateCommand())
+            {
+                command.CommandType = CommandType.Text;
+                command.CommandText = "SELECT 1 FROM information_schema.tables WHERE table_schema=? AND table_name=? AND table_type=?";
+                object[] values = { this.BaseConnection.Database, name, type.ToLower() == "table" ? "BASE TABLE" : type.ToUpper() };
+                foreach (var value in values)
+                {
+                    DbParameter parameter = command.CreateParameter();
+                    parameter.Value = value;
+                    command.Parameters.Add(parameter);
+                }
+                using (DbDataReader reader = command.ExecuteReader())
+                {
+                    return reader.Read();
+                }
+            }
+        }
+
         #endregion
 
         #region 存储过程

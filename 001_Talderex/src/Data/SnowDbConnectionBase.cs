@@ -56,7 +56,7 @@ namespace Talderex.Data
             }
             else
             {
-                return (int)obj;
+                return Convert.ToInt32(obj);
             }
         }
 
@@ -75,7 +75,7 @@ namespace Talderex.Data
             }
             else
             {
-                return (long)obj;
+                return Convert.ToInt64(obj);
             }
         }
 
@@ -94,7 +94,7 @@ namespace Talderex.Data
             }
             else
             {
-                return (float)obj;
+                return Convert.ToSingle(obj);
             }
         }
 
@@ -113,7 +113,7 @@ namespace Talderex.Data
             }
             else
             {
-                return (double)obj;
+                return Convert.ToDouble(obj);
             }
         }
 
@@ -132,7 +132,7 @@ namespace Talderex.Data
             }
             else
             {
-                return (decimal)obj;
+                return Convert.ToDecimal(obj);
             }
         }
 

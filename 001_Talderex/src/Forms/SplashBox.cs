@@ -85,7 +85,7 @@ namespace Talderex.Forms
             timer.Enabled = true;
             // The start delegate runs off the UI thread. Status and finish updates reach the form
             // only through Invoke.
-            new Thread(threadhelper).Start(this);
+            this.Shown += delegate { new Thread(threadhelper).Start(this); };
         }
 
         static void threadhelper(object obj)

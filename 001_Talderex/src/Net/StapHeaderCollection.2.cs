@@ -5,7 +5,7 @@ namespace Talderex.Net
     /// <summary>
     /// 表示 Stap 协议的头集合
     /// </summary>
-    public class StapHeaderCollection : Dictionary<string, string>
+    public partial class StapHeaderCollection : Dictionary<string, string>
     {
         /// <summary>
         /// 获取指定键对应的值。如果指定的键不存在，则返回空字符串。

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Talderex.Net
 {
-    public class StapHeaderCollection : Dictionary<string,string>
+    public partial class StapHeaderCollection : Dictionary<string,string>
     {
     }
 }

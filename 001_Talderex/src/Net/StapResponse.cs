@@ -1,3 +1,4 @@
+using System;
 using Talderex.IO;
 
 namespace Talderex.Net

@@ -363,6 +363,7 @@ namespace Gob
                 "Connection: Upgrade\r\n" +
                 "Upgrade: websocket\r\n" +
                 "Sec-WebSocket-Key: " + key + "\r\n" +
+                "Sec-WebSocket-Version: 13\r\n" +
                 "User-Agent: GobWebSocketClient/1.0\r\n" +
                 "\r\n";
 
@@ -403,12 +404,12 @@ namespace Gob
         {
             var sb = new StringBuilder(200);
 
-            sb.AppendLine("HTTP/1.1 101 Switching Protocols")
-              .Append("Date: ").AppendLine(DateTime.Now.ToString("R"))
-              .AppendLine("Connection: Upgrade")
-              .AppendLine("Upgrade: websocket")
-              .Append("Sec-WebSocket-Accept: ").AppendLine(sec)
-              .AppendLine();
+            sb.Append("HTTP/1.1 101 Switching Protocols\r\n")
+              .Append("Date: ").Append(DateTime.UtcNow.ToString("R")).Append("\r\n")
+              .Append("Connection: Upgrade\r\n")
+              .Append("Upgrade: websocket\r\n")
+              .Append("Sec-WebSocket-Accept: ").Append(sec).Append("\r\n")
+              .Append("\r\n");
 
             return sb.ToString();
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Specialized;
 using Gob;
-using g = Gob.g;
 
 namespace Jalmevik
 {

@@ -56,7 +56,7 @@ namespace Tero
         public IPAddress checkip(string host)
         {
             var ips = Dns.GetHostAddresses(host);
-            var ip = ips.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetworkV6);
+            var ip = ips.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork);
             return ip ?? ips.FirstOrDefault();
         }
 

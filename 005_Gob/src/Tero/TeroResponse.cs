@@ -159,7 +159,7 @@ namespace Tero
 
             var fi = new FileInfo(filename);
             var fi_fullname = fi.FullName.ToLower();
-            if (!File.Exists(fi_fullname))
+            if (!File.Exists(fi.FullName))
                 throw new Exception("文件不存在(" + filename + ")");
 
             if (!fi_fullname.StartsWith(__base_path))
@@ -177,7 +177,7 @@ namespace Tero
 
                 using (var outstream = File.OpenWrite(tempfilename))
                 {
-                    using (var instream = File.OpenRead(fi_fullname))
+                    using (var instream = File.OpenRead(fi.FullName))
                     {
                         using (var zip = new DeflateStream(outstream, CompressionMode.Compress))
                         {
@@ -199,7 +199,7 @@ namespace Tero
                 BodyLength = orilen;
                 Logger.Verbose($"length: {orilen:#,0}");
 
-                fullfilename = fi_fullname;
+                fullfilename = fi.FullName;
             }
 
             sendhead(false);

@@ -140,6 +140,7 @@ namespace Tero
                 _redirect_from_http = false;
             }
 
+            req.readbody();
             var action = req.Action.ToLower();
             if (action[0] != '/')
             {
@@ -161,7 +162,8 @@ namespace Tero
             var broker = Activator.CreateInstance(method.DeclaringType) as Broker;
 
             var rsp = new TeroResponse { BaseSocket = req.BaseSocket };
-            req.readbody();
+            var actcfg = g.xapi.attr<ActionConfigAttribute>(method, false);
+            var needinit = actcfg == null || actcfg.NeedInit;
 
             try
             {
@@ -169,7 +171,7 @@ namespace Tero
                 {
                     rsp.StatusCode = TeroStatusCode.Success;
                     broker.init(new TeroBrokerRequest(req), new TeroBrokerResponse(rsp));
-                    broker.OnLoad();
+                    if (needinit) broker.OnLoad();
                     Logger.Debug("invoking", action, "...");
                     method.Invoke(broker, null);
                     Logger.Debug("invoked");
@@ -201,7 +203,7 @@ namespace Tero
             {
                 try
                 {
-                    broker.OnUnload();
+                    if (needinit) broker.OnUnload();
                 }
                 catch (Exception ex)
                 {

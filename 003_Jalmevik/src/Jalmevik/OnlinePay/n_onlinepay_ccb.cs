@@ -1,7 +1,6 @@
 namespace Jalmevik.OnlinePay
 {
     using Gob;
-    using Open.Dsk;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -438,7 +437,7 @@ namespace Jalmevik.OnlinePay
             string ls_ret = string.Empty;
             string ls_key = as_apb_nonce.Length > 8 ? as_apb_nonce.Substring(0, 8) : as_apb_nonce;
             byte[] lb_rest = DESEncrypt("utf-16BE", ls_str, "ISO-8859-1", ls_key);
-            ls_ret = Open.Dsk.NoName.ApplicationPath + "\\CCB_B2CPay_Util.dll";
+            ls_ret = Jalmevik.NoName.ApplicationPath + "\\CCB_B2CPay_Util.dll";
             if (!File.Exists(ls_ret)) throw new Exception("系统运行库文件不存在!");
             if (sobj == null)
             {

@@ -53,7 +53,7 @@ namespace Jalmevik.OnlinePay
             }
             finally
             {
-                ls_file = Gob.NoName.ApplicationPath + @"\ResultFiles\" + System.DateTime.Now.ToString("yyyy-MM-dd") + @"\";
+                ls_file = Jalmevik.NoName.ApplicationPath + @"\ResultFiles\" + System.DateTime.Now.ToString("yyyy-MM-dd") + @"\";
                 if (!System.IO.Directory.Exists(ls_file)) System.IO.Directory.CreateDirectory(ls_file);
                 ls_file = ls_file + this.GetType().Name + "_init_" + System.DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".txt";
                 // Login is logged even when the request throws, with the password masked.
@@ -351,7 +351,7 @@ namespace Jalmevik.OnlinePay
 
             try
             {
-                out_parm = Gob.NoName.ApplicationPath + @"\ResultFiles\" + System.DateTime.Now.ToString("yyyy-MM-dd") + @"\";
+                out_parm = Jalmevik.NoName.ApplicationPath + @"\ResultFiles\" + System.DateTime.Now.ToString("yyyy-MM-dd") + @"\";
                 if (!System.IO.Directory.Exists(out_parm)) System.IO.Directory.CreateDirectory(out_parm);
 
                 // GET requests send no body, and the request is logged as empty.
@@ -444,7 +444,7 @@ namespace Jalmevik.OnlinePay
                 }
                 finally
                 {
-                    out_parm = Gob.NoName.ApplicationPath + @"\ResultFiles\" + System.DateTime.Now.ToString("yyyy-MM-dd") + @"\";
+                    out_parm = Jalmevik.NoName.ApplicationPath + @"\ResultFiles\" + System.DateTime.Now.ToString("yyyy-MM-dd") + @"\";
                     if (!System.IO.Directory.Exists(out_parm)) System.IO.Directory.CreateDirectory(out_parm);
                     out_parm = out_parm + ls_order_sn + "_" + System.DateTime.Now.Ticks.ToString() + "_activateTokenNoStoreId.txt";
                     try

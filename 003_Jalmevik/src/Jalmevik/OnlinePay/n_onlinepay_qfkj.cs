@@ -229,7 +229,7 @@ namespace Jalmevik.OnlinePay
             try
             {
                 //判断日志存放目录是否存在
-                ls_path = g.NoName.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
+                ls_path = Jalmevik.NoName.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
                 if (!Directory.Exists(ls_path))
                     System.IO.Directory.CreateDirectory(ls_path);
 

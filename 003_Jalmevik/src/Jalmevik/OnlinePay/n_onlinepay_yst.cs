@@ -241,7 +241,7 @@ namespace Jalmevik.OnlinePay
             try
             {
                 httpURI = "http://api.ystpay.cn:8880/service/unitive.api";
-                ls_busno = Jalmevik.Forest.NoName.ApplicationPath + @"\ResultFiles\" + DateTime.Now.ToString("yyyy-MM-dd") + @"\";
+                ls_busno = Jalmevik.NoName.ApplicationPath + @"\ResultFiles\" + DateTime.Now.ToString("yyyy-MM-dd") + @"\";
                 if (!Directory.Exists(ls_busno)) Directory.CreateDirectory(ls_busno);
                 ld_start = DateTime.Now;
                 s_result = ls_reqdata.ToString();

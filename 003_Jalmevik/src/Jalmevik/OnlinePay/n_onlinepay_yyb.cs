@@ -184,7 +184,7 @@ namespace Jalmevik.OnlinePay
             {
                 ls_tradestatus = n_httpobject.GetWebMethodResult(httpURI, ls_method, null, ls_urlcode);
 
-                ls_busno = Jalmevik.Forest.NoName.ApplicationPath + @"\ResultFiles\" + DateTime.Now.ToString("yyyy-MM-dd") + @"\";
+                ls_busno = Jalmevik.NoName.ApplicationPath + @"\ResultFiles\" + DateTime.Now.ToString("yyyy-MM-dd") + @"\";
                 try
                 {
                     if (!Directory.Exists(ls_busno)) Directory.CreateDirectory(ls_busno);

@@ -8,9 +8,8 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using g;
-using Open.Usual;
 using Tero;
-using ForestJson = Gob.Json;
+using ForestJson = Jalmevik.Forest.ForestJson;
 namespace Jalmevik.Forest
 {
     /// <summary>	
@@ -104,7 +103,7 @@ namespace Jalmevik.Forest
 
         public virtual void Close()
         {
-
+            _fclient?.Close();
         }
 
         public void Open()

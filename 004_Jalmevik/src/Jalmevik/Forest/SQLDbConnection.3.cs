@@ -8,13 +8,11 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Threading;
 using g;
-using Gboss;
 using Tero;
 using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
-using Jalmevik.Net;
 
 namespace Jalmevik.Forest
 {
@@ -684,10 +682,10 @@ namespace Jalmevik.Forest
             switch (ConnType?.ToUpper())
             {
                 case "OLEDB":
-                    retConnString = Jalmevik.Net.base_function.GenarateOleDbConnectionString(this.OleDBDriver, this.DBMS, this.Server, this.Database, this.Logid, this.LogPass, this.DBParm, this.ServerIP, this.Port);
+                    retConnString = Jalmevik.Forest.base_function.GenarateOleDbConnectionString(this.OleDBDriver, this.DBMS, this.Server, this.Database, this.Logid, this.LogPass, this.DBParm, this.ServerIP, this.Port);
                     break;
                 case "ODBC":
-                    retConnString = Jalmevik.Net.base_function.GenarateConnectionString(this.OdbcDriver, this.DBMS, this.Server, this.Database, this.Logid, this.LogPass, this.DBParm, this.ServerIP, this.Port);
+                    retConnString = Jalmevik.Forest.base_function.GenarateConnectionString(this.OdbcDriver, this.DBMS, this.Server, this.Database, this.Logid, this.LogPass, this.DBParm, this.ServerIP, this.Port);
                     break;
                 default:
                     retConnString = this.ConnectionString;

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-using Jalmevik.Net.Base;
+using g;
 namespace Jalmevik.Forest{
 	public partial class SQLDbConnection : xsql,IForestConnection {//mariadb
 		//转义SQL字符串中的引号(mariadb/mysql下同时转义反斜杠)
@@ -321,7 +321,7 @@ AND SPECIFIC_SCHEMA = '{1}' ORDER BY ordinal_position",EscapeSqlString(procname)
 					else if (dic["parm"] is xdic)
 						parm_dic = dic["parm"] as xdic;
 					else if (dic["parm"] is string)
-						parm_dic = Jalmevik.Net.Base.xjson.to_object(dic["parm"].ToString()) as xdic;
+						parm_dic = g.xjson.to_object(dic["parm"].ToString()) as xdic;
 				}
 				if (parm_dic.GetString("operator") == string.Empty) parm_dic["operator"] = dic["op_code"];
 				if (parm_dic.GetString("operator_code") == string.Empty) parm_dic["operator_code"] = dic["op_code"];
@@ -358,7 +358,7 @@ AND SPECIFIC_SCHEMA = '{1}' ORDER BY ordinal_position",EscapeSqlString(procname)
 				case "ASA":
 					return GetReader(ls_sql);
 				default:
-					if (as_proc == string.Empty) throw new Jalmevik.Net.Base.WarningException("存储过程未定义");
+					if (as_proc == string.Empty) throw new Jalmevik.WarningException("存储过程未定义");
 					break;
 			}
 

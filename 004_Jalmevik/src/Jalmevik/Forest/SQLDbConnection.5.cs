@@ -70,7 +70,7 @@ namespace Jalmevik.Forest
 			StringBuilder lsb = new StringBuilder();
 			
 			if(temppath == string.Empty || !Directory.Exists(temppath))
-				temppath = VeltaVik.ApplicationPath + "\\temp\\script\\";
+				temppath = Jalmevik.NoName.ApplicationPath + "\\temp\\script\\";
 
 			if(!Directory.Exists(temppath)) Directory.CreateDirectory(temppath);
 			
@@ -555,7 +555,7 @@ namespace Jalmevik.Forest
 			
 			ls_lockid = "lock_" + ls_Corpid + "_" + ls_bill_code;
 	
-			string ls_lockfile = VeltaVik.ApplicationPath + "\\LockFile\\";
+			string ls_lockfile = Jalmevik.NoName.ApplicationPath + "\\LockFile\\";
 			if(!Directory.Exists(ls_lockfile)) Directory.CreateDirectory(ls_lockfile);
 			
 			ls_lockfile += "lock_" + ls_Corpid + "_" + ls_bill_code + ".lock";

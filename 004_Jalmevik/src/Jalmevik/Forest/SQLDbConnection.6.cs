@@ -7,11 +7,7 @@ using System.Data.Odbc;
 using System.Reflection;
 using System.Text;
 using g;
-using g.win;
-using OpenCpu.Business.Data;
 using Jalmevik.Forest;
-using Jalmevik.Forest.交易单据;
-using Jalmevik.Forest.网格界面;
 
 namespace Jalmevik.Forest
 {

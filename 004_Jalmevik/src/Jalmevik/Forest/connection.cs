@@ -161,7 +161,7 @@ namespace Jalmevik.Forest
 				this.Result = string.Empty;
 				throw new WarningException("服务器连接已被断开!");
 			}
-			if (response.StatusCode != HttpStatusCode.OK)
+			if (response.StatusCode != TeroStatusCode.Success)
 			{
 				Exception ex = new Exception(response.Body);
 
@@ -435,7 +435,7 @@ namespace Jalmevik.Forest
 				this.IsConnected = false;
 				throw new WarningException("服务器连接已被断开!");
 			}
-			if (response.StatusCode != HttpStatusCode.OK)
+			if (response.StatusCode != TeroStatusCode.Success)
 			{
 				Exception ex = new Exception(response.Body);
 
@@ -489,6 +489,7 @@ namespace Jalmevik.Forest
                 this.Result = response.Body;
             }
 
+            IsCompleted = 1;
             return true;
         }
 
@@ -520,7 +521,7 @@ namespace Jalmevik.Forest
             this._tuno.ReadTimeout = 600*10;
 
 			Tero.TeroResponse resp = this._tuno.GetFile(filetype, filename, progress);
-			if (resp.StatusCode != HttpStatusCode.OK)
+			if (resp.StatusCode != TeroStatusCode.Success)
 				return false;
 			resp.ReadFile(localfilename);
 

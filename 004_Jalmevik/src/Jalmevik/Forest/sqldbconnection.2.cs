@@ -4,10 +4,7 @@ using System.Text; // for StringBuilder class
 using System.IO;
 using System.Data;
 using System.Data.Common;
-using Dorralio.Cloud;
-using Open.Job;
 
-using g = Dorralio;
 
 // using System.Data.Common; 和 using System.Data; 这两个不能少
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Gob.Logging;
-using g = Gob.g;
 
 
 using Jalmevik.FWS;

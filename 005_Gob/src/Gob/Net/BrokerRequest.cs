@@ -2,7 +2,6 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using Tero;
-using g = Gob.g;
 
 namespace Gob.Net
 {

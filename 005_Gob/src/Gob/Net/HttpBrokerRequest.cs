@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Text;
 using Tero;
-using g= Gob.g;
 using Jalmevik.FWS;
 
 namespace Gob.Net

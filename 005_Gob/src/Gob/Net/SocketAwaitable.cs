@@ -9,9 +9,9 @@ namespace Gob.Net
     {
         internal SocketAsyncEventArgs _e;
 
-        static readonly Action SENTINEL = () => { };
+        static readonly System.Action SENTINEL = () => { };
 
-        Action _continuation;
+        System.Action _continuation;
 
         public bool IsCompleted { get; internal set; }
 
@@ -19,7 +19,7 @@ namespace Gob.Net
         {
             _e = e;
             _e.Completed += (a, b) => {
-                Action continuation = _continuation ?? Interlocked.CompareExchange(ref _continuation, SENTINEL, null);
+                System.Action continuation = _continuation ?? Interlocked.CompareExchange(ref _continuation, SENTINEL, null);
                 if (continuation != null)
                 {
                     continuation();
@@ -27,7 +27,7 @@ namespace Gob.Net
             };
         }
 
-        public void OnCompleted(Action continuation)
+        public void OnCompleted(System.Action continuation)
         {
             if (_continuation == SENTINEL
                 || Interlocked.CompareExchange(ref _continuation, continuation, null) == SENTINEL)

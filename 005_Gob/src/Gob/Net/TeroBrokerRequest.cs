@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using Tero;
-using g= Gob.g;
 
 namespace Gob.Net
 {
@@ -29,6 +28,8 @@ namespace Gob.Net
         {
             get { return _request.Headers; }
         }
+
+        public override NameValueCollection QueryString { get; } = new NameValueCollection();
 
         public override string RemoteUserAddress
         {

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using Tero;
 
 namespace Gob.Net
@@ -8,6 +9,11 @@ namespace Gob.Net
         public TeroBrokerResponse(TeroResponse response)
         {
             this._response = response;
+        }
+
+        public override NameValueCollection Headers
+        {
+            get { return _response.Headers; }
         }
 
         public override void Write(string text)

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Specialized;
-using g = Gob.g;
-using io = Gob.io;
 using System.Text;
 namespace Jalmevik.FWS
 {
@@ -26,14 +24,14 @@ namespace Jalmevik.FWS
         }
 
         /// <summary>
-        /// Writes the status line, then fixed Server and Date headers. Date uses local time in RFC
+        /// Writes the status line, then fixed Server and Date headers. Date uses UTC in RFC
         /// 1123 form.
         /// </summary>
         public static void httpWriteStatus(this Stream s, int statusCode)
         {
             httpWriteHeaderLine(s, string.Format("HTTP/1.1 {0} {1}\r\n", statusCode, fhelper.getStatusDescription(statusCode)));
             httpWriteHeader(s, "Server", "FWS/4.1");
-            httpWriteHeader(s, "Date", DateTime.Now.ToString("R"));
+            httpWriteHeader(s, "Date", DateTime.UtcNow.ToString("R"));
         }
 
         /// <summary>

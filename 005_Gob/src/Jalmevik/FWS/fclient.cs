@@ -678,10 +678,10 @@ namespace Jalmevik.FWS
 			set_error(ex);
 		}
 
-		void set_error(Exception ex, int statusCode = -1)
+		void set_error(Exception ex, int statusCode = 0)
 		{
-			// Passes -1, so _status_code keeps its current value.
-			set_error(ex.GetType().ToString(), ex.Message, ex.StackTrace, -1);
+			// Status 0 makes the call report failure even after a 200 status line.
+			set_error(ex.GetType().ToString(), ex.Message, ex.StackTrace, statusCode);
 		}
 
 		void set_error(string type, string message, string stackTrace = null, int statusCode = -1)

@@ -2,8 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using Ionic.Zip;
-using g=Gob.g;
-using io= Gob.io;
+using ZipFile = Ionic.Zip.ZipFile;
 
 namespace Jalmevik.FWS
 {

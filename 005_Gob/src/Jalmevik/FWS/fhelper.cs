@@ -1,9 +1,8 @@
 using System;
+using System.Net;
 using System.Collections.Specialized;
 using System.Text;
 using System.Web;
-using g = Gob.g;
-using io = Gob.io;
 namespace Jalmevik.FWS
 {
     /// <summary>

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace g
+{
+    /// <summary>
+    /// 字符串值的字典：请求参数、系统配置（键不区分大小写；取不存在的键抛 KeyNotFoundException）
+    /// </summary>
+    public class xdicstring : xdic<string>
+    {
+        public xdicstring()
+        {
+        }
+    }
+}
