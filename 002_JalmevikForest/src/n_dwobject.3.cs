@@ -25,7 +25,7 @@ namespace Jalmevik.Forest
 					else
 					{
 						ls_coltype = Describe(is_FirstColumn + ".coltype");
-						// Strips the parentheses from the type text so it can be matched in the
+						// Drops the size suffix ("char(20)" becomes "char") so the type can be matched in the
 						// switch below.
 						if (ls_coltype.IndexOf("(") > 0) ls_coltype = ls_coltype.Substring(0, ls_coltype.IndexOf("("));
 						switch (ls_coltype)
@@ -121,7 +121,7 @@ namespace Jalmevik.Forest
 				}			
 			}
 			
-			// The end row is capped at the primary buffer's row count, whichever buffer is read.
+			// An end row past the primary buffer is capped at its row count.
 			if( bf == Sybase.DataWindow.DataBuffer.Primary && li_endrow > base.RowCount)
 				li_endrow = RowCount;
 			

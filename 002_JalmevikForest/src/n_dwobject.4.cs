@@ -962,7 +962,7 @@ namespace Jalmevik.Forest
                     // toggles the row's selection and shows no menu.
                     if (line_exp.StartsWith("getrow("))//计算行
                     {
-                        // With Left Shift held, the selection extends from the nearest selected
+                        // With Shift held, the selection extends from the nearest selected
                         // row above to the current row. If no row above is selected, it extends
                         // down to the nearest selected row below.
                         if (((Control.ModifierKeys & Keys.Shift) != 0))

@@ -236,8 +236,8 @@ namespace Jalmevik.Forest
             }
             get
             {
-                // Both lookups run. If both succeed, the later assignment makes the result
-                // "procedure". If both throw, the value stays null and is tried again on the next
+                // Both lookups run. The result is "procedure" only when the DataWindow names a
+                // procedure, else "select". If both throw, the value stays null and is tried again on the next
                 // read.
                 if(__is_QueryType == null)
                 {

@@ -216,8 +216,8 @@ namespace Jalmevik.Forest
             {//此处是否从window的参数获取则不行，但是从字段设置获取则可以设置关键字列                
                 if (dic.GetString("type") != "column") { continue; }
 
-                // This is a plain substring test on the lowercased column name, so a column "id"
-                // is marked as a key when the list contains "shopid".
+                // Whole names are matched without regard to case, so a column "id" is not marked
+                // as a key when the list contains "shopid".
                 if (("," + ls_keycols.ToLower() + ",").IndexOf("," + dic.GetString("name").ToLower() + ",") >= 0)
                     dic["KeyColumn"] = "yes";
                 else dic["KeyColumn"] = "no";
@@ -420,8 +420,8 @@ namespace Jalmevik.Forest
             string ls_pb = string.Format("create bitmap(band=foreground filename='{0}' x='{1}~tInteger(describe(~'{2}_t.x~')) + (Integer(describe(~'{2}_t.Width~')) - 50)' y='{3}' height='33' width='51' border='0' name=p_sort_picture visible='1')",ps_sortfile,li_x.ToString(),ls_column,li_y.ToString());
 
 			string ls_sortstr= ls_column + " "+as_type.Trim().Substring(0,1).ToUpper();
-            // The sort expression is the column name followed by the type as given, so "a" and "d"
-            // are passed on unchanged.
+            // The sort expression is the column name followed by A or D, the first letter of the
+            // type ("asc", "d" ...).
             SetSort(ls_sortstr);
 			Sort();
 			

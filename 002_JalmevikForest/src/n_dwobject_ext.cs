@@ -531,7 +531,7 @@ namespace Jalmevik.Forest
                 json_object = new xdic();
                 foreach (string column_name in column_names.Split(','))
                 {
-                    // A list string of six characters or fewer, counting its surrounding commas,
+                    // A list string of two characters or fewer, counting its surrounding commas,
                     // is treated as no filter. An unset list becomes ",," and so filters nothing.
                     if (export_columnname.Length > 2 && export_columnname.IndexOf("," + column_name + ",") < 0) //在导出的字段以外
                         continue;

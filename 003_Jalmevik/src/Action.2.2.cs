@@ -9,7 +9,6 @@ using System.Threading;
 // 添加文件读取操作
 using System.IO;
 using System.Data.Common;
-using Gob.Core.Win;
 
 partial class Action
 {

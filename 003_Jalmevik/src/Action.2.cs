@@ -12,7 +12,6 @@ using System.Web;
 using Jalmevik;
 using Jalmevik.Forest;
 
-using Jalmevik.Net;
 
 using Jalmevik.OnlinePay;
 

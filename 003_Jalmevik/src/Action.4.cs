@@ -393,7 +393,7 @@ internal partial class Action : Gob.Net.Broker
 					{
 						using (SQLDbConnection dbatemp = cnn.Clone() as SQLDbConnection)
 						{
-							((xda)dbatemp).Open();
+							((xsql)dbatemp).Open();
 							Server.Service.SuspProcess(dbatemp, null, 1);
 						}
 					}

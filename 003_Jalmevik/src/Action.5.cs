@@ -11,7 +11,6 @@ using Jalmevik;
 using Jalmevik.Forest;
 using Jalmevik.OnlinePay;
 using static Jalmevik.NoName;
-using Jalmevik.Data;
 
 using g;
 
@@ -212,7 +211,7 @@ partial class Action : Gob.Net.Broker
             // the original exception.
             try
             {
-                base_path = UnimassService.ApplicationPath + @"\ResultFiles\" + DateTime.Today.ToString("yyyy-MM-dd") + @"\";
+                base_path = NoName.ApplicationPath + @"\ResultFiles\" + DateTime.Today.ToString("yyyy-MM-dd") + @"\";
                 if (!Directory.Exists(base_path))
                     Directory.CreateDirectory(base_path);
                 // One file per second per request. Two calls within the same second share a name,

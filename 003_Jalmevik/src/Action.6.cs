@@ -1,4 +1,5 @@
 using Gob;
+using g;
 
 using System;
 using System.Text;

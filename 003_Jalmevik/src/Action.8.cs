@@ -435,7 +435,7 @@ internal partial class Action : Gob.Net.Broker
                             returnstr = string.Join(",", r.Select(row => row.GetString("billid")));
 
 
-                            if (window_config == null || window_config.Count <= 0)
+                            if (Service.window_config == null || Service.window_config.Count <= 0)
                             {
                                 sql = string.Format("select * from window_config where corpid='{0}'", corpid);
                                 var tempr = cnn2.GetSQLJSon(sql);
@@ -443,7 +443,7 @@ internal partial class Action : Gob.Net.Broker
                             }
 
                             if (data.GetString("command").Contains("价签")
-                                    && window_config.Exists(row => row.GetString("window") == "w_print_main" && row.GetString("code").ToLower() == "AutoPrintLabel".ToLower() && row.GetString("message").ToLower() == "yes")
+                                    && Service.window_config.Exists(row => row.GetString("window") == "w_print_main" && row.GetString("code").ToLower() == "AutoPrintLabel".ToLower() && row.GetString("message").ToLower() == "yes")
                                     )
                             {
                                 new System.Threading.Thread(() =>
@@ -533,7 +533,7 @@ internal partial class Action : Gob.Net.Broker
         string sql = string.Empty;
         string label = string.Empty;
 
-        var rs = window_config.FindAll(row => row.GetString("corpid") == corpid && row.GetString("window") == "w_print_main");
+        var rs = Service.window_config.FindAll(row => row.GetString("corpid") == corpid && row.GetString("window") == "w_print_main");
         if (!rs.Exists(row => row.GetString("code").ToLower() == "AutoPrintLabel".ToLower() && row.GetString("message").ToLower() == "yes")) return;
 
         foreach (xdic row in rs)

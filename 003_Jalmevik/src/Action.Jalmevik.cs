@@ -14,11 +14,6 @@ using UnimassService = Jalmevik.Forest.UnimassService<Jalmevik.Forest.ForestServ
 
 partial class Action : Gob.Net.Broker
 {
-    private static string SqlEscape(string value)
-    {
-        return value == null ? value : value.Replace("\\", "\\\\").Replace("'", "''");
-    }
-
     /// <summary>
     /// 修改储值卡密码
     /// </summary>   

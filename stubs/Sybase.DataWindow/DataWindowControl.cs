@@ -47,8 +47,8 @@ namespace Sybase.DataWindow
 		public string Modify(string modString) => Dw.Modify(modString);
 		public string GetProperty(string property) => Dw.Describe(property);
 
-		public int InsertRow(int row) => Dw.InsertRow(row);
-		public bool DeleteRow(int row) => Dw.DeleteRow(row);
+		public int InsertRow(int row) => FollowCurrentRow(Dw.InsertRow(row));
+		public bool DeleteRow(int row) => FollowCurrentRow(Dw.DeleteRow(row));
 		public void Reset() => Dw.Reset();
 		public void ResetUpdate() => Dw.ResetUpdate();
 		public int FindRow(string expression, int startRow, int endRow) => Dw.FindRow(expression, startRow, endRow);
@@ -93,12 +93,22 @@ namespace Sybase.DataWindow
 
 		public bool IsSelected(int row) => row >= 1 && row <= Dw.Primary.Count && Dw.Primary[row - 1].Selected;
 
+		private int focusRow;
+
+		/// <summary>Raises RowFocusChanged when an insert or delete moved the current row (first row inserted, last one deleted).</summary>
+		private T FollowCurrentRow<T>(T result)
+		{
+			if (Dw.CurrentRow != focusRow && Dw.CurrentRow > 0) OnRowFocusChanged(new RowFocusChangedEventArgs(focusRow = Dw.CurrentRow));
+			focusRow = Dw.CurrentRow;
+			return result;
+		}
+
 		/// <summary>Makes a row current, raising RowFocusChanged when the current row changes.</summary>
 		public void ScrollToRow(int row)
 		{
 			if (row > Dw.Primary.Count) row = Dw.Primary.Count;
 			if (row < 1 || row == Dw.CurrentRow) return;
-			Dw.CurrentRow = row;
+			Dw.CurrentRow = focusRow = row;
 			OnRowFocusChanged(new RowFocusChangedEventArgs(row));
 		}
 

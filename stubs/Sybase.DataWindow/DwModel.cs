@@ -241,8 +241,22 @@ namespace Sybase.DataWindow
 			}
 		}
 
-		/// <summary>Runs Modify statements: "obj.attr=value", "destroy obj", "create keyword(...)". Throws on error.</summary>
+		/// <summary>Runs Modify statements: "obj.attr=value", "destroy obj", "create keyword(...)". Returns "" when all
+		/// succeed, else the error of the first failing one (the statements before it stay applied).</summary>
 		public string Modify(string text)
+		{
+			try
+			{
+				ModifyStatements(text);
+				return string.Empty;
+			}
+			catch (Exception e) when (e is ArgumentException || e is FormatException)
+			{
+				return e.Message;
+			}
+		}
+
+		private void ModifyStatements(string text)
 		{
 			var r = new DwReader(text);
 			while (!r.End)
@@ -271,7 +285,6 @@ namespace Sybase.DataWindow
 					SetAttr(w, r.ReadValue());
 				}
 			}
-			return string.Empty;
 		}
 
 		private void SetAttr(string path, string value)

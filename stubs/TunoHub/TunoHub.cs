@@ -1,12 +1,14 @@
 // Stand-in for the vendor's Tuno relay hub (an outside server). Workers (Tuno.WorkerSocket) report in and stay
-// connected; a client (Tuno.TunoClient) asks for a target and the hub then relays bytes between the client and a
-// reporting worker, so the Tero requests of the client reach the worker. Plain stand-in: it listens on loopback
-// only, pairs each client with any waiting worker and does not check the worker's identity or secret.
+// connected; a client (Tuno.TunoClient) asks for a target and the hub then relays bytes between the client and the
+// worker that reported as that target, so the client's Tero requests reach the worker. Plain stand-in: it listens
+// on loopback only and does not check the worker's timestamp or signature.
 //
 // Wire format:
-//   worker -> hub : its Report frame (one packet, not parsed);
-//   hub -> worker : 13 bytes: 4 bytes frame head (0), Int16 status 0, 1 byte 0, Int32 hub IPv4, Int16 hub port
-//                   (little-endian, as WorkerSocket reads it); then the connection carries Tero.
+//   worker -> hub : Report frame (Tuno.TunoFrame): [0x20][action][body length, 2 bytes big-endian], body =
+//                   byte 0, Int32 corpid, Int32 branchid, string servid, Int32 time, string sign, byte 0
+//                   (little-endian; strings are a 7-bit length and UTF-8, as Gob.BufferStream writes them);
+//   hub -> worker : frame head, Int16 status 0, byte 0, Int32 hub IPv4, Int16 hub port; then the connection
+//                   carries Tero;
 //   client -> hub : one line "TUNO <corpid> <branchid> <servid>\n";
 //   hub -> client : "OK\n" and then the relay, or "ERR <reason>\n" and close.
 using System;
@@ -22,7 +24,7 @@ namespace TunoHub
 	public class Hub
 	{
 		TcpListener _listener;
-		readonly Queue<Socket> _workers = new Queue<Socket>();
+		readonly Dictionary<string, Queue<Socket>> _workers = new Dictionary<string, Queue<Socket>>();
 
 		public int Port { get; private set; }
 
@@ -40,7 +42,8 @@ namespace TunoHub
 			_listener.Stop();
 			lock (_workers)
 			{
-				foreach (Socket s in _workers) s.Close();
+				foreach (Queue<Socket> q in _workers.Values)
+					foreach (Socket s in q) s.Close();
 				_workers.Clear();
 			}
 		}
@@ -62,28 +65,42 @@ namespace TunoHub
 			int n = s.Receive(buf, 0, 5, SocketFlags.None);
 			if (n == 5 && Encoding.ASCII.GetString(buf, 0, 5) == "TUNO ")
 			{
-				while (s.Receive(buf, 0, 1, SocketFlags.None) == 1 && buf[0] != (byte)'\n') { }
-				relay(s);
+				StringBuilder line = new StringBuilder();
+				while (s.Receive(buf, 0, 1, SocketFlags.None) == 1 && buf[0] != (byte)'\n') line.Append((char)buf[0]);
+				relay(s, line.ToString().Replace(' ', '-'));
 				return;
 			}
-			Thread.Sleep(50);
-			if (s.Available > 0) s.Receive(buf, Math.Min(s.Available, buf.Length), SocketFlags.None);   // rest of the worker's Report frame
+			int len = (buf[2] << 8) + buf[3];
+			while (n < 4 + len) n += s.Receive(buf, n, 4 + len - n, SocketFlags.None);
+			BinaryReader r = new BinaryReader(new MemoryStream(buf, 5, len - 1));
+			string key = r.ReadInt32() + "-" + r.ReadInt32() + "-" + r.ReadString();
 			MemoryStream ack = new MemoryStream();
 			BinaryWriter w = new BinaryWriter(ack);
-			w.Write(0); w.Write((short)0); w.Write((byte)0);
+			w.Write(buf, 0, 2); w.Write((short)0);
+			w.Write((short)0); w.Write((byte)0);
 			w.Write(BitConverter.ToInt32(IPAddress.Loopback.GetAddressBytes(), 0)); w.Write((short)Port);
 			s.Send(ack.ToArray());
-			lock (_workers) { _workers.Enqueue(s); Monitor.PulseAll(_workers); }
+			put(key, s);
 		}
 
-		void relay(Socket client)
+		void put(string key, Socket worker)
+		{
+			lock (_workers)
+			{
+				if (!_workers.ContainsKey(key)) _workers[key] = new Queue<Socket>();
+				_workers[key].Enqueue(worker);
+				Monitor.PulseAll(_workers);
+			}
+		}
+
+		void relay(Socket client, string key)
 		{
 			Socket worker = null;
 			lock (_workers)
 			{
 				DateTime until = DateTime.Now.AddSeconds(10);
-				while (_workers.Count == 0 && DateTime.Now < until) Monitor.Wait(_workers, 500);
-				if (_workers.Count > 0) worker = _workers.Dequeue();
+				while ((!_workers.ContainsKey(key) || _workers[key].Count == 0) && DateTime.Now < until) Monitor.Wait(_workers, 500);
+				if (_workers.ContainsKey(key) && _workers[key].Count > 0) worker = _workers[key].Dequeue();
 			}
 			if (worker == null)
 			{
@@ -104,7 +121,7 @@ namespace TunoHub
 					if (n == 0)
 					{
 						client.Close();
-						if (s == client) lock (_workers) { _workers.Enqueue(worker); Monitor.PulseAll(_workers); }
+						if (s == client) put(key, worker);
 						else worker.Close();
 						return;
 					}

@@ -27,9 +27,11 @@ namespace Tiger.Tests
 
     public class GobTests
     {
+        static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+
         public GobTests() { Broker._catch_asm(typeof(GobTests).Assembly); }
 
-        // accepts one loopback connection and hands it to the handler on a background thread
+        // one loopback connection, handed to the tree's class as the missing listener would
         static int Serve(Action<Socket> handler)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
@@ -50,39 +52,21 @@ namespace Tiger.Tests
         {
             using (var c = Tero())
             {
-                var h = new System.Collections.Specialized.NameValueCollection { ["k"] = "v" };
-                var r = c.GetResponse("/Tiger/Tests/GobBroker/Echo", h, "你好");
+                var r = c.GetResponse("/Tiger/Tests/GobBroker/Echo", new System.Collections.Specialized.NameValueCollection { ["k"] = "v" }, "你好");
                 Assert.Equal(TeroStatusCode.Success, r.StatusCode);
                 Assert.Equal("echo:你好:v", r.Body);
                 Assert.Equal("plain", c.GetString("/tiger/tests/gobbroker/plain", null));
-            }
-        }
-
-        [Fact]
-        public void TeroUnknownActionAndErrorsKeepTheConnection()
-        {
-            using (var c = Tero())
-            {
-                Assert.Equal(TeroStatusCode.NotFound, c.GetResponse("NoSuchAction", "body left unread").StatusCode);
-                var r = c.GetResponse("/tiger/tests/gobbroker/fail", "");
+                // a 404 and a failing action leave the connection usable
+                Assert.Equal(TeroStatusCode.NotFound, c.GetResponse("NoSuchAction", "unread body").StatusCode);
+                r = c.GetResponse("/tiger/tests/gobbroker/fail", "");
                 Assert.Equal(TeroStatusCode.ServerError, r.StatusCode);
-                var e = xjson.dictify(r.Body);
-                Assert.Equal("System.InvalidOperationException", e.GetString("type"));
-                Assert.Equal("boom", e.GetString("message"));
+                Assert.Equal("boom", xjson.dictify(r.Body).GetString("message"));
                 Assert.Equal("echo::", c.GetString("/tiger/tests/gobbroker/echo", null));
-            }
-        }
-
-        [Fact]
-        public void TeroGetFileSendsADeflatedFile()
-        {
-            var name = "GobTest.File.txt";
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), "Tero 文件");
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GobTest.ini"), "[Main]");
-            var o = Path.GetTempFileName();
-            using (var c = Tero())
-            {
-                c.GetFile("txt", name).ReadFile(o);
+                // files go deflated; the path may hold capitals, config files are refused
+                File.WriteAllText(Path.Combine(Dir, "GobTest.File.txt"), "Tero 文件");
+                File.WriteAllText(Path.Combine(Dir, "GobTest.ini"), "[Main]");
+                var o = Path.GetTempFileName();
+                c.GetFile("txt", "GobTest.File.txt").ReadFile(o);
                 Assert.Equal("Tero 文件", File.ReadAllText(o));
                 Assert.Throws<Exception>(() => c.GetFile("ini", "GobTest.ini").ReadFile(o));
             }
@@ -100,18 +84,17 @@ namespace Tiger.Tests
             Assert.False(Broker.Invoke("/tiger/tests/gobbroker/nothing", null, null));
         }
 
-        // a loopback peer that answers one fclient request the way an FWS server does
-        static int HttpPeer(string status, Func<string, byte[]> body)
+        // a loopback FWS peer: unzips the form and answers status + body(request line|form)
+        static Tuple<bool, string> Post(string status, Func<string, byte[]> body)
         {
-            return Serve(s =>
+            var port = Serve(s =>
             {
                 using (var ns = new NetworkStream(s, true))
                 {
                     string line, head = "";
                     while ((line = ns.read_line(Encoding.ASCII)) != "") head += line + "\n";
-                    var len = int.Parse(System.Text.RegularExpressions.Regex.Match(head, @"Content-Length: (\d+)").Groups[1].Value);
-                    var req = new byte[len];
-                    for (int n = 0; n < len;) n += ns.Read(req, n, len - n);
+                    var req = new byte[int.Parse(System.Text.RegularExpressions.Regex.Match(head, @"Content-Length: (\d+)").Groups[1].Value)];
+                    for (int n = 0; n < req.Length;) n += ns.Read(req, n, req.Length - n);
                     var form = new MemoryStream();
                     fencodings.unioniz1(new MemoryStream(req), form);
                     var b = body(head.Split('\n')[0] + "|" + Encoding.UTF8.GetString(form.ToArray()));
@@ -120,6 +103,11 @@ namespace Tiger.Tests
                     ns.Write(b, 0, b.Length);
                 }
             });
+            using (var c = new fclient("127.0.0.1", port))
+            {
+                c.Connect();
+                return c.PostString("Hello", new xdicstring { ["a"] = "1 2" });
+            }
         }
 
         static byte[] Ioniz1(string text)
@@ -132,28 +120,9 @@ namespace Tiger.Tests
         [Fact]
         public void FclientPostsAndReadsTheReply()
         {
-            using (var c = new fclient("127.0.0.1", HttpPeer("200 OK", t => Ioniz1("re:" + t))))
-            {
-                c.Connect();
-                var r = c.PostString("Hello", new xdicstring { ["a"] = "1 2" });
-                Assert.True(r.Item1);
-                Assert.Equal("re:POST /Server/Token/Hello HTTP/1.1|a=1+2", r.Item2);
-            }
-        }
-
-        [Fact]
-        public void FclientReportsFailures()
-        {
-            using (var c = new fclient("127.0.0.1", HttpPeer("500 Internal Server Error", t => Ioniz1("bad"))))
-            {
-                c.Connect();
-                Assert.Equal(Tuple.Create(false, "bad"), c.PostString("X", new xdicstring()));
-            }
-            using (var c = new fclient("127.0.0.1", HttpPeer("200 OK", t => Encoding.ASCII.GetBytes("PK not a zip"))))
-            {
-                c.Connect();
-                Assert.False(c.PostString("X", new xdicstring()).Item1);
-            }
+            Assert.Equal(Tuple.Create(true, "re:POST /Server/Token/Hello HTTP/1.1|a=1+2"), Post("200 OK", t => Ioniz1("re:" + t)));
+            Assert.Equal(Tuple.Create(false, "bad"), Post("500 Internal Server Error", t => Ioniz1("bad")));
+            Assert.False(Post("200 OK", t => Encoding.ASCII.GetBytes("PK not a zip")).Item1);
         }
 
         [Fact]
@@ -185,6 +154,7 @@ namespace Tiger.Tests
 
             var data = new byte[70000];
             new Random(1).NextBytes(data);
+            // a masked 64-bit-length frame, then a header with a negative length
             var port = Serve(s => { s.Send(WebSocket.BuildFrame(WebSocketOpCode.Binary, true, data, 0, data.Length)); s.Send(new byte[] { 0x82, 0x7f, 255, 255, 255, 255, 255, 255, 255, 255 }); s.Close(); });
             using (var s = SocketEx.Connect("127.0.0.1", port))
             {

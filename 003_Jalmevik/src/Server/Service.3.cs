@@ -14,7 +14,7 @@ using Jalmevik.Forest.Tools.ShopExchange;
 
 namespace Server
 {
-    partial class Service : NorsalorService<ForestServer<Token>>
+    partial class Service : UnimassService<ForestServer<Token>>
     {
         protected void ContractFeeMakeTimer(SQLDbConnection sqlca, string as_type)
         {
@@ -326,7 +326,7 @@ namespace Server
                                 // or not the IPv6 update above succeeded.
                                 try
                                 {
-                                    var url = F.apiHost + "/v1/?Action=DDNSUpdateIP&corpid=" + corpid + "&organ=" + organ + "&hash=" + Helper.hash(corpid + organ);
+                                    var url = ServerInfo.ApiHost + "/v1/?Action=DDNSUpdateIP&corpid=" + corpid + "&organ=" + organ + "&hash=" + Helper.hash(corpid + organ);
                                     ls_json = n_httpobject.GetWebMethodResult(url, "GET");
                                     Console.WriteLine("UpdateDynamicDNS:" + ls_json);
                                 }
@@ -370,7 +370,7 @@ namespace Server
 
             // Works on a cloned connection pointed at the company database named "db" plus the
             // corpid.
-            SQLDbConnection ll_sqlcnn = NorsalorService<ForestServer<Token>>.sqlcnn.Clone() as SQLDbConnection;
+            SQLDbConnection ll_sqlcnn = UnimassService<ForestServer<Token>>.sqlcnn.Clone() as SQLDbConnection;
 
             ll_sqlcnn.Database = "db" + _corpid;
             ll_sqlcnn.Open();
@@ -510,7 +510,7 @@ namespace Server
         static public void VipInfoTrafficWrapper(xdic cfg)
         {
             string corpid = string.Empty, localserver = string.Empty, ls_CentralizedServerCode = string.Empty, ls_agent = string.Empty, ls_syntax = string.Empty;
-            SQLDbConnection lo_sqlca = NorsalorService<ForestServer<Token>>.sqlcnn.Clone() as SQLDbConnection;
+            SQLDbConnection lo_sqlca = UnimassService<ForestServer<Token>>.sqlcnn.Clone() as SQLDbConnection;
             string remoteserver = string.Empty;
             string RemotePort = "7295";
             string remotecorp = string.Empty, crm_corp_id = string.Empty, ls_thisComputer = string.Empty;

@@ -213,7 +213,7 @@ namespace Server
             get { return Options.GetInt32("Main", "ListenPort", 7295); }
         }
 
-        static Jalmevik.Forest.Tools.ShopExchange.ShopExchange __shopExchange = null;
+        internal static Jalmevik.Forest.Tools.ShopExchange.ShopExchange _shopExchange = null;
 
         static PerformanceCounter __pc_mem = null;
 
@@ -230,7 +230,7 @@ namespace Server
 
         public static DateTime LastReadTime = new DateTime(2000, 1, 1);
 
-        static ConcurrentDictionary<string, List<xdic>> __UpgradeInfo = null;
+        public static ConcurrentDictionary<string, List<xdic>> UpgradeInfo = new ConcurrentDictionary<string, List<xdic>>();
 
         public static bool IsSendDataToProviderWapperRunning = false;
 

@@ -24,7 +24,7 @@ namespace Server
                     {
                         if (base.__cnn == null)
                         {
-                            base.__cnn = new SQLDbConnection("Main");
+                            base.__cnn = new SQLDbConnection();
                             base.__cnn.Database = __Database;
                             base.__cnn.Open();
                         }
@@ -71,7 +71,7 @@ namespace Server
                 {
                     if (__cnn == null)
                     {
-                        cnn = new SQLDbConnection("Main");
+                        cnn = new SQLDbConnection();
                         if (Database != null && Database != string.Empty)
                         {
                             base.__cnn.Database = Database;
@@ -121,7 +121,7 @@ namespace Server
                     this.Database = "db" + UnimassService.sys_config["corpid"];
                 if (base.__cnn == null || (base.__cnn as SQLDbConnection).BaseConnection==null)
                 {
-                    base.__cnn = new SQLDbConnection("Main");
+                    base.__cnn = new SQLDbConnection();
                     try
                     {
                         if (this.Database != null && this.Database != string.Empty)

@@ -71,7 +71,7 @@ namespace Jalmevik
         /// <param name="width">条码宽度</param>
         public static void to_QrCode(this string code, string as_path, int width)
         {
-            using (Stream stream1 = File.OpenWrite(as_path))
+            using (Stream stream1 = File.Create(as_path))
             {
                 Jalmevik.Forest.Util.qrcodetopngstream(code, width, stream1);
 

@@ -7,7 +7,7 @@ using Tero;
 namespace Tuno
 {
     /// <summary>
-    /// Tuno 客户端：连接 Tuno 路由站（TunoSocket.current_tuno_host:current_tuno_port），请路由站接通以
+    /// Tuno 客户端：连接当前 Tuno 路由站（TunoSocket），请路由站接通以
     /// WorkerSocket 报到的目标服务（corpid-branchid-servid），之后在这条管道上按 Tero 协议收发。
     /// 握手：发送一行 "TUNO corpid branchid servid\n"，路由站回 "OK\n"，或 "ERR 原因\n" 后断开。
     /// </summary>
@@ -68,17 +68,19 @@ namespace Tuno
         /// <summary> 连接路由站并接通目标服务 </summary>
         void connect()
         {
-            var sck = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            sck.Connect(TunoSocket.current_tuno_host, TunoSocket.current_tuno_port);
+            var hub = new TunoSocket(null, 0);
+            hub.Connect();
+            var sck = hub.BaseSocket;
             sck.Send(Encoding.UTF8.GetBytes($"TUNO {_corpid} {_branchid} {_servid}\n"));
-            var line = new StringBuilder();
+            var line = new System.IO.MemoryStream();
             var b = new byte[1];
             while (sck.Receive(b) == 1 && b[0] != (byte)'\n')
-                line.Append((char)b[0]);
-            if (line.ToString() != "OK")
+                line.WriteByte(b[0]);
+            var reply = Encoding.UTF8.GetString(line.ToArray());
+            if (reply != "OK")
             {
                 sck.Close();
-                throw new Exception("Tuno 路由失败: " + (line.Length > 4 ? line.ToString(4, line.Length - 4) : "无应答"));
+                throw new Exception("Tuno 路由失败: " + (reply.Length > 4 ? reply.Substring(4) : "无应答"));
             }
             _socket = sck;
         }

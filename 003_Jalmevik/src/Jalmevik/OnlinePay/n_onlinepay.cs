@@ -5,7 +5,6 @@ using System.Text;
 using g;
 using Jalmevik.Forest;
 using System.IO;
-using Jalmevik.Net;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Security.Cryptography.X509Certificates;
@@ -4179,6 +4178,26 @@ namespace Jalmevik.OnlinePay
         /// <param name="obj1"></param>
         /// <returns></returns>
         public virtual object ModifyVipCardIntegral(object obj1)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// 修改会员资料
+        /// </summary>
+        /// <param name="obj1"></param>
+        /// <returns></returns>
+        public virtual object ModifyVipInfo(object obj1)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// 修改会员手机号
+        /// </summary>
+        /// <param name="obj1"></param>
+        /// <returns></returns>
+        public virtual object ModifyVipMobile(object obj1)
         {
             return null;
         }

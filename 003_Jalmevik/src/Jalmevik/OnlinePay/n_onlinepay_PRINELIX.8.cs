@@ -4,12 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Data.SqlClient;
 using Jalmevik.Forest;
-using Gob.TheTools;
-using Evtalor;
-using ge = Evtalor.Entity;
-using gt = Evtalor.Tools;
-using gf = Evtalor.Tools.Functions;
-using g = Open.Core.Common;
 using Elvatix;
 
 

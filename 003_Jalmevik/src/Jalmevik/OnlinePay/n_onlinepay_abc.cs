@@ -6,9 +6,7 @@ using g;
 using System.Xml.Serialization;
 using System.IO;
 using System.Security.Cryptography;
-using Jalmevik.OnlinePay.wxpay;
 using Jalmevik.Forest;
-using Jalmevik.Foundation;
 using System.Diagnostics;
 
 namespace Jalmevik.OnlinePay

@@ -1,8 +1,5 @@
 using System;
 using System.Text;
-using Open.Api.Domain;
-using Open.Api.Response;
-using Open.Api.Util;
 using g;
 using Jalmevik.Forest;
 

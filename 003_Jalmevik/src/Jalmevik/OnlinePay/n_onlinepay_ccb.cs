@@ -11,7 +11,6 @@ namespace Jalmevik.OnlinePay
     using xdic = global::g.xdic;
     using xjson = global::g.xjson;
     using xapi = global::g.xapi;
-    using msg = global::g.msg;
     
     public class n_onlinepay_ccb :n_onlinepay   
     {
@@ -454,7 +453,7 @@ namespace Jalmevik.OnlinePay
             string ls_ret = string.Empty;
             StringBuilder s = new StringBuilder();
             string ls_one = string.Empty;
-            ls_ret = string.IsNullOrEmpty(this.MD5Key) ? "YOUR_MD5_KEY" : ls_ret;
+            ls_ret = string.IsNullOrEmpty(this.MD5Key) ? "YOUR_MD5_KEY" : this.MD5Key;
             foreach (object i in rs.Keys)
             {
                 if (rs[(string)i] == null || rs[(string)i].ToString() == string.Empty)

@@ -12,11 +12,7 @@ using System.Threading;
 
 using g;
 
-using Jalmevik.Core;
 using Jalmevik.Forest;
-using Jalmevik.Net;
-using Jalmevik.Logging;
-using Jalmevik.Web;
 
 namespace Jalmevik.OnlinePay
 {

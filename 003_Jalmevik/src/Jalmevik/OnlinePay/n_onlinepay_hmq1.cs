@@ -1,5 +1,4 @@
 using Jalmevik.Forest;
-using SybaseString;
 
 
 namespace Jalmevik.OnlinePay

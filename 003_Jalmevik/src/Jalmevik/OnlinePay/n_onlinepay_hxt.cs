@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Web;
 using System.Drawing.Printing;
 using Jalmevik.Forest;
-using Jalmevik.Gobble;
 using g;
 
 namespace Jalmevik.OnlinePay

@@ -43,8 +43,8 @@ namespace Jalmevik.OnlinePay
             if (this.sys_config != null)
             {
                 this.store_id = this.sys_config.GetItem("AppID");
-                this.merchant_id = this.sys_config.GetItem("SecretKey");
-                this.key = this.sys_config.GetItem("key");
+                this.merchant_id = this.sys_config.GetItem("openid");
+                this.key = this.sys_config.GetItem("SecretKey");
             }
             if (ls_pay_money == string.Empty || !ls_pay_money.IsNumber()) ls_pay_money = js.GetItem("sum_pay");
 

@@ -1,6 +1,5 @@
 using System;
 using Jalmevik.Forest;
-using Gob.Core;
 using g;
 using System.Collections.Generic;
 using System.Data;
@@ -56,9 +55,9 @@ namespace Jalmevik.OnlinePay
                     {
                         ls_sql = string.Format("delete from {0}.vip_orders where billid='{1}' and status in (0,-1,100,404);", theDB.Database, SqlText(ls_billid));
                         if (!theDB.ExecuteSQLTransaction(ls_sql)) throw new Exception(theDB.ErrorMessage);
-                        if (li_state != 1 && li_state != -1) throw new Jalmevik.OnlinePay.ServerWarningException("无效的操作类方式!");
+                        if (li_state != 1 && li_state != -1) throw new ServerWarningException("无效的操作类方式!");
                         la_card = js["parm"] as object[];
-                        if (la_card == null || la_card.Length == 0) throw new Jalmevik.OnlinePay.ServerWarningException("未能获取有效的卡数据!");
+                        if (la_card == null || la_card.Length == 0) throw new ServerWarningException("未能获取有效的卡数据!");
 
                         ls_sql = ForestJson.to_sql(js, theDB.Database + ".vip_orders", "", @"paytype,billid,organ,depart,posid,receid,receipt,debittype,payment,card_id,card_face,parm,sum_pay,state,resume", "", ";");
                         lsb_sql.AppendLine(ls_sql);
@@ -69,10 +68,10 @@ namespace Jalmevik.OnlinePay
                             ls_cardid = ForestJson.GetItem(xrow, "card_id");
                             ls_sql = string.Format("select * from {0}.vip_cards where card_id='{1}'", theDB.Database, SqlText(ls_cardid));
                             List<xdic> lxd_cards = theDB.GetSQLJSon(ls_sql);
-                            if (lxd_cards == null || lxd_cards.Count <= 0) throw new Jalmevik.OnlinePay.ServerWarningException("会员卡信息读取失败!");
+                            if (lxd_cards == null || lxd_cards.Count <= 0) throw new ServerWarningException("会员卡信息读取失败!");
                             xdic lxd_card = lxd_cards[0];
                             ll_integral_all = lxd_card.GetDecimal("integral_all");
-                            if (ll_integral_all < ll_integral_pay) throw new Jalmevik.OnlinePay.ServerWarningException("积分不足,不能完成本次交易");
+                            if (ll_integral_all < ll_integral_pay) throw new ServerWarningException("积分不足,不能完成本次交易");
                             lxd_card["busdate"] = DateTime.Now;
                             lxd_card["organ"] = js["organ"];
                             lxd_card["depart"] = "";
@@ -110,7 +109,7 @@ namespace Jalmevik.OnlinePay
                         ls_prorestult_jsn = global::g.xjson.to_string(js);
                     }
                 }
-                catch (Jalmevik.OnlinePay.ServerWarningException e)
+                catch (ServerWarningException e)
                 {
                     ls_sql = string.Format("update {0}.vip_orders set status=-1,PROCTIME=now(),PRORESULT = '{2}' where billid='{1}';", theDB.Database, SqlText(ls_billid), SqlText(e.Message));
                     try { theDB.ExecuteSQLTransaction(ls_sql); }
@@ -152,7 +151,7 @@ namespace Jalmevik.OnlinePay
                 ls_organ = corpid;
                 theDB.Database = "db" + corpid;
                 la_group = js["parm"] as object[];
-                if (la_group == null || la_group.Length == 0) throw new Jalmevik.OnlinePay.ServerWarningException("未能获取有效的卡数据!");
+                if (la_group == null || la_group.Length == 0) throw new ServerWarningException("未能获取有效的卡数据!");
                 ls_sql = string.Format("select message from {0}.system_config where code='MS'", theDB.Database);
                 ls_organ_code = theDB.GetString(ls_sql);
                 ls_billid = Jalmevik.Forest.ForestJson.GetItem(js, "posid");
@@ -178,7 +177,7 @@ namespace Jalmevik.OnlinePay
                     }
                     if (ls_remark == string.Empty) ls_remark = ls_billid + " " + ls_orderid + "续款";
                 }
-                if (ls_id == string.Empty) throw new Jalmevik.OnlinePay.ServerWarningException("获取续款单号失败！");
+                if (ls_id == string.Empty) throw new ServerWarningException("获取续款单号失败！");
                 js["id"] = ls_id;
                 js["busdate"] = DateTime.Today;
                 js["money_type"] = ls_money_type;

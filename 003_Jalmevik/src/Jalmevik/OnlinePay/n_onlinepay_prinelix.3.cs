@@ -5,10 +5,8 @@ using System.Text;
 
 using g;
 using System.IO;
-using g.CommandAttribute;
 
 using Jalmevik.Forest;
-using Open.Usual;
 using System.Threading;
 using System.Data;
 using Elvatix;

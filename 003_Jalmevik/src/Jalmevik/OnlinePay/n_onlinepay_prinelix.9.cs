@@ -10,29 +10,16 @@ using System.Security.Principal;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Collections.Generic;
-using Gobiz.CompilerSystem;
-using Gobiz.CommandSystem;
-using Gobiz.Core;
-using Gobiz.Components;
-using Gobiz.Core.Serializer;
-using Gobiz.CompilerSystem.NetFrameWork;
-using Open.Generic;
-using Open.Reflection;
 using Microsoft.Win32;
 using System.Net.NetworkInformation;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Security;
 using System.ServiceProcess;
-using Gobiz.Core.Charting;
 
 using g;
 using Server;
-using sys;
-using Cyroto.Behavior;
-using Cyroto.Services;
 using Jalmevik.Forest;
-using Jalmevik.Security;
 
 namespace Jalmevik.OnlinePay
 {

@@ -57,7 +57,7 @@ namespace Jalmevik.OnlinePay
             }
             else
             {
-                if (Forest.g_config.ModuleFileName.ToLower() == "puma")
+                if (NoName.ModuleFileName.ToLower() == "puma")
                 {
                     hc = this.hc ?? new Forest.TeroConnection();
                     hc.Database = "db" + this.corpid;
@@ -328,7 +328,7 @@ namespace Jalmevik.OnlinePay
                 {
                     hc = this.hc;
                 }
-                else if (Forest.g_config.ModuleFileName.ToLower() == "puma")
+                else if (NoName.ModuleFileName.ToLower() == "puma")
                 {
                     hc = this.hc ?? new Forest.TeroConnection();
                     hc.Database = "db" + this.corpid;
@@ -488,7 +488,7 @@ namespace Jalmevik.OnlinePay
 
             if (hc == null)
             {
-                if (Forest.g_config.ModuleFileName.ToLower() == "puma")
+                if (NoName.ModuleFileName.ToLower() == "puma")
                 {
                     hc = new Forest.TeroConnection();
                     hc.Database = "db" + this.corpid;

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Jalmevik.Forest;
-using Jalmevik.Net;
 using System.IO;
 using g;
 
 namespace Jalmevik.OnlinePay
 {
-    public class n_onlinepay_qfkj : g.n_onlinepay
+    public class n_onlinepay_qfkj : n_onlinepay
     {
         private string url {get;set;}
 

@@ -305,7 +305,7 @@ namespace Jalmevik.OnlinePay
             {
                 // Each exchange is logged to its own file in a per-day folder, named by order
                 // number plus ticks.
-                ls_filepath = n_globservice_client.ApplicationPath + "\\ResultFiles\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
+                ls_filepath = NoName.ApplicationPath + "\\ResultFiles\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
                 if (!Directory.Exists(ls_filepath)) Directory.CreateDirectory(ls_filepath);
                 ls_filepath = ls_filepath + ls_out_trade_noex + "_" + DateTime.Now.Ticks.ToString() + ".txt";
 

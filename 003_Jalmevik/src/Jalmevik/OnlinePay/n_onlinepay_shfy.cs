@@ -11,9 +11,6 @@ using System.IO;
 using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Jalmevik.Net;
-using Jalmevik.Net.Certificate;
-using Jalmevik.Net.DTD;
 using Jalmevik.Forest;
 
 

@@ -7,7 +7,6 @@ using System.IO;
 using Jalmevik.Forest;
 using g;
 using System.Security.Cryptography.X509Certificates;
-using Jalmevik.Net;
 namespace Jalmevik.OnlinePay
 {
     public class n_onlinepay_sxyz : n_onlinepay

@@ -344,7 +344,7 @@ namespace Jalmevik.OnlinePay
                 // own log file.
                 ls_logfile = ls_logfile + ls_order_sn + "_" + DateTime.Now.Ticks.ToString() + ".txt";
                 ls_post_data = xjson.to_string(ld);
-                ls_result = n_httpobject.GetWebMethodResult(ls_path, method, null, ls_post_data, ld_post, "application/json");
+                ls_result = n_httpobject.GetWebMethodResult(url + ls_path, method, null, ls_post_data, ld_post, "application/json");
                 ld_item = xjson.to_object(ls_result) as xdic;
             }
             catch (Exception ex)

@@ -12,10 +12,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 using g;
-using Open.Global;
-using Jalmevik.BaseFramework;
-using Jalmevik.ServiceInterface;
-using Jalmevik.Control;
 using Jalmevik.Forest;
 
 namespace Jalmevik.OnlinePay {

@@ -1,4 +1,3 @@
-using Open.Usual;
 using g;
 using System;
 using System.Collections.Generic;

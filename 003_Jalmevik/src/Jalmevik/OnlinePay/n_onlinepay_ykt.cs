@@ -9,8 +9,6 @@ using System.Security.Cryptography;
 using g;
 using System.IO;
 using Jalmevik.Forest;
-using Gob.Core;
-using Gob.Core.Web;
 
 namespace Jalmevik.OnlinePay
 {

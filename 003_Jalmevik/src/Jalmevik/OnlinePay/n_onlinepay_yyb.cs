@@ -12,16 +12,7 @@ using Jalmevik.Forest;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Dynamic;
-using Open.Core;
-using Open.Core.Common;
-using Open.Core.Common.UI;
-using Open.Core.Common.Communication;
-using Open.Core.Common.BusinessHelper.DataHelper;
-using Open.Core.Common.BusinessHelper.DataExtend;
-using Open.Core.Common.BusinessHelper.DataAccess;
-using Open.Core.Common.BusinessHelper.DataSchema;
-using Open.Core.Common.BusinessHelper.Financial;
-using Open.Core.Common.Json;
+using g;
 using Sybase.DataWindow;
 
 namespace Jalmevik.OnlinePay

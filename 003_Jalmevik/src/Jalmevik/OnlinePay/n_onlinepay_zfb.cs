@@ -1,6 +1,3 @@
-using Open.Api.Domain;
-using Open.Api.Response;
-using Open.Api.Util;
 using g;
 using Jalmevik.Forest;
 

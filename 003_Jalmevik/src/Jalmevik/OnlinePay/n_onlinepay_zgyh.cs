@@ -159,7 +159,7 @@ namespace Jalmevik.OnlinePay
                     break;
                 case "query":
                     ls_keylist = "mchntNo,orderNo,outOrderNo,keyIdx,sign";
-                    ls_sign_file = "/zpayapsp/api/rans/query";
+                    ls_sign_file = "/zpayapsp/api/trans/query";
                     break;
                 case "cancel":
                     ls_keylist = "mchntNo,orderNo,refundAmt,keyIdx,sign";

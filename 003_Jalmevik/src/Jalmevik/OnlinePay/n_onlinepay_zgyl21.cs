@@ -1,17 +1,8 @@
 using g;
-using Gishare;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Gob.ControlLibrary;
-using Gob.DataRuleLibrary;
-using Gob.PowerBuilder;
-using Gob.SystemException;
-using Sybase.PowerBuilder;
 using Jalmevik.Forest;
-using g.vbcode;
-using Jalmevik.Windows.Printing;
-using Jalmevik.ClientSide;
 using System.Net.Sockets;
 using System.Security;
 using System.IO;

@@ -2,22 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Gob.ControlLibrary;
-using Gob.DataRuleLibrary;
-using Gob.PowerBuilder;
-using Gob.SystemException;
-using Sybase.PowerBuilder;
 using Jalmevik.Forest;
-using g.vbcode;
-using Jalmevik.Windows.Printing;
-using Jalmevik.ClientSide;
 using g;
 using System.Net.Sockets;
 using System.Security;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
-using Gishare;
 
 namespace Jalmevik.OnlinePay
 {

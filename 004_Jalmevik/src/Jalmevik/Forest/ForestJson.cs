@@ -165,7 +165,7 @@ namespace Jalmevik.Forest
         {
             js.Remove("sign");
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<string, object> kv in js.OrderBy(kv => kv.Key, StringComparer.Ordinal))
+            foreach (KeyValuePair<string, object> kv in new SortedDictionary<string, object>(js))
             {
                 if (sb.Length > 0) sb.Append("&");
                 sb.Append(kv.Key).Append("=");

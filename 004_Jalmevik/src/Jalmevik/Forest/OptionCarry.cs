@@ -150,7 +150,7 @@ namespace Jalmevik.Forest
 
 				newfilename = this.configfilename;
 				if ( this.configfilename.ToLower().EndsWith( NoName.ModuleFileName.ToLower( ) + ".ini" ) )
-					newfilename = Regex.Replace( this.configfilename , ".ini" , ".cnf" , RegexOptions.IgnoreCase );
+					newfilename = Regex.Replace( this.configfilename , @"\.ini$" , ".cnf" , RegexOptions.IgnoreCase );
 				try
 				{
 					using ( StreamWriter sw=new StreamWriter( newfilename , false , ec ?? Encoding.Default ) )

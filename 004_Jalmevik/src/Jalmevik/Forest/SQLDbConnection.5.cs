@@ -201,6 +201,7 @@ namespace Jalmevik.Forest
             catch (Exception err) {
 	            xlog.write(err.Message);
 	            trans.Rollback();
+	            lb_return = false;
 	            xerr.save_exception(err);
             }
             finally {
@@ -730,7 +731,7 @@ namespace Jalmevik.Forest
 			    //挪入这里的目的是为了在没有更新，系统将锁去除
 				ExecuteTransaction(sql);
 			} catch(Exception err) {
-				throw new Exception("", err);
+				throw new Exception(err.Message, err);
 			} finally {
 				try
 				{

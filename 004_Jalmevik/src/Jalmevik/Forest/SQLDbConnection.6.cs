@@ -701,7 +701,7 @@ SET GLOBAL group_concat_max_len=102400;");
 				i = sql.IndexOf("(");
 				procname = sql.Substring(0, i).Replace("call ", "");
 				procparm = sql.Substring(i + 1);
-				i = sql.IndexOf(")");
+				i = procparm.IndexOf(")");
 				procparm = procparm.Substring(0, i);
 				aprocparm = procparm.Replace("'", "").Split(',');
 			}
@@ -735,11 +735,11 @@ SET GLOBAL group_concat_max_len=102400;");
 						}
 						else if (rq != null && rq.ContainsKey(rs.GetString(0)))
 						{
-							ls.Add(rq[rs.GetString(0)] as string);
+							ls.Add(rq[rs.GetString(0)]?.ToString());
 						}
 						else if (rq != null && rq.ContainsKey(rs.GetString(0).Replace("as_", "")))
 						{
-							ls.Add(rq[rs.GetString(0).Replace("as_", "")] as string);
+							ls.Add(rq[rs.GetString(0).Replace("as_", "")]?.ToString());
 						}
 						else
 						{
@@ -888,7 +888,7 @@ SET GLOBAL group_concat_max_len=102400;");
 			else if (ob is UInt32)
 				return (UInt32)ob;
 			else
-				return (Int64)ob;
+				return Convert.ToInt64(ob);
 		}
 
 		public Int64 GetInt64(string format, params object[] args)

@@ -4,7 +4,7 @@ namespace Gob.Net
 {
     /// <summary>
     /// Headers is virtual with no setter, so it is null unless a subclass overrides it, as
-    /// TeroBrokerResponse does not.
+    /// HttpBrokerResponse and TeroBrokerResponse do.
     /// </summary>
     public abstract class BrokerResponse
     {

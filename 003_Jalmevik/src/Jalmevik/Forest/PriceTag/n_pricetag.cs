@@ -12,8 +12,6 @@ using System.Linq;
 using g;
 using Jalmevik;
 using Jalmevik.Forest;
-using ForestServer;
-using ForestService;
 
 namespace Jalmevik.Forest.PriceTag
 {
@@ -50,7 +48,7 @@ namespace Jalmevik.Forest.PriceTag
         /// </summary>
         public static n_pricetag GetInterFace(string corpid,string as_type)
         {
-            n_pricetag pricetag = new n_pricetag();
+            n_pricetag pricetag = null;
             string ls_type = string.Empty;
             string ls_class_name = string.Empty;
             string temp_type  = string.Empty;
@@ -151,6 +149,7 @@ namespace Jalmevik.Forest.PriceTag
                     // The 保资 settings are static, so every 保资 instance in the process shares the
                     // last values loaded.
                     n_pricetag_bz.LoginID = ji.GetString("LogID");n_pricetag_bz.Token = ji.GetString("SecretKey");n_pricetag_bz.version = ji.GetString("AppID");n_pricetag_bz.__Url = ji.GetString("Parm");
+                                    url = n_pricetag_bz.__Url;
                                     break;
                 case "海信电子价签":
                                     (this as n_pricetag_Hisense).__corpid = ji.GetString("AppID");

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
-using ForestServer;
-using ForestService;
 namespace  Jalmevik.Forest.PriceTag
 {
 	/// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Jalmevik.Forest.PriceTag;
-using ForestService;
 using Jalmevik;
 using System.Security.Cryptography;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.ComponentModel;
+using g;
 
 
 namespace Jalmevik.Forest.PriceTag

@@ -10,8 +10,6 @@ using System.Web;
 using System.Runtime.Remoting.Lifetime;
 using System.ServiceProcess;
 
-using Open.Usual;
-using Gob.Common;
 using g;
 using Sybase.DataWindow;
 using System.Text.RegularExpressions;
@@ -792,6 +790,14 @@ ORDER BY sell_waste_day.posid,sell_waste_day.receipt,LENGTH(vip_integral_set.sor
         public virtual object GetCardMoney(object obj)
         {
             return null;
+        }
+
+        /// <summary>
+        /// 回写订单状态(核销)。基类不对接平台，原样返回。
+        /// </summary>
+        public virtual List<xdic> UpdateOrderStatus(List<xdic> list)
+        {
+            return list;
         }
 
         #region IDisposable 成员

@@ -5,8 +5,6 @@ using System.Text;
 using System.Web;
 
 using g;
-using g.Data;
-using g.Core;
 using Jalmevik;
 
 namespace Jalmevik.Forest.n_eShop

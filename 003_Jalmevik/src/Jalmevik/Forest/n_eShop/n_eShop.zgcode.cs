@@ -4,8 +4,6 @@ using System.Text;
 using System.Web;
 
 using g;
-using g.Data;
-using g.Core;
 
 namespace Jalmevik.Forest.n_eShop
 {

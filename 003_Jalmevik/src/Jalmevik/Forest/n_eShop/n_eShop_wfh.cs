@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Linq;
-using Open.Usual;
-using Gob.Core;
 using Jalmevik;
-using Jalmevik.DataA;
-using Open.Http;
 namespace Jalmevik.Forest.n_eShop
 {
 	class n_eShop_wfh : n_eShop 
@@ -196,7 +192,7 @@ namespace Jalmevik.Forest.n_eShop
 						ls_goods["isdelete"] = item.GetString("state") =="正常" ? 0 : 1;
 						ls_goods["vendor"] ="["+ item["provider"]+"]"  +item.GetString("provider_name");//供应商编码同时也是供应商名称
 						ls_goods["costprice"] = item["costprice"];//进价核算参考价
-						ls_goods["associates "]= item["rate"];//关联商品
+						ls_goods["associates"]= item["rate"];//关联商品
 						ls_goods["provider_name"] = item["provider_name"];//供应商名称
 						ls_goodslist.Add(ls_goods);
 					}

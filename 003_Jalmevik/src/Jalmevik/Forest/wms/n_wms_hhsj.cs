@@ -18,7 +18,7 @@ namespace Jalmevik.Forest.wms
 		{
 			url = _Url;
 			ContentType = "application/json";
-			Items = "商品资料,库房资料,部门资料,供应商资料,商品订货单,商品配送单,商品退货单,商品退货单,商品退库单,商品报溢单,商品报损单,内部领用单,赠品入库单,赠品出库单";
+			Items = "商品资料,库房资料,部门资料,供应商资料,商品订货单,商品配送单,商品退货单,商品退库单,商品报溢单,商品报损单,内部领用单,赠品入库单,赠品出库单";
 			this.ActionList = "DataExchange";
 		}
 
@@ -159,7 +159,7 @@ namespace Jalmevik.Forest.wms
 						item["caozy"] = item["operator"];
 						item["danjbh"] = item["id"];
 						item["danjlx"] = item["bill_type"];
-						item["fukfs"] = item["现金"];
+						item["fukfs"] = "现金";
 						item["hansje"] = dts.Sum(row => row.GetDecimal("amount") * row.GetDecimal("costprice"));
 						item["huozid"] = item["export"] ?? "";
 						item["number"] = dts.Count();

@@ -173,7 +173,7 @@ namespace Jalmevik.Forest.wms
         /// <summary>
         /// 获取发送各环节相应的对像对像
         /// </summary>
-        public object GetSendItemObject(General.IForestConnection sc, string as_item, string as_organ, string as_lastdate)
+        public object GetSendItemObject(IForestConnection sc, string as_item, string as_organ, string as_lastdate)
         {
             string ls_sql = string.Empty;
             List<g.xdic> lxdic_ds = null;             //发送数据集	

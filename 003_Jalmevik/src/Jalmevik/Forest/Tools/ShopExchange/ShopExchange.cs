@@ -13,8 +13,6 @@ using g;
 using System.Data.SqlClient;
 using System.Data.OleDb;
 
-using DBCentFileAccess;
-using ShopEnt;
 
 using Jalmevik;
 using Jalmevik.Forest;

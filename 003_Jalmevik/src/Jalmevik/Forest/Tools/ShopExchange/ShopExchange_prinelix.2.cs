@@ -1,6 +1,4 @@
-using Jalmevik.Forest.Tools.API;
 using Gob;
-using Gob.Core.Data;
 
 namespace Jalmevik.Forest.Tools.ShopExchange
 {

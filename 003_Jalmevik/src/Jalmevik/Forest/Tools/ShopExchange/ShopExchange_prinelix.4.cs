@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Collections.Generic;
 
-using Jalmevik.Forest.Protocol;
 using g;
 
 namespace Jalmevik.Forest.Tools.ShopExchange
@@ -410,7 +409,7 @@ group by
 				select 'PushApplicationData','{0}','{1}','2000-01-01' from system_config where code='MS'
 					and not exists(select 1 from ms_updown where depart='{0}' and type='PushApplicationData' and tbname='{1}');", EscapeSqlLiteral(as_organ), EscapeSqlLiteral(as_type));
 			sql += string.Format("update ms_updown set moditime='{2}' where type='PushApplicationData' and depart='{0}' and tbname='{1}';", EscapeSqlLiteral(as_organ), EscapeSqlLiteral(as_type), EscapeSqlLiteral(as_lastdate));
-			if (!sc.ExecuteSQLTransaction(sql)) throw sqlca.ex;
+			if (!sc.ExecuteSQLTransaction(sql)) throw sc.ex;
 		}
 		/// <summary>
 		/// The current server is the sys_organ row whose code equals the message of the MS entry in

@@ -165,7 +165,7 @@ order by commodity.code asc", sys_config["organ"]);
                             //1、获取客户商品执行价
                             // 明细表里的客户传参 长度只有6位
                             // 执行价中的记录量较少， 100+， 故拆为两个查询来执行
-                            sql = string.Format("select price from client_comm where code='{0}' and client like '{1}%' and organ=(select code from system_config where code='MS') order by length(client) desc limit 1", EscapeSqlLiteral(rs["code"]), EscapeSqlLiteral(client.Substring(0, client.Length - 2)));
+                            sql = string.Format("select price from client_comm where code='{0}' and client like '{1}%' and organ=(select message from system_config where code='MS') order by length(client) desc limit 1", EscapeSqlLiteral(rs["code"]), EscapeSqlLiteral(client.Substring(0, client.Length - 2)));
                             var price = hc.GetString(sql);
                             if (price != string.Empty && g.xapi.IsNumber(price))
                             {
@@ -178,7 +178,7 @@ order by commodity.code asc", sys_config["organ"]);
                                 string grade = hc.GetString(sql);
                                 if (grade != string.Empty)
                                 {
-                                    sql = string.Format("select price from client_comm where code='{0}' and client='{1}' and organ=(select code from system_config where code='MS')", EscapeSqlLiteral(rs["code"]), EscapeSqlLiteral(grade));
+                                    sql = string.Format("select price from client_comm where code='{0}' and client='{1}' and organ=(select message from system_config where code='MS')", EscapeSqlLiteral(rs["code"]), EscapeSqlLiteral(grade));
                                     price = hc.GetString(sql);
                                     if (price != string.Empty && g.xapi.IsNumber(price))
                                     {
@@ -242,11 +242,11 @@ order by commodity.code asc", sys_config["organ"]);
                 rs["reqData"] = new g.xdic(new object[] { "reqBarCode", rs.GetString("txtInput") });
                 rs = this.GetCommodityList(hc, rs);
                 jsonlist = rs.query("reqData.CommodityInfo") as List<g.xdic>;
+                if (jsonlist == null) return jsonlist;
                 codelist = string.Join(",", jsonlist.Select(row => row.GetString("code")));
                 rs.Remove("code");
                 rs.Remove("txtInput");
                 rs["code"] = codelist;
-                if (jsonlist == null) return jsonlist;
                 if (jsonlist.Count <= 0) return jsonlist;
             }
             //有需要 改为自定义函数名，在当前类中实现这个方法即可，无需再单独创建类
@@ -277,12 +277,6 @@ order by commodity.code asc", sys_config["organ"]);
 
 
             return jsonlist;
-        }
-
-        private static string EscapeSqlLiteral(object value)
-        {
-            if (value == null) return string.Empty;
-            return value.ToString().Replace("\\", "\\\\").Replace("'", "''");
         }
 
         public g.xdic GetTodayInfo(IForestConnection hc, g.xdic rs)

@@ -6,7 +6,7 @@ using g;
 
 namespace Jalmevik.Forest.Tools.ShopExchange
 {
-    public class ShopExchange_prinelix : ShopExchange
+    public partial class ShopExchange_prinelix : ShopExchange
     {
         private static string SqlText(object value)
         {

@@ -9,7 +9,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 	/// <summary>
 	/// 客户定制的总部门店交换数据任务
 	/// </summary>
-	public class ShopExchange_prinelix:ShopExchange
+	public partial class ShopExchange_prinelix:ShopExchange
 	{
 		/// <summary>
 		/// Backslashes are doubled before quotes are doubled, because MySQL reads a backslash as an

@@ -7,13 +7,8 @@ using G = global::g;
 
 namespace Jalmevik.Forest.Tools.ShopExchange
 {
-	public class ShopExchange_prinelix : ShopExchange
+	public partial class ShopExchange_prinelix : ShopExchange
 	{
-		private static string SqlText(string value)
-		{
-			return value == null ? null : value.Replace("\\", "\\\\").Replace("'", "''");
-		}
-
 		public override G.xdic GetCommodityList(IForestConnection sc, G.xdic dic, G.xdicstring __config = null)
 		{
 			//定义字符串变量
@@ -281,8 +276,8 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 				sql = System.Text.RegularExpressions.Regex.Replace(sql, "from cur_stock where 1<>1 and", "from cur_stock where 1=1 " + dwsql + " and", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 				//取出数据
 				List<G.xdic> ds = sqlca.GetSQLJSon(sql) as List<G.xdic>;
-				if (ds.Count > 1) req_row["ab_choose"] = 1;//重大商品必须处理
 				if (ds == null) continue;
+				if (ds.Count > 1) req_row["ab_choose"] = 1;//重大商品必须处理
 				if (ds.Count >= 1 && ds.Count < 20)
 				{
 					//取出成本价、售价、促销等信息

@@ -1,5 +1,5 @@
 namespace Jalmevik.Forest.Tools.ShopExchange {
-	public class ShopExchange_prinelix:ShopExchange {
+	public partial class ShopExchange_prinelix:ShopExchange {
 		public ShopExchange_prinelix() {
 			CommoditySql = @"  SELECT 
 		COMMODITY.CODE,   
@@ -63,7 +63,7 @@ order by commodity.code asc";
 			switch (as_name) {
 			case "商品订货单":
 			case "商品拣货单":
-			case "品验收单":
+			case "商品验收单":
 				ls_where = " and 1<>1 ";
 				break;
 			}
@@ -374,12 +374,12 @@ group by sell_waste_day.code", organ, SqlText(as_lastdate));
 				return r.ToString();
 			case "PROVIDER_PASS":
 				ls_sql = string.Format(@"select * from provider_pass where moditime>='{1}'", organ, SqlText(as_lastdate));
-				break;
+				return ls_sql;
 			case "扎帐信息":
 			case "扎账信息":
 			case "ACCDATE":
 				ls_sql = string.Format(@"select * from accdate where moditime>='{1}'", organ, SqlText(as_lastdate));
-				break;
+				return ls_sql;
 			default:
 				return string.Empty;
 			}
@@ -454,10 +454,6 @@ group by sell_waste_day.code", organ, SqlText(as_lastdate));
 		public override bool DataExchangeProcess(IForestConnection hc, string as_billid) {
 			string ls_sql = string.Format(@"execute up_exchange_process '{0}','{1}',''", corpid,SqlText(as_billid));
 			return hc.ExecuteProc(ls_sql) >= 0;
-		}
-
-		private static string SqlText(string value) {
-			return value == null ? null : value.Replace("'", "''");
 		}
 	}
 }

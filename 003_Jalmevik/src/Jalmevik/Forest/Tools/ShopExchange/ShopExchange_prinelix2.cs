@@ -1,12 +1,10 @@
 using g;
-using Open.Core.Common;
 using Sybase.DataWindow;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Jalmevik.Forest.Bills;
 
 namespace Jalmevik.Forest.Tools.ShopExchange
 {

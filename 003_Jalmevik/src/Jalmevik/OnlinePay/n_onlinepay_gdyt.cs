@@ -1,0 +1,12 @@
+namespace Jalmevik.OnlinePay
+{
+    /// <summary>
+    /// 广电运通接口
+    /// 只有 n_onlinepay.Init 按 sys_token 行写入的参数;收款、查询、撤销沿用基类 n_onlinepay。
+    /// </summary>
+    public class n_onlinepay_gdyt : n_onlinepay
+    {
+        internal string mch_id { get; set; }
+        internal string AppSecret { get; set; }
+    }
+}

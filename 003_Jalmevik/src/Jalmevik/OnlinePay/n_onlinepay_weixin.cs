@@ -1,0 +1,15 @@
+namespace Jalmevik.OnlinePay
+{
+    /// <summary>
+    /// 微信接口
+    /// 只有 n_onlinepay.Init 按 sys_token 行写入的参数;收款、查询、撤销沿用基类 n_onlinepay。
+    /// </summary>
+    public class n_onlinepay_weixin : n_onlinepay
+    {
+        internal string AppID { get; set; }
+        internal string mch_id { get; set; }
+        internal string AgentID { get; set; }
+        internal string AppSecrect { get; set; }
+        internal string Subject { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Jalmevik.OnlinePay
+{
+    /// <summary>
+    /// 移领支付接口
+    /// 只有 n_onlinepay.Init 按 sys_token 行写入的参数;收款、查询、撤销沿用基类 n_onlinepay。
+    /// </summary>
+    public class n_onlinepay_ylzf : n_onlinepay
+    {
+        internal string merchant_num { get; set; }
+        internal string AppSecret { get; set; }
+    }
+}

@@ -1,0 +1,197 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Jalmevik;
+using Jalmevik.Forest;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace Tiger.Tests
+{
+    /// <summary>
+    /// Tiger.exe started the way its users start it (mono Tiger.exe, Tiger.ini beside it) on a loopback port, against the
+    /// MariaDB named by TIGER_DB_HOST/PORT/USER/PASS, serving a company of its own (unpointx.system_config, db&lt;corpid&gt;).
+    /// </summary>
+    public class TigerProcess : IDisposable
+    {
+        static string env(string name, string def) => Environment.GetEnvironmentVariable(name) is string s && s != "" ? s : def;
+        public readonly string Corpid = "9" + (DateTime.Now.Ticks % 100000).ToString("D5");
+        public readonly int Port = FreePort();
+        readonly string host = env("TIGER_DB_HOST", "127.0.0.1"), dbport = env("TIGER_DB_PORT", "3306"), root;
+        string user = env("TIGER_DB_USER", "root"), pass = env("TIGER_DB_PASS", "");
+        readonly string dir = Path.Combine(Path.GetTempPath(), "tiger_s" + Guid.NewGuid().ToString("N"));
+        Process proc;
+
+        static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int p = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return p;
+        }
+
+        readonly bool withDb;
+        static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
+
+        /// <summary>withDb: the schema unpointx from db/unpointx.sql, a company of its own in it, and db&lt;corpid&gt;.</summary>
+        public TigerProcess(bool withDb = true)
+        {
+            this.withDb = withDb;
+            root = $"Server={host};Port={dbport};User ID={user};Password={pass}";
+            if (!withDb) return;
+            if (pass == "")
+            {
+                // an empty LogPass in the ini means "the default password" to SQLDbConnection
+                foreach (string h in new[] { "%", "localhost", "127.0.0.1" })
+                    Run($"create user if not exists 'tiger_t'@'{h}' identified by 'tiger_t'; grant all privileges on *.* to 'tiger_t'@'{h}'");
+                user = pass = "tiger_t";
+            }
+            Run(File.ReadAllText(Path.Combine(Path.GetDirectoryName(SourceFile()), "../../db/unpointx.sql")));
+            Run($@"insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}','CORPID',1,'{Corpid}');
+create database db{Corpid};
+create table db{Corpid}.system_config(corpid varchar(20), code varchar(40), status int, message varchar(200));
+create table db{Corpid}.sys_organ(corpid varchar(20), code varchar(20), name varchar(40), centerid varchar(20), state varchar(10));
+insert into db{Corpid}.system_config values('{Corpid}','MS',1,'0001');
+insert into db{Corpid}.sys_organ values('{Corpid}','0001','总店','','正常');");
+        }
+
+        /// <summary>Starts Tiger.exe in a folder of its own; dbPort other than the server's gives a service that cannot connect.</summary>
+        public void Start(string dbPort = null)
+        {
+            Directory.CreateDirectory(dir);
+            foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+                if (f.EndsWith(".dll") || Path.GetFileName(f).StartsWith("Tiger.exe")) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            File.WriteAllText(Path.Combine(dir, "Tiger.ini"), $"[Main]\r\nDBMS=MariaDB\r\nServerName={host}\r\nPort={dbPort ?? dbport}\r\nLogid={user}\r\nLogPass={pass}\r\nDatabase=unpointx\r\ncorpid={Corpid}\r\nListenPort={Port}\r\n");
+            var psi = new ProcessStartInfo("mono", "Tiger.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            proc = Process.Start(psi);
+            proc.OutputDataReceived += (s, e) => { };
+            proc.BeginOutputReadLine();
+            for (int i = 0; i < 60; i++)
+            {
+                try
+                {
+                    // up once the service list is read (or, without a database, once the refusal is answered)
+                    var r = Post("/Server/Token/TestHome");
+                    if (r.Item2.Contains("organ:0001") || dbPort != null && r.Item2.Contains("ServerWarningException")) return;
+                }
+                catch (WebException) { }
+                Thread.Sleep(500);
+            }
+            proc.Kill();
+            throw new TimeoutException("Tiger did not start");
+        }
+
+        public Tuple<int, string> Post(string path, string form = "")
+        {
+            var req = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{Port}{path}");
+            req.Method = "POST";
+            req.ContentType = "application/x-www-form-urlencoded";
+            byte[] b = Encoding.UTF8.GetBytes(form);
+            using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+            HttpWebResponse rsp;
+            try { rsp = (HttpWebResponse)req.GetResponse(); }
+            catch (WebException e) when (e.Response is HttpWebResponse) { rsp = (HttpWebResponse)e.Response; }
+            using (rsp)
+            using (var sr = new StreamReader(rsp.GetResponseStream(), Encoding.UTF8))
+                return Tuple.Create((int)rsp.StatusCode, sr.ReadToEnd());
+        }
+
+        void Run(string sql)
+        {
+            using (var c = new MySqlConnection(root))
+            {
+                c.Open();
+                new MySqlCommand(sql, c).ExecuteNonQuery();
+            }
+        }
+
+        public void Dispose()
+        {
+            try { proc?.Kill(); proc?.WaitForExit(5000); } catch { }
+            if (withDb) Run($"delete from unpointx.system_config where code='CORPID' and message='{Corpid}'; drop database db{Corpid}");
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
+
+    public class TigerService : TigerProcess
+    {
+        public TigerService() { Start(); }
+    }
+
+    public class ServiceTests : IClassFixture<TigerService>
+    {
+        readonly TigerService tiger;
+
+        public ServiceTests(TigerService t) { tiger = t; }
+
+        [Fact]
+        public void Health_routes_answer_over_http()
+        {
+            Assert.StartsWith("<p>corpid:" + tiger.Corpid, tiger.Post("/Server/Token/TestHome").Item2);
+            Assert.True(DateTime.TryParse(tiger.Post("/Server/Token/GetServiceStatus").Item2, out _));
+            Assert.EndsWith("GMT", tiger.Post("/Server/Token/Hello").Item2);
+            Assert.Contains("\"Organ\":\"0001\"", tiger.Post("/Server/Token/RegisterDeviceInfo").Item2);
+            Assert.Contains("总店", tiger.Post("/Server/Token/MobileRequest", "parm={}").Item2);
+            Assert.Equal("abc", tiger.Post("/admin/fpOpen/pullFpItemBaseInfo").Item2);
+            Assert.Equal(Tuple.Create(200, ""), tiger.Post("/Server/Token/GetServiceInfo"));
+            Assert.Equal(Tuple.Create(200, ""), tiger.Post("/Server/Token/OnGetPostRequest", "x=1"));
+            Assert.Equal(200, tiger.Post("/Server/Token/Authen", "ApplicationKey=YOUR-APPLICATION-KEY").Item1);
+        }
+
+        [Fact]
+        public void Unknown_routes_and_refused_keys_answer_as_errors()
+        {
+            Assert.Equal(404, tiger.Post("/Server/Token/NoSuchRoute").Item1);
+            var r = tiger.Post("/Server/Token/Authen", "ApplicationKey=other");
+            Assert.Equal(500, r.Item1);
+            Assert.Contains("\"type\":\"Jalmevik.ServerWarningException\"", r.Item2);
+        }
+
+        [Fact]
+        public void Project_clients_reach_the_routes()
+        {
+            using (var c = new TeroConnection())
+            {
+                c.Open("127.0.0.1", tiger.Port);
+                Assert.True(DateTime.TryParse(c.GetServiceStatus(), out _));
+                // sAuthen (the client's first call) named a company the service serves
+                Assert.Matches("^db[0-9]{6}$", c.Database);
+                c.corpid = tiger.Corpid;
+                c.Database = "db" + tiger.Corpid;
+                Assert.Contains("总店", c.MobileRequest(new g.xdic()));
+                Assert.Equal("总店", c.GetString("select name from sys_organ where code='0001'"));
+                Assert.ThrowsAny<Exception>(() => c.PostRequest("NoSuchRoute", c.NewRequestDic()));
+            }
+            using (var h = new HttpConnection())
+            {
+                h.Open("127.0.0.1", tiger.Port);
+                Assert.True(DateTime.TryParse(h.GetServiceStatus(), out _));
+            }
+        }
+    }
+
+    public class ServiceWithoutDatabaseTests
+    {
+        [Fact]
+        public void Requests_are_refused_until_the_database_is_connected()
+        {
+            using (var t = new TigerProcess(false))
+            {
+                t.Start("1");
+                var r = t.Post("/Server/Token/Hello");
+                Assert.Equal(500, r.Item1);
+                Assert.Contains("数据库服务器未连接", r.Item2);
+                using (var c = new TeroConnection())
+                {
+                    c.Open("127.0.0.1", t.Port);
+                    Assert.Throws<ServerWarningException>(() => c.GetServiceStatus());
+                }
+            }
+        }
+    }
+}
