@@ -51,12 +51,12 @@ namespace Tiger.Tests
                 user = pass = "tiger_t";
             }
             Run(File.ReadAllText(Path.Combine(Path.GetDirectoryName(SourceFile()), "../../db/unpointx.sql")));
-            Run($@"insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}','CORPID',1,'{Corpid}');
-create database db{Corpid};
-create table db{Corpid}.system_config(corpid varchar(20), code varchar(40), status int, message varchar(200));
-create table db{Corpid}.sys_organ(corpid varchar(20), code varchar(20), name varchar(40), centerid varchar(20), state varchar(10));
-insert into db{Corpid}.system_config values('{Corpid}','MS',1,'0001');
-insert into db{Corpid}.sys_organ values('{Corpid}','0001','总店','','正常');");
+            Run($"insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}','CORPID',1,'{Corpid}'); create database db{Corpid} default character set gbk collate gbk_chinese_ci");
+            var load = Process.Start(new ProcessStartInfo("bash", $"-c \"mariadb -h{host} -P{dbport} -u{user} --password={pass} db{Corpid} < ../../db/corp.sql\"")
+                { WorkingDirectory = Path.GetDirectoryName(SourceFile()), UseShellExecute = false });
+            load.WaitForExit();
+            Run($@"insert into db{Corpid}.system_config(corpid,code,status,message) values('{Corpid}','MS',1,'0001');
+insert into db{Corpid}.sys_organ(corpid,code,name,centerid,state) values('{Corpid}','0001','总店','','正常');");
         }
 
         /// <summary>Starts Tiger.exe in a folder of its own; dbPort other than the server's gives a service that cannot connect.</summary>
