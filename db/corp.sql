@@ -164,7 +164,9 @@ CREATE TABLE IF NOT EXISTS `account_prov` (
   `sum_cost` decimal(18,4),
   `sum_paid` decimal(18,4),
   `sum_price` decimal(18,4),
-  `voucher` varchar(50)
+  `voucher` varchar(50),
+  `nd` bigint NOT NULL AUTO_INCREMENT,
+  UNIQUE KEY (nd)
 );
 
 -- n_onlinepay_prinelix.3.cs:353, n_onlinepay_prinelix.5.cs:757, n_onlinepay_prinelix.6.cs:399
@@ -256,7 +258,10 @@ CREATE TABLE IF NOT EXISTS `balance_fath` (
   `sum_bala` decimal(18,4),
   `sum_fee` decimal(18,4),
   `ver_date` datetime,
-  `verifier` varchar(50)
+  `verifier` varchar(50),
+  `nd` bigint NOT NULL AUTO_INCREMENT,
+  `sell_price` decimal(18,4),
+  UNIQUE KEY (nd)
 );
 
 -- ShopExchange_prinelix2.cs:452
@@ -1078,7 +1083,8 @@ CREATE TABLE IF NOT EXISTS `poslist` (
   `posid` varchar(50),
   `serverid` varchar(50),
   `statu` varchar(50),
-  `type` varchar(50)
+  `type` varchar(50),
+  `ipaddress` varchar(50)
 );
 
 -- ShopExchange_prinelix.2.cs:323, Action.cs:133, Action.6.cs:148
@@ -1778,7 +1784,8 @@ CREATE TABLE IF NOT EXISTS `table_info` (
   `tbname` varchar(50),
   `tick` int,
   `workstation` varchar(200),
-  UNIQUE KEY (kd)
+  UNIQUE KEY (kd),
+  `moditime` datetime
 );
 
 -- ShopExchange.cs:435
@@ -2263,6 +2270,8 @@ CREATE TABLE IF NOT EXISTS `balance_chi` (
   `reced_sum` decimal(18,4),
   `sum_paid` decimal(18,4),
   `tick` int,
+  `accountdate` datetime,
+  `sum_price` decimal(18,4),
   UNIQUE KEY (nd)
 );
 
@@ -2272,7 +2281,8 @@ CREATE TABLE IF NOT EXISTS `operator_pur` (
   `organ` varchar(50),
   `state` varchar(50),
   `subapp_id` varchar(50),
-  `type` varchar(50)
+  `type` varchar(50),
+  `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
 );
 
 -- ---------------------------------------------------------------------------------------------
@@ -2315,6 +2325,22 @@ CREATE OR REPLACE VIEW sysdatabases AS SELECT schema_name AS name FROM informati
 -- Argument order as the callers pass it; names as_<key>, which GetProcReader(proc, xdic) maps to
 -- the request keys.
 -- ---------------------------------------------------------------------------------------------
+-- SQLDbConnection.7.cs:314 (UpdateTableInfo: busdate, sum_pay, nd)
+CREATE TABLE IF NOT EXISTS `pay_record` (
+  `busdate` datetime,
+  `sum_pay` decimal(18,4),
+  `nd` bigint NOT NULL AUTO_INCREMENT,
+  UNIQUE KEY (nd)
+);
+
+-- n_wms_jderp.cs:127,195 (bills handed to the WMS: id, bill_type, moditime)
+CREATE TABLE IF NOT EXISTS `wms_process` (
+  `corpid` varchar(50),
+  `id` varchar(50),
+  `bill_type` varchar(50),
+  `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
+);
+
 DELIMITER //
 
 -- bills kept in billdata_fath (ShopExchange_prinelix2.cs:163-165, n_wms_hhsj.cs:372-404, Action.4.cs:441-475)

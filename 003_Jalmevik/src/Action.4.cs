@@ -22,7 +22,7 @@ internal partial class Action : Gob.Net.Broker
 		string organ = string.Empty;
 		string code = string.Empty;
 		string parm = Request.Json.GetString("parm");
-		string db = string.Empty;
+		string db = "db" + corpid;
 		HttpConnection cnn = null;
 		string sRe = string.Empty;
 		string path = NoName.ApplicationPath + "\\" + NoName.ModuleFileName + ".ini";
@@ -127,9 +127,9 @@ internal partial class Action : Gob.Net.Broker
 			File.Copy(file, path, overwrite: true);
 			filetype = "TEMP";
 		}
-		else if (path.IndexOf(":") < 0)
+		else if (!Path.IsPathRooted(path))
 		{
-			path = NoName.ApplicationPath + "\\" + filetype + "\\" + filename;
+			path = NoName.ApplicationPath + "\\" + (filetype?.ToUpper() == "TEMP" ? "temp" : filetype) + "\\" + filename;
 		}
 		if (!Path.GetFullPath(path).ToLower().StartsWith(NoName.ApplicationPath.ToLower()))
 		{
@@ -337,7 +337,7 @@ internal partial class Action : Gob.Net.Broker
 		tmpFile = dic.GetString("ServerFile");
 		try
 		{
-			File.Delete(NoName.ApplicationPath + "\\Temp\\" + tmpFile);
+			File.Delete(NoName.ApplicationPath + "\\temp\\" + tmpFile);
 		}
 		catch
 		{
@@ -404,6 +404,12 @@ internal partial class Action : Gob.Net.Broker
 				th1.IsBackground = true;
 				th1.Start();
 			}
+			string[] parm = osqlStr.Split(' ');
+			item = "up_lose_verify,up_accept_verify,up_reced_verify,up_sell_reced,up_sell_acc,up_sell_reced,up_check_commit,up_costadjust_verify";
+			if (parm.Length >= 3 && parm[0] == "execute" && UnimassService<ForestServer<global::Server.Token>>.__OutOfDate < DateTime.Today && item.IndexOf(parm[1]) >= 0)
+			{
+				throw new WarningException("软件使用期已过,请联系业务经理!");
+			}
 			if (osqlStr != string.Empty)
 			{
 				bRe = cnn.ExecuteProc(osqlStr) >= 0;
@@ -412,17 +418,11 @@ internal partial class Action : Gob.Net.Broker
 			{
 				throw cnn.ex;
 			}
-			string[] parm = osqlStr.Split(' ');
 			if (parm.Length < 3 || !(parm[0] == "execute"))
 			{
 				return;
 			}
 			ls_proc = parm[1];
-			item = "up_lose_verify,up_accept_verify,up_reced_verify,up_sell_reced,up_sell_acc,up_sell_reced,up_check_commit,up_costadjust_verify";
-			if (UnimassService<ForestServer<global::Server.Token>>.__OutOfDate < DateTime.Today && item.IndexOf(ls_proc) >= 0)
-			{
-				throw new WarningException("软件使用期已过,请联系业务经理!");
-			}
 			switch (ls_proc)
 			{
 			case "up_zgset_verify":

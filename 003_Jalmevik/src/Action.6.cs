@@ -646,7 +646,7 @@ partial class Action : Gob.Net.Broker {
 	}
 
 	private static bool IsPathUnder(string path, string folder) {
-		string root = Path.GetFullPath(folder).TrimEnd('\\') + @"\";
+		string root = Path.GetFullPath(folder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 		return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
 	}
 

@@ -45,7 +45,7 @@ internal partial class Action : Gob.Net.Broker
         try
         {
 
-            dic = new xdic();
+            dic = Request.Json;
 
             if (dic.GetString("App") == String.Empty)
             {
@@ -84,6 +84,10 @@ internal partial class Action : Gob.Net.Broker
                 cnn2 = cnn;
             }
 
+        }
+        else
+        {
+            cnn2 = this.cnn;
         }
 
         ShopExchange exchange = ShopExchange.GetShopExchange(UnimassService<ForestServer<Token>>.sys_config["MisType"]) as ShopExchange;
@@ -147,7 +151,7 @@ internal partial class Action : Gob.Net.Broker
                 switch (lsFunc.ToLower())
                 {
                     case "refundment":
-                        pkgDyn = online.VipcardRefundment(cnn, pkgDyn) as xdic;
+                        pkgDyn = online.VipcardRefundment(this.cnn, pkgDyn) as xdic;
                         break;
                     case "account_wkq":
                         pkgDyn = online.WkqProcess(cnn, pkgDyn) as xdic;
@@ -234,7 +238,7 @@ internal partial class Action : Gob.Net.Broker
             ls_app = dic.GetString("App").ToLower();
             ls_branch_id = dic.GetString("branch_id");
             if (ls_branch_id == String.Empty) ls_branch_id = dic.GetString("organ_code");
-            ls_corpid = dic.GetString("corpid");
+            if (dic.GetString("corpid") != String.Empty) ls_corpid = dic.GetString("corpid");
         }
         catch { }
 
@@ -630,7 +634,7 @@ internal partial class Action : Gob.Net.Broker
         SQLDbConnection cnn = null;
         cnn = new SQLDbConnection();
 
-        cnn.Database = this.corpid;
+        cnn.Database = "db" + this.corpid;
         cnn.Open();
         try
         {

@@ -433,6 +433,7 @@ limit 100
             cnn.Open();
 
             ShopExchange exchange = ShopExchange.GetShopExchange("正禾软件") as ShopExchange;
+            if (exchange != null) exchange.sys_config = sys_config;
             List<xdic> reqs = (exchange != null ? exchange.GetPlatformAPIJson(cnn, dicrequest, string.Empty) : null);
             dicresult["Result"] = reqs ?? new List<xdic>();
         }
@@ -474,7 +475,6 @@ limit 100
     /// <summary>
     /// 获取服务器基本信息
     /// </summary>
-    [API]
     public void GetServiceBaseInfo(xdic dicreq, xdic dicres)
     {
         GetServiceBaseInfo(null, dicreq, dicres);
@@ -484,6 +484,7 @@ limit 100
     /// <summary>
     /// 获取数据字典
     /// </summary>
+    [API]
     public static void GetServiceBaseInfo(object n_plat, xdic dicreq, xdic dicres)
     {
         string[] dws = null;
@@ -607,7 +608,7 @@ limit 100
 			order by commodity.moditime,commodity.nd
 			limit {3},{4};";
 
-        if (startrow > 0 && rownum > 0)
+        if (startrow >= 0 && rownum > 0)
         {
             cmdText = string.Format(cmdText, SqlEscape(organ), startdate.ToString("yyyy-MM-dd HH:mm:ss"), enddate.ToString("yyyy-MM-dd HH:mm:ss"),
                 startrow, rownum);
@@ -655,7 +656,7 @@ limit 100
 			order by comm_sort.moditime,comm_sort.nd
 			limit {3},{4};";
 
-        if (startrow > 0 && rownum > 0)
+        if (startrow >= 0 && rownum > 0)
         {
             cmdText = string.Format(cmdText, organ, startdate.ToString("yyyy-MM-dd HH:mm:ss"), enddate.ToString("yyyy-MM-dd HH:mm:ss"),
                 startrow, rownum);

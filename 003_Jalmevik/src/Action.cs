@@ -19,6 +19,7 @@ partial class Action : Broker
     public void GetPlatformAPIJson()
     {
         var n_plat = Jalmevik.Forest.Tools.ShopExchange.ShopExchange.GetShopExchange(UnimassService<ForestServer<Server.Token>>.sys_config["MisType"]) as Jalmevik.Forest.Tools.ShopExchange.ShopExchange;
+        if (n_plat != null)
         {
             n_plat.corpid = corpid;n_plat.organ = organ;
         }
@@ -40,6 +41,7 @@ partial class Action : Broker
         {
             if (dicrequest.GetString("provider") == string.Empty) throw new Exception("错误的请求参数");
         }
+        if (n_plat != null)
         {
             n_plat.sys_config = this.sys_config;
         }        
@@ -176,7 +178,7 @@ partial class Action : Broker
 
         xdic dicrequest = null;
         List<xdic> ds = null;
-        IForestConnection cnn = null;
+        IForestConnection cnn = this.cnn;
         dicrequest = parm.to_object() as xdic;
         if (NoName.ModuleFileName.ToLower() == "puma")
         {
@@ -251,7 +253,7 @@ partial class Action : Broker
         string sql = string.Empty;
 
         xdic dicrequest = parm.to_object() as xdic;
-        IForestConnection cnn = null;
+        IForestConnection cnn = this.cnn;
 
         List<xdic> ds = null;
         if(NoName.ModuleFileName.ToLower() == "puma")
@@ -331,7 +333,7 @@ partial class Action : Broker
         string sql = string.Empty;
 
         xdic dicrequest = parm.to_object() as xdic;
-        IForestConnection cnn = null;
+        IForestConnection cnn = this.cnn;
         List<xdic> ds = null;
         if (NoName.ModuleFileName.ToLower() == "puma")
         {

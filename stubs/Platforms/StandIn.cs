@@ -45,6 +45,7 @@ namespace Platforms
 		public int Status = 200;
 		public string ContentType = "application/json; charset=utf-8";
 		public string Body = string.Empty;
+		public Dictionary<string, string> Headers = new Dictionary<string, string>();	// extra response headers
 
 		public static Reply Json(object o) { return new Reply { Body = JsonConvert.SerializeObject(o) }; }
 		public static Reply Text(string s, string contentType = "text/plain; charset=utf-8") { return new Reply { Body = s, ContentType = contentType }; }
@@ -110,6 +111,7 @@ namespace Platforms
 				var bytes = Encoding.UTF8.GetBytes(reply.Body ?? string.Empty);
 				ctx.Response.StatusCode = reply.Status;
 				ctx.Response.ContentType = reply.ContentType;
+				foreach (var h in reply.Headers) ctx.Response.Headers[h.Key] = h.Value;
 				ctx.Response.ContentLength64 = bytes.Length;
 				ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
 				ctx.Response.Close();

@@ -48,9 +48,18 @@ namespace SMx
             return v as IDictionary<string, object>;
         }
 
+        /// <summary>JSON text; numbers written as the program's own values print (1234, not 1234.0)</summary>
         public static string Json(object o)
         {
-            return JsonConvert.SerializeObject(o);
+            return JsonConvert.SerializeObject(o, new Number());
+        }
+
+        class Number : JsonConverter
+        {
+            public override bool CanRead { get { return false; } }
+            public override bool CanConvert(Type t) { return t == typeof(decimal) || t == typeof(double) || t == typeof(float); }
+            public override object ReadJson(JsonReader r, Type t, object v, JsonSerializer s) { throw new NotSupportedException(); }
+            public override void WriteJson(JsonWriter w, object v, JsonSerializer s) { w.WriteRawValue(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)); }
         }
 
         /// <summary>按键名(序数)排序的 k=v&amp;k=v,空值不参与</summary>

@@ -57,6 +57,7 @@ namespace Tiger.Tests
         public void Dispose() { l.Stop(); }
     }
 
+    [Collection("n_httpobject stand-in setting")]   // both set the process-wide TIGER_HTTP_STANDIN
     public class RemoteClientTests
     {
         [Fact]

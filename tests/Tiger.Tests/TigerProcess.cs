@@ -23,6 +23,8 @@ namespace Tiger.Tests
         readonly string host = env("TIGER_DB_HOST", "127.0.0.1"), dbport = env("TIGER_DB_PORT", "3306"), root;
         string user = env("TIGER_DB_USER", "root"), pass = env("TIGER_DB_PASS", "");
         readonly string dir = Path.Combine(Path.GetTempPath(), "tiger_s" + Guid.NewGuid().ToString("N"));
+        /// <summary>The folder Tiger.exe runs in (Tiger.ini beside it).</summary>
+        public string Folder => dir;
         Process proc;
 
         static int FreePort()
@@ -51,20 +53,23 @@ namespace Tiger.Tests
                 user = pass = "tiger_t";
             }
             Run(File.ReadAllText(Path.Combine(Path.GetDirectoryName(SourceFile()), "../../db/unpointx.sql")));
-            Run($"insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}','CORPID',1,'{Corpid}'); create database db{Corpid} default character set gbk collate gbk_chinese_ci");
+            Run($"create database db{Corpid} default character set gbk collate gbk_chinese_ci");
             var load = Process.Start(new ProcessStartInfo("bash", $"-c \"mariadb -h{host} -P{dbport} -u{user} --password={pass} db{Corpid} < ../../db/corp.sql\"")
                 { WorkingDirectory = Path.GetDirectoryName(SourceFile()), UseShellExecute = false });
             load.WaitForExit();
             Run($@"insert into db{Corpid}.system_config(corpid,code,status,message) values('{Corpid}','MS',1,'0001');
-insert into db{Corpid}.sys_organ(corpid,code,name,centerid,state) values('{Corpid}','0001','总店','','正常');");
+insert into db{Corpid}.sys_organ(corpid,code,name,centerid,state) values('{Corpid}','0001','总店','','正常');
+insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}','CORPID',1,'{Corpid}');");	// served once its database is whole
         }
 
         /// <summary>Starts Tiger.exe in a folder of its own; dbPort other than the server's gives a service that cannot connect.</summary>
         public void Start(string dbPort = null, string standIn = null)
         {
-            Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(Path.Combine(dir, "temp"));
+            // the code writes both Temp\ and temp\, one folder on Windows; MONO_IOMAP does not fold case
+            Process.Start("ln", $"-s temp {Path.Combine(dir, "Temp")}").WaitForExit();
             foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-                if (f.EndsWith(".dll") || Path.GetFileName(f).StartsWith("Tiger.exe")) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+                if (f.EndsWith(".dll") || f.EndsWith(".so") || Path.GetFileName(f).StartsWith("Tiger.exe")) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
             File.WriteAllText(Path.Combine(dir, "Tiger.ini"), $"[Main]\r\nDBMS=MariaDB\r\nServerName={host}\r\nPort={dbPort ?? dbport}\r\nLogid={user}\r\nLogPass={pass}\r\nDatabase=unpointx\r\ncorpid={Corpid}\r\nListenPort={Port}\r\n");
             var psi = new ProcessStartInfo("mono", "Tiger.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";

@@ -108,7 +108,7 @@ namespace Server
                 return;
 
             ///存在本月销售的应该先月结。
-            ls_syntax = "select 1 from sell_waste_payment where selldate>='" + DateTime.Today.AddDays(0 - DateTime.Today.Day) + "'";
+            ls_syntax = "select 1 from sell_waste_payment where selldate>='" + DateTime.Today.AddDays(0 - DateTime.Today.Day).ToString("yyyy-MM-dd") + "'";
             if (as_type == "PaymentFeeMake" && !sqlca.Exists(ls_syntax) && base_function.GetLocalComputerName().ToLower() != "devstation")
                 return;
 
@@ -421,6 +421,7 @@ namespace Server
             }
 
             string[] achar = items.Split(',');
+            if (_shopExchange == null) _shopExchange = ShopExchange.GetShopExchange("正禾软件") as ShopExchange;
 
             foreach (string ls_id in achar)
             {

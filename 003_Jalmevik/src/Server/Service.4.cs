@@ -89,7 +89,7 @@ namespace Server
 						// The id is the entry name under the company folder. For example,
 						// "...\bill_print\db123456\A1" with ls_path "...\bill_print\db123456"
 						// gives "A1". Plain files are listed as ids too, not only subfolders.
-						ls_id = fs.Replace(ls_path, "").Replace(@"\", "");
+						ls_id = fs.Replace(ls_path, "").Replace(@"\", "").Replace("/", "");
 						file_ids.Add(ls_id);
 
 						if (!Directory.Exists(fs)) continue;

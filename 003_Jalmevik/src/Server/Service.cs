@@ -66,6 +66,7 @@ namespace Server
             return value.IndexOfAny(new char[] { '"', '\r', '\n' }) < 0;
         }
 
+        [MassTimer(TraverseCorp = false)]
         protected void BackupTimerWrapper(g.xdic cfg)
         {
             string appName = string.Empty;

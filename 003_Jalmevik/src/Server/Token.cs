@@ -232,7 +232,7 @@ namespace Server
         {
             string vip_order = Request.Form["vip_order"];
             string sql = string.Empty;
-            IForestConnection old_cnn = null;
+            IForestConnection old_cnn = cnn;
             string es_type = string.Empty;
             string ls_sql= string.Empty;
             StringBuilder sqls = new StringBuilder();
@@ -276,6 +276,9 @@ namespace Server
                     {
                         Jalmevik.Forest.n_eShop.n_eShop eshopfun = Jalmevik.Forest.n_eShop.n_eShop.CreateInterFace(ls_es_type, "jalmevik");
                         if (eshopfun == null) { continue; }
+                        object tokens = null;
+                        Service.__sys_token.TryGetValue(UnimassService.sys_config["corpid"], out tokens);
+                        eshopfun.sys_token = Array.Find(tokens as object[] ?? new object[0], row => (row as xdic).GetString("type") == ls_es_type) as xdic;
                         switch (eshopfun.GetType().Name.ToLower())
                         {
                             case "n_eshop_xsk":

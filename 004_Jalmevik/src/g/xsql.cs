@@ -168,15 +168,18 @@ namespace g
             }
         }
 
+        /// <summary>
+        /// 结果先整个装入 DataTable，返回的 reader 在内存中读取，连接可同时执行其他命令
+        /// </summary>
         public virtual DbDataReader get_table_reader(string sql, params object[] args)
         {
-            DbCommand cmd = new_command(CommandType.Text, sql, args);
-            return cmd.ExecuteReader();
+            return get_table(sql, args).CreateDataReader();
         }
 
         public virtual IDataReader reader(string sql, params object[] args)
         {
-            return get_table_reader(sql, args);
+            DbCommand cmd = new_command(CommandType.Text, sql, args);
+            return cmd.ExecuteReader();
         }
 
         #endregion

@@ -1922,7 +1922,7 @@ namespace Jalmevik.OnlinePay
             switch (as_provider.ToUpper())
             {
                 case "优友宝聚合支付":
-                    ls_class = "n_onlinepay_yyb";
+                    ls_class = "n_onlinepay_yybjh";
                     break;
                 case "莱米支付":
                     ls_class = "n_onlinepay_lamic";
@@ -2853,6 +2853,10 @@ namespace Jalmevik.OnlinePay
                     (this as n_onlinepay_abc).MerchantCertPassword = ji.GetString("LogPass");
                     break;
                 case "建行支付":
+                case "建行支付1":
+                case "建行支付2":
+                case "建行支付3":
+                case "建行支付4":
                     (this as n_onlinepay_ccb).MERCHANTID = ji.GetString("PartnerID");
                     (this as n_onlinepay_ccb).BRANCHID = ji.GetString("AppID");
                     (this as n_onlinepay_ccb).POSID = ji.GetString("AgentID");

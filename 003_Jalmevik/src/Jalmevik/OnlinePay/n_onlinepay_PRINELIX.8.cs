@@ -44,6 +44,7 @@ namespace Jalmevik.OnlinePay
                 if (__db == null)
                 {
                     __db = hc ?? new SQLDbConnection();
+                    __db.Database = "db" + corpid;
                     __db.Open();
                 }
             }
@@ -60,7 +61,7 @@ namespace Jalmevik.OnlinePay
             {
                 if (lds_receive.ContainsKey("WkqNum") && lds_receive["WkqNum"] is object[])
                 {
-                    string ls_wkqnum = "'" + string.Join("','", (lds_receive["WkqNum"] as string[]).Select(s => SqlSafe(s))) + "'";
+                    string ls_wkqnum = "'" + string.Join("','", (lds_receive["WkqNum"] as object[]).Select(s => SqlSafe(s))) + "'";
                     lsStaff = string.Format(" wkq_list.card_num in ({0}) ", ls_wkqnum);
                 }
                 else
@@ -156,8 +157,9 @@ where ({1}) and vip_cards.card_id=wkq_list.card_id and wkq_type.id=wkq_list.card
                 else
                 {
                     __db = hc ?? new SQLDbConnection();
+                    __db.Database = "db" + corpid;
                     __db.Certificate = AppSecrect;
-
+                    __db.Open();
                 }
             }
             sql = string.Format(@"select 
@@ -237,6 +239,7 @@ where wkq_list.card_num='{1}'
             else
             {
                 __db = hc ?? new SQLDbConnection();
+                __db.Database = "db" + corpid;
                 __db.Certificate = AppSecrect;
                 __db.Open();
             }

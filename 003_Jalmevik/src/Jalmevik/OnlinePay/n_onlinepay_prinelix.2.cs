@@ -36,7 +36,7 @@ namespace Jalmevik.OnlinePay
             if (ls_state == string.Empty) li_state = 1; else li_state = int.Parse(ls_state);
 
             if (NoName.ModuleFileName.ToLower() == "puma") { theDB = hc != null ? hc : new TeroConnection(); theDB = new TeroConnection(); theDB.Database = "db" + corpid; theDB.Certificate = AppSecrect; theDB.Open(iniFile, "CardServerInfo"); }
-            else { theDB = hc != null ? hc : new SQLDbConnection(); theDB.Certificate = AppSecrect; theDB.Open(); }
+            else { theDB = hc != null ? hc : new SQLDbConnection(); theDB.Database = "db" + corpid; theDB.Certificate = AppSecrect; theDB.Open(); }
             using (theDB)
             {
                 try
@@ -452,6 +452,7 @@ namespace Jalmevik.OnlinePay
                 else
                 {
                     hc = new SQLDbConnection();
+                    hc.Database = "db" + corpid;
                     hc.Certificate = AppSecrect;
                     hc.Open(iniFile, "Main");
                 }

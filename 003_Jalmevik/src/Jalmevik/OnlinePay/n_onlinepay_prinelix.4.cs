@@ -559,6 +559,7 @@ namespace Jalmevik.OnlinePay
             else
             {
                 sqlcn = hc ?? new SQLDbConnection();
+                sqlcn.Database = "db" + corpid;
                 sqlcn.Certificate = AppSecrect;
                 sqlcn.Open();
             }

@@ -724,6 +724,7 @@ namespace Jalmevik.OnlinePay
 				else
 				{
 					cf = hc ?? new SQLDbConnection();
+					cf.Database = "db" + corpid;
 					cf.Certificate = AppSecrect;
 					cf.Open();
 				}

@@ -158,7 +158,7 @@ namespace Jalmevik.OnlinePay
 				else
 				{
 					lfo_sqlca = hc ?? new Forest.SQLDbConnection();
-
+					lfo_sqlca.Database = "db" + corpid;
 					lfo_sqlca.Certificate = AppSecrect;
 					lfo_sqlca.Open();
 				}

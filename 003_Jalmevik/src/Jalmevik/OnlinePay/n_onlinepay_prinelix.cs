@@ -338,6 +338,7 @@ namespace Jalmevik.OnlinePay
                 else
                 {
                     hc = this.hc ?? new Forest.SQLDbConnection();
+                    hc.Database = "db" + this.corpid;
                     hc.Certificate = AppSecrect;
                     hc.Open();
                 }
@@ -498,6 +499,7 @@ namespace Jalmevik.OnlinePay
                 else
                 {
                     hc = new Forest.SQLDbConnection();
+                    hc.Database = "db" + this.corpid;
                     hc.Certificate = AppSecrect;
                     hc.Open(iniFile, "Main");
                 }

@@ -200,6 +200,7 @@ namespace Jalmevik.OnlinePay
                 if (jb[key] == null) jb.Remove(key);
                 if (jb[key] as string == string.Empty) jb.Remove(key);
             }
+            Authen();
             post_body_yuan = "s=" + RSAEncrypt(xjson.to_string(jb), public_key, false) + mchtNo;
             url = this.url + sign;
             xdic retmodel = null;
@@ -323,6 +324,7 @@ namespace Jalmevik.OnlinePay
             string sign;
             string post_body_yuan;
             url = "/api3.0/api.php";
+            if (sys_config == null) return true; //工厂创建时尚未读入配置,付款前再取密钥
             if (mchtNo == null || mchtNo == string.Empty) throw new ServerWarningException("未正确配置商户号!");
             if (!string.IsNullOrEmpty(public_key)) return true;
             xdic jb = new xdic();

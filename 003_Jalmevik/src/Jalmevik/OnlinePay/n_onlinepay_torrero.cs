@@ -288,6 +288,15 @@ namespace Jalmevik.OnlinePay
             return sign256;
         }
 
+        public override object GetOnlinePayResult(xdic js)
+        {
+            ForestJson.SetItem(js, "PayType", "query");
+            js["Func"] = js.GetString("Func") == "return_query" ? "return_query" : "query";
+            ForestJson.SetItem(js, "order_sn", ForestJson.GetItem(js, "billid"));
+            object result = OnlinePay(js);
+            return result;
+        }
+
         public override object OnlinePayCancel(xdic js)
         {
             ForestJson.SetItem(js, "PayType", "cancel");

@@ -60,6 +60,7 @@ namespace Jalmevik.OnlinePay
             bool paid = false;
 
             func = js.GetItem("Func");
+            if (func == string.Empty) func = js.GetItem("PayType");
 
             subject = Subject == null ? string.Empty : this.Subject;
             if (subject == string.Empty) subject = Options.GetString("WeiXin", "subject"); 

@@ -291,6 +291,7 @@ namespace Jalmevik.OnlinePay
                         break;
                     case "1":
                     case "6":
+                        ls_status = "WAIT";
                         jResult["code"] = "WAIT_BUYER_PAY";
                         jResult["order_status"] = "TRADE_SUCCESS";
                         jResult["trade_status"] = "WAIT_BUYER_PAY";

@@ -50,6 +50,7 @@ namespace Jalmevik.OnlinePay
             if (body == string.Empty) body = "微信支付付款";
             key = sys_config.GetString("SecretKey");//商户密钥
             ls_func = js.GetString("Func");
+            if (ls_func == string.Empty) ls_func = js.GetString("PayType");
             // The amount is read only from sum_pay and echoed back as SaleMoney whatever the
             // outcome. None of the fallback fields the other adapter uses are checked.
             cur_pay = js.GetString("sum_pay");

@@ -1212,7 +1212,7 @@ namespace Jalmevik.Forest
             dic["dropcolumn"] = as_dropcolumn;
             dic["rows"] = ai_rows.ToString();
             bool ok = ForestGetString("SQLBuildInsertFile", dic);
-            if (filename == string.Empty) filename = NoName.ApplicationPath + "\\Temp\\" + DateTime.Now.Ticks.ToString() + "-" + tbname;
+            if (filename == string.Empty) filename = NoName.ApplicationPath + "\\temp\\" + DateTime.Now.Ticks.ToString() + "-" + tbname;
             if (ok) {
                 string[] remoteFiles = Result.Split(',');
                 foreach (string remoteFile in remoteFiles) {
@@ -1252,7 +1252,7 @@ namespace Jalmevik.Forest
             dic["dropcolumn"] = as_dropcolumn;
             if (as_includeND.ToUpper() != "YES") dic["dropcolumn"] += ",nd,";
             bool ok = ForestGetString("SQLBuildMariaDBInsertFile", dic);
-            if (filename == string.Empty) filename = NoName.ApplicationPath + "\\Temp\\" + DateTime.Now.Ticks.ToString() + "_" + new Random().Next(999999).ToString().PadLeft(6, '0') + "_" + tbname;
+            if (filename == string.Empty) filename = NoName.ApplicationPath + "\\temp\\" + DateTime.Now.Ticks.ToString() + "_" + new Random().Next(999999).ToString().PadLeft(6, '0') + "_" + tbname;
             if (ok) {
                 string[] remoteFiles = Result.Split(',');
                 foreach (string remoteFile in remoteFiles) {
@@ -1431,7 +1431,7 @@ namespace Jalmevik.Forest
 
         public virtual string SQLToXmlFile(string sql, string id_column, string filename)
         {
-            if (filename == string.Empty) filename = NoName.ApplicationPath + "\\Temp\\" + DateTime.Now.Ticks.ToString() + ".tmp";
+            if (filename == string.Empty) filename = NoName.ApplicationPath + "\\temp\\" + DateTime.Now.Ticks.ToString() + ".tmp";
             g.xdicstring dic = NewRequestDic();
             dic["sql"] = sql;
             dic["id_column"] = id_column;

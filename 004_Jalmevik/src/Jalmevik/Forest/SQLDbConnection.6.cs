@@ -176,7 +176,7 @@ namespace Jalmevik.Forest
 			IDataReader reader = null;
             Object obj;
             List<string> fileit = null;
-            if (filename == string.Empty) filename = NoName.ApplicationPath + @"\Temp\" + DateTime.Now.Ticks.ToString() + "-" + tbname;
+            if (filename == string.Empty) filename = NoName.ApplicationPath + @"\temp\" + DateTime.Now.Ticks.ToString() + "-" + tbname;
             try
 			{
 				if (tbname == string.Empty)
@@ -217,9 +217,9 @@ namespace Jalmevik.Forest
             if (tbname == string.Empty) tbname = base_function.gf_get_sqltable(sql);
             if (filename == string.Empty)
             {
-                filename = NoName.ApplicationPath + @"\Temp\" + DateTime.Now.Ticks.ToString() + "_" + new Random().Next(999999).ToString().PadLeft(6, '0') + "_" + tbname;
-                if (!System.IO.Directory.Exists(NoName.ApplicationPath + @"\Temp"))
-                    System.IO.Directory.CreateDirectory(NoName.ApplicationPath + @"\Temp");
+                filename = NoName.ApplicationPath + @"\temp\" + DateTime.Now.Ticks.ToString() + "_" + new Random().Next(999999).ToString().PadLeft(6, '0') + "_" + tbname;
+                if (!System.IO.Directory.Exists(NoName.ApplicationPath + @"\temp"))
+                    System.IO.Directory.CreateDirectory(NoName.ApplicationPath + @"\temp");
             }
             try
             {

@@ -118,7 +118,7 @@ namespace Jalmevik.Forest
             string text = string.Empty;
             string encoding = "UTF-8";
             id_column = id_column.ToLower();
-            if (filename == string.Empty) filename = NoName.ApplicationPath + "\\Temp\\" + DateTime.Now.Ticks.ToString() + ".tmp";
+            if (filename == string.Empty) filename = NoName.ApplicationPath + "\\temp\\" + DateTime.Now.Ticks.ToString() + ".tmp";
             try
             {
                 if (File.Exists(filename)) File.Delete(filename);

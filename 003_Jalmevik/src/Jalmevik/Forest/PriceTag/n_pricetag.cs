@@ -178,6 +178,9 @@ namespace Jalmevik.Forest.PriceTag
                 case "Pospal":
                                     (this as n_pricetag_Pospal).sys_token = ji;
                                     break;
+                case "爱买特":
+                                    url = ji.GetString("parm");
+                                    break;
                 case "胖柚":
                                     (this as n_pricetag_py).sys_token = ji;
                                     (this as n_pricetag_py).url = ji.GetString("parm");

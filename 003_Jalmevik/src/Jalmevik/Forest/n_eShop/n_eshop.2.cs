@@ -168,7 +168,7 @@ namespace Jalmevik.Forest.n_eShop
             {
                 sParaTemp = sParaTemp + (sParaTemp == string.Empty ? string.Empty : "&") + row.Key + "=";
 
-                if (row.Value is g.xdic || row.Value is object[] || row.Value is List<object>)
+                if (row.Value is System.Collections.IEnumerable && !(row.Value is string))
                 {
                     sParaTemp += g.xjson.to_string(row.Value);
                 }

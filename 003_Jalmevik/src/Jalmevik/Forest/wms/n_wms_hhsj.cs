@@ -22,6 +22,11 @@ namespace Jalmevik.Forest.wms
 			this.ActionList = "DataExchange";
 		}
 
+		public override void Init()
+		{
+			if (sys_token != null) url = _Url = sys_token.GetString("parm");
+		}
+
 		/// <summary>
 		/// 利用md5计算签名.
 		/// </summary>

@@ -375,7 +375,7 @@ namespace Jalmevik.Forest.wms
                     //发送请求
                     ret = n_httpobject.GetWebMethodResult(ls_item, "POST", null, data_str, null, ContentType);
                     dic = g.xjson.to_object(ret) as g.xdic;
-                    if (!dic.ContainsKey("code"))
+                    if ((this.GetReturnCode(ret) as g.xdic).GetString("ReturnCode") != "0")
                         throw new Exception(dic.GetString("message"));
                 }
                 catch (Exception ex)

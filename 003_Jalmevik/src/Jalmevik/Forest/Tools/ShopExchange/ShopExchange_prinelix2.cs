@@ -36,7 +36,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 
             //取得企业账套编码
             sql = "select message from unpointx.system_config where code='CORPID'";
-            corpid = hc.GetString(sql);
+            corpid = this.corpid != string.Empty ? this.corpid : hc.GetString(sql);
             if (corpid == string.Empty) throw new ServerWarningException("获取系统配置失败!");
 
             hc.Database = "db" + corpid;
@@ -539,7 +539,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
             object[] arr1 = obj1["detail"] as object[];
 
             sql = "select message from unpointx.system_config where code='CORPID'";
-            corpid = hc.GetString(sql);
+            corpid = this.corpid != string.Empty ? this.corpid : hc.GetString(sql);
             hc.Database = "db" + corpid;
             sql = string.Format("select message from {0}.system_config where code='MS'", hc.Database);
             organ_code = hc.GetString(sql);

@@ -1,0 +1,110 @@
+// Stand-in for the warehouse systems (WMS) Tiger's n_wms providers talk to: 合汇世纪 (hhsj: infosp, infocksx, infowldw,
+// erpsjsp, erpxjsp) and 京东ERP (jderp: /api/open/...). jderp requests carry auth {appKey, nonce, timestamp, version,
+// sign = md5(key,appKey,nonce,timestamp,version,key)}; the warehouse keeps the items it was sent per owner and its
+// stock-check orders (findCheckStockOrderByPage, paged until an empty page) cover those items.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace Platforms
+{
+	/// <summary>The owner account the WMS holds for the shop (sys_token APPID / SecretKey / PartnerID).</summary>
+	public static class WmsAccount
+	{
+		public const string AppKey = "wms-app";
+		public const string Secret = "wms-secret";
+
+		internal static string Md5(string s)
+		{
+			using (var h = MD5.Create()) return string.Concat(h.ComputeHash(Encoding.UTF8.GetBytes(s)).Select(x => x.ToString("x2")));
+		}
+	}
+
+	/// <summary>合汇世纪: JSON arrays of up to 500 rows per action; each row must carry the action's key field → code 0.</summary>
+	public class WmsHhsj : IHandler
+	{
+		static readonly Dictionary<string, string> __keys = new Dictionary<string, string>
+		{
+			{ "infosp", "shangpid" }, { "infocksx", "cangksxbh" }, { "infowldw", "wangldwid" }, { "erpsjsp", "danjbh" }, { "erpxjsp", "danjbh" }
+		};
+
+		public bool Match(Request r) { return r.Method == "POST" && __keys.Keys.Any(k => r.Path.EndsWith("/" + k)); }
+
+		public Reply Answer(Request r)
+		{
+			string action = r.Path.Substring(r.Path.LastIndexOf('/') + 1);
+			var rows = JToken.Parse(r.Body) as JArray;
+			if (rows == null || rows.Count == 0)
+				return Reply.Json(new { code = "1", message = "数据为空" });
+			string lines = action == "erpsjsp" ? "erpSjspmxs" : action == "erpxjsp" ? "erpXjspmxs" : null;
+			foreach (var row in rows)
+			{
+				if ((string)row[__keys[action]] == null || (string)row[__keys[action]] == string.Empty)
+					return Reply.Json(new { code = "1", message = __keys[action] + "不能为空" });
+				if (lines != null && !((row[lines] as JArray)?.Count > 0))
+					return Reply.Json(new { code = "1", message = (string)row["danjbh"] + "无明细" });
+			}
+			return Reply.Json(new { code = "0", message = "成功", count = rows.Count });
+		}
+	}
+
+	/// <summary>京东ERP open API.</summary>
+	public class WmsJderp : IHandler
+	{
+		static readonly Dictionary<string, List<string>> __items = new Dictionary<string, List<string>>();
+
+		public bool Match(Request r) { return r.Method == "POST" && r.Path.StartsWith("/api/open/") && (r.Body ?? string.Empty).Contains("\"auth\""); }
+
+		public Reply Answer(Request r)
+		{
+			var jo = JObject.Parse(r.Body);
+			var auth = jo["auth"] as JObject;
+			if (auth == null || (string)auth["appKey"] != WmsAccount.AppKey)
+				return Reply.Json(new { code = "401", message = "appKey 无效" });
+			string sign = WmsAccount.Md5(WmsAccount.Secret + "," + (string)auth["appKey"] + "," + (string)auth["nonce"] + "," + (string)auth["timestamp"] + "," + (string)auth["version"] + "," + WmsAccount.Secret);
+			if ((string)auth["sign"] != sign)
+				return Reply.Json(new { code = "402", message = "签名错误" });
+			var data = jo["data"];
+			switch (r.Path)
+			{
+				case "/api/open/singleItemSynchronize":
+					var items = data?["items"] as JArray;
+					if (items == null || items.Count == 0 || items.Any(i => ((string)i["itemCode"] ?? string.Empty) == string.Empty))
+						return Reply.Json(new { code = "400", message = "商品编码不能为空" });
+					lock (__items)
+					{
+						List<string> known;
+						if (!__items.TryGetValue((string)data["ownerCode"] ?? string.Empty, out known)) __items[(string)data["ownerCode"] ?? string.Empty] = known = new List<string>();
+						known.AddRange(items.Select(i => (string)i["itemCode"]).Where(c => !known.Contains(c)));
+					}
+					return Reply.Json(new { code = "200", message = "成功" });
+				case "/api/open/findCheckStockOrderByPage":
+					List<string> codes;
+					lock (__items) __items.TryGetValue((string)data?["ownerNo"] ?? string.Empty, out codes);
+					if ((int?)data?["page"] != 1 || codes == null)
+						return Reply.Json(new { code = "200", message = "成功", data = new { records = new object[0] } });
+					var order = new
+					{
+						checkStockOrderNo = "PD" + (string)data["ownerNo"] + ((string)data["endTime"] ?? string.Empty).Replace("-", "").Replace(":", "").Replace(" ", ""),
+						checkStockTime = (string)data["endTime"],
+						checkStockType = "10",
+						itemDtoList = codes.Select(c => new { goodsNo = c, checkStockNum = 1 }).ToArray()
+					};
+					return Reply.Json(new { code = "200", message = "成功", data = new { records = new[] { order } } });
+				case "/api/open/entryOrderCreate":
+				case "/api/open/returnOrderCreate":
+				case "/api/open/deliveryOrderCreate":
+				case "/api/open/stockOutCreate":
+				case "/api/open/ordersCancel":
+					var bills = data as JArray;
+					if (bills == null || bills.Count == 0)
+						return Reply.Json(new { code = "400", message = "单据为空" });
+					return Reply.Json(new { code = "200", message = "成功", count = bills.Count });
+			}
+			return Reply.Json(new { code = "404", message = "接口不存在" });
+		}
+	}
+}
