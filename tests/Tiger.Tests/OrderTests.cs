@@ -66,7 +66,7 @@ insert into unpointx.sys_token(corpid,type,appid,secretkey) values('{Corpid}','ç
         public void Order_status_is_written_off_at_the_eshop_and_saved()
         {
             tiger.StandIn.Reset();
-            // a Token command: the project's HTTP client reaches it (Tero dispatches only Action routes)
+            // a Token command, reached through the project's HTTP client (ServiceTests reaches it over Tero)
             using (var c = CardService.Client<HttpConnection>(tiger))
             {
                 // the service reads its platform tokens (sys_token) a few seconds after it starts

@@ -59,6 +59,9 @@ namespace Tiger.Tests
                 Assert.Contains("总店", c.MobileRequest(new g.xdic()));
                 Assert.Equal("总店", c.GetString("select name from sys_organ where code='0001'"));
                 Assert.ThrowsAny<Exception>(() => c.PostRequest("NoSuchRoute", c.NewRequestDic()));
+                // the token's own commands answer over Tero too
+                Assert.Equal("", c.UpdateOrderStatus(new g.xdic { ["billid"] = "T1" }));
+                Assert.Equal("", c.PostRequest("OnGetPostRequest", c.NewRequestDic()));
             }
             using (var h = new HttpConnection())
             {

@@ -18,6 +18,8 @@ namespace Tero
         internal bool _redirect_from_http = false;
         private Socket _Socket;
         private RequestFrom _from;
+        /// <summary> Broker 没有该路由时交给它（如连接令牌的命令），它已作答时返回 true </summary>
+        internal Func<string, TeroRequest, bool> _unrouted = null;
 
         /// <summary> 处理指定的 Socket </summary>
         /// <param name="socket"></param>
@@ -148,6 +150,8 @@ namespace Tero
             }
             if (!Broker._methods.ContainsKey(action))
             {
+                if (_unrouted != null && _unrouted(action, req))
+                    return true;
                 new TeroResponse
                 {
                     StatusCode = TeroStatusCode.NotFound,

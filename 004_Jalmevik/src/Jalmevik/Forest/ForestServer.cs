@@ -97,7 +97,7 @@ namespace Jalmevik.Forest
 					if (refused != null)
 						tero_refuse(socket, refused);
 					else
-						new TeroSocket { _redirect_from_http = true }.Handle(socket, RequestFrom.TERO);
+						new TeroSocket { _redirect_from_http = true, _unrouted = (path, req) => tero_command(context, token, path, req) }.Handle(socket, RequestFrom.TERO);
 					return;
 				}
 
@@ -235,13 +235,7 @@ namespace Jalmevik.Forest
 		void dispatch(fcontext context, TToken token)
 		{
 			string path = context.Request.Path;
-			MethodInfo command = null;
-			if (path.StartsWith("/Server/Token/", StringComparison.OrdinalIgnoreCase))
-			{
-				command = typeof(TToken).GetMethod(path.Substring("/Server/Token/".Length),
-					BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null);
-				if (command != null && (command.ReturnType != typeof(void) || command.IsSpecialName)) command = null;
-			}
+			MethodInfo command = token_command(path);
 			if (command != null)
 			{
 				if (xapi.attr<PublicCommandAttribute>(command, false) == null) token.needcheckauthen();
@@ -251,6 +245,58 @@ namespace Jalmevik.Forest
 			{
 				context.Response.StatusCode = 404;
 			}
+		}
+
+		/// <summary>
+		/// 路径 /Server/Token/&lt;命令&gt; 所指的令牌命令（令牌类自己声明的公开无参 void 方法），没有时为 null
+		/// </summary>
+		MethodInfo token_command(string path)
+		{
+			if (!path.StartsWith("/Server/Token/", StringComparison.OrdinalIgnoreCase)) return null;
+			MethodInfo command = typeof(TToken).GetMethod(path.Substring("/Server/Token/".Length),
+				BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null);
+			return command != null && (command.ReturnType != typeof(void) || command.IsSpecialName) ? null : command;
+		}
+
+		/// <summary>
+		/// Broker 没有路由的 Tero 请求（TeroSocket 已读完）：令牌有该命令时如 dispatch 执行它，请求体 json 的字段作表单，
+		/// 命令的输出作应答主体；出错时以 ServerError 与 json {type,message,stack} 作答。没有该命令时返回 false
+		/// </summary>
+		bool tero_command(fcontext context, TToken token, string path, TeroRequest req)
+		{
+			MethodInfo command = token_command(path);
+			if (command == null) return false;
+			frequest request = context.Request;
+			fresponse response = context.Response;
+			context.reset();
+			request.Headers.Clear();
+			request.Headers.Add(req.Headers);
+			request._rawBody = Encoding.UTF8.GetBytes(req.Body);
+			request.ContentLength = request._rawBody.Length;
+			context.SwapStream.SetLength(0);
+			context.SwapStream.Write(request._rawBody, 0, request._rawBody.Length);
+			context.SwapStream.Position = 0;
+			request._rawForm = null;
+			request.Form.Clear();
+			xdic json = new TeroBrokerRequest(req).Json;
+			foreach (string key in json.Keys) request.Form[key] = json.GetString(key);
+			response.Headers.Clear();
+			response.OutputStream.SetLength(0);
+			try
+			{
+				if (xapi.attr<PublicCommandAttribute>(command, false) == null) token.needcheckauthen();
+				command.Invoke(token, null);
+			}
+			catch (Exception ex)
+			{
+				tero_error(req.BaseSocket, ex);
+				return true;
+			}
+			byte[] buf = (response.OutputStream as MemoryStream).ToArray();
+			TeroResponse rsp = new TeroResponse { BaseSocket = req.BaseSocket, StatusCode = TeroStatusCode.Success, BodyLength = buf.Length };
+			rsp.sendhead(false);
+			req.BaseSocket.Send(buf);
+			return true;
 		}
 
 		/// <summary>
@@ -316,6 +362,14 @@ namespace Jalmevik.Forest
 			TeroRequest req = new TeroRequest { BaseSocket = socket, From = RequestFrom.TERO, _redirect = true };
 			if (!req.readhead(false)) return;
 			req.readbody();
+			tero_error(socket, ex);
+		}
+
+		/// <summary>
+		/// 以 ServerError 与 json {type,message,stack} 回答 Tero 请求
+		/// </summary>
+		void tero_error(Socket socket, Exception ex)
+		{
 			Exception bex = ex.GetBaseException();
 			byte[] buf = Encoding.UTF8.GetBytes(xjson.stringify(new xdic
 			{
