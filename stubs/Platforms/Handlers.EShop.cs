@@ -52,10 +52,6 @@ namespace Platforms
 				return JObject.Load(r);
 		}
 
-		internal static string Md5(string s)
-		{
-			using (var h = MD5.Create()) return string.Concat(h.ComputeHash(Encoding.UTF8.GetBytes(s ?? string.Empty)).Select(x => x.ToString("x2")));
-		}
 
 		internal static string Text(JToken t)
 		{
@@ -118,7 +114,7 @@ namespace Platforms
 		public Reply Answer(Request r)
 		{
 			var jo = EShopAccount.Parse(r.Body);
-			string sign = EShopAccount.Md5("data=" + EShopAccount.Raw(r.Body, "data") + "&item=" + EShopAccount.Text(jo["item"]) + "&appsecret=" + EShopAccount.Secret);
+			string sign = PayKit.Md5("data=" + EShopAccount.Raw(r.Body, "data") + "&item=" + EShopAccount.Text(jo["item"]) + "&appsecret=" + EShopAccount.Secret);
 			if (EShopAccount.Text(jo["sign"]) != sign)
 				return Reply.Json(new { status = "FAIL", errMsg = "签名错误" });
 			return Reply.Json(new { status = "OK", errMsg = string.Empty, count = (jo["data"] as JArray)?.Count ?? 0 });
@@ -158,7 +154,7 @@ namespace Platforms
 			}
 			string sign;
 			r.Headers.TryGetValue("sign", out sign);
-			if (sign != EShopAccount.Md5(r.Body + EShopAccount.Secret))
+			if (sign != PayKit.Md5(r.Body + EShopAccount.Secret))
 				return Reply.Json(new { resCode = "401", resMsg = "签名错误" });
 			var jo = EShopAccount.Parse(r.Body);
 			switch (api)
@@ -191,7 +187,7 @@ namespace Platforms
 			Func<string, string> h = name => { string v; return r.Headers.TryGetValue(name, out v) ? v : string.Empty; };
 			if (h("merchNo") != EShopAccount.MerchNo)
 				return Reply.Json(new { code = "403", msg = "商户不存在", message = "商户不存在", data = (object)null });
-			if (h("sign") != EShopAccount.Md5(r.Body + h("merchNo") + h("reqType") + h("reqSeq") + h("timestamp") + EShopAccount.Secret))
+			if (h("sign") != PayKit.Md5(r.Body + h("merchNo") + h("reqType") + h("reqSeq") + h("timestamp") + EShopAccount.Secret))
 				return Reply.Json(new { code = "401", msg = "签名错误", message = "签名错误", data = (object)null });
 			var jo = EShopAccount.Parse(r.Body);
 			switch (h("reqType"))
@@ -267,7 +263,7 @@ namespace Platforms
 			{
 				var q = HttpUtility.ParseQueryString(r.Query);
 				string source = string.Join("&", new[] { "corpid", "nonce", "organ", "timestamp" }.Select(k => k + "=" + q[k]));
-				if (q["sign"] != EShopAccount.Md5(source + EShopAccount.Secret))
+				if (q["sign"] != PayKit.Md5(source + EShopAccount.Secret))
 					return Reply.Json(new { errcode = 40001, errmsg = "invalid sign" });
 				string token = Guid.NewGuid().ToString("N");
 				lock (__tokens) __tokens.Add(token);
@@ -292,7 +288,7 @@ namespace Platforms
 			var pairs = new SortedDictionary<string, string>();
 			foreach (var p in jo.Properties())
 				if (p.Name != "sign") pairs[p.Name] = p.Value.Type == JTokenType.Array || p.Value.Type == JTokenType.Object ? EShopAccount.Raw(r.Body, p.Name) : EShopAccount.Text(p.Value);
-			if (EShopAccount.Text(jo["sign"]) != EShopAccount.Md5(string.Join("&", pairs.Select(kv => kv.Key + "=" + kv.Value)) + "&appsecret=" + EShopAccount.Secret))
+			if (EShopAccount.Text(jo["sign"]) != PayKit.Md5(string.Join("&", pairs.Select(kv => kv.Key + "=" + kv.Value)) + "&appsecret=" + EShopAccount.Secret))
 				return Reply.Json(new { ReturnCode = "FAIL", errmsg = "签名错误" });
 			return Reply.Json(new { ReturnCode = "OK", errmsg = string.Empty, table = EShopAccount.Text(jo["table"]), count = (jo["data"] as JArray)?.Count ?? 0 });
 		}
@@ -307,7 +303,7 @@ namespace Platforms
 		{
 			var keys = new[] { "brandId", "clientId", "mobile", "timestamp" };
 			Func<string, string> h = name => { string v; return r.Headers.TryGetValue(name, out v) ? v : string.Empty; };
-			string sign = EShopAccount.Md5(string.Join("&", keys.Where(k => h(k).Trim() != string.Empty).Select(k => k + "=" + h(k).Trim())) + "&key=" + EShopAccount.Secret).ToUpper();
+			string sign = PayKit.Md5(string.Join("&", keys.Where(k => h(k).Trim() != string.Empty).Select(k => k + "=" + h(k).Trim())) + "&key=" + EShopAccount.Secret).ToUpper();
 			if (h("brandId") != EShopAccount.MerchNo || h("sign") != sign)
 				return Reply.Json(new { code = "401", msg = "签名错误" });
 			string mobile = Uri.UnescapeDataString(r.Path.Substring(r.Path.LastIndexOf('/') + 1));
@@ -335,7 +331,7 @@ namespace Platforms
 				string auth;
 				r.Headers.TryGetValue("X-ZG-Auth", out auth);
 				string[] a = (auth ?? string.Empty).Split(' ');
-				if (a.Length != 2 || a[0] == string.Empty || a[1] != EShopAccount.Md5(r.Body + EShopAccount.ReceiptSecret))
+				if (a.Length != 2 || a[0] == string.Empty || a[1] != PayKit.Md5(r.Body + EShopAccount.ReceiptSecret))
 					return Reply.Json(new { ReturnCode = "FAIL", ErrorMessage = "认证失败" });
 				return Reply.Json(new { ReturnCode = "OK", billid = EShopAccount.Text(jo["billid"]) });
 			}

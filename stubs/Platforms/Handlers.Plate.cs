@@ -15,11 +15,6 @@ namespace Platforms
 	{
 		public const string ParkingId = "P1001";
 		public const string Secret = "plate-secret";
-
-		internal static string Md5(string s)
-		{
-			using (var h = MD5.Create()) return string.Concat(h.ComputeHash(Encoding.UTF8.GetBytes(s)).Select(x => x.ToString("x2")));
-		}
 	}
 
 	/// <summary>
@@ -33,11 +28,11 @@ namespace Platforms
 		public Reply Answer(Request r)
 		{
 			var jo = JObject.Parse(r.Body);
-			string key = PlateAccount.Md5(PlateAccount.Secret).ToUpper();
+			string key = PayKit.Md5(PlateAccount.Secret).ToUpper();
 			var pairs = new SortedDictionary<string, string>();
 			foreach (var p in jo.Properties())
 				if (p.Name != "sign" && p.Name.ToLower() != "appkey" && p.Value.ToString() != string.Empty) pairs[p.Name] = p.Value.ToString();
-			string sign = PlateAccount.Md5(string.Join("&", pairs.Select(kv => kv.Key + "=" + kv.Value)) + key).ToUpper();
+			string sign = PayKit.Md5(string.Join("&", pairs.Select(kv => kv.Key + "=" + kv.Value)) + key).ToUpper();
 			if ((string)jo["parkingId"] != PlateAccount.ParkingId)
 				return Reply.Json(new { ReturnCode = "FAIL", errmsg = "车场不存在" });
 			if ((string)jo["appKey"] != key || (string)jo["sign"] != sign)

@@ -16,11 +16,6 @@ namespace Platforms
 	{
 		public const string AppKey = "wms-app";
 		public const string Secret = "wms-secret";
-
-		internal static string Md5(string s)
-		{
-			using (var h = MD5.Create()) return string.Concat(h.ComputeHash(Encoding.UTF8.GetBytes(s)).Select(x => x.ToString("x2")));
-		}
 	}
 
 	/// <summary>合汇世纪: JSON arrays of up to 500 rows per action; each row must carry the action's key field → code 0.</summary>
@@ -64,7 +59,7 @@ namespace Platforms
 			var auth = jo["auth"] as JObject;
 			if (auth == null || (string)auth["appKey"] != WmsAccount.AppKey)
 				return Reply.Json(new { code = "401", message = "appKey 无效" });
-			string sign = WmsAccount.Md5(WmsAccount.Secret + "," + (string)auth["appKey"] + "," + (string)auth["nonce"] + "," + (string)auth["timestamp"] + "," + (string)auth["version"] + "," + WmsAccount.Secret);
+			string sign = PayKit.Md5(WmsAccount.Secret + "," + (string)auth["appKey"] + "," + (string)auth["nonce"] + "," + (string)auth["timestamp"] + "," + (string)auth["version"] + "," + WmsAccount.Secret);
 			if ((string)auth["sign"] != sign)
 				return Reply.Json(new { code = "402", message = "签名错误" });
 			var data = jo["data"];
