@@ -25,6 +25,7 @@ namespace Tiger.Tests
         public void Fail() { throw new InvalidOperationException("boom"); }
     }
 
+    [Collection("Broker routes of the test assembly")]
     public class GobTests
     {
         static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;

@@ -29,7 +29,7 @@ namespace Jalmevik
             {
                 if (cKey.Length > ix)
                 {
-                    hKEY[ix] = (byte)(__v3_key[ix] ^ cKey[0]);
+                    hKEY[ix] = (byte)(__v3_key[ix] ^ cKey[ix]);
                 }
                 else
                 {
@@ -64,7 +64,7 @@ namespace Jalmevik
             {
                 if (cKey.Length > ix)
                 {
-                    hKEY[ix] = (byte)(__v3_key[ix] ^ cKey[0]);
+                    hKEY[ix] = (byte)(__v3_key[ix] ^ cKey[ix]);
                 }
                 else
                 {
