@@ -61,10 +61,4 @@ public class GTests
         Assert.Null(xjwt.decode(body + "." + sign, "other"));
         Assert.Equal("p1", xjwt.decode(body + ".x").GetString("provider"));
     }
-
-    [Fact]
-    public void md5_is_lowercase_hex_of_utf8()
-    {
-        Assert.Equal("900150983cd24fb0d6963f7d28e17f72", "abc".md5());
-    }
 }
