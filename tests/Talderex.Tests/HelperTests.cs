@@ -85,5 +85,14 @@ namespace Talderex.Tests
             Assert.Contains("shown 1", text);
             Assert.Contains("boom", text);
         }
+
+        [Fact]
+        public void Gtool_tells_dates_and_resolves_names()
+        {
+            Assert.True(Gtool.IsDateTime("2026-12-13 10:00:00"));
+            Assert.False(Gtool.IsDateTime("2026-13-45"));
+            Assert.Equal(string.Empty, Gtool.GetIPAddressByName("no-such-host.invalid"));
+            Assert.NotEqual(string.Empty, Gtool.GetIPAddressByName("localhost"));
+        }
     }
 }

@@ -77,7 +77,7 @@ insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}'
             proc = Process.Start(psi);
             proc.OutputDataReceived += (s, e) => { };
             proc.BeginOutputReadLine();
-            for (int i = 0; i < 60; i++)
+            for (int i = 0; i < 120; i++)
             {
                 try
                 {
