@@ -225,7 +225,8 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
             {
                 p.OutputDataReceived += (s, e) => { };
                 p.BeginOutputReadLine();
-                for (int i = 0; i < 120 && !File.Exists(bat); i++) Thread.Sleep(250);
+                // the plan is written line by line after the file appears
+                for (int i = 0; i < 120 && !(File.Exists(bat) && File.ReadAllText(bat).Contains("\"commodity\">") && File.ReadAllText(bat).Contains("\"system_config\">")); i++) Thread.Sleep(250);
                 p.Kill();
             }
             string plan = File.ReadAllText(bat);
