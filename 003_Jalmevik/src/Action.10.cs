@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 
 using g;
 using Gob.Net;
@@ -164,14 +165,14 @@ partial class Action : Broker
 
     #region 客户端（BaseConnection）的数据命令
     /// <summary>
-    /// 客户端连接认证：答复本服务所服务的企业（corpid、organ、database）
+    /// 客户端连接认证：答复本服务所服务的企业（corpid、organ、database），请求所指的企业在前（客户端取第一个）
     /// </summary>
     [PublicCommand]
     public void sAuthen()
     {
         List<object> apps = new List<object>();
         xdic result = new xdic();
-        foreach (xdic service in Server.Service.__ServiceList)
+        foreach (xdic service in Server.Service.__ServiceList.OrderBy(row => row.GetString("corpid") == corpid ? 0 : 1))
         {
             apps.Add(new xdic("ReturnCode", "OK",
                 "corpid", service.GetString("corpid"),
@@ -263,6 +264,103 @@ partial class Action : Broker
     public void OnlinePay()
     {
         Write(ExecuteOnlinePay(Request.Json.GetString("parm").to_dic()));
+    }
+
+    public void GetSQLString()
+    {
+        Write(cnn.GetString(Request.Json.GetString("sql")));
+    }
+
+    public void GetSQLTable()
+    {
+        Write(xjson.to_string(cnn.GetSQLJSon(Request.Json.GetString("sql"))));
+    }
+
+    /// <summary>
+    /// 下级服务登记（corpid、organ、appname、port、workstation、mac），记下其地址，答复该地址
+    /// </summary>
+    public void RegisterServiceInfo()
+    {
+        Write(Heartbeat(Request.Json.GetString("parm").to_object() as xdic ?? new xdic()).GetString("ip"));
+    }
+
+    /// <summary>
+    /// 客户端心跳：记下所报的各项与时间，答复服务器时间
+    /// </summary>
+    public void SendHeartbeat()
+    {
+        xdic info = new xdic();
+        foreach (var kv in Request.Json) info[kv.Key] = kv.Value;
+        Write(Heartbeat(info).GetString("time"));
+    }
+
+    /// <summary>
+    /// 按 corpid、organ、appname、uuid 记入 __Heartbeat，附来访地址与时间
+    /// </summary>
+    private xdic Heartbeat(xdic info)
+    {
+        info["ip"] = Request.RemoteUserAddress;
+        info["time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        __Heartbeat[string.Join("/", info.GetString("corpid"), info.GetString("organ"), info.GetString("appname"), info.GetString("uuid"))] = info;
+        return info;
+    }
+
+    /// <summary>
+    /// 服务属性：SERVERDATETIME 为服务器时间，其它为请求企业的系统配置项
+    /// </summary>
+    public void GetServiceProperty()
+    {
+        string ls_item = Request.Json.GetString("item");
+        Write(ls_item.ToUpper() == "SERVERDATETIME" ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") : sys_config[ls_item]);
+    }
+
+    /// <summary>
+    /// 调用本类以 xdic 为参数的公开方法 Func（如 VipInfoTraffic、Bankmis），parm 为其参数，答复其返回值
+    /// </summary>
+    public void ServiceInvoke()
+    {
+        string ls_func = Request.Json.GetString("Func");
+        MethodInfo method = GetType().GetMethod(ls_func, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase, null, new Type[] { typeof(xdic) }, null);
+        if (method == null) throw new ServerWarningException("无效的服务:" + ls_func);
+        object re = method.Invoke(this, new object[] { Request.Json.GetString("parm").to_object() as xdic ?? new xdic() });
+        if (re != null) Write(re as string ?? xjson.to_string(re));
+    }
+
+    /// <summary>
+    /// 门店 ShopCode 自 lastdate 起变动的智能数据（sell_info）文件，总有文件
+    /// </summary>
+    public void GetSmartDataChange()
+    {
+        string ls_nowdate = string.Empty;
+        Write(SmartDataFile(true, ref ls_nowdate));
+    }
+
+    /// <summary>
+    /// 同上，答复 {ResultFile, NowDate}（NowDate 为下次的 lastdate）；没有变动时答复空
+    /// </summary>
+    public void GenerateSmartInfo()
+    {
+        string ls_nowdate = string.Empty;
+        string ls_file = SmartDataFile(false, ref ls_nowdate);
+        Write(ls_file == string.Empty ? string.Empty : new xdic("ResultFile", ls_file, "NowDate", ls_nowdate).to_string());
+    }
+
+    private string SmartDataFile(bool ab_always, ref string as_nowdate)
+    {
+        string ls_file = "smart_" + DateTime.Now.Ticks.ToString() + ".json";
+        as_nowdate = cnn.GetString("select date_format(now(),'%Y-%m-%d %H:%i:%s')");
+        List<xdic> ds = cnn.GetSQLJSon("select organ,depart,code,amount,sum_sell,moditime from sell_info where organ=? and moditime>=?", Request.Json.GetString("ShopCode"), Request.Json.GetString("lastdate"));
+        if (ds.Count == 0 && !ab_always) return string.Empty;
+        File.WriteAllText(NoName.ApplicationPath + "\\temp\\" + ls_file, xjson.to_string(ds));
+        return ls_file;
+    }
+
+    /// <summary>
+    /// 请求企业的数据库连接信息：[{DBMS, Database, CorpID}]
+    /// </summary>
+    public void GetDbConnectionInfo()
+    {
+        Write(xjson.to_string(new object[] { new xdic("DBMS", UnimassService.sqlcnn.DBMS, "Database", "db" + corpid, "CorpID", corpid) }));
     }
 
     /// <summary>

@@ -120,7 +120,7 @@ insert into {d}.system_config(corpid,code,status,message,automatism_len,table_na
             Assert.Contains("非法操作语句", tiger.Post("/Server/Token/ExecuteSQL", CardService.Form("sql", "truncate table sys_depart")).Item2);
             Assert.Contains("doesn't exist", tiger.Post("/Server/Token/ExecuteSQL", CardService.Form("sql", "delete from nosuch")).Item2);
             Assert.Equal(500, tiger.Post("/Server/Token/ExecuteProc", CardService.Form("sql", "")).Item1);
-            Assert.Equal(404, tiger.Post("/Server/Token/GetSQLTable").Item1);
+            Assert.Equal(404, tiger.Post("/Server/Token/NoSuchRoute").Item1);
             using (var c = tiger.Client())
             {
                 // the licence expiry check (__OutOfDate, never set) keeps the verify procedures it names from running

@@ -944,7 +944,7 @@ namespace Jalmevik.Forest
             dic["db"] = ls_database;
             dic["window"] = ls_window_name;
             dic["parm"] = ls_QuickSearch;
-            ForestGetString("GetSQLTable", dic);
+            if (ForestGetString("GetSQLTable", dic)) list = ForestJson.to_xdiclist(Result);
             return list;
         }
 
