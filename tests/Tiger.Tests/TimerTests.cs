@@ -186,8 +186,8 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
                     Assert.Equal("select 1;", File.ReadAllText(Path.Combine(NoName.ApplicationPath, "sqlupdate", "update20260101.suf")));
                     c.Timer("GetUpdatePackage", null);
                     Assert.Equal("zip", File.ReadAllText(Path.Combine(NoName.ApplicationPath, "Update", "Tiger.zip")));
-                    // the upper server here is a Tiger, which has no RegisterServiceInfo
-                    Assert.ThrowsAny<Exception>(() => c.Timer("RegisterServiceInfo", c.Cfg));
+                    // the upper server (a Tiger) takes the registration: the timer throws when it is refused
+                    c.Timer("RegisterServiceInfo", c.Cfg);
                     using (var tero = new TeroConnection())
                     {
                         tero.Open("127.0.0.1", up.Port);
