@@ -532,6 +532,7 @@ partial class Action : Broker
             dicrepose.Clear();
             dicrepose["status"] = "FAIL";
             dicrepose["errmsg"] = ex.Message;
+            if (ex is ProviderApiException) (ex as ProviderApiException).dicmsg.copyTo(dicrepose);
 
             try
             {

@@ -64,7 +64,7 @@ static class Program
         // bulk export / import
         string file = Path.Combine(Path.GetTempPath(), "talderex_example_goods.txt"), fields;
         db.BulkSelectIntoOutFile("SELECT * FROM goods", ref file, out fields);
-        Console.WriteLine("Bulk export {0}: {1}", fields, File.ReadAllText(file).Replace("\n", " | "));
+        Console.WriteLine("Bulk export {0}: {1}", fields, File.ReadAllText(file, System.Text.Encoding.GetEncoding("gbk")).Replace("\n", " | "));
         db.Execute("DELETE FROM goods");
         db.BulkLoadDataInFile("goods", fields, file);
         File.Delete(file);

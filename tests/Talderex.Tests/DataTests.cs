@@ -71,6 +71,7 @@ namespace Talderex.Tests
             db.Execute(@"INSERT INTO t_bulk VALUES(1, '苹果 ''a'' \\ b', '2024-01-05 13:00:00.123', 3.50, NULL), (2, 'x', '2024-12-31 23:59:59', 0.25, 'y')");
             string file = Path.Combine(Path.GetTempPath(), "talderex_bulk_test.txt"), fields;
             db.BulkSelectIntoOutFile("SELECT * FROM t_bulk", ref file, out fields);
+            Assert.Contains("苹果", File.ReadAllText(file, System.Text.Encoding.GetEncoding("gbk")));   // the file is GBK, as LOAD DATA reads it
             db.Execute("DELETE FROM t_bulk");
             db.BulkLoadDataInFile("t_bulk", fields, file);
             File.Delete(file);

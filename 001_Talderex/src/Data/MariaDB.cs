@@ -194,7 +194,7 @@ namespace Talderex.Data
             string outputfilepath = string.IsNullOrEmpty(datafilename) ? Path.GetTempFileName() : datafilename;
 
             // 打开文件，设置10M的大尺寸缓存。
-            StreamWriter sw = new StreamWriter(outputfilepath, false, new UTF8Encoding(false), 1024 * 1024 * 10);
+            StreamWriter sw = new StreamWriter(outputfilepath, false, Encoding.GetEncoding("gbk"), 1024 * 1024 * 10);
 
             while (dr.Read())
             {
@@ -249,7 +249,7 @@ namespace Talderex.Data
             Execute(@"
 LOAD DATA INFILE '{0}'
 REPLACE INTO TABLE `{1}`
-CHARACTER SET utf8mb4
+CHARACTER SET gbk
 FIELDS TERMINATED BY ',' ENCLOSED BY '''' ESCAPED BY '\\'
 LINES TERMINATED BY '\n'
 ({2})

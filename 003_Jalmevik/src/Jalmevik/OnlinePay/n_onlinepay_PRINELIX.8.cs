@@ -277,7 +277,7 @@ where wkq_list.card_num='{1}'
 
                         if (lds_wkqty.GetString("type") != "系统卡券")
                             throw new ServerWarningException("卡券必须为系统卡券才支持本功能!");
-                        ll_id = 1;
+                        ls_ttype += ll_id - 1; //券号在整个小票内连续编号
                         List<g.xdic> lo_Child = new List<g.xdic>();
                         while (ll_id <= ls_ttype)
                         {

@@ -231,9 +231,12 @@ namespace Jalmevik.Forest
 		    while(true)
 		    {
 		        try {
+		            Transaction = base.BaseConnection.BeginTransaction();
 		            li_return = base.exec(as_sql);
+		            Transaction.Commit();
 		        }
 		        catch(Exception err) {
+		            if (Transaction?.Connection?.State == ConnectionState.Open) Transaction.Rollback();
 
 		            if (err.Message.IndexOf("您的主机中的软件中止了一个已建立的连接") >= 0
 		                || err.Message.IndexOf("Connection must be valid and open") >= 0
@@ -262,6 +265,9 @@ namespace Jalmevik.Forest
 
 		            xerr.save_exception(new Exception("数据库读取失败2。(1619160422):\r\n" + as_sql + "\r\n----" + base.BaseConnection.Database + "\r\n" + err.Message + "\r\n" + err.StackTrace + "\r\n" + err.GetBaseException().StackTrace));
 					throw;
+				}
+				finally {
+					Transaction = null;
 				}
 				break;
 		    }
