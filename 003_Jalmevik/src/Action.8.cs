@@ -565,7 +565,7 @@ internal partial class Action : Gob.Net.Broker
         {
             po.Open();
             sql = @"select commodity.* from commodity inner join datachange_chi on datachange_chi.id='{0}' and datachange_chi.code=commodity.code";
-            rs = po.GetSQLJSon(string.Format(sql, dic.GetString("id").Replace("'", "''")));
+            rs = po.GetSQLJSon(sql.Replace("'{0}'", "?"), dic.GetString("id"));
 
             Sybase.DataWindow.DataStore ds = new Sybase.DataWindow.DataStore();
             ds.LibraryList = Jalmevik.NoName.ApplicationPath + "\\bill_query.dll";

@@ -2,8 +2,8 @@
 // 线上客 (xsk, www.xcooteam.cn), 赢智通 (yzt, api.sr.ystpay.cn), 万福汇 (wfh), 正禾fox (iotw.jalmevik.com.cn), 正禾点餐
 // (zgcode, /lion/), 富必达 (fbd) and the vendor's own cloud (ReceiveShopData, SaveTransLog, /wxvip/ PushReceiptInfo).
 // Each checks the request's sign with its own copy of the platform's formula against the merchant account below and
-// answers in the shape the provider reads. A platform keeps what it was sent (goods, store goods, members) and its
-// order and point pulls are built from that and from the pull's own date window, paged as the provider pages.
+// answers in the shape the provider reads. Its order, sales and point pulls answer only the rows a test or a run put in
+// (POST /__standin/put?kind=<platform>.<call>, see each handler) within the pull's own date window, on the first page.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,28 +23,6 @@ namespace Platforms
 		public const string Secret = "es-secret";
 		public const string MerchNo = "M1001";
 		public const string ReceiptSecret = "<receipt-secret>";	// the secret n_eShop_prinelix signs pushed receipts with
-
-		/// <summary>What the platforms were sent, per platform, kind and merchant: key → row.</summary>
-		internal static readonly Dictionary<string, Dictionary<string, JObject>> Kept = new Dictionary<string, Dictionary<string, JObject>>();
-
-		internal static void Keep(string kind, string key, JObject row)
-		{
-			lock (Kept)
-			{
-				Dictionary<string, JObject> d;
-				if (!Kept.TryGetValue(kind, out d)) Kept[kind] = d = new Dictionary<string, JObject>();
-				d[key] = row;
-			}
-		}
-
-		internal static List<JObject> Rows(string kind)
-		{
-			lock (Kept)
-			{
-				Dictionary<string, JObject> d;
-				return Kept.TryGetValue(kind, out d) ? d.Values.ToList() : new List<JObject>();
-			}
-		}
 
 		internal static JObject Parse(string s)
 		{
@@ -124,7 +102,8 @@ namespace Platforms
 	/// <summary>
 	/// 线上客 openApi (?appid=): POST goods/store, goods/stock, member/info, order/store, order/writeOff with header
 	/// sign = md5(body + key) → resCode 200; GET goods/salesRecords and member/pointRecords (&amp;startdate&amp;enddate&amp;startrow
-	/// &amp;rowcount) → resData, the first page holding the sales of the goods and the points of the members it was sent.
+	/// &amp;rowcount) → resData, the first page holding the rows put in as kind xsk.salesRecords (sales_time in the window)
+	/// and xsk.pointRecords (created_at in the window).
 	/// </summary>
 	public class EShopXsk : IHandler
 	{
@@ -139,17 +118,9 @@ namespace Platforms
 			string api = r.Path.Substring(Base.Length);
 			if (r.Method == "GET")
 			{
-				int startrow;
-				int.TryParse(EShopAccount.Query(r, "startrow"), out startrow);
-				string start = EShopAccount.Query(r, "startdate") ?? string.Empty;
-				var data = new List<object>();
-				if (startrow == 1 && api == "goods/salesRecords")
-				{
-					string order = "XSK" + new string(start.Where(char.IsDigit).Take(14).ToArray());
-					data.AddRange(EShopAccount.Rows("xsk.goods." + EShopAccount.Query(r, "appid")).Select((g, i) => (object)new { id = order, sales_time = start, goods_number = EShopAccount.Text(g["number"]), sales_num = 1, sales_amount = g["selling_price"], order_sn = order + "-" + (i + 1) }));
-				}
-				else if (startrow == 1 && api == "member/pointRecords")
-					data.AddRange(EShopAccount.Rows("xsk.member." + EShopAccount.Query(r, "appid")).Select((m, i) => (object)new { id = (i + 1).ToString(), card_number = EShopAccount.Text(m["card_number"]), created_at = start, title = "商城消费", point = 10 }));
+				var data = new List<JObject>();
+				if (EShopAccount.Query(r, "startrow") == "1" && (api == "goods/salesRecords" || api == "member/pointRecords"))
+					data = StandIn.Put("xsk." + api.Substring(api.IndexOf('/') + 1), api == "goods/salesRecords" ? "sales_time" : "created_at", EShopAccount.Query(r, "startdate"), EShopAccount.Query(r, "enddate"));
 				return Reply.Json(new { resCode = "200", resMsg = "成功", resData = data });
 			}
 			string sign;
@@ -157,18 +128,8 @@ namespace Platforms
 			if (sign != PayKit.Md5(r.Body + EShopAccount.Secret))
 				return Reply.Json(new { resCode = "401", resMsg = "签名错误" });
 			var jo = EShopAccount.Parse(r.Body);
-			switch (api)
-			{
-				case "goods/store":
-					foreach (JObject g in jo["goods"] as JArray ?? new JArray()) EShopAccount.Keep("xsk.goods." + EShopAccount.Query(r, "appid"), EShopAccount.Text(g["number"]), g);
-					break;
-				case "member/info":
-					foreach (JObject m in jo["member"] as JArray ?? new JArray()) EShopAccount.Keep("xsk.member." + EShopAccount.Query(r, "appid"), EShopAccount.Text(m["card_number"]), m);
-					break;
-				case "order/writeOff":
-					if (EShopAccount.Text(jo["orderno"]) == string.Empty) return Reply.Json(new { resCode = "400", resMsg = "订单号为空" });
-					break;
-			}
+			if (api == "order/writeOff" && EShopAccount.Text(jo["orderno"]) == string.Empty)
+				return Reply.Json(new { resCode = "400", resMsg = "订单号为空" });
 			return Reply.Json(new { resCode = "200", resMsg = "成功" });
 		}
 	}
@@ -176,7 +137,8 @@ namespace Platforms
 	/// <summary>
 	/// 赢智通 open api: headers merchNo, reqSeq, timestamp, reqType, sign = md5(body + merchNo + reqType + reqSeq + timestamp + key).
 	/// Uploads answer code 200 (goodsBatchUpload with data[] isSuccess Y, storeGoodsUpload with data.uploadErrors);
-	/// queryOrderList / queryWmOrderList answer one page (pages 1) of orders of the store goods it was sent, queryRefundOrderList none.
+	/// queryOrderList / queryWmOrderList / queryRefundOrderList answer one page (pages 1) of the orders put in as kind
+	/// yzt.&lt;reqType&gt; whose finishTime lies in the window startDate..endDate.
 	/// </summary>
 	public class EShopYzt : IHandler
 	{
@@ -198,32 +160,19 @@ namespace Platforms
 				case "goodsUpload":
 					return Reply.Json(new { code = "200", message = "成功", data = new { prodCode = EShopAccount.Text(jo["prodCode"]) } });
 				case "storeGoodsUpload":
-					foreach (JObject g in jo["goodsList"] as JArray ?? new JArray())
-					{
-						g["storeCode"] = jo["storeCode"];
-						EShopAccount.Keep("yzt.store." + h("merchNo"), EShopAccount.Text(jo["storeCode"]) + "/" + EShopAccount.Text(g["prodCode"]), g);
-					}
 					return Reply.Json(new { code = "200", message = "成功", data = new { uploadErrors = new object[0] } });
 				case "queryOrderList":
 				case "queryWmOrderList":
 				case "queryRefundOrderList":
-					var records = new List<object>();
-					if (h("reqType") != "queryRefundOrderList" && EShopAccount.Text(jo["current"]) == "1")
-					{
-						string prefix = (h("reqType") == "queryWmOrderList" ? "WM" : "YZ") + new string(EShopAccount.Text(jo["startDate"]).Where(char.IsDigit).Take(14).ToArray());
-						foreach (var store in EShopAccount.Rows("yzt.store." + h("merchNo")).GroupBy(g => EShopAccount.Text(g["storeCode"])))
-						{
-							string no = prefix + store.Key;
-							records.Add(new { orderNo = no, storeCode = store.Key, finishTime = EShopAccount.Text(jo["endDate"]), cardNo = "", goodsList = store.Select(g => new { orderNo = no, prodCode = EShopAccount.Text(g["prodCode"]), quantity = 1, actualFee = g["price"] }) });
-						}
-					}
+					var records = EShopAccount.Text(jo["current"]) == "1" ? StandIn.Put("yzt." + h("reqType"), "finishTime", EShopAccount.Text(jo["startDate"]), EShopAccount.Text(jo["endDate"])) : new List<JObject>();
 					return Reply.Json(new { code = "200", message = "成功", pages = 1, data = new { current = EShopAccount.Text(jo["current"]), records = records } });
 			}
 			return Reply.Json(new { code = "404", msg = "reqType 无效", message = "reqType 无效", data = (object)null });
 		}
 	}
 
-	/// <summary>万福汇: POST …/api/mall/Goods/market/opt {goodsMarketFormList} → code 200; GET …/api/v1/Cash/market/getOrderInfo|getRefundOrder?startTime&amp;endTime → data[] (one page).</summary>
+	/// <summary>万福汇: POST …/api/mall/Goods/market/opt {goodsMarketFormList} → code 200; GET …/api/v1/Cash/market/getOrderInfo|getRefundOrder?startTime&amp;endTime
+	/// → data[] (one page): the orders put in as kind wfh.getOrderInfo / wfh.getRefundOrder whose paytime lies in the window.</summary>
 	public class EShopWfh : IHandler
 	{
 		public bool Match(Request r) { return r.Path.EndsWith("/api/mall/Goods/market/opt") || r.Path.Contains("/api/v1/Cash/market/"); }
@@ -235,17 +184,9 @@ namespace Platforms
 				var list = EShopAccount.Parse(r.Body)["goodsMarketFormList"] as JArray;
 				if (list == null || list.Count == 0 || list.Any(g => EShopAccount.Text(g["goodsno"]) == string.Empty))
 					return Reply.Json(new { code = "400", msg = "商品编码不能为空" });
-				foreach (JObject g in list) EShopAccount.Keep("wfh.goods." + r.Host, EShopAccount.Text(g["goodsno"]), g);
 				return Reply.Json(new { code = "200", msg = "成功" });
 			}
-			string end = EShopAccount.Query(r, "endTime") ?? string.Empty;
-			var orders = new List<object>();
-			var goods = EShopAccount.Rows("wfh.goods." + r.Host);
-			if (r.Path.EndsWith("/getOrderInfo") && goods.Count > 0)
-			{
-				string sn = "WFH" + new string((EShopAccount.Query(r, "startTime") ?? string.Empty).Where(char.IsDigit).Take(14).ToArray());
-				orders.Add(new { ordersn = sn, paytime = end, orderItemVOList = goods.Select(g => new { ordersn = sn, goodsno = EShopAccount.Text(g["goodsno"]), number = 1, totalprice = g["goodsprice"], createtime = end }) });
-			}
+			var orders = StandIn.Put("wfh." + r.Path.Substring(r.Path.LastIndexOf('/') + 1), "paytime", EShopAccount.Query(r, "startTime"), EShopAccount.Query(r, "endTime"));
 			return Reply.Json(new { code = "200", msg = "成功", data = orders });
 		}
 	}

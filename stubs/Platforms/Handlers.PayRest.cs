@@ -2,7 +2,8 @@
 // (family B of the payment note): 富必达 (fbd), 千帆科技 (qfkj), 信汇 (xh), 三江汇海/海狸宜卡通 (ykt), 和信通 (hxt),
 // 北京嘉利 (torrero) and 正禾刷卡 (zhsk, another Tiger's PlatformAPI). Keys and order state as in Handlers.Pay.cs:
 // the test secret is PayKit.Key; payments and queries answer unpaid unless the test marked the order paid; a cancel or
-// refund answers done. 和信通's SM3 signature (made by the SMx.dll stand-in) is not checked here.
+// refund answers done; a card's balance is the one put in as kind balance ({card, balance}), else 0. 和信通's SM3
+// signature (made by the SMx.dll stand-in) is not checked here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,9 @@ namespace Platforms
 	public class PayRestFbd : IHandler
 	{
 		const string Token = "standin-fbd-token";
+
+		/// <summary>The balance put in for a card (kind balance), else 0.</summary>
+		public static decimal Balance(string card) { return StandIn.Put("balance").Where(b => PayKit.Str(b["card"]) == card).Select(b => (decimal)b["balance"]).LastOrDefault(); }
 
 		public bool Match(Request r) { return r.Path.Contains("/posapi/v4_1/"); }
 
@@ -48,7 +52,7 @@ namespace Platforms
 				return Reply.Json(new { code = "10001", message = "订单未支付" });
 			if (api == "recharge/create")
 				return Reply.Json(new { code = "200", message = "", data = new { rechargeOrderId = order, cardNo = PayKit.Str(jo["cardNo"]), amount = PayKit.Str(jo["amount"]) } });
-			return Reply.Json(new { code = "200", message = PayKit.Msg(state), data = new { status = state == "paid" ? "1" : state == "closed" ? "2" : "0", cardNo = PayKit.Str(jo["cardNo"]) ?? "", balance = 100 } });
+			return Reply.Json(new { code = "200", message = PayKit.Msg(state), data = new { status = state == "paid" ? "1" : state == "closed" ? "2" : "0", cardNo = PayKit.Str(jo["cardNo"]) ?? "", balance = Balance(PayKit.Str(jo["cardNo"])) } });
 		}
 	}
 
@@ -78,7 +82,7 @@ namespace Platforms
 				return Reply.Json(new { result = 1, message = "退款成功", data = new { orderid = order } });
 			}
 			string state = PayKit.State(order);
-			return Reply.Json(new { result = 1, message = PayKit.Msg(state), data = new { success = state == "paid" ? "1" : "0", orderid = order, balance = 10000 } });
+			return Reply.Json(new { result = 1, message = PayKit.Msg(state), data = new { success = state == "paid" ? "1" : "0", orderid = order, balance = PayRestFbd.Balance(PayKit.Str(jo["id"])) } });
 		}
 	}
 

@@ -1,7 +1,7 @@
 // Stand-in for the warehouse systems (WMS) Tiger's n_wms providers talk to: 合汇世纪 (hhsj: infosp, infocksx, infowldw,
 // erpsjsp, erpxjsp) and 京东ERP (jderp: /api/open/...). jderp requests carry auth {appKey, nonce, timestamp, version,
-// sign = md5(key,appKey,nonce,timestamp,version,key)}; the warehouse keeps the items it was sent per owner and its
-// stock-check orders (findCheckStockOrderByPage, paged until an empty page) cover those items.
+// sign = md5(key,appKey,nonce,timestamp,version,key)}; its stock-check orders (findCheckStockOrderByPage, paged until an
+// empty page) are those a test or a run put in as kind jderp.checkStock.<ownerNo> whose checkStockTime lies in the window.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,8 +49,6 @@ namespace Platforms
 	/// <summary>京东ERP open API.</summary>
 	public class WmsJderp : IHandler
 	{
-		static readonly Dictionary<string, List<string>> __items = new Dictionary<string, List<string>>();
-
 		public bool Match(Request r) { return r.Method == "POST" && r.Path.StartsWith("/api/open/") && (r.Body ?? string.Empty).Contains("\"auth\""); }
 
 		public Reply Answer(Request r)
@@ -69,26 +67,10 @@ namespace Platforms
 					var items = data?["items"] as JArray;
 					if (items == null || items.Count == 0 || items.Any(i => ((string)i["itemCode"] ?? string.Empty) == string.Empty))
 						return Reply.Json(new { code = "400", message = "商品编码不能为空" });
-					lock (__items)
-					{
-						List<string> known;
-						if (!__items.TryGetValue((string)data["ownerCode"] ?? string.Empty, out known)) __items[(string)data["ownerCode"] ?? string.Empty] = known = new List<string>();
-						known.AddRange(items.Select(i => (string)i["itemCode"]).Where(c => !known.Contains(c)));
-					}
 					return Reply.Json(new { code = "200", message = "成功" });
 				case "/api/open/findCheckStockOrderByPage":
-					List<string> codes;
-					lock (__items) __items.TryGetValue((string)data?["ownerNo"] ?? string.Empty, out codes);
-					if ((int?)data?["page"] != 1 || codes == null)
-						return Reply.Json(new { code = "200", message = "成功", data = new { records = new object[0] } });
-					var order = new
-					{
-						checkStockOrderNo = "PD" + (string)data["ownerNo"] + ((string)data["endTime"] ?? string.Empty).Replace("-", "").Replace(":", "").Replace(" ", ""),
-						checkStockTime = (string)data["endTime"],
-						checkStockType = "10",
-						itemDtoList = codes.Select(c => new { goodsNo = c, checkStockNum = 1 }).ToArray()
-					};
-					return Reply.Json(new { code = "200", message = "成功", data = new { records = new[] { order } } });
+					var records = (int?)data?["page"] == 1 ? StandIn.Put("jderp.checkStock." + (string)data["ownerNo"], "checkStockTime", (string)data["startTime"], (string)data["endTime"]) : new List<JObject>();
+					return Reply.Json(new { code = "200", message = "成功", data = new { records = records } });
 				case "/api/open/entryOrderCreate":
 				case "/api/open/returnOrderCreate":
 				case "/api/open/deliveryOrderCreate":

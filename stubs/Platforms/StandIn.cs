@@ -7,11 +7,14 @@
 //
 // Every request is recorded (method, path, query, headers, body) and can be read back:
 //   GET  /__standin/requests           all recorded requests as a JSON array, oldest first
-//   POST /__standin/reset              forgets the requests and the paid orders
+//   POST /__standin/reset              forgets the requests, the paid orders and what was put in
 //   POST /__standin/paid?order=<no>    marks an order paid: only a test's own call does this
+//   POST /__standin/put?kind=<kind>    puts in rows (a JSON object or array) a platform holds: orders, sales, points,
+//                                      stock checks, card balances (each handler names its kinds)
 // Any other request is answered by the first handler (files Handlers.*.cs) whose Match takes it; the answer is built
 // from the request, in the shape the caller's own parsing code reads. A payment or a query answers unpaid unless the
-// order was marked paid; a cancel or refund answers done. A licence or sign-in server always refuses.
+// order was marked paid; a cancel or refund answers done; a pull answers only rows put in, within the window it asks.
+// A licence or sign-in server always refuses.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +24,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Platforms
 {
@@ -62,6 +66,17 @@ namespace Platforms
 	{
 		static readonly List<Request> __requests = new List<Request>();
 		static readonly HashSet<string> __paid = new HashSet<string>();
+		static readonly List<KeyValuePair<string, JObject>> __put = new List<KeyValuePair<string, JObject>>();
+
+		/// <summary>The rows put in under kind; with a field, those whose time there lies in the window [start, end) (an empty end is open).</summary>
+		public static List<JObject> Put(string kind, string field = null, string start = null, string end = null)
+		{
+			DateTime t, s, e;
+			bool from = DateTime.TryParse(start, out s), to = DateTime.TryParse(end, out e);
+			lock (__put)
+				return __put.Where(p => p.Key == kind).Select(p => p.Value).Where(o => field == null
+					|| DateTime.TryParse((string)o[field], out t) && (!from || t >= s) && (!to || t < e)).ToList();
+		}
 
 		/// <summary>Whether a test has marked this order paid.</summary>
 		public static bool IsPaid(string order)
@@ -147,9 +162,14 @@ namespace Platforms
 				case "/__standin/reset":
 					lock (__requests) __requests.Clear();
 					lock (__paid) __paid.Clear();
+					lock (__put) __put.Clear();
 					return Reply.Json(new { ok = true });
 				case "/__standin/paid":
 					lock (__paid) __paid.Add(HttpUtility.ParseQueryString(r.Query)["order"]);
+					return Reply.Json(new { ok = true });
+				case "/__standin/put":
+					var put = JToken.ReadFrom(new JsonTextReader(new StringReader(r.Body)) { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Decimal });
+					lock (__put) __put.AddRange((put as JArray ?? new JArray(put)).Select(o => new KeyValuePair<string, JObject>(HttpUtility.ParseQueryString(r.Query)["kind"], (JObject)o)));
 					return Reply.Json(new { ok = true });
 			}
 			return new Reply { Status = 404 };

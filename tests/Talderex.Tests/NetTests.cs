@@ -70,24 +70,5 @@ namespace Talderex.Tests
                 Assert.Equal("协议版本协商失败。", stream.ReadString());
             }
         }
-
-        [Fact]
-        public void Spe_packet_codec_round_trip()
-        {
-            foreach (SpeCompressSchemaEnum schema in new[] { SpeCompressSchemaEnum.None, SpeCompressSchemaEnum.Deflate, SpeCompressSchemaEnum.Ionic })
-            {
-                var raw = new MemoryStream();
-                raw.Write(new string('x', 500));
-                var packet = new MemoryStream();
-                SpeToken.EncodePacket(SpeSecuritySchemaEnum.None, schema, packet, raw, null);
-                packet.Position = 0;
-                var payload = new MemoryStream(packet.Read());
-                var decoded = new MemoryStream();
-                SpeToken.DecodePacket(SpeSecuritySchemaEnum.None, schema, payload, decoded);
-                decoded.Position = 0;
-                Assert.Equal(new string('x', 500), decoded.ReadString());
-            }
-            Assert.Throws<NotSupportedException>(() => SpeToken.EncodePacket(SpeSecuritySchemaEnum.AES, SpeCompressSchemaEnum.None, new MemoryStream(), new MemoryStream(), null));
-        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Jalmevik.Forest;
 using Jalmevik.Forest.Tools.ShopExchange;
 using Xunit;
@@ -22,7 +23,6 @@ insert into db{Corpid}.commodity(corpid,code,name,price) values('{Corpid}','1000
 insert into db{Corpid}.sell_data(corpid,code,organ,price) values('{Corpid}','100001','0001',12.5);
 insert into unpointx.sys_token(corpid,organ,type,secretkey) values('{Corpid}','0001','懒人屋','{Platforms.EShopAccount.Secret}');");
             Start(standIn: StandIn.Url);
-            System.Threading.Thread.Sleep(3500);	// the tokens are read 3 s after start (timer ReadServiceToken)
         }
 
         void IDisposable.Dispose()
@@ -81,8 +81,9 @@ insert into unpointx.sys_token(corpid,organ,type,secretkey) values('{Corpid}','0
         [Fact]
         public void Goods_are_pushed_to_the_eshop_in_the_exchange_syntax()
         {
-            Assert.Equal(System.Tuple.Create(200, ""), tiger.Post("/Server/Token/eShopSendDataInfo", "Database=db" + tiger.Corpid));
-            Assert.Contains(Newtonsoft.Json.Linq.JArray.Parse(tiger.StandIn.Requests()), r => ((string)r["Path"]).EndsWith("/ChangeCommodityPrice") && ((string)r["Body"]).Contains("\"CODE\":\"100001\""));
+            // the route answers nothing and pushes once the timer ReadServiceToken has read the account, 3 s after start
+            TigerProcess.Until(() => tiger.Post("/Server/Token/eShopSendDataInfo", "Database=db" + tiger.Corpid).Equals(System.Tuple.Create(200, ""))
+                && Newtonsoft.Json.Linq.JArray.Parse(tiger.StandIn.Requests()).Any(r => ((string)r["Path"]).EndsWith("/ChangeCommodityPrice") && ((string)r["Body"]).Contains("\"CODE\":\"100001\"")), "goods pushed");
         }
 
         [Fact]

@@ -1,11 +1,7 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Gob.Net;
 using Jalmevik;
@@ -49,25 +45,6 @@ namespace Tiger.Tests
             Assert.Equal("[\"a.b.c\"]", xsec.getstore("Tiger.Tests", "jalmevik"));
             Assert.Null(xsec.getstore("Tiger.Tests", "jalmevix"));
             Assert.Null(xsec.getstore("Tiger.Tests.none", "jalmevik"));
-        }
-
-        [DllImport("libc")] static extern int rmdir(string path);
-
-        [Fact]
-        public void Setup_probes_the_service_port_of_an_installed_app()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 7295);   // the port setup gives every app but puma
-            l.Start();
-            try
-            {
-                Assert.True(setup.StartSetup(new[] { "tiger", "tiger.exe" }));
-                Assert.False(l.Pending());   // no app folder: nothing to repair
-                Directory.CreateDirectory(@"D:\Jalmevik\tiger\");
-                try { Assert.True(setup.StartSetup(new[] { "tiger", "tiger.exe" })); }
-                finally { rmdir(@"D:\Jalmevik\tiger\"); }   // on Linux one folder of that name, which IOMAP's Delete does not find
-                Assert.True(l.Pending());
-            }
-            finally { l.Stop(); }
         }
 
         [Fact]

@@ -26,7 +26,7 @@ insert into {d}.vip_customers(id,name,mobile) values('C1','张三','13800000001'
 insert into {d}.vip_cards(card_id,card_face,customer_id,card_money,integral_all,state) values('V1','80000001','C1',100,500,'正常');
 create or replace procedure {d}.up_repo_bmjxc(as_corpid varchar(50), as_startdate datetime, as_enddate datetime) select 100 as sum_zyxs, 60 as sum_gj1;");
             Start();
-            Thread.Sleep(3500);	// the tokens are read 3 s after start (timer ReadServiceToken)
+            Until(() => Post($"/Server/Token/PlatformAPI?appid=zh{Corpid}&action=-").Item2.Contains("invalid action."), "sys_token read");	// timer ReadServiceToken, 3 s after start
         }
 
         void IDisposable.Dispose()

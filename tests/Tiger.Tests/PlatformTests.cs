@@ -40,8 +40,12 @@ insert into shop_comm(corpid,code,organ,depart,state) values('{c}','{p}','0001',
 insert into salefq_info(corpid,code,bill_type,organ,price,state,type) values('{c}','{p}','网上商城商品设置','0001',12.5,'正常','1');
 insert into cur_stock(code,organ,depart,amount) values('{p}','0001','01',30);
 insert into window_config(`window`,code,message) values('w_sh_plu','PriceTagSendFs','全场商品');");
+            // an order 赢智通 took for the store a minute ago
+            StandIn.Put("yzt.queryOrderList", $"{{'orderNo':'YZ{c}','storeCode':'0001','finishTime':'{DateTime.Now.AddMinutes(-1):yyyy-MM-dd HH:mm:ss}','cardNo':'',"
+                + $"'goodsList':[{{'orderNo':'YZ{c}','prodCode':'{p}','quantity':1,'actualFee':1250}}]}}".Replace('\'', '"'));
             Start(standIn: StandIn.Url);
-            Thread.Sleep(3500);	// the timer ReadServiceToken reads the tokens 3 s after start
+            // sys_token read (timer ReadServiceToken, 3 s after start): the open platform finds 思飞's appid, and no class for it
+            Until(() => Post($"/Server/Token/PlatformAPI?appid=sf{c}&action=-").Item2.Contains("未正确配置开放开台方式3"), "sys_token read");
         }
 
         void IDisposable.Dispose()
@@ -95,9 +99,9 @@ insert into window_config(`window`,code,message) values('w_sh_plu','PriceTagSend
             var yzt = tiger.Sent("/dj-client/open/api");
             Assert.Contains(yzt, q => (string)q["Headers"]["reqType"] == "storeGoodsUpload" && ((string)q["Body"]).Contains("\"prodCode\":\"" + code + "\""));
             Assert.Contains(yzt, q => (string)q["Headers"]["reqType"] == "queryOrderList");
-            // the order the platform built from the goods it was sent: a sale line and its payment line
+            // the order put in at the platform (taken by this pull or the timer's): a sale line and its payment line
             Assert.Equal("1.0000", tiger.Scalar($"select amount from sell_waste_day where posid='赢智通' and code='{code}' and type='单品销售'"));
-            Assert.Equal("12.5000", tiger.Scalar("select sum_sell from sell_waste_day where posid='赢智通' and type='付款' and receipt like 'YZ%'"));
+            Assert.Equal("12.5000", tiger.Scalar($"select sum_sell from sell_waste_day where posid='赢智通' and type='付款' and receipt='YZ{tiger.Corpid}'"));
             Assert.NotEqual("", tiger.Mark("eShopSendData", "赢智通"));
             Assert.Equal("", tiger.Mark("eShopSendData", "线上客"));
         }

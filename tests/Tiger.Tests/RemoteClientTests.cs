@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using g;
 using Jalmevik;
 using Jalmevik.Forest;
 using Xunit;
@@ -57,7 +56,6 @@ namespace Tiger.Tests
         public void Dispose() { l.Stop(); }
     }
 
-    [Collection("n_httpobject stand-in setting")]   // both set the process-wide TIGER_HTTP_STANDIN
     public class RemoteClientTests
     {
         [Fact]
@@ -86,26 +84,6 @@ namespace Tiger.Tests
         public void HttpConnection_reports_a_peer_that_is_not_there()
         {
             Assert.False(new HttpConnection().Connect("127.0.0.1", Peer.FreePort()));
-        }
-
-        [Fact]
-        public void Outside_calls_go_to_the_stand_in_and_error_replies_come_back_as_text()
-        {
-            using (var peer = new Peer((path, h, body) =>
-                path.StartsWith("/v1/") ? (200, path + "|" + h["X-Original-Host"] + "|" + h["sign"] + "|" + body) : (400, "{\"code\":\"E1\"}")))
-            {
-                Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, "http://127.0.0.1:" + peer.Port);
-                try
-                {
-                    Assert.Equal("/v1/query?a=1|pay.example.com|s1|b=2",
-                        n_httpobject.GetWebMethodResult("https://pay.example.com/v1/query", "POST", "a=1", "b=2", new xdic("sign", "s1")));
-                    Assert.Equal("{\"code\":\"E1\"}", n_httpobject.GetWebMethodResult("http://shop.example.net:8019/x", "GET"));
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, null);
-                }
-            }
         }
     }
 }

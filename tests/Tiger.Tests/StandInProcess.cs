@@ -34,7 +34,10 @@ namespace Tiger.Tests
         /// <summary>Every request the stand-in recorded, as JSON (method, host, path, query, headers, body).</summary>
         public string Requests() { using (var w = new WebClient()) return w.DownloadString(Url + "/__standin/requests"); }
 
-        /// <summary>Forgets the recorded requests and the paid orders.</summary>
+        /// <summary>Puts rows (JSON) a platform holds under kind: orders, sales, points, stock checks, balances (a test's own call).</summary>
+        public void Put(string kind, string json) { using (var w = new WebClient { Encoding = System.Text.Encoding.UTF8 }) w.UploadString(Url + "/__standin/put?kind=" + Uri.EscapeDataString(kind), json); }
+
+        /// <summary>Forgets the recorded requests, the paid orders and the rows put in.</summary>
         public void Reset() { using (var w = new WebClient()) w.UploadString(Url + "/__standin/reset", ""); }
 
         /// <summary>Marks an order paid at the stand-in (a test's own call).</summary>

@@ -18,7 +18,8 @@ namespace Tiger.Tests
     public class TigerProcess : IDisposable
     {
         static string env(string name, string def) => Environment.GetEnvironmentVariable(name) is string s && s != "" ? s : def;
-        public readonly string Corpid = "9" + (DateTime.Now.Ticks % 100000).ToString("D5");
+        public string Corpid { get; private set; } = NewCorpid();
+        static string NewCorpid() => "9" + new Random(Guid.NewGuid().GetHashCode()).Next(100000).ToString("D5");
         public readonly int Port = FreePort();
         readonly string host = env("TIGER_DB_HOST", "127.0.0.1"), dbport = env("TIGER_DB_PORT", "3306"), root;
         string user = env("TIGER_DB_USER", "root"), pass = env("TIGER_DB_PASS", "");
@@ -26,6 +27,7 @@ namespace Tiger.Tests
         /// <summary>The folder Tiger.exe runs in (Tiger.ini beside it).</summary>
         public string Folder => dir;
         Process proc;
+        StandInProcess own;
 
         static int FreePort()
         {
@@ -53,7 +55,9 @@ namespace Tiger.Tests
                 user = pass = "tiger_t";
             }
             Run(File.ReadAllText(Path.Combine(Path.GetDirectoryName(SourceFile()), "../../db/unpointx.sql")));
-            Run($"create database db{Corpid} default character set gbk collate gbk_chinese_ci");
+            for (; ; Corpid = NewCorpid())	// a company no other test has
+                try { Run($"create database db{Corpid} default character set gbk collate gbk_chinese_ci"); break; }
+                catch (MySqlException e) when (e.Number == 1007) { }
             var load = Process.Start(new ProcessStartInfo("bash", $"-c \"mariadb -h{host} -P{dbport} -u{user} --password={pass} db{Corpid} < ../../db/corp.sql\"")
                 { WorkingDirectory = Path.GetDirectoryName(SourceFile()), UseShellExecute = false });
             load.WaitForExit();
@@ -62,7 +66,8 @@ insert into db{Corpid}.sys_organ(corpid,code,name,centerid,state) values('{Corpi
 insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}','CORPID',1,'{Corpid}');");	// served once its database is whole
         }
 
-        /// <summary>Starts Tiger.exe in a folder of its own; dbPort other than the server's gives a service that cannot connect.</summary>
+        /// <summary>Starts Tiger.exe in a folder of its own, its outside calls sent to standIn (else to a stand-in of its own);
+        /// dbPort other than the server's gives a service that cannot connect.</summary>
         public void Start(string dbPort = null, string standIn = null)
         {
             Directory.CreateDirectory(Path.Combine(dir, "temp"));
@@ -73,7 +78,7 @@ insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}'
             File.WriteAllText(Path.Combine(dir, "Tiger.ini"), $"[Main]\r\nDBMS=MariaDB\r\nServerName={host}\r\nPort={dbPort ?? dbport}\r\nLogid={user}\r\nLogPass={pass}\r\nDatabase=unpointx\r\ncorpid={Corpid}\r\nListenPort={Port}\r\n");
             var psi = new ProcessStartInfo("mono", "Tiger.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            if (standIn != null) psi.EnvironmentVariables["TIGER_HTTP_STANDIN"] = standIn;
+            psi.EnvironmentVariables["TIGER_HTTP_STANDIN"] = standIn ?? (own = new StandInProcess()).Url;
             proc = Process.Start(psi);
             proc.OutputDataReceived += (s, e) => { };
             proc.BeginOutputReadLine();
@@ -90,6 +95,13 @@ insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}'
             }
             proc.Kill();
             throw new TimeoutException("Tiger did not start");
+        }
+
+        /// <summary>Polls until the condition holds (e.g. the timer ReadServiceToken, 3 s after start, has read sys_token).</summary>
+        public static void Until(Func<bool> done, string what, int seconds = 60)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(250))
+                if (DateTime.Now > end) throw new TimeoutException(what);
         }
 
         public Tuple<int, string> Post(string path, string form = "")
@@ -119,6 +131,7 @@ insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}'
         public void Dispose()
         {
             try { proc?.Kill(); proc?.WaitForExit(5000); } catch { }
+            own?.Dispose();
             if (withDb) Run($"delete from unpointx.system_config where code='CORPID' and message='{Corpid}'; drop database db{Corpid}");
             try { Directory.Delete(dir, true); } catch { }
         }

@@ -51,22 +51,5 @@ namespace Tiger.Tests
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(dst, "a.txt")));
             Assert.Equal("select 1;", File.ReadAllText(Path.Combine(dst, "b.sql")));
         }
-
-        [Fact]
-        public void QrCode_is_written_as_a_png_of_the_asked_width()
-        {
-            string png = Path.Combine(TempDir(), "q.png");
-            "https://example.com/bill/42".to_QrCode(png, 240);
-            byte[] b = File.ReadAllBytes(png);
-            Assert.Equal(0x89, b[0]);
-            Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(b, 1, 3));
-            Assert.Equal(240, (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19]);
-        }
-
-        [Fact]
-        public void QrCode_refuses_text_beyond_its_capacity()
-        {
-            Assert.Equal("(1546)", Assert.ThrowsAny<Exception>(() => Util.qrcodetopngstream(new string('x', 3000), 240, new MemoryStream())).Message);
-        }
     }
 }

@@ -58,8 +58,6 @@ namespace Server
                 foreach (xdic corp in corps)
                 {
                     ls_corpid = corp.GetString("message");
-                    // 企业代码须为六位数字，它要拼进库名
-                    if (ls_corpid.Length != 6 || !base_function.IsNumber(ls_corpid)) continue;
                     if (services.Exists(row => row.GetString("corpid") == ls_corpid)) continue;
                     if (!sql.exists("select schema_name from information_schema.SCHEMATA where schema_name=?", "db" + ls_corpid)) continue;
 
@@ -223,6 +221,7 @@ namespace Server
             // 服务器按请求头 corpid 取企业库：与要备份的库一致
             cnn.corpid = ls_corpid;
 
+            // 远程连接（BaseConnection）只发送 SQL 文本，不带参数：值写进 SQL
             ls_sql = string.Format("select date_format(max(busdate),'%Y-%m-%d %H:%i:%s') from unpointx.sys_backup where corpid='{0}' and appname='{1}'", EscapeLiteral(ls_corpid), EscapeLiteral(NoName.ModuleFileName));
             ls_last = cnn.GetString(ls_sql);
             if (!base_function.IsDateTime(ls_last)) ls_last = "2000-01-01";

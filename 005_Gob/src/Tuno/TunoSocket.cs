@@ -5,7 +5,7 @@ namespace Tuno
 {
     /// <summary>
     /// 到 Tuno 路由站的连接。
-    /// 路由站的地址不在程序中：默认为本机 127.0.0.1:7390（stubs/TunoHub 的路由站替身），可在启动时改设。
+    /// 路由站的地址默认为 127.0.0.1:7390，可在启动时改设。
     /// </summary>
     public class TunoSocket
     {

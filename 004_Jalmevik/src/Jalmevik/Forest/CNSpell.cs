@@ -5,7 +5,6 @@ namespace Jalmevik.Forest
     /// <summary>
     /// 汉字拼音首字母（简码）。按 GB2312 一级汉字的拼音分区取首字母，
     /// 英文字母转为大写，数字及其它单字节字符原样保留，不能识别的汉字（二级字库等）忽略。
-    /// GB2312 编码（代码页 936）在 Mono 下由 I18N.CJK 提供。
     /// </summary>
     public static class CNSpell
     {
