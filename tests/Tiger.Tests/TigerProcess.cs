@@ -94,6 +94,7 @@ insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}'
                 Thread.Sleep(500);
             }
             proc.Kill();
+            own?.Dispose();
             throw new TimeoutException("Tiger did not start");
         }
 

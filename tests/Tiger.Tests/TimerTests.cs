@@ -34,6 +34,7 @@ namespace Tiger.Tests
 
         public TimerCorp()
         {
+            Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, StandIn.Url);	// the timers' outside calls
             File.WriteAllText(Ini, Main());
             Server.Service.Options = new OptionCarry(Ini);
             typeof(Server.Service).GetMethod("InitSystemConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Service, null);
@@ -64,12 +65,13 @@ namespace Tiger.Tests
 
         public new void Dispose()
         {
+            Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, null);
             StandIn.Dispose();
             base.Dispose();
         }
     }
 
-    [Collection("n_httpobject stand-in setting")]   // both set the process-wide TIGER_HTTP_STANDIN
+    [Collection("n_httpobject stand-in setting")]   // TimerCorp sets the process-wide TIGER_HTTP_STANDIN
     public class TimerTests : IClassFixture<TimerCorp>
     {
         readonly TimerCorp c;
@@ -146,17 +148,9 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
             xdic cfg = c.Cfg;
             c.Timer("ReadServiceToken", cfg);
             c.StandIn.Reset();
-            Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, c.StandIn.Url);
-            try
-            {
-                foreach (string t in new[] { "SendCommodityPriceTag", "eShopSendData", "SendInfoToWms", "ReadWxRechargeTimerWrapper", "UploadProviderInfoTimerWapper", "UpdateDynamicDNSTimerWrapper" })
-                    c.Timer(t, cfg);
-                Record.Exception(() => c.Timer("SetInternetTimeWrapper", null));	// asks the time; the clock is set through kernel32
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, null);
-            }
+            foreach (string t in new[] { "SendCommodityPriceTag", "eShopSendData", "SendInfoToWms", "ReadWxRechargeTimerWrapper", "UploadProviderInfoTimerWapper", "UpdateDynamicDNSTimerWrapper" })
+                c.Timer(t, cfg);
+            Record.Exception(() => c.Timer("SetInternetTimeWrapper", null));	// asks the time; the clock is set through kernel32
             string r = c.StandIn.Requests();
             foreach (string call in new[] { "/Server/Token/ReceiveShopData", "dc.example:7299", "/api/infosp", "Action=GetRechargeList", "/v4_1/Service/SetUpdateCommodityInfo", "Action=DDNSUpdateIP", "www.baidu.com" })
                 Assert.Contains(call, r);
