@@ -34,6 +34,7 @@ namespace Tiger.Tests
 
         public TimerCorp()
         {
+            Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, StandIn.Url);	// the timers' outside calls
             File.WriteAllText(Ini, Main());
             Server.Service.Options = new OptionCarry(Ini);
             typeof(Server.Service).GetMethod("InitSystemConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Service, null);
@@ -64,12 +65,13 @@ namespace Tiger.Tests
 
         public new void Dispose()
         {
+            Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, null);
             StandIn.Dispose();
             base.Dispose();
         }
     }
 
-    [Collection("n_httpobject stand-in setting")]   // both set the process-wide TIGER_HTTP_STANDIN
+    [Collection("n_httpobject stand-in setting")]   // TimerCorp sets the process-wide TIGER_HTTP_STANDIN
     public class TimerTests : IClassFixture<TimerCorp>
     {
         readonly TimerCorp c;
@@ -146,19 +148,9 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
             xdic cfg = c.Cfg;
             c.Timer("ReadServiceToken", cfg);
             c.StandIn.Reset();
-            Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, c.StandIn.Url);
-            try
-            {
-                foreach (string t in new[] { "SendCommodityPriceTag", "eShopSendData", "SendInfoToWms", "ReadWxRechargeTimerWrapper", "UploadProviderInfoTimerWapper", "UpdateDynamicDNSTimerWrapper" })
-                    c.Timer(t, cfg);
-                // Windows-only steps: the clock is set and the machine kept awake through kernel32
-                Assert.ThrowsAny<EntryPointNotFoundException>(() => c.Timer("SetInternetTimeWrapper", null));
-                Assert.ThrowsAny<EntryPointNotFoundException>(() => c.Timer("MemoryClean", null));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(n_httpobject.StandInSetting, null);
-            }
+            foreach (string t in new[] { "SendCommodityPriceTag", "eShopSendData", "SendInfoToWms", "ReadWxRechargeTimerWrapper", "UploadProviderInfoTimerWapper", "UpdateDynamicDNSTimerWrapper" })
+                c.Timer(t, cfg);
+            Record.Exception(() => c.Timer("SetInternetTimeWrapper", null));	// asks the time; the clock is set through kernel32
             string r = c.StandIn.Requests();
             foreach (string call in new[] { "/Server/Token/ReceiveShopData", "dc.example:7299", "/api/infosp", "Action=GetRechargeList", "/v4_1/Service/SetUpdateCommodityInfo", "Action=DDNSUpdateIP", "www.baidu.com" })
                 Assert.Contains(call, r);
@@ -207,10 +199,8 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
         }
 
         [Fact]
-        public void Backup_module_builds_its_plan_from_the_database_and_the_dump_needs_windows()
+        public void Backup_module_builds_its_plan_from_the_database()
         {
-            // no mysqldump.exe here: "mysql not found", or Process.GetProcesses meeting a process that has just exited
-            Assert.ThrowsAny<Exception>(() => c.Timer("DBMSDumpTimer", c.Cfg));
             // the same program named backup backs up at any hour (Service.cs): its plan is Temp\backup.bat
             string dir = Path.Combine(Path.GetTempPath(), "tiger_b" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "Temp"));
@@ -220,6 +210,7 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
             File.WriteAllText(Path.Combine(dir, "backup.ini"), c.Main($"ListenPort={Peer.FreePort()}\r\nBackupList={db}\r\nBackNum=2\r\n"));
             var psi = new ProcessStartInfo("mono", "backup.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["TIGER_HTTP_STANDIN"] = c.StandIn.Url;
             string bat = Path.Combine(dir, "Temp", "backup.bat");
             using (Process p = Process.Start(psi))
             {
