@@ -133,7 +133,8 @@ insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}'
         {
             try { proc?.Kill(); proc?.WaitForExit(5000); } catch { }
             own?.Dispose();
-            if (withDb) Run($"delete from unpointx.system_config where code='CORPID' and message='{Corpid}'; drop database db{Corpid}");
+            if (withDb) Run($@"delete from unpointx.system_config where corpid='{Corpid}' or code='CORPID' and message='{Corpid}';
+delete from unpointx.sys_token where corpid='{Corpid}'; delete from unpointx.sys_backup where corpid='{Corpid}'; drop database db{Corpid}");
             try { Directory.Delete(dir, true); } catch { }
         }
     }
