@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using g;
 using Jalmevik.Forest;
 using Org.BouncyCastle.Asn1.GM;
@@ -60,8 +59,8 @@ namespace Tiger.Tests
             foreach (string id in new[] { "ABC01", "HN01", "YD01", "CCB01" }) Keys(id, "public", RsaPub, "md5", "MD5KEY01");
             Keys("SX01", "private", rsaPriv, "password", "pw");
             foreach (string id in new[] { "CD01", "CQ01", "SC01", "GZM01", "YNM01" }) Keys(id, "public", SmPub, "sm4", sm4, "bank_private", BankPriv);
-            for (int i = 0; i < 45 && Pay("GetOnlinePayResult", "建行支付V2", "X0000000001").GetString("Message") == "未开通该功能"; i++)
-                Thread.Sleep(1000);	// the service reads sys_token 3 s after it starts
+            // the service reads sys_token 3 s after it starts
+            Until(() => Pay("GetOnlinePayResult", "建行支付V2", "X0000000001").GetString("Message") != "未开通该功能", "sys_token read", 45);
         }
 
         static AsymmetricCipherKeyPair Rsa()
@@ -129,7 +128,6 @@ namespace Tiger.Tests
 
         public new void Dispose()
         {
-            Run($"delete from unpointx.sys_token where corpid='{Corpid}'");
             base.Dispose();
             Bank.Dispose();
         }

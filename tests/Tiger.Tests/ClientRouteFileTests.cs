@@ -12,7 +12,6 @@ namespace Tiger.Tests
     /// a supply rule of the head company (unpointx.system_config corpid SYSTEM) for organ S&lt;corpid&gt;, and files beside Tiger.exe.</summary>
     public class ClientRouteFileService : TigerProcess, IDisposable
     {
-        public readonly StandInProcess StandIn = new StandInProcess();
         readonly string head;
 
         public ClientRouteFileService()
@@ -26,7 +25,7 @@ insert into {d}.vip_customers(id,name,mobile) values('C001','张三','1380000000
 insert into {d}.vip_cards(card_id,card_face,book_id,customer_id,state,card_money) values('1001','88000001','B001','C001','正常',100),('1009','88000009','B009','C009','正常',80);
 insert into unpointx.system_config(corpid,code,status,message) select 'SYSTEM','CORPID',1,'{Corpid}' from dual
  where not exists(select 1 from unpointx.system_config where corpid='SYSTEM' and code='CORPID');");
-            Start(standIn: StandIn.Url);
+            Start();
             using (var c = CardService.Client(this)) head = c.GetString("select message from unpointx.system_config where corpid='SYSTEM' and code='CORPID'");
             Run($"insert into db{head}.supply_info(organ,type,rate,startdate,enddate) values('S{Corpid}','赠送',5,'2020-01-01','2099-12-31')");
             Put("Package/POS/a.dll", "dll");
@@ -42,7 +41,6 @@ insert into unpointx.system_config(corpid,code,status,message) select 'SYSTEM','
 
         void IDisposable.Dispose()
         {
-            StandIn.Dispose();
             Run($"delete from db{head}.supply_info where organ='S{Corpid}'; delete from unpointx.system_config where corpid='SYSTEM' and message='{Corpid}'");
             Dispose();
         }

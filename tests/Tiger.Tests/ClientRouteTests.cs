@@ -10,13 +10,12 @@ namespace Tiger.Tests
     /// <summary>Tiger serving two companies (its own with sell_info rows of shops 0001/0002, and Other).</summary>
     public class TwoCompanyService : IDisposable
     {
-        public readonly StandInProcess Stand = new StandInProcess();
         public readonly TigerProcess Other = new TigerProcess(), Tiger = new TigerProcess();
 
         public TwoCompanyService()
         {
             Tiger.Run($"insert into db{Tiger.Corpid}.sell_info(organ,depart,code,amount,sum_sell) values('0001','01','C001',2,19),('0002','01','C002',1,12)");
-            Tiger.Start(standIn: Stand.Url);
+            Tiger.Start();
         }
 
         public T Client<T>(T c, string corpid) where T : BaseConnection
@@ -27,7 +26,7 @@ namespace Tiger.Tests
             return c;
         }
 
-        public void Dispose() { Tiger.Dispose(); Other.Dispose(); Stand.Dispose(); }
+        public void Dispose() { Tiger.Dispose(); Other.Dispose(); }
     }
 
     public class ClientRouteTests : IClassFixture<TwoCompanyService>

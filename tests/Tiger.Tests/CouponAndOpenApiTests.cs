@@ -8,21 +8,13 @@ using Xunit;
 namespace Tiger.Tests
 {
     /// <summary>Tiger with two system coupon types (W01 worth 10, W02 worth 5) and the company's AppSecrect.</summary>
-    public class CouponService : TigerProcess, IDisposable
+    public class CouponService : TigerProcess
     {
-        public readonly StandInProcess StandIn = new StandInProcess();
-
         public CouponService()
         {
             Run($@"insert into db{Corpid}.wkq_type(id,name,card_money,startdate,enddate,type,state) values('W01','十元券',10,'2020-01-01','2099-12-31','系统卡券','正常'),('W02','五元券',5,'2020-01-01','2099-12-31','系统卡券','正常');
 insert into db{Corpid}.system_config(corpid,code,status,message) values('{Corpid}','AppSecrect',1,'app-secret');");
-            Start(standIn: StandIn.Url);
-        }
-
-        public new void Dispose()
-        {
-            StandIn.Dispose();
-            base.Dispose();
+            Start();
         }
     }
 

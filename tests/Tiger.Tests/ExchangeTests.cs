@@ -28,7 +28,6 @@ insert into unpointx.sys_token(corpid,organ,type,secretkey) values('{Corpid}','0
         void IDisposable.Dispose()
         {
             StandIn.Dispose();
-            Run($"delete from unpointx.sys_token where corpid='{Corpid}'");
             Dispose();
         }
     }

@@ -8,7 +8,7 @@ using Xunit;
 namespace Tiger.Tests
 {
     /// <summary>Tiger with open-platform accounts in unpointx.sys_token (正禾开放平台 unsigned, 懒人屋 and 合汇世纪 signed), the company's AppSecrect, goods and a card.</summary>
-    public class OpenApiTiger : TigerProcess, IDisposable
+    public class OpenApiTiger : TigerProcess
     {
         public OpenApiTiger()
         {
@@ -27,12 +27,6 @@ insert into {d}.vip_cards(card_id,card_face,customer_id,card_money,integral_all,
 create or replace procedure {d}.up_repo_bmjxc(as_corpid varchar(50), as_startdate datetime, as_enddate datetime) select 100 as sum_zyxs, 60 as sum_gj1;");
             Start();
             Until(() => Post($"/Server/Token/PlatformAPI?appid=zh{Corpid}&action=-").Item2.Contains("invalid action."), "sys_token read");	// timer ReadServiceToken, 3 s after start
-        }
-
-        void IDisposable.Dispose()
-        {
-            Run($"delete from unpointx.sys_token where corpid='{Corpid}'");
-            Dispose();
         }
 
         /// <summary>A JSON request to a route, as a platform posts it.</summary>

@@ -27,7 +27,6 @@ insert into unpointx.sys_token(corpid,type,appid,secretkey) values('{Corpid}','�
 
         public new void Dispose()
         {
-            Run($"delete from unpointx.sys_token where corpid='{Corpid}'");
             StandIn.Dispose();
             base.Dispose();
         }
@@ -70,8 +69,8 @@ insert into unpointx.sys_token(corpid,type,appid,secretkey) values('{Corpid}','�
             using (var c = CardService.Client<HttpConnection>(tiger))
             {
                 // the service reads its platform tokens (sys_token) a few seconds after it starts
-                for (int i = 0; i < 20 && !tiger.StandIn.Requests().Contains("/api/retail/openApi/order/writeOff"); i++, System.Threading.Thread.Sleep(500))
-                    c.UpdateOrderStatus(new g.xdic { ["billid"] = "W1", ["paytype"] = "线上客", ["busdate"] = DateTime.Now, ["posid"] = "WX", ["receipt"] = "W1", ["sum_pay"] = 12, ["resume"] = "消费", ["status"] = 0 });
+                TigerProcess.Until(() => { c.UpdateOrderStatus(new g.xdic { ["billid"] = "W1", ["paytype"] = "线上客", ["busdate"] = DateTime.Now, ["posid"] = "WX", ["receipt"] = "W1", ["sum_pay"] = 12, ["resume"] = "消费", ["status"] = 0 });
+                    return tiger.StandIn.Requests().Contains("/api/retail/openApi/order/writeOff"); }, "order written off", 10);
             }
             Assert.Contains("{\\\"orderno\\\":\\\"W1\\\"}", tiger.StandIn.Requests());
             Assert.Equal(Tuple.Create(200, ""), tiger.Post("/Server/Token/UpdateOrderStatus", CardService.Form("Database", "db" + tiger.Corpid, "vip_order", "{\"billid\":\"O1\"}")));

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using g;
 using Jalmevik.Forest;
 using Platforms;
@@ -23,8 +22,8 @@ namespace Tiger.Tests
             try
             {
                 Start(standIn: Gateway.Url);
-                for (int i = 0; i < 20 && Pay("GetOnlinePayResult", "微信", "北京嘉利", "X0000000001").GetString("Message") == "未开通该功能"; i++)
-                    Thread.Sleep(500);	// the service reads sys_token 3 s after it starts
+                // the service reads sys_token 3 s after it starts
+                Until(() => Pay("GetOnlinePayResult", "微信", "北京嘉利", "X0000000001").GetString("Message") != "未开通该功能", "sys_token read", 10);
             }
             catch { Dispose(); throw; }
             Gateway.Reset();
@@ -48,7 +47,6 @@ namespace Tiger.Tests
 
         public new void Dispose()
         {
-            Run($"delete from unpointx.sys_token where corpid='{Corpid}'");
             base.Dispose();
             Gateway.Dispose();
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using Jalmevik.Forest.Plate_No;
 using Jalmevik.Forest.PriceTag;
 using Jalmevik.Forest.wms;
@@ -51,7 +50,7 @@ insert into window_config(`window`,code,message) values('w_sh_plu','PriceTagSend
         void IDisposable.Dispose()
         {
             StandIn.Dispose();
-            Run($"delete from unpointx.sys_token where corpid in ('{Corpid}','T{Corpid}')");
+            Run($"delete from unpointx.sys_token where corpid='T{Corpid}'");
             Dispose();
         }
 
@@ -110,7 +109,7 @@ insert into window_config(`window`,code,message) values('w_sh_plu','PriceTagSend
         public void ExecuteProc_follow_up_sends_master_data_to_the_WMS_and_stops_at_a_refusal()
         {
             Assert.Equal(200, tiger.Post("/Server/Token/ExecuteProc", "sql=" + Uri.EscapeDataString($"execute up_order_verify '{tiger.Corpid}','B1','u'")).Item1);
-            for (int i = 0; i < 60 && tiger.Sent("/api/open/singleItemSynchronize", "OWN" + tiger.Corpid).Length == 0; i++) Thread.Sleep(500);
+            TigerProcess.Until(() => tiger.Sent("/api/open/singleItemSynchronize", "OWN" + tiger.Corpid).Length > 0, "items synchronized", 30);
             Assert.NotEmpty(tiger.Sent("/api/infosp", "\"shangpid\":\"" + code + "\""));
             Assert.NotEqual("", tiger.Mark("SendInfoToWms", "合汇世纪"));
             // 京东erp answered 签名错误 to the first item: no stock-check pull, no watermark

@@ -193,7 +193,6 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
                 finally
                 {
                     File.WriteAllText(c.Ini, c.Main());
-                    c.Run($"delete from unpointx.sys_backup where corpid='{up.Corpid}'");
                 }
             }
         }
