@@ -86,7 +86,14 @@ namespace Talderex
                     continue;
                 }
 
-                string name = (i == 0 ? pn : (pn + "#" + i));
+                string name = pn;
+                for (int k = 0; k < ps.Length; k++)
+                {
+                    name = (k == 0 ? pn : (pn + "#" + k));
+                    PerformanceCounter idc = new PerformanceCounter("Process", "ID Process", name);
+                    if ((int)idc.NextValue() == process.Id)
+                        break;
+                }
                 PerformanceCounter pc = new PerformanceCounter("Process", "Creating Process ID", name);
                 return Process.GetProcessById((int)pc.NextValue());
             }
@@ -110,7 +117,8 @@ namespace Talderex
                 host = 0;
 
                 byte[] mac_addr = new byte[LenMac];
-                SendARP(dest, host, mac_addr, ref LenMac);
+                if (SendARP(dest, host, mac_addr, ref LenMac) != 0)
+                    return string.Empty;
 
                 string mac = BitConverter.ToString(mac_addr, 0, mac_addr.Length);
                 return mac;
