@@ -109,8 +109,8 @@ namespace Talderex.IO
                 {
                     df.CopyTo(ms);
                 }
-                // The returned stream's position is at its end; callers must rewind it before
-                // reading.
+                // The returned stream's position is at its start, as on the uncompressed path.
+                ms.Position = 0;
                 return ms;
             }
         }
