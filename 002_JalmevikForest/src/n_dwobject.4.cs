@@ -666,13 +666,13 @@ namespace Jalmevik.Forest
             Sort();
             // After sorting, each search starts just past the last hit and finds the first row
             // with a different value. Each value is therefore added once.
-            MinRow = FindRow(ls_column + " <> '" + ls_data_pre + "' ", MaxRow, RowCount);
+            MinRow = FindRow(ls_column + " <> '" + ls_data_pre.Replace("~", "~~").Replace("'", "~'") + "' ", MaxRow, RowCount);
             while (MinRow > 0)
             {
                 ls_data_pre = IsItemNull(MinRow, ls_column) ? string.Empty : GetItemString(MinRow, ls_column);
                 MaxRow = MinRow + 1;
                 retlist.Add(ls_data_pre);
-                MinRow = FindRow(ls_column + " <> '" + ls_data_pre + "' ", MaxRow, RowCount);
+                MinRow = FindRow(ls_column + " <> '" + ls_data_pre.Replace("~", "~~").Replace("'", "~'") + "' ", MaxRow, RowCount);
             }
             base.SetSort(ls_sort);
             Sort();
@@ -820,6 +820,8 @@ namespace Jalmevik.Forest
                         case "decimal":
                         case "short":
                         case "double":
+                        case "real":
+                        case "ulong":
                             this.SetItemDouble(li_row, light, dyResult.GetDouble(light));
                             break;
                         default:
@@ -913,6 +915,7 @@ namespace Jalmevik.Forest
                         if (!IsItemNull(ai_CurrentRow, ls_colname))
                             return false;
                     }
+                    return true;
                 }
             }
             return false;
