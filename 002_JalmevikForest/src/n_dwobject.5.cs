@@ -671,6 +671,7 @@ namespace Jalmevik.Forest
 
         protected override void OnEditChanged(EditChangedEventArgs e)
         {
+            base.OnEditChanged(e);
             string result = string.Empty;
             string data = e.Data;
             string str_filter, datacolumn, displaycolumn;
