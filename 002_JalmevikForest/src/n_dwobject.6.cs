@@ -275,6 +275,7 @@ namespace Jalmevik.Forest
                     {
                         ls_more = RightMenu.Substring(li_more + ",-,更多操作->".Length);
                         RightMoreMenu = ls_more;
+                        ls_more = ls_more.Replace(",", "&");
                         RightMenu = RightMenu.Substring(0, li_more);
                     }
                     else
