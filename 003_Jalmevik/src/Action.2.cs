@@ -55,6 +55,7 @@ internal partial class Action : Gob.Net.Broker{
 				}
 				else
 				{
+					row = null;
 					bool by_card = false;
 					if(dicrequest.GetString("cardnum")!=string.Empty)
 					{
@@ -103,7 +104,8 @@ internal partial class Action : Gob.Net.Broker{
 		onlinepay.corpid = n_plat.corpid;
 		onlinepay.organ = n_plat.organ;
 		
-		SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+		using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+		{
 		cnn.Database = "db"+n_plat.corpid;
 		cnn.Open();
 		var req = onlinepay.PointDetail(cnn, dicrequest);
@@ -111,6 +113,7 @@ internal partial class Action : Gob.Net.Broker{
 		var resp = n_plat.CreateResponse(req,"card_point_journal","") as xdic;
 		foreach(var x in resp as Dictionary<string,object>){
 			dicresult[x.Key] = x.Value;
+		}
 		}
 			
 		Thread t = new Thread(() => {
@@ -127,7 +130,8 @@ internal partial class Action : Gob.Net.Broker{
 		onlinepay = n_onlinepay.GetInterFace("储值卡", "jalmevik");
 		onlinepay.corpid = n_plat.corpid;
 		onlinepay.organ = n_plat.organ;
-        SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+        using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+        {
         cnn.Database = "db" + onlinepay.corpid;
 		cnn.Open();
 		var req = onlinepay.BrowserData(cnn, dicrequest);
@@ -139,6 +143,7 @@ internal partial class Action : Gob.Net.Broker{
 			dicresult[x.Key] = x.Value;
 		}
 
+		}
 		Thread t = new Thread(() => {
 			ls_sql = string.Format("select card_id,card_face,integral,integral_all,'积分更新' as resume from vip_cards where card_face='{0}'",dicrequest.GetString("card_face"));
 		});
@@ -152,7 +157,8 @@ internal partial class Action : Gob.Net.Broker{
 		String ls_sql = string.Empty;
 		onlinepay = n_onlinepay.GetInterFace("储值卡", "jalmevik");
 			
-		SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+		using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+		{
 		cnn.Database = "db"+ForestService.sys_config["corpid"];
 		cnn.Open();
 		var req = onlinepay.BrowserVipReceiptList(cnn, dicrequest);
@@ -162,12 +168,14 @@ internal partial class Action : Gob.Net.Broker{
 		foreach(var x in resp as Dictionary<string,object>){
 			dicresult[x.Key] = x.Value;
 		}
+		}
 	}
 	[API]
 	public void card_exchangerules(n_eShop.n_eShop n_plat, xdic dicrequest, xdic dicresult)
 	{
 		n_onlinepay onlinepay = null;
-		SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+		using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+		{
         cnn.Database = "db"+ForestService.sys_config["corpid"];
         cnn.Open();
         onlinepay = n_onlinepay.GetInterFace("储值卡", "jalmevik");
@@ -179,12 +187,14 @@ internal partial class Action : Gob.Net.Broker{
 		{
 			dicresult[x.Key] = x.Value;
 		}
+		}
 	}
 	[API]
 	public void GetExchangeRuleInfo(n_eShop.n_eShop n_plat, xdic dicrequest, xdic dicresult)
 	{
 		n_onlinepay onlinepay = null;
-		SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+		using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+		{
         cnn.Database = "db"+ForestService.sys_config["corpid"];
         cnn.Open();
         onlinepay = n_onlinepay.GetInterFace("储值卡", "jalmevik");
@@ -196,12 +206,14 @@ internal partial class Action : Gob.Net.Broker{
 		{
 			dicresult[x.Key] = x.Value;
 		}
+		}
 	}
 	[API]
 	public void card_pointexchange(n_eShop.n_eShop n_plat, xdic dicrequest, xdic dicresult)
 	{
 		n_onlinepay onlinepay = null;
-		SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+		using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+		{
         cnn.Database = "db"+ForestService.sys_config["corpid"];
         cnn.Open();
         onlinepay = n_onlinepay.GetInterFace("储值卡", "jalmevik");
@@ -219,13 +231,15 @@ internal partial class Action : Gob.Net.Broker{
 				dicresult[x.Key] = x.Value;
 			}
 		}
+		}
 	}
 	[API]
 	public void card_listcoupon(n_eShop.n_eShop n_plat, xdic dicrequest, xdic dicresult)
 	{
 		string mobile = string.Empty, openid = string.Empty,card_face = string.Empty;
 		n_onlinepay onlinepay = null;
-		SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+		using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+		{
 		cnn.Database = "db" + n_plat.corpid;
 		cnn.Open();
         onlinepay = n_onlinepay.GetInterFace("储值卡", "jalmevik");
@@ -244,12 +258,14 @@ internal partial class Action : Gob.Net.Broker{
 		{
 			dicresult[x.Key] = x.Value;
 		}
+		}
 	}
 	[API]
 	public void card_couponbaseinfo(n_eShop.n_eShop n_plat, xdic dicrequest, xdic dicresult)
 	{
 		n_onlinepay onlinepay = null;
-		SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+		using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+		{
         cnn.Database = "db"+ForestService.sys_config["corpid"];
         cnn.Open();
         onlinepay = n_onlinepay.GetInterFace("储值卡", "jalmevik");
@@ -262,12 +278,14 @@ internal partial class Action : Gob.Net.Broker{
 		{
 			dicresult[x.Key] = x.Value;
 		}
+		}
 	}
 	[API]
 	public void card_couponinfo(n_eShop.n_eShop n_plat, xdic dicrequest, xdic dicresult)
 	{
 		n_onlinepay onlinepay = null;
-		SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection;
+		using (SQLDbConnection cnn = ForestService.sqlcnn.Clone() as SQLDbConnection)
+		{
         cnn.Database = "db"+ForestService.sys_config["corpid"];
         cnn.Open();
         onlinepay = n_onlinepay.GetInterFace("储值卡", "jalmevik");
@@ -279,6 +297,7 @@ internal partial class Action : Gob.Net.Broker{
 		foreach (var x in resp as Dictionary<string, object>)
 		{
 			dicresult[x.Key] = x.Value;
+		}
 		}
 	}
 	[API]
