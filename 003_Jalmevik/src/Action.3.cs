@@ -39,10 +39,16 @@ partial class Action : Gob.Net.Broker
 		List<xdic> l = null;
 		xdic _dicrequest_ = ForestJson.Clone(dicrequest);
 		string sType = "'单品销售','退货'";
+		if (!dicrequest.GetString("corpid").All(char.IsLetterOrDigit))
+		{
+			throw new WarningException("系统配置错误!");
+		}
 		SQLDbConnection cnnsql = new SQLDbConnection();
 		cnnsql = UnimassService<ForestServer<Server.Token>>.sqlcnn.Clone() as SQLDbConnection;
 		cnnsql.Database = "db" + dicrequest.GetString("corpid");
 		cnnsql.Open();
+		try
+		{
 		if (!_dicrequest_.ContainsKey("startdate") || !_dicrequest_.GetString("startdate").IsDateTime())
 		{
 			_dicrequest_["startdate"] = _dicrequest_.GetDateTime("selldate").ToString("yyy-MM-dd");
@@ -78,6 +84,11 @@ partial class Action : Gob.Net.Broker
 		{
 			sQLstr = sQLstr.Replace("sell_waste_day", "sell_waste_all");
 			l = cnnsql.GetSQLJSon(sQLstr);
+		}
+		}
+		finally
+		{
+			cnnsql.Close();
 		}
 
 		dicresult["sum_sell"] = l == null ? default(decimal?) : l.Sum(row => row.GetDecimal("sum_sell"));
@@ -191,6 +202,8 @@ partial class Action : Gob.Net.Broker
 			cnnsql.Database = "db" + UnimassService<ForestServer<Server.Token>>.sys_config["corpid"];
 			cnnsql.Open();
 		}
+		try
+		{
 		interLink = n_onlinepay.GetInterFace("储值卡", "jalmevik", null, null);
 		interLink.corpid = n_plat.corpid;
 		interLink.organ = n_plat.organ;
@@ -310,6 +323,11 @@ partial class Action : Gob.Net.Broker
 			dicresult[_Key_.Key] = _Key_.Value;
 		}
 		dicresult["ReturnCode"] = "OK";
+		}
+		finally
+		{
+			if (n_plat.sqlconn == null) cnnsql.Close();
+		}
 	}
 
 	//微信储值卡支付
@@ -363,6 +381,8 @@ partial class Action : Gob.Net.Broker
 			throw new WarningException("系统配置错误!");
 		}
 		var _system_config = _dicservice["system_config"] as List<xdic>;
+		try
+		{
 		if (_dicservice.GetString("centerid") == string.Empty || _system_config.FirstOrDefault(row=>row.GetString("code") == "VIP_SYSTEM" && row.GetString("message") == "YES") != null)
 		{
 			cnnsql = UnimassService<ForestServer<Server.Token>>.sqlcnn.Clone() as SQLDbConnection;
@@ -554,6 +574,11 @@ partial class Action : Gob.Net.Broker
 			}
 			dicresult["account_card"] = _dt_receipt;
 		}
+		}
+		finally
+		{
+			if (cnnsql != null) cnnsql.Close();
+		}
 	}
 
 	//查询支付结果
@@ -581,6 +606,8 @@ partial class Action : Gob.Net.Broker
 			throw new WarningException("系统配置错误!");
 		}
 		var _system_config = _dicservice["system_config"] as List<xdic>;
+		try
+		{
 		if (_dicservice.GetString("centerid") == string.Empty || _system_config.FirstOrDefault(row => row.GetString("code") == "VIP_SYSTEM" && row.GetString("message") == "YES") != null)
 		{
 			cnnsql = UnimassService<ForestServer<Server.Token>>.sqlcnn.Clone() as SQLDbConnection;
@@ -628,6 +655,11 @@ partial class Action : Gob.Net.Broker
 			}
 			if (acReturn != null && !acReturn.ContainsKey("ReturnCode"))
 				dicresult["ReturnCode"] = "OK";
+		}
+		}
+		finally
+		{
+			if (cnnsql != null) cnnsql.Close();
 		}
 	}
 	private static string SqlLiteral(object value)
