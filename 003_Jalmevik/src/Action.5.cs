@@ -587,7 +587,7 @@ partial class Action : Gob.Net.Broker
             ls_sql = string.Format("select costprice from comm_lastcost where comm_lastcost.code='{0}' \r\n" +
                 "\t\t\t\t\tand comm_lastcost.organ in (select sys_organ.code from sys_organ,system_config where system_config.code='MS' and sys_organ.branch_id=system_config.message) ", ls_code);
 
-            if (ls_depart != string.Empty)
+            if (ls_depart != string.Empty && ls_depart != "%")
                 ls_sql += string.Format(" and comm_lastcost.organ=(select organ from sys_depart where code='{0}') ", ls_depart);
             if (ls_provider != string.Empty)
                 ls_sql += string.Format(" order by (case when comm_lastcost.provider='{0}' then 0 else 1 end) ", ls_provider);
