@@ -255,8 +255,13 @@ partial class Action : Gob.Net.Broker {
 		coupon = n_onlinepay.GetInterFace("储值卡", "jalmevik", null);
 		coupon.sys_config = new g.xdic("corpid", this.corpid, "organ", this.organ);
 		coupon.hc = hc;
-		object rs = coupon.GetCouponList(hc, js, s);
-		Write(g.xjson.to_string(rs));
+		try {
+			object rs = coupon.GetCouponList(hc, js, s);
+			Write(g.xjson.to_string(rs));
+		}
+		finally {
+			(hc as IDisposable)?.Dispose();
+		}
 	}
 	/// <summary>
 	/// 获取指定目录下的SQL升级脚本列表
@@ -295,7 +300,7 @@ partial class Action : Gob.Net.Broker {
 			string[] ls = parm.Split('\\');
 			parm = ls[ls.Length - 1];
 			parm = ApplicationPath + @"\" + parm;
-			if (!Directory.Exists(parm))
+			if (!IsPathUnder(parm, ApplicationPath) || !Directory.Exists(parm))
 				throw new ServerWarningException("打印格式目录不存在!");
 			string[] entries = Directory.GetFileSystemEntries(parm, filter, SearchOption.AllDirectories);
 			foreach( string name in entries) {
@@ -332,6 +337,8 @@ partial class Action : Gob.Net.Broker {
 			item = "bill_print";
 		try {
 			path = ApplicationPath + @"\" + item + @"\db" + database + @"\";
+			if (!IsPathUnder(path, ApplicationPath))
+				throw new ServerWarningException("目录不存在!");
 			if (!Directory.Exists(path))
 				Directory.CreateDirectory(path);
 			string[] entries = Directory.GetFileSystemEntries(path, "*.*", SearchOption.AllDirectories).Where(n => n.ToLower().EndsWith(".txt") || n.ToLower().EndsWith(".xls") || n.ToLower().EndsWith(".frx")).ToArray();
@@ -383,7 +390,7 @@ partial class Action : Gob.Net.Broker {
 			throw new ServerWarningException("配置文件不存在!");
 		json = base_function.ReadAllFormatText(path);
 		json = Regex.Replace(json, @"SavePassword=YES", "", RegexOptions.IgnoreCase);
-		json = Regex.Replace(json, "Password=", "#Password=", RegexOptions.IgnoreCase);
+		json = Regex.Replace(json, "Password=[^\r\n]*", "#Password=", RegexOptions.IgnoreCase);
 		ini = new g.xdic();
 		ini["ini"] = json;
 		ini["sys_config"] = sys_config;

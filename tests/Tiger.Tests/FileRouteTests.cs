@@ -43,7 +43,9 @@ namespace Tiger.Tests
             string prog = "pos" + tiger.Corpid, ini = Path.Combine(tiger.Folder, "..", prog, prog + ".ini");
             Directory.CreateDirectory(Path.GetDirectoryName(ini));
             File.WriteAllText(ini, "[Main]\r\nPassword=abc\r\n");
-            Assert.Contains("#Password=abc", tiger.Post("/Server/Token/GetiniFile?program=" + prog).Item2);
+            string iniText = tiger.Post("/Server/Token/GetiniFile?program=" + prog).Item2;
+            Assert.Contains("#Password=", iniText);
+            Assert.DoesNotContain("Password=abc", iniText);
             Directory.Delete(Path.GetDirectoryName(ini), true);
             File.WriteAllText(tiger.Local(".txt"), "打印格式");
             using (var c = tiger.Client())
