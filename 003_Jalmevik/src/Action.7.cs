@@ -231,8 +231,7 @@ partial class Action
                                 if (!__PayResult.ContainsKey(key))
                                 {
                                     //每个月的1号(日期)
-                                    sql = $"update runninginfo set state='正常' where class='BR' and organ='{EscapeSql(organ)}' and state<>'禁用'";
-                                    sb.AppendLine(sql);
+                                    sb.AppendLine($"update runninginfo set state='正常' where class='BR' and organ='{EscapeSql(organ)}' and state<>'禁用'");
                                     __PayResult[key] = DateTime.Now;
                                 }
 
@@ -243,9 +242,9 @@ partial class Action
                                 // reopen again.
                                 __PayResult.TryRemove(key, out var result);
                             }
-                            // A provider's month-to-date total is loaded from the database once.
-                            // After that it is only accumulated in memory in __PayResult.
-                            if (!__PayResult.ContainsKey(ls_provider))
+                            // A provider's month-to-date total is loaded from the database once a
+                            // month. After that it is only accumulated in memory in __PayResult.
+                            if (!__PayResult.ContainsKey(ls_provider) || (__PayResult[ls_provider] as xdic).GetString("paidmonth") != DateTime.Today.ToString("yyyy-MM"))
                             {
                                 using (var tero1 = new Jalmevik.Forest.TeroConnection())
                                 {
@@ -267,6 +266,7 @@ partial class Action
                                         row["paid"] = decimal.Parse(paid);
                                     else
                                         row["paid"] = 0;
+                                    row["paidmonth"] = DateTime.Today.ToString("yyyy-MM");
                                     __PayResult[ls_provider] = row;
                                 }
                             }
