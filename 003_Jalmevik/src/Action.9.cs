@@ -61,7 +61,7 @@ partial class Action : Broker
         ls_serverpath = dic.GetString("ServerPath");
         if (ls_serverpath == string.Empty) throw new Jalmevik.ServerWarningException("服务器目录未正确指定!");
         // An empty mac would match anything through IndexOf, so it is rejected on its own first.
-        if (ls_mac == string.Empty || Client.IndexOf(ls_mac) < 0) throw new Exception("未授权的客户机访问");
+        if (ls_mac == string.Empty || Client.IndexOf("," + ls_mac + ",") < 0) throw new Exception("未授权的客户机访问");
 
         filepath = dic.GetString("path");
         if (filepath == string.Empty)
@@ -89,6 +89,7 @@ partial class Action : Broker
         {
             Request.InputStream.CopyTo(fileStream);
         }
+        string tmpfile = path;
         try
         {
             // A moditime before 2024-01-01 is ignored, and the temp file keeps the current write
@@ -99,7 +100,7 @@ partial class Action : Broker
             //对客户端计算md5签名文件，用md5校验文件完整性
             string md5 = dic.GetString("md5");
             // The md5 is taken after the write time is set, so it covers content only. A mismatch
-            // throws into the outer catch, which swallows it and leaves the temp file behind.
+            // throws into the outer catch, which removes the temp file and rethrows it.
             if (md5 != xapi.md5_file(path))
             {
                 throw new System.Exception("文件签名验证失败!");
@@ -148,12 +149,15 @@ partial class Action : Broker
                     }
                     catch
                     {
+                        throw;
                     }
                 }
             }
         }
         catch
         {
+            try { System.IO.File.Delete(tmpfile); } catch { }
+            throw;
         }
     }
 
