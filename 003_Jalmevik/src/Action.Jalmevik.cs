@@ -52,6 +52,8 @@ partial class Action : Gob.Net.Broker
         SQLDbConnection cnn = (UnimassService.sqlcnn.Clone() as SQLDbConnection);
         cnn.Database = "db" + pay.corpid;
         cnn.Open();
+        try
+        {
         pay.hc = cnn;
 
         object obj_reqData = pay.ModifyVipCardIntegral(dicrequest);
@@ -61,6 +63,11 @@ partial class Action : Gob.Net.Broker
         {
             dicresult[key.Key] = key.Value;
 
+        }
+        }
+        finally
+        {
+            cnn.Dispose();
         }
 
     }
@@ -76,12 +83,14 @@ partial class Action : Gob.Net.Broker
         object[] reqs = null;
         string organ = string.Empty;
         int scale = 0;
-        decimal perprice;
+        decimal perprice = 0;
         decimal amount;
         string code = string.Empty;
         SQLDbConnection cnn = (UnimassService.sqlcnn.Clone() as SQLDbConnection);
         cnn.Database = "db" + UnimassService.sys_config["corpid"];
         cnn.Open();
+        try
+        {
 
         object obj_reqData = dicrequest["reqData"];
         if (obj_reqData is object[])
@@ -169,7 +178,8 @@ partial class Action : Gob.Net.Broker
             }
 
         label1:
-            perprice = dic.GetDecimal("amount");
+            if (scale == 0)
+                perprice = dic.GetDecimal("amount");
             List<xdic> result = null;
             result = n_plat.GetCommodityInfo(cnn, organ, code, barcode, perprice, scale) as List<xdic>;
             if (result == null || result.Count == 0)
@@ -178,6 +188,11 @@ partial class Action : Gob.Net.Broker
         }
 
         dicresult["Result"] = reqs;
+        }
+        finally
+        {
+            cnn.Dispose();
+        }
 
     }
 
@@ -195,6 +210,8 @@ partial class Action : Gob.Net.Broker
         SQLDbConnection cnn = (UnimassService.sqlcnn.Clone() as SQLDbConnection);
         cnn.Database = "db" + UnimassService.sys_config["corpid"];
         cnn.Open();
+        try
+        {
 
         cmdText = "select message from system_config where code='MS'";
         organ = cnn.GetString(cmdText);
@@ -220,6 +237,11 @@ limit 100
         List<xdic> result = cnn.GetSQLJSon(cmdText);
 
         dicresult["Result"] = result;
+        }
+        finally
+        {
+            cnn.Dispose();
+        }
 
     }
 
@@ -239,6 +261,8 @@ limit 100
         SQLDbConnection cnn = (UnimassService.sqlcnn.Clone() as SQLDbConnection);
         cnn.Database = "db" + UnimassService.sys_config["corpid"];
         cnn.Open();
+        try
+        {
 
         object obj_reqData = dicrequest["reqData"];
         if (obj_reqData is object[])
@@ -271,6 +295,11 @@ limit 100
         path = NoName.ApplicationPath + "\\temp\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff")
             + ".txt";
         File.WriteAllText(path, dicrequest.to_string()+"\r\n\r\nsb:\r\n"+sb.ToString()+"\r\n\r\nres:\r\n"+dicresult.to_string());
+        }
+        finally
+        {
+            cnn.Dispose();
+        }
     }
 
 
@@ -288,6 +317,8 @@ limit 100
         SQLDbConnection cnn = (UnimassService.sqlcnn.Clone() as SQLDbConnection);
         cnn.Database = "db" + UnimassService.sys_config["corpid"];
         cnn.Open();
+        try
+        {
 
         object obj_reqData = dicrequest["reqData"];
         if (obj_reqData is object[])
@@ -388,6 +419,11 @@ limit 100
             dicresult[key.Key] = key.Value;
 
         }
+        }
+        finally
+        {
+            cnn.Dispose();
+        }
     }
 
     /// <summary>
@@ -399,6 +435,8 @@ limit 100
         SQLDbConnection cnn = (UnimassService.sqlcnn.Clone() as SQLDbConnection);
         cnn.Database = "db" + UnimassService.sys_config["corpid"];
         cnn.Open();
+        try
+        {
 
         dicrequest["corpid"] = UnimassService.sys_config["corpid"];
         List<xdic> result = cnn.GetProcJson("up_repo_bmjxc", dicrequest);
@@ -414,6 +452,11 @@ limit 100
         }
         dicresult["ReturnCode"] = "OK";
         dicresult["Result"] = result;
+        }
+        finally
+        {
+            cnn.Dispose();
+        }
     }
 
 
@@ -455,6 +498,9 @@ limit 100
             throw new ServerWarningException("无有效的请求门店");
 
         organ = dicreq.GetString("organ");
+
+        if (organ.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || organ.Contains(".."))
+            throw new ServerWarningException("无有效的请求门店");
 
         //这里根据用户代码去门店数据库文件
          path = NoName.ApplicationPath + @"\..\Puma\data\" + organ + ".sdb";
