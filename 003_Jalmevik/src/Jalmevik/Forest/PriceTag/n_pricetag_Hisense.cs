@@ -267,15 +267,15 @@ namespace Jalmevik.Forest.PriceTag
                     allText = sr.ReadToEnd();
                 }
 
-                // 3. 正则提取所有【证书DER编码（Base64）：xxx】中的Base64字符串
+                // 3. 正则提取所有“证书DER编码（Base64）：xxx”中的Base64字符串
                 // 正则说明：
-                // 【：匹配中文标识【
+                // 【?：可选的中文标识【
                 // 证书DER编码（Base64）：：匹配固定前缀
-                // ([\s\S]*?)：非贪婪匹配任意字符（含换行），捕获Base64字符串（第一个组）
-                // 】：匹配中文标识】
-                string pattern = @"【证书DER编码（Base64）：([\s\S]*?)】";
-                // Every Base64 block written by ExportP12CertificateToText in the
-                // 【证书DER编码（Base64）：…】 form is matched. Each match is parsed on its own.
+                // ([^\r\n】]*)：匹配到行尾（不含换行及】），捕获Base64字符串（第一个组）
+                // 】?：可选的中文标识】
+                string pattern = @"【?证书DER编码（Base64）：([^\r\n】]*)】?";
+                // Every Base64 line written by ExportP12CertificateToText in the
+                // 证书DER编码（Base64）：… form is matched. Each match is parsed on its own.
                 var matches = Regex.Matches(allText, pattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
                 // 校验是否找到匹配项
