@@ -145,7 +145,7 @@ namespace Jalmevik.Forest.PriceTag
 								and ifnull(pop_info.vip_type,'')=''
 					where (commodity.moditime>'{2}' or sell_data.moditime>'{2}' or pop_info.moditime>='{2}')
 						{3}
-						and exists(select 1 from sh_tld where sh_tld.code=commodity.code)
+						-- and exists(select 1 from sh_tld where sh_tld.code=commodity.code)
 						and sell_data.organ='{1}'
 						and sell_data.depart in (select code from sys_depart where organ='{1}' and nature in ('M1','M2','M4'))
 						and (commodity.sort not REGEXP '[^0-9]')
@@ -201,7 +201,7 @@ namespace Jalmevik.Forest.PriceTag
                     result = n_httpobject.GetWebMethodResult(ls_url, "POST", null, requestContent, headers, "application/json");
 
                     ldic = GetReturnCode(result) as xdic;
-                    lb_return = ForestJson.GetItem(ldic, "code") == "200" ? true : false;
+                    lb_return = ldic.GetString("ReturnCode") == "0" ? true : false;
                     if (!lb_return)
                         return false;
                 }
