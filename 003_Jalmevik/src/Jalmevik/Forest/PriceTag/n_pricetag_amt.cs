@@ -130,6 +130,7 @@ System.IO.File.WriteAllText(Jalmevik.NoName.ApplicationPath + "\\Temp\\sell_wast
 							sum(case when commodity.nature like '联营%' then sell_waste_day.sum_sell * (100 - ifnull(commodity.rate,0)) * 0.01 else  sell_waste_day.amount * ifnull(commodity.costprice,0) end) as purchaseAmount
 						from sell_waste_day,commodity
 						where sell_waste_day.selldate>='{0}'
+							and sell_waste_day.selldate<date_add('{0}',interval 1 day)
 							and sell_waste_day.posid='{1}'
 							and sell_waste_day.receipt='{2}'
 							and sell_waste_day.type in ('单品销售','退货','更正')
