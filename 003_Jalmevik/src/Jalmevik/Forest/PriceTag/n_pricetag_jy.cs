@@ -115,7 +115,7 @@ count(distinct concat(posid,',',receipt))  as customerOrderNum 		,-- 	今日客�
 (select sum(amount) from cur_stock where cur_stock.organ='{0}') - sum(amount)  as inventoryNum 				,-- 	当前库存数 body true integer(int32)
 (select count(*) from vip_cards where recdate>=date_format(now(),'%Y-%m-%d')) as newVipNum						,-- 	今日新增会员数body true integer(int32)
 sum(case when ifnull(cardid,'')='' then sum_sell else  0 end)  as ordinaryAmount, 			-- 	散客消费金额 body true double
-sum(sum_sell) as salesNum 					, -- 今日销量 body true integer(int32)
+sum(amount) as salesNum 					, -- 今日销量 body true integer(int32)
 date_format(now(),'%Y-%m-%d') as statDate					, -- 统计日期yyyy-MM-dd body false string
 '' as supplierName			, -- 销售额同比增速最快的商户名称body true string
 0 as totalCostAmount		, -- 总成本金额 body true double
@@ -123,6 +123,7 @@ sum(sum_sell) as totalSalesAmount	, -- 总消费金额 body true double
 sum(case when ifnull(cardid,'')='' then 0 else sum_sell end)  as vipAmount					 -- 会员消费金额 body true double
 from sell_waste_day
 where selldate>=date_format(now(),'%Y-%m-%d')
+	and depart in (select code from sys_depart where sys_depart.organ='{0}')
 	and type in ('单品销售','退货','更正')
 ", ls_organ, as_lastdate);
                     #endregion
