@@ -41,10 +41,9 @@ namespace 	Jalmevik.Forest.PriceTag {
 
             //2、获取最近传输时间
             ls_lastdate = as_lastdate;
-            // AddMilliseconds(-60) is 60 ms, not a minute, so almost any earlier as_lastdate is
-            // replaced by now minus 60 seconds; only a timestamp within the last 60 ms or in the
-            // future is kept.
-            if (DateTime.Parse(ls_lastdate) < DateTime.Now.AddMilliseconds(-60)) //少于1分钟
+            // A timestamp within the last 60 seconds or in the future is moved back to now minus
+            // 60 seconds; an older as_lastdate is kept as it is.
+            if (DateTime.Parse(ls_lastdate) > DateTime.Now.AddSeconds(-60)) //少于1分钟
             {
                 ls_lastdate = DateTime.Now.AddSeconds(-60).ToString("yyyy-MM-dd HH:mm:ss");
             }
