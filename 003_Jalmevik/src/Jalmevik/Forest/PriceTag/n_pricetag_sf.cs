@@ -64,7 +64,7 @@ namespace Jalmevik.Forest.PriceTag
                         ldic_Item["outerid"] = ldic_Item["code"];
                         ldic_Item["name"] = ldic_Item["name"];
                         // The ean uses plu when present, then main_barcode, then code.
-                        ldic_Item["ean"] = (ldic_Item["plu"] == null) ? (ldic_Item.GetString("main_barcode") == string.Empty ? ldic_Item["code"] : ldic_Item["main_barcode"]) : ldic_Item["plu"];
+                        ldic_Item["ean"] = (ldic_Item["plu"] == null || string.IsNullOrEmpty(ldic_Item.GetString("plu"))) ? (ldic_Item.GetString("main_barcode") == string.Empty ? ldic_Item["code"] : ldic_Item["main_barcode"]) : ldic_Item["plu"];
                         ldic_Item["price1"] = ldic_Item["price"];
                         ldic_Item["unit"] = ldic_Item["unit"];
                         ldic_Item["freshCode"] = ldic_Item["plu"];
