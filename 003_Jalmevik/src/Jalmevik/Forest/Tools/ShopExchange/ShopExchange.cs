@@ -260,7 +260,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 
             // Both sides are wrapped in commas, so a wlface row matches only a whole list entry.
             // For example, ",商品资料,商品条码," matches tbname 商品资料 but not a partial name.
-            ls_sql = string.Format("select * from wlface where ',{0},' like concat('%,',tbname,',%')", ls_str);
+            ls_sql = string.Format("select * from wlface where corpid='{1}' and ',{0},' like concat('%,',tbname,',%')", ls_str, SqlText(corpid));
 
             try
             {
@@ -529,9 +529,19 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 
                     #region "产生Exchange的SQL语句"
                     //执行查询
-                    ls_sendsql = GetShopExchangeSyntax((IForestConnection)sqlca, corpid, tbname, ref ls_lastdate, ref ls_lastnd, ref ls_sqlpre);
+                    ls_sqlpre = string.Empty;
+                    ls_sendsql = GetShopExchangeSyntax((IForestConnection)sqlFrom, corpid, tbname, ref ls_lastdate, ref ls_lastnd, ref ls_sqlpre);
 
                     if (ls_sendsql == string.Empty) continue;
+
+                    if (ls_sqlpre != string.Empty)
+                    {
+                        if (!sqlFrom.ExecuteSQLTransaction(ls_sqlpre))
+                        {
+                            Log(sqlFrom.ErrorMessage);
+                            goto doing;
+                        }
+                    }
                     //读取返回表并且写入SQL
 
                     ls_returntbname = base_function.gf_get_sqltable(ls_sendsql);
