@@ -296,7 +296,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 				sum(cur_stock.sum_price) as sum_price,
 				sum(cur_stock.sum_cost) / sum(cur_stock.amount) as costprice,
 				sum(cur_stock.sum_price - cur_stock.sum_cost) as sum_ml,
-				(select c1.provider from   cur_stock    c1 where c1.code=cur_stock.code and c1.organ=cur_stock.organ group by c1.provider order by sum(c1.provider) desc limit 1) as provider";
+				(select c1.provider from   cur_stock    c1 where c1.code=cur_stock.code and c1.organ=cur_stock.organ group by c1.provider order by sum(c1.amount) desc limit 1) as provider";
 
             sqlstr = @"select 
 " + fields.ToString() + sqlstr + " from cur_stock inner join commodity on {0} cur_stock.code=commodity.code ";
@@ -483,7 +483,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
                     tbname = "commodity_req_fath";
                     break;
                 default:
-                    tbname = rs.GetString("tbname");
+                    tbname = new string(rs.GetString("tbname").Where(c => char.IsLetterOrDigit(c) || c == '_' || c == '.').ToArray());
                     tbname1 = tbname.Replace(".fath", ".chi");
                     break;
             }
