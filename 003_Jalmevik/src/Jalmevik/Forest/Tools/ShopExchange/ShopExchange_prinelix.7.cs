@@ -76,7 +76,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 						where+=string.Format(" and commodity.{1} like '%{2}%' ",table,kvp2.Key,EscapeSql(kvp2.Value.ToString()));
 						break;
 					case "organ":
-						where+=string.Format(" and sys_organ.{1} in ({2}) ",table,kvp2.Key,QuoteSqlList(kvp2.Value.ToString()));
+						where+=string.Format(" and billdata_fath.{1} in ({2}) ",table,kvp2.Key,QuoteSqlList(kvp2.Value.ToString()));
 						break;
 					case "sort":
 					case "provider":
