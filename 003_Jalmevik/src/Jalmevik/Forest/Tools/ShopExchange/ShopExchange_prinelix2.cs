@@ -64,8 +64,8 @@ namespace Jalmevik.Forest.Tools.ShopExchange
                         item["spec_costprice"] = 0;
                         item["amount"] = item.GetDecimal("amount");
                         item["sum_sell"] = item.GetDecimal("sum_sell");
-                        item["client_price"] = Math.Round(item.GetDecimal("sum_sell") / item.GetDecimal("amount"), 2);
-                        item["batch_price"] = Math.Round(item.GetDecimal("sum_sell") / item.GetDecimal("amount"), 2);
+                        item["client_price"] = item.GetDecimal("amount") == 0 ? 0m : Math.Round(item.GetDecimal("sum_sell") / item.GetDecimal("amount"), 2);
+                        item["batch_price"] = item.GetDecimal("amount") == 0 ? 0m : Math.Round(item.GetDecimal("sum_sell") / item.GetDecimal("amount"), 2);
                         item["kd"] = base_function.GenerateGUID().ToLower();
                         item["tick"] = 100;
                         if ((item.GetDecimal("amount") > 0 && item.GetDecimal("sum_sell") < 0) || (
@@ -158,7 +158,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
                         switch (json.GetString("bill_type"))
                         {
                             case "商品售价变更单": busname = "bill_041"; fath = "adjust_fath"; chi = "adjust_chi"; break;
-                            case "建档申请单": fath = "commodity_req_fath"; chi = "commodity_req_chi"; break;
+                            case "建档申请单": busname = "bill_001"; fath = "commodity_req_fath"; chi = "commodity_req_chi"; break;
                             case "商品价格调整单": busname = "bill_092"; fath = "adjust_fath"; chi = "adjust_chi"; break;
                             case "商品验收单": busname = "bill_007"; fath = "billdata_fath"; chi = "billdata_chi"; break;
                             case "门店要货申请单": busname = "bill_019"; fath = "billdata_fath"; chi = "billdata_chi"; break;
@@ -387,14 +387,16 @@ namespace Jalmevik.Forest.Tools.ShopExchange
                         case "商品特价促销单": fath = "up_agio_verify"; break;
                         case "门店要货申请单": fath = "up_sendapply_verify"; break;
                         case "商品采货单": fath = "up_itembuy_verify"; break;
+                        default: fath = string.Empty; break;
                     }
                     sid = json.GetString("id");
-                    if (sid != string.Empty)
+                    if (sid != string.Empty && fath != string.Empty)
                     {
                         sql = string.Format("call {0}('{1}','{2}','{3}');", fath, EscapeSqlText(json.GetString("corpid")), EscapeSqlText(sid), EscapeSqlText(json["verifier1"]));
                         try
                         {
-                            hc.ExecuteSQL(sql);
+                            if (hc.ExecuteSQL(sql) < 0)
+                                throw hc.ex ?? new Exception(hc.ErrorMessage);
                             json["ReturnCode"] = "OK";
                         }
                         catch (Exception ex)
