@@ -720,6 +720,7 @@ namespace Jalmevik.Forest.n_eShop
 	sell_waste_day.receipt as orderid,
 	sell_waste_day.receipt as billid,
 	'' as code,
+	sell_waste_day.nd as line_code,
 	'自动积分' as resume,
 	sell_waste_day.sum_sell as sum_price,
 	(case when ifnull(vip_integral_set.integral_line,0)=0 then 0 else sell_waste_day.sum_sell / vip_integral_set.integral_line * vip_integral_set.integral end)  as integral,
@@ -754,9 +755,9 @@ ORDER BY sell_waste_day.posid,sell_waste_day.receipt,LENGTH(vip_integral_set.sor
                     List<xdic> session = new List<xdic>();
                     foreach (xdic item in list1)
                     {
-                        // Only the first row for each kd is kept. Because kd equals the receipt,
-                        // this keeps the row with the most specific rule.
-                        if (session.Exists(row => row.GetString("kd") == item.GetString("kd")))
+                        // Only the first row for each article line is kept. Rows are ordered by
+                        // rule length, so this keeps the row with the most specific rule.
+                        if (session.Exists(row => row.GetString("line_code") == item.GetString("line_code")))
                         {
                             continue;
                         }
