@@ -53,7 +53,7 @@ namespace Jalmevik.Forest.n_eShop
                     , as_lastdate, ls_organ);
                     break;
                 case "pop_info":
-                    ls_sql = string.Format("select * from pop_info where moditime>='{0}';"
+                    ls_sql = string.Format("select * from pop_info where moditime>='{0}' and bill_type='卖场档口设置' and organ='{1}';"
                     , as_lastdate, ls_organ);
                     break;
                 case "commodity_acc":
