@@ -278,9 +278,8 @@ namespace Jalmevik.Forest.n_eShop
 			var ls_result =new List<object>();
 			startdate = watchpar.GetDateTime("startdate");
 			enddate = watchpar.GetDateTime("enddate");
-			// The loop runs at most once per call: startdate is set to the window end after the
-			// first page, and the query string is built from startdate/enddate rather than the
-			// current/size values put in datapar, so later pages are never requested.
+			// The loop requests one page per pass, sending the current/size values with the
+			// window, and ends after a page that holds fewer orders than the page size.
 			while(startdate < watchpar.GetDateTime("enddate")){
 				page = pageindex / 500 + 1;
 				datapar["startDate"] = watchpar.GetDateTime("startdate").ToString("yyyy-MM-dd HH:mm:ss.fff");
@@ -289,7 +288,7 @@ namespace Jalmevik.Forest.n_eShop
 				datapar["size"] = 500;
 				// Start dates older than two months are clamped to two months before today.
 				if(datapar.GetDateTime("startdate") < DateTime.Today.AddMonths(-2)) datapar["startDate"]=DateTime.Today.AddMonths(-2);
-				responeseText = string.Format("?startTime={0}&endTime={1}",startdate.ToString("yyyy-MM-dd HH:mm:ss"),enddate.ToString("yyyy-MM-dd HH:mm:ss"));
+				responeseText = string.Format("?startTime={0}&endTime={1}&current={2}&size={3}",startdate.ToString("yyyy-MM-dd HH:mm:ss"),enddate.ToString("yyyy-MM-dd HH:mm:ss"),page,500);
 				responeseText = ls_url + responeseText;
 
 				try
@@ -303,6 +302,7 @@ namespace Jalmevik.Forest.n_eShop
 				{
 					Console.WriteLine(ex.StackTrace);
 					ls_rsp = ls_rsp + "\r\n\r\n" + ex.Message + "\r\n\r\n" + ex.StackTrace;
+					datapar = null;
 				}
 				finally
 				{
@@ -318,7 +318,7 @@ namespace Jalmevik.Forest.n_eShop
 					ls_result.Add(rs);
 				}
 				pageindex += 500;
-				startdate = watchpar.GetDateTime("enddate");
+				if(((datapar["data"] as object[])?.Length ?? 0) < 500) startdate = watchpar.GetDateTime("enddate");
 			}
 			return ls_result;
 			
