@@ -555,6 +555,7 @@ WHERE (VIP_CARDS.MODITIME>='{0}'
                 {
                     System.Console.WriteLine(ex.StackTrace);
                     as_rs = ex.Message + "\r\n\r\n";
+                    sendobj = null;
                 }
                 finally { File.WriteAllText(log, sendobjStr + "\r\n\r\n" + as_rs); }
                 if (sendobj?.GetString("resCode") != "200") throw new Jalmevik.WarningException(sendobj?.GetString("resMsg"));
