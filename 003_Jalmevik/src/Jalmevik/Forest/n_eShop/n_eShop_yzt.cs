@@ -281,7 +281,6 @@ namespace Jalmevik.Forest.n_eShop
 								ldo_row2["autoMatchPic"] = "Y";
 								ldo_row2["goodsSrc"] = "E";
 								ldo_row2["isPresale"] = "N";
-								ldo_row2["status"] = "N";
 
 								ldi_head["reqType"] = "goodsUpload";
 								ls_http = xjson.to_string(ldo_row2);
@@ -411,6 +410,7 @@ namespace Jalmevik.Forest.n_eShop
 				{
 					Console.WriteLine(ex.StackTrace);
 					ls_ret = ex.Message + "\r\n\r\n";
+					throw;
 				}
 				finally
 				{
@@ -425,7 +425,7 @@ namespace Jalmevik.Forest.n_eShop
 						// For a batch goods upload, data is an array with one result per product.
 						// Only the first item whose isSuccess is not "Y" is reported, so a batch
 						// with several failures shows just one of them.
-						xdic ldo_row = (ldo_body["data"] as object[]).FirstOrDefault(i => (i as xdic).GetString("isSuccess") != "Y") as xdic;
+						xdic ldo_row = (ldo_body["data"] as object[])?.FirstOrDefault(i => (i as xdic).GetString("isSuccess") != "Y") as xdic;
 						if (ldo_row != null)
 						{
 							la_error = new object[] { ldo_row };
@@ -503,15 +503,15 @@ namespace Jalmevik.Forest.n_eShop
 			List<object> ll_result = new List<object>();
 
 			// The page count starts at 9999 and is replaced by the "pages" value from each reply.
-			// The loop also ends early when CreateResponse finds no records for this organ on a
-			// page.
-			for (li_for = 1; li_for < li_totalpages; li_for++)
+			// The loop also ends early when CreateResponse returns null for a page.
+			for (li_for = 1; li_for <= li_totalpages; li_for++)
 			{
 				ldi_body["startDate"] = ldi_row.GetDateTime("startdate").ToString("yyyy-MM-dd HH:mm:ss");
 				ldi_body["endDate"] = ldi_row.GetDateTime("enddate").ToString("yyyy-MM-dd HH:mm:ss");
 				ldi_body["queryDateType"] = "2";
 				ldi_body["current"] = li_for;
 				ldi_body["size"] = 500;
+				ldo_body = null;
 
 				// Requests are meant to look back no further than two months before today.
 				if (ldi_body.GetDateTime("startdate") < System.DateTime.Today.AddMonths(-2)) 
@@ -540,7 +540,7 @@ namespace Jalmevik.Forest.n_eShop
 					File.WriteAllText(ls_name, ls_url + "\r\n\r\n" + li_body.ToString() + "\r\n\r\nh:\r\n" + xjson.to_string(ldi_head) + "\r\n\r\nreq:\r\n" + xjson.to_string(ldi_body) + "\r\n\r\nsign:\r\n" + ls_sign + "\r\n\r\nresult:\r\n" + ls_ret + "\r\n\r\n" + ProtocolType);
 				}
 
-				xdic ldo_data = ldo_body["data"] as xdic;
+				xdic ldo_data = ldo_body?["data"] as xdic;
 				// A failed request or a non-"200" code stops paging, and pages already collected
 				// are not returned.
 				if (ldo_body?.GetString("code") != "200") throw new Jalmevik.WarningException(ldo_body?.GetString("msg"));
@@ -584,11 +584,11 @@ namespace Jalmevik.Forest.n_eShop
 				case "sell_waste_wmdd":
 					object[] arr_rows = (obj1 as xdic)["records"] as object[];
 
-					// Only orders from this organ's store are kept. A page with none of them
+					// Only orders from this organ's store are kept. A page without records
 					// returns null, which ends paging in StartReceive.
 					ll_rows = arr_rows?.Where(i => (i as xdic).GetString("storeCode") == organ).ToList();
 
-					if (ll_rows == null || ll_rows.Count <= 0) return null;
+					if (ll_rows == null) return null;
 
 					foreach (xdic row in ll_rows)
 					{
@@ -668,7 +668,7 @@ namespace Jalmevik.Forest.n_eShop
 
 					ll_rows = arr_rows2?.Where(i => (i as xdic).GetString("storeCode") == organ).ToList();
 
-					if (ll_rows == null || ll_rows.Count <= 0) return null;
+					if (ll_rows == null) return null;
 
 					foreach (xdic row in ll_rows)
 					{
