@@ -276,6 +276,7 @@ namespace Jalmevik.Forest.n_eShop
             {
                 Console.WriteLine(e.StackTrace);
                 ls_response = e.Message + "\r\n\r\n";
+                throw;
             }
             finally
             {
@@ -290,7 +291,7 @@ namespace Jalmevik.Forest.n_eShop
                     {
                         // For goods uploads, data is an array with one result per item. The first
                         // item that did not succeed supplies the error message.
-                        g.xdic row = (obj_response["data"] as object[]).FirstOrDefault(r => (r as g.xdic).GetString("isSuccess") != "Y") as g.xdic;
+                        g.xdic row = (obj_response["data"] as object[])?.FirstOrDefault(r => (r as g.xdic).GetString("isSuccess") != "Y") as g.xdic;
                         if (row != null)
                         {
                             goods = new object[] { row };
@@ -371,8 +372,8 @@ namespace Jalmevik.Forest.n_eShop
             g.xdic dic = obj1 as g.xdic;
             List<object> lsj_result = new List<object>();
             int num = 1;
-            // Paging stops when num reaches pages or when a page has no records for this organ.
-            while (num < ll_pages)
+            // Paging stops after the page numbered pages has been requested.
+            while (num <= ll_pages)
             {
                 datas["startDate"] = dic.GetDateTime("startdate").ToString("yyyy-MM-dd HH:mm:ss");
                 datas["endDate"] = dic.GetDateTime("enddate").ToString("yyyy-MM-dd HH:mm:ss");
@@ -397,6 +398,7 @@ namespace Jalmevik.Forest.n_eShop
                 {
                     Console.WriteLine(e.StackTrace);
                     ls_response = e.Message + "\r\n\r\n";
+                    throw;
                 }
                 finally
                 {
@@ -407,8 +409,7 @@ namespace Jalmevik.Forest.n_eShop
 
 
                 object rs = CreateResponse(datasd, as_item);
-                if (rs == null) break;
-                lsj_result.Add(rs);
+                if (rs != null) lsj_result.Add(rs);
                 num++;
                 // ll_ret is only written to the log.
                 ll_ret += 500;
