@@ -209,6 +209,7 @@ namespace Jalmevik.Forest.wms
 					{
 						if (item.GetString("manager")=="wms") continue;
 						var dts = item["Detail"] as List<xdic>;
+						if (dts == null) continue;
 						foreach (var item1 in dts)
 						{
 							if (item1 == null) continue;
