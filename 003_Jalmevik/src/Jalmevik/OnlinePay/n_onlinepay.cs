@@ -189,6 +189,7 @@ namespace Jalmevik.OnlinePay
                     service = first?.GetString("type");
                 }
 
+                if (service == null) service = string.Empty;
                 // 切换为后台指定的类型
                 if (service != string.Empty) as_provider = service;
 
@@ -4369,14 +4370,10 @@ namespace Jalmevik.OnlinePay
         /// <returns></returns>
         protected virtual RSACryptoServiceProvider DecodePemPrivateKey(string pemstr)
         {
-            if (_rsaCryptoServiceProvider == null)
-            {
-                byte[] pkcs8privatekey = Convert.FromBase64String(pemstr);
-                _rsaCryptoServiceProvider = DecodePrivateKeyInfo(pkcs8privatekey);
-                return _rsaCryptoServiceProvider;
-            }
-            else
-                return _rsaCryptoServiceProvider;
+            byte[] pkcs8privatekey = Convert.FromBase64String(pemstr);
+            RSACryptoServiceProvider rsa = DecodePrivateKeyInfo(pkcs8privatekey);
+            _rsaCryptoServiceProvider = rsa;
+            return rsa;
         }
 
         /// <summary>
