@@ -214,13 +214,13 @@ namespace Jalmevik.OnlinePay
                     "ReceiveAccount", "", "ReceiveAccName", "", "NotifyType", "0", "ResultNotifyURL", "http://127.0.0.1/Merchant/MerchantResult.aspx", "MerchantRemarks", "",
                     "IsBreakAccount", "0", "SplitAccTemplate", "", "LimitPay", "","CommodityType","0201","MerModelFlag","0","SubMerchantID","");
 
-            // A payment nests the order under Order, while a query spreads the order fields into
-            // TrxRequest itself without overwriting its fixed keys. "refresh" gets neither.
+            // A payment nests the order under Order, while a query or refresh spreads the order
+            // fields into TrxRequest itself without overwriting its fixed keys.
             if (ls_service == "createandpay")
             {
                 TrxRequest["Order"] = msg_post_data;
             }
-            else if (ls_service == "query")
+            else if (ls_service == "query" || ls_service == "refresh")
             {
                 foreach (var kv in msg_post_data)
                 {
@@ -248,12 +248,12 @@ namespace Jalmevik.OnlinePay
                 try
                 {
                     // Log path failures are swallowed, which leaves ls_new_id empty, and the
-                    // finally write then throws.
+                    // finally write is then skipped.
                     ls_new_id = NoName.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
                     if (!System.IO.Directory.Exists(ls_new_id)) System.IO.Directory.CreateDirectory(ls_new_id);
                     ls_new_id = ls_new_id + ls_order_sn + "_" + System.DateTime.Now.Ticks.ToString() + ".txt";
                 }
-                catch { }
+                catch { ls_new_id = string.Empty; }
 
                 ls_result = n_httpobject.GetWebMethodResult(ls_url, ls_postData, null, jsonData, "", "application/json", 1, Encoding.Default);
 
@@ -318,7 +318,7 @@ namespace Jalmevik.OnlinePay
             }
             finally
             {
-                System.IO.File.WriteAllText(ls_new_id, ls_url + "\r\n\r\n" + xjson.to_string(js) + "\r\n\r\n"
+                if (ls_new_id != string.Empty) System.IO.File.WriteAllText(ls_new_id, ls_url + "\r\n\r\n" + xjson.to_string(js) + "\r\n\r\n"
                     + jsonSignData + "\r\n\r\n" + ls_result, System.Text.Encoding.Default);
             }
             if (!lb_order_closed)
