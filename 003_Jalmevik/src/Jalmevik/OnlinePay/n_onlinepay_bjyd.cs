@@ -340,6 +340,7 @@ namespace Jalmevik.OnlinePay
             // Final values for the fields shared by every request; these assignments overwrite the
             // earlier placeholders.
             p["MagVer"] = "1000";
+            p["MsgVer"] = "1000";
             p["InDate"] = js.GetDateTime("busdate").ToString("yyyyMMdd");
             p["InTime"] = js.GetDateTime("busdate").ToString("HHmmss");
             p["TranId"] = p["TranId"] == null ? "" : p["TranId"];
@@ -428,7 +429,7 @@ namespace Jalmevik.OnlinePay
                 if (ls_pfunccode == "createandpay" && (e.Message.StartsWith("未能解析此远程名称") || e.Message.StartsWith("The remote name could not be resolve")))
                 {
                     pg = new xdic();
-                    pg["OldRespCode"] = "DNSERROR";
+                    pg["RespCode"] = "DNSERROR";
                     pg["RespMsg"] = "订单创建失败:" + e.Message.Replace("'", "");
                     lb_dnserror = true;
                 }
@@ -559,7 +560,7 @@ namespace Jalmevik.OnlinePay
             string ret = string.Empty;
 
             ret = "FAIL\n";
-            ret += string.Format("Status:01,Message:" + ex.Message);
+            ret += string.Format("Status:01,Message:{0}", ex.Message);
 
             return ret;
         }
