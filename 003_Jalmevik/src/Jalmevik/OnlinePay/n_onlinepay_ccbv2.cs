@@ -648,6 +648,7 @@ namespace Jalmevik.OnlinePay {
                         newEncryptKey = js.GetString("key");
                         data = Encoding.Default.GetBytes(newEncryptKey);
                         keyOutput = Encoding.Default.GetBytes(ls_PRIVATE_KEY);
+                        output = new byte[2048];
                         ret = CCBMisSdk_KeyDecrypt(data, keyOutput, output, 2048);
                         if (ret != 0) throw new Exception("密钥更新失败:密钥解密失败!");
                         PubCode = Encoding.Default.GetString(output).Trim().Replace("\0", "");
