@@ -166,9 +166,8 @@ namespace Jalmevik.OnlinePay
                 ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
             }
 
-            // This checks the value read before the option lookup. When organ was empty it is
-            // always overwritten with "0000", even if the option supplied a value.
-            if (organ == string.Empty)
+            // When organ is still empty after the option lookup it is set to "0000".
+            if (ForestJson.GetItem(js, "organ") == string.Empty)
                 ForestJson.SetItem(js, "organ", "0000");//StoreCode
             #endregion
             #region 线下支付类型
@@ -278,19 +277,21 @@ namespace Jalmevik.OnlinePay
 
             js["limit"] = 100;//最大限制条数,用于查询
             object[] ol_s = null;
-            // Item detail is sent only when there are fewer than 50 lines. The lines are edited in
-            // place: the price in minor units is rounded down, and a zero amount throws on the
-            // division.
+            // Item detail is sent only when there are fewer than 50 lines. The lines are copied
+            // before editing: the price in minor units is rounded down, and a zero amount gives 0.
             if (js.ContainsKey("salesitems") && (js["salesitems"] as object[]).Length < 50)
             {
-                ol_s = (js["salesitems"] as object[]);
-                foreach (xdic salesitem in ol_s)
+                ol_s = (js["salesitems"] as object[]).ToArray();
+                for (int i = 0; i < ol_s.Length; i++)
                 {
+                    xdic salesitem = (xdic)ol_s[i];
                     if (salesitem == null) continue;
+                    salesitem = CopyItem(salesitem);
+                    ol_s[i] = salesitem;
                     salesitem["goods_id"] = salesitem.GetString("barcode");
                     salesitem["goods_name"] = salesitem.GetString("name");
                     salesitem["quantity"] = salesitem.GetDecimal("amount");
-                    salesitem["price"] = Math.Floor(salesitem.GetDecimal("sum_sell") / salesitem.GetDecimal("amount") * 100);
+                    salesitem["price"] = salesitem.GetDecimal("amount") == 0 ? 0 : Math.Floor(salesitem.GetDecimal("sum_sell") / salesitem.GetDecimal("amount") * 100);
                     salesitem.Remove("barcode");
                     salesitem.Remove("code");
                     salesitem.Remove("name");
@@ -512,7 +513,7 @@ namespace Jalmevik.OnlinePay
 
                 // For a query, RspCd only says whether the request itself was accepted. The
                 // payment state is taken from TxnSte instead.
-                if (ls_f == "query" && retcode=="000000")
+                if ((ls_f == "query" || ls_f == "refresh") && retcode=="000000")
                 {
                     retcode = rq_data.GetString("TxnSte");
                     if(retcode== string.Empty && rq_data.GetString("rspSts")=="F" && rq_data.GetString("needqry") != "Y")
@@ -686,6 +687,14 @@ namespace Jalmevik.OnlinePay
         public override string ExecFunction(object ls_input)
         {
             return DllExecuteOnlinePay(ls_input);
+        }
+
+        private static xdic CopyItem(xdic src)
+        {
+            xdic item = new xdic();
+            foreach (KeyValuePair<string, object> kv in ((IDictionary<string, object>)src).ToArray())
+                item[kv.Key] = kv.Value;
+            return item;
         }
 
         public string PostRequest(xdic rq, string ls_func)
