@@ -367,7 +367,7 @@ namespace Jalmevik.OnlinePay
             postdata["MerchantNo"] = "";
             postdata["TradeNo"] = "";
             postdata["OrderId"] = "";
-            postdata["OutRefundNo"] = "";
+            if (method != "return") postdata["OutRefundNo"] = "";
             postdata["RefundSourceId"] = "";
             postdata["Str"] ="";
 
