@@ -112,7 +112,7 @@ namespace Jalmevik.OnlinePay {
                     foreach (var v in "encrypted_code,account_id".Split(',')) {
                         if (string.IsNullOrEmpty(v))
                             continue;
-                        Msg.Append(v).Append("=").Append(js2.GetString(v)).Append("&");
+                        Msg.Append(v).Append("=").Append(Jalmevik.Forest.n_httpobject.urlencode(js2.GetString(v))).Append("&");
                     }
 
                     Msg.Length--;
@@ -252,7 +252,7 @@ namespace Jalmevik.OnlinePay {
             try {
                 var request = (HttpWebRequest)HttpWebRequest.Create(shortUrl);
                 request.AllowAutoRedirect = false; // 这里要设置为 false
-                var response = (HttpWebResponse)request.GetResponse();
+                using (var response = (HttpWebResponse)request.GetResponse())
 
                 if (response.StatusCode == HttpStatusCode.Found
                   || response.StatusCode == HttpStatusCode.MovedPermanently)
