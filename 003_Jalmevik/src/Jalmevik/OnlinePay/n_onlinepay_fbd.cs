@@ -184,8 +184,8 @@ namespace Jalmevik.OnlinePay
                     xitem["name"] = item.GetString("name").Length > 32 ? item.GetString("name").Substring(0,32) : item["name"];
                     xitem["desc"] = item["name"];
                     xitem["price"] = item["price"];
-                    // A zero amount makes this decimal division throw.
-                    xitem["sellPrice"] = Math.Round(item.GetDecimal("sum_sell") / item.GetDecimal("amount"), 2);
+                    // A zero amount takes the line total as the sell price.
+                    xitem["sellPrice"] = item.GetDecimal("amount") == 0 ? Math.Round(item.GetDecimal("sum_sell"), 2) : Math.Round(item.GetDecimal("sum_sell") / item.GetDecimal("amount"), 2);
                     xitem["qty"] = Math.Round(item.GetDecimal("amount"), 0);
                     xitem["total"] = item.GetDecimal("amount") * item.GetDecimal("price");
                     xitem["totalAfterDiscount"] = item.GetDecimal("sum_sell");
@@ -360,7 +360,7 @@ namespace Jalmevik.OnlinePay
                                     null, ls_request, headers, "application/json");
                 // For recharge queries this reply text is not JSON, so it is turned into a status
                 // 0 result that carries the raw text.
-                if(func == "recharge_query" && ls_result.IndexOf("请确认调用接口和参数")> 0)
+                if(func == "recharge_query" && ls_result.IndexOf("请确认调用接口和参数")>= 0)
                 {
                     rs = new xdic();
                     rs["status"] = 0;
