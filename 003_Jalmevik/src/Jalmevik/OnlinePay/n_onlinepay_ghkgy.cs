@@ -212,14 +212,13 @@ namespace Jalmevik.OnlinePay
             ls_data["store_trade_no"] = loData["store_trade_no"];
             ls_data["refund_amount"] = js["sum_pay"];
             ls_data["reason"] = "退款";
-            ls_data["amount"] = js["sum_pay"];
+            ls_data["amount"] = js["cur_pay"];
             ls_data["auth_code"] = js["ScanPayNo"];
             ls_data["out_store_id"] = loData["out_store_id"];
             ls_data["store_trade_no"] = js["order_sn"];
             ls_data["store_goods"] = Salesitems;
-            // This comparison is case-sensitive, unlike the switch above, so only a lowercase
-            // "return" gets the order number put into the path.
-            if (Func == "return")
+            // Any path carrying the {order_no} placeholder gets the order number put into it.
+            if (ls_url.Contains("{order_no}"))
                 ls_url = string.Format("/v1/store/orders/{0}/refund", js["ScanPayNo"]);
 
             // Wrapping both the list and each key in commas makes only whole names match, so
@@ -246,7 +245,7 @@ namespace Jalmevik.OnlinePay
                 ls_outfile += order_sn + "_" + DateTime.Now.Ticks.ToString() + ".txt";
 
                 ls_url = url + ls_url;
-                ls_ret = n_httpobject.GetWebMethodResult(ls_url, HttpMethod, null, xjson.to_string(ls_data), null, "application/json");
+                ls_ret = n_httpobject.GetWebMethodResult(ls_url, HttpMethod, null, xjson.to_string(ls_data), loHeaders, "application/json");
 
                 ls_obj = xjson.to_object(ls_ret) as xdic;
             }
@@ -301,7 +300,7 @@ namespace Jalmevik.OnlinePay
                 if (Func.ToLower() == "getcardmoney")
                     strRetCode = "SUCCESS";
             }
-            dic = ls_obj["dic"] as xdic;
+            dic = ls_obj["dic"] as xdic ?? new xdic();
 
             // The platform's status is mapped to the checkout's codes: WAIT while the buyer is
             // paying, OK on success, FAIL for anything else.
