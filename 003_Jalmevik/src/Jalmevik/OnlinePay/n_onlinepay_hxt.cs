@@ -259,7 +259,7 @@ namespace Jalmevik.OnlinePay
             request_data["store"] = (fir_data.GetString("store") == string.Empty ? js["organ"] : fir_data["store"] );
             request_data["serial"] = js["order_sn"];
             request_data["qrcode"] = js["ScanPayNo"];
-            request_data["amount"] = Math.Truncate( js.GetDecimal( "sum_pay" ) * 100 );
+            request_data["amount"] = Math.Truncate( ( Func == "createandpay" ? js.GetDecimal( "cur_pay" ) : js.GetDecimal( "sum_pay" ) ) * 100 );
             request_data["goodsDetail"] = salesitems;
             request_data["remark"] = "";            
 
@@ -552,7 +552,7 @@ namespace Jalmevik.OnlinePay
         {
             string Result = string.Empty;
             Result = "FAIL\n";
-            Result = Result + string.Format( "Status:01,Message:" + ex.Message, new string[] { } );
+            Result = Result + string.Format( "Status:01,Message:{0}", ex.Message );
 
             return Result;
         }
