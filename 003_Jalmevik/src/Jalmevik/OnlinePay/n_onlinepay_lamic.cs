@@ -144,6 +144,8 @@ namespace Jalmevik.OnlinePay
                     ls_sign_src = "signType,uid,out_trade_no";
                     URL = "http://gateway.lamic.cn/port/pay/sdkQueryPay";
                     break;
+                case "return_query":
+                    throw new Exception("暂不支持的操作!");
                 case "卡券核销":
                     ls_sign_src = "signType,callback,couponCode,couponId,money,uid,uniqueid";
                     URL = "http://gateway.lamic.cn/port/pay/createorder";
@@ -184,8 +186,8 @@ namespace Jalmevik.OnlinePay
             js["auth_code"] = js["ScanPayNo"];
             js["goods_detail"] = js["salesitems"];
             js["pay_type"] = "17";
-            js["total_amount"] = js.GetDecimal("sum_pay");
-            js["discountable_amount"] = js.GetDecimal("sum_pay");
+            js["total_amount"] = base_function.IsNumber(ls_saleMoney) ? decimal.Parse(ls_saleMoney) : js.GetDecimal("sum_pay");
+            js["discountable_amount"] = js["total_amount"];
             js["coupon_code"] = js["coupon"];
             js["out_trade_desc"] = Subject;
             js["notify_url"] = "";
