@@ -13,7 +13,7 @@ namespace Jalmevik.OnlinePay
     {
         private static string SqlText(object value)
         {
-            return value == null ? null : value.ToString().Replace("'", "''");
+            return value == null ? null : value.ToString().Replace("\\", "\\\\").Replace("'", "''");
         }
 
         public override object IntegralPay(xdic js)
@@ -88,7 +88,7 @@ namespace Jalmevik.OnlinePay
                             lxd_card["kd"] = Jalmevik.Forest.base_function.GenerateGUID().ToLower();
                             ls_sql = ForestJson.to_sql(lxd_card, theDB.Database + ".account_integral", "", @"busdate,book_id,card_id,card_face,organ,depart,orderid,billid,resume,sum_price,integral,state,posid,receid,receipt,organ_code,kd", "", ";");
                             lsb_sql.AppendLine(ls_sql);
-                            ls_sql = string.Format("update {0}.vip_cards set integral_all=integral_all + ({2} * {3}) where card_id='{1}';", theDB.Database, SqlText(ls_cardid), ll_integral_pay.ToString(CultureInfo.InvariantCulture), li_state);
+                            ls_sql = string.Format("update {0}.vip_cards set integral_all=integral_all - ({2} * {3}) where card_id='{1}';", theDB.Database, SqlText(ls_cardid), ll_integral_pay.ToString(CultureInfo.InvariantCulture), li_state);
                             lsb_sql.AppendLine(ls_sql);
                         }
                         ls_prorestult_jsn = global::g.xjson.to_string(la_card);
@@ -407,8 +407,13 @@ namespace Jalmevik.OnlinePay
                             theDB.ExecuteSQL(sql);
                             rjx_result = llxd_refund[0];
                             rjx_result["PRORESULT"] = global::g.xjson.to_string(llxd_refund);
-                            rjx_result["total_amount"] = llxd_refund.Sum(row => row.GetDecimal("money"));
+                            rjx_result["total_amount"] = llxd_refund.Sum(row => row.GetDecimal("sum_pay"));
                         }
+                    }
+                    else
+                    {
+                        rjx_result = llxd_refund[0];
+                        rjx_result["total_amount"] = rjx_result["sum_pay"];
                     }
                     if (llxd_refund == null || !(llxd_refund.Count > 0))
                     {
