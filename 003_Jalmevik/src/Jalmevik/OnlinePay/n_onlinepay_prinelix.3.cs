@@ -338,10 +338,10 @@ namespace Jalmevik.OnlinePay
                             break;
                         case "微卡券":
                            if (idic.GetString("card_num") != string.Empty ) System.Threading.Thread.Sleep(50);
-                            card_face = System.DateTime.Now.ToString("yyMMddHHmmss")+new Random().Next(10000,99999);
+                            string wkq_no = System.DateTime.Now.ToString("yyMMddHHmmss")+new Random().Next(10000,99999);
                             for (int m = 0; m < wx.GetDecimal("amount"); m++)
                             {
-                                idic["card_num"] = card_face + (m+1).ToString().PadLeft(3, '0');
+                                idic["card_num"] = wkq_no + (m+1).ToString().PadLeft(3, '0');
                                 idic["kd"]  = idic["card_num"];
                                 idic["card_type"] = wx["depart"];
                                 idic["nature"] = "";
