@@ -379,21 +379,32 @@ namespace Jalmevik.OnlinePay
 					account_integral.integral*account_integral.state as qty 
 				from account_integral
 				where card_face='{0}' 
-					and nd>{1}
+					and ({1}<=0 or nd<{1})
 				order by account_integral.nd desc limit {2},{3}",
                         EscapeSqlText(xdic_obj.GetString("card_face")),
                         lastid,
                         page*pagesize, 
                         pagesize
             );
+            bool ownsConn = sqlconn == null;
             if (sqlconn == null)
             {
                 sqlconn = new SQLDbConnection();
                 sqlconn.Database = "db" + corpid;
+                sqlconn.Certificate = AppSecrect;
                 sqlconn.Open();
 
             }
-            List<xdic> list = sqlconn.GetSQLJSon(sql);
+            List<xdic> list = null;
+            try
+            {
+                list = sqlconn.GetSQLJSon(sql);
+            }
+            finally
+            {
+                if (ownsConn)
+                    sqlconn.Dispose();
+            }
 
             return list;
         }
@@ -605,13 +616,14 @@ namespace Jalmevik.OnlinePay
                     foreach (xdic rs in items)
                     {
                         #region 积分合计
-                        point = __account_integral.Where(row =>
-                            row.GetString("card_id") == rs.GetString("card_id")
-                        ).Sum(row =>
-                            row.GetString("card_id") == rs.GetString("card_id") ?
-                                row.GetDecimal("integral") * row.GetDecimal("state")
-                                : 0
-                        );
+                        lock (__account_integral)
+                            point = __account_integral.Where(row =>
+                                row.GetString("card_id") == rs.GetString("card_id")
+                            ).Sum(row =>
+                                row.GetString("card_id") == rs.GetString("card_id") ?
+                                    row.GetDecimal("integral") * row.GetDecimal("state")
+                                    : 0
+                            );
                         rs["integral_all"] = rs.GetDecimal("integral_all") + point;
                         #endregion
                     }
