@@ -73,10 +73,6 @@ namespace Jalmevik.OnlinePay
 					var row = js[0];
 					ls_lastdate = ForestJson.GetItem(row, "moditime");
 					curdate = ForestJson.GetItem(row, "nowdate");
-					// The upload never looks back past midnight today. A watermark three days old
-					// becomes today 00:00, so older unsent changes are skipped.
-					if (DateTime.Parse(ls_lastdate) < DateTime.Today)
-						ls_lastdate = DateTime.Today.ToString("yyyy-MM-dd");
 				}
 
                 string[] tbupload = "account_card,account_integral".Split(',');
@@ -331,8 +327,8 @@ namespace Jalmevik.OnlinePay
                                 throw new ServerWarningException("未正确配置会员卡面长度,暂不能使用此功能!");
 
                             // Increments and zero-pads the face, so "00000123" becomes "00000124".
-                            // A face above int.MaxValue makes int.Parse throw.
-                            ls_card_face_max = (int.Parse(ls_card_face_max) + 1).ToString().PadLeft(F_AutiveFaceLen, '0');
+                            // A face above long.MaxValue makes long.Parse throw.
+                            ls_card_face_max = (long.Parse(ls_card_face_max) + 1).ToString().PadLeft(F_AutiveFaceLen, '0');
                             orow["card_face"] = ls_card_face_max;
                             card_face = ls_card_face_max;
 
