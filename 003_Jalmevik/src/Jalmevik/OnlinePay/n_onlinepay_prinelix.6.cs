@@ -36,6 +36,8 @@ namespace Jalmevik.OnlinePay
 			string ls_ini = NoName.ApplicationPath + "\\" + NoName.ModuleFileName + ".ini";
 			List<string> ls_cards = new List<string>();
 			List<string> ls_integrals = new List<string>();
+			HashSet<string> ls_bags = new HashSet<string>();
+			HashSet<string> ls_points = new HashSet<string>();
 			List<object> arr = null;
 			int li_try_index = 0;
 			string ls_path = string.Empty;
@@ -226,7 +228,8 @@ namespace Jalmevik.OnlinePay
 
 				if (__vip_orders != null && __vip_orders.Count > 0)
 				{
-					ls_result = "'" + string.Join("','", __vip_orders.Select(row => sql_escape(row.GetString("kd")))) + "'";
+					lock (__vip_orders)
+						ls_result = "'" + string.Join("','", __vip_orders.Select(row => sql_escape(row.GetString("kd")))) + "'";
 					ls_corpid = ls_corpid + "," + ls_result;
 				}
 
@@ -243,7 +246,8 @@ namespace Jalmevik.OnlinePay
 							// Cached rows from earlier calls are replayed with this call's rows,
 							// so a batch that never committed is attempted again. The journal
 							// guards below keep a replayed kd from being counted twice.
-							arr.AddRange(__vip_orders);
+							lock (__vip_orders)
+								arr.AddRange(__vip_orders);
 
 							ls_sql = Forest.ForestJson.to_sql(arr, lfo_sqlca.Database + ".account_card", "replace", "busdate,book_id,card_id,card_face,billid,resume,nature,acceptid,sum_sell,money,state,organ,depart,posid,receid,receipt,orderid,balance,cs,statu,kd");
 							sb.AppendLine(ls_sql);
@@ -257,6 +261,8 @@ namespace Jalmevik.OnlinePay
 										set {0}.account_card.book_id=vip_cards.book_id
 								where {0}.account_card.kd in ({1}) and {0}.account_card.book_id='';", lfo_sqlca.Database, ls_corpid);
 							sb.AppendLine(ls_sql);
+
+							if (coll.Any(row => (row as xdic).GetString("nature") == string.Empty)) throw new ServerWarningException("参数nature不允许为空");
 
 							foreach (xdic row in arr)
 							{
@@ -285,7 +291,7 @@ namespace Jalmevik.OnlinePay
 								{
 									ls_sql = string.Format("select 1 from {0}.vip_bags where book_id='{1}' and nature='{2}';", lfo_sqlca.Database, sql_escape(row.GetString("book_id")), sql_escape(row.GetString("nature")));
 									ld_id = lfo_sqlca.GetString(ls_sql);
-									if (ld_id == string.Empty)
+									if (ld_id == string.Empty && ls_bags.Add(row.GetString("book_id") + "\t" + row.GetString("nature")))
 									{
 										switch (row.GetString("nature"))
 										{
@@ -351,7 +357,8 @@ namespace Jalmevik.OnlinePay
 						case "积分":
 							arr = new List<object>();
 							arr.AddRange(coll);
-							arr.AddRange(__account_integral);
+							lock (__account_integral)
+								arr.AddRange(__account_integral);
 
 							foreach (xdic row in arr)
 							{
@@ -381,6 +388,8 @@ namespace Jalmevik.OnlinePay
 							// integral 120 with state -1 subtracts 120.
 							foreach (xdic row in arr)
 							{
+								if (!ls_points.Add(row.GetString("kd"))) continue;
+
 								ls_sql = string.Format("select 1 from {0}.account_integral where kd='{1}';", lfo_sqlca.Database, sql_escape(row.GetString("kd")));
 								ld_id = lfo_sqlca.GetString(ls_sql);
 								if (ld_id != string.Empty) continue;
@@ -433,7 +442,7 @@ namespace Jalmevik.OnlinePay
 							ls_sql = Forest.ForestJson.to_sql(coll.Where(row => (row as xdic).GetInt32("state") != -1), lfo_sqlca.Database + ".wkq_list", "replace", "organ,book_id,card_id,card_face,card_type,card_num,card_money,recdate,startdate,enddate,xfdate,reqid,remark");
 							sb.AppendLine(ls_sql);
 
-							ls_sql = string.Format(@"update {0}.wkq_list inner join {0}.account_wkq account_wkq on account_wkq.kd in ({1}) and account_wkq.card_num={0}.wkq_list.card_num
+							ls_sql = string.Format(@"update {0}.wkq_list inner join {0}.account_wkq account_wkq on account_wkq.kd in ({1}) and account_wkq.card_num={0}.wkq_list.card_num and account_wkq.state<>-1
 										set {0}.wkq_list.book_id=account_wkq.book_id,
 											{0}.wkq_list.card_id=account_wkq.card_id,
 											{0}.wkq_list.card_face=account_wkq.card_face,
@@ -532,7 +541,10 @@ namespace Jalmevik.OnlinePay
 								}
 							}
 
-							File.WriteAllText(ls_path + "\\paymentprocess_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".txt", "index:" + li_try_index.ToString() + "\r\n\r\n" + xjson.to_string(__vip_orders) + "\r\n\r\n" + sb.ToString() + "\r\n\r\n" + ls_sql + "\r\n\r\n:End" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+							string ls_orders;
+							lock (__vip_orders)
+								ls_orders = xjson.to_string(__vip_orders);
+							File.WriteAllText(ls_path + "\\paymentprocess_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".txt", "index:" + li_try_index.ToString() + "\r\n\r\n" + ls_orders + "\r\n\r\n" + sb.ToString() + "\r\n\r\n" + ls_sql + "\r\n\r\n:End" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
 						}
 						catch
 						{
