@@ -52,7 +52,7 @@ namespace Jalmevik.OnlinePay
 			
 			lock(IsOnliePayRunning)			
 			{
-				if (conn != null || conn == null)
+				if (obj1 == null)
 					return null;
 					
 				//进行处理
@@ -70,7 +70,7 @@ namespace Jalmevik.OnlinePay
 					conn.Certificate = AppSecrect;
 					conn.Open();
 				}
-				if (conn != null) return null;
+				if (conn == null) return null;
 				
 				if (obj1 is xdic)
 				{
@@ -176,7 +176,7 @@ namespace Jalmevik.OnlinePay
 	wkq_rule.remark,
 	wkq_type.sum_sell,
 	concat(date_format(wkq_rule.startdate,'%Y-%m-%d '),ifnull(wkq_rule.starttime,'')) as startdate,
-	concat(date_format(wkq_rule.startdate,'%Y-%m-%d '),(case when ifnull(wkq_rule.endtime,'')='' then '23:59' else wkq_rule.endtime end)) as enddate,
+	concat(date_format(wkq_rule.enddate,'%Y-%m-%d '),(case when ifnull(wkq_rule.endtime,'')='' then '23:59' else wkq_rule.endtime end)) as enddate,
 	0 as num,
 	wkq_rule.amount - ifnull((select count(wkq_list.card_num) from wkq_list where wkq_list.reqid=wkq_rule.billid and wkq_list.card_type=wkq_rule.code),0) as avail_qty,
 	wkq_rule.type,
@@ -185,8 +185,8 @@ from wkq_rule,wkq_type
 where 
 	wkq_rule.startdate<=date_format(now(),'%Y-%m-%d') 
 	and wkq_rule.enddate>=date_format(now(),'%Y-%m-%d')
-	and wkq_rule.starttime<=date_format(now(),'%H:%m')
-	and wkq_rule.endtime>=date_format(now(),'%H:%m')
+	and wkq_rule.starttime<=date_format(now(),'%H:%i')
+	and wkq_rule.endtime>=date_format(now(),'%H:%i')
 	and wkq_type.enddate>=date_format(now(),'%Y-%m-%d')
 	and wkq_rule.bill_type='{1}'
 	and wkq_rule.code=wkq_type.id
@@ -256,7 +256,7 @@ where
 	wkq_rule.remark,
 	wkq_type.sum_sell,
 	concat(date_format(wkq_rule.startdate,'%Y-%m-%d '),ifnull(wkq_rule.starttime,'')) as startdate,
-	concat(date_format(wkq_rule.startdate,'%Y-%m-%d '),(case when ifnull(wkq_rule.endtime,'')='' then '23:59' else wkq_rule.endtime end)) as enddate,
+	concat(date_format(wkq_rule.enddate,'%Y-%m-%d '),(case when ifnull(wkq_rule.endtime,'')='' then '23:59' else wkq_rule.endtime end)) as enddate,
 	0 as num,
 	wkq_rule.amount - ifnull((select count(wkq_list.card_num) from wkq_list where wkq_list.reqid=wkq_rule.billid and wkq_list.card_type=wkq_rule.code),0) as avail_qty,
 	wkq_rule.type,
@@ -266,8 +266,8 @@ where wkq_rule.billid='{0}'
 	and wkq_rule.code=wkq_type.id
 	and wkq_rule.startdate<=date_format(now(),'%Y-%m-%d') 
 	and wkq_rule.enddate>=date_format(now(),'%Y-%m-%d')
-	and wkq_rule.starttime<=date_format(now(),'%H:%m')
-	and wkq_rule.endtime>=date_format(now(),'%H:%m')
+	and wkq_rule.starttime<=date_format(now(),'%H:%i')
+	and wkq_rule.endtime>=date_format(now(),'%H:%i')
 	and wkq_rule.organ='{2}'", SqlQuote(dic.GetString("RuleID")), SqlQuote(dic.GetString("card_face")), organ);
 			tmplist = sqlca.GetSQLJSon(sql);
 			foreach (var item in tmplist) {
@@ -426,6 +426,12 @@ where wkq_rule.billid='{0}'
 			//发放数量
 			if(dic.GetDecimal("qty")<=decimal.Zero){
 				dic["qty"]=1;	
+			}
+			if(sumamou>decimal.Zero && totalamou+dic.GetDecimal("qty")>sumamou){
+				throw new ServerWarningException("手慢了,已被抢完!");
+			}
+			if(curamou+dic.GetDecimal("qty")>ds.GetDecimal("maxamou_buy")){
+				throw new ServerWarningException("您已领过券了!");	
 			}
 			dic["id"]=billid;
 			dic["book_id"] = bookid;
