@@ -50,6 +50,8 @@ namespace Jalmevik.OnlinePay
 				li_sqlca = __sqlca;
 				li_sqlca.Certificate = AppSecrect;
 			}
+			try
+			{
 			
 			if (ldc_parm == null)
 				throw new ServerWarningException("参数错误！");
@@ -125,6 +127,12 @@ from {0}.vip_card_jns vip_card_jns where card_id<>'' {1} order by busdate desc l
 			ldc_parm["Result"] = ldc_data;
 			
 			return ldc_parm;
+			}
+			finally
+			{
+				if (__sqlca == null && li_sqlca != null)
+					li_sqlca.Dispose();
+			}
 		}
 		public override object BrowserVipReceiptList(IForestConnection __sqlca, object as_parm)
 		{
@@ -145,6 +153,8 @@ from {0}.vip_card_jns vip_card_jns where card_id<>'' {1} order by busdate desc l
 			{
 				li_sqlca = __sqlca;
 			}
+			try
+			{
 			
 			if (ldc_parm == null)
 				throw new ServerWarningException("参数错误！");
@@ -244,6 +254,12 @@ where {1} and type not in ('作废','删除') order by sell_waste_day.selldate d
 			ldc_parm["Result"] = ldc_data;
 			
 			return ldc_parm;
+			}
+			finally
+			{
+				if (__sqlca == null && li_sqlca != null)
+					li_sqlca.Dispose();
+			}
 		}
 		public override object GetSupplyRule(object obj1)
 		{
