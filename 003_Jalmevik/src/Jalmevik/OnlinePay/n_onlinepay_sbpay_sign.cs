@@ -26,9 +26,9 @@ namespace Jalmevik.OnlinePay
              例：key1=value1&key2=value2&....&keyn=valuen&access_token=XXXXXX （access_token是秘钥）
              */
             rq.Remove("key_sign");
-            // OrderBy on strings uses the default comparer, which is culture-aware rather than
-            // ordinal. Keys keep their original case in the string.
-            var dic = rq.OrderBy(s => s.Key);
+            // OrderBy uses the ordinal comparer so keys follow ASCII order.
+            // Keys keep their original case in the string.
+            var dic = rq.OrderBy(s => s.Key, StringComparer.Ordinal);
             string key = string.Empty;
             foreach (var item in dic)
             {
