@@ -128,7 +128,7 @@ public string RequestType { get; set; } = "";
         }
 
         ls_organ=ForestJson.GetItem(js, "organ");
-        if(ls_organ==string.Empty)
+        if(ls_organ==string.Empty&&Options!=null)
         {
             ls_organ=Options.GetString("Main","Organ");
             ForestJson.SetItem(js, "organ", ls_organ);
