@@ -197,6 +197,8 @@ namespace Jalmevik.OnlinePay
 					ls_param_string="version,ins_cd,mchnt_cd,term_id,mchnt_order_no,random_str,sign,order_type,sub_appid";
 					ls_url="/closeorder";
 					break;
+				default:
+					throw new Exception("不支持的交易类型:" + act2);
 			}
 
 			g.xdic adat=new g.xdic();
@@ -254,8 +256,8 @@ namespace Jalmevik.OnlinePay
 					item["goods_name"]=item.GetString("name");
 					item["quantity"]=item.GetDecimal("amount");
 					// This is the unit price in fen, rounded down. For example, sum_sell 10 with
-					// amount 3 gives floor(333.33), which is 333.
-					item["price"]=Math.Floor(item.GetDecimal("sum_sell") / item.GetDecimal("amount") * 100m);
+					// amount 3 gives floor(333.33), which is 333; a zero amount gives 0.
+					item["price"]=item.GetDecimal("amount") == 0 ? 0 : Math.Floor(item.GetDecimal("sum_sell") / item.GetDecimal("amount") * 100m);
 	 
 					item.Remove("barcode");
 					item.Remove("code");
@@ -358,7 +360,7 @@ namespace Jalmevik.OnlinePay
 			ls_code=map.GetString("result_code").ToUpper();
 			// For a query, result_code 000000 only means the query itself succeeded. The payment
 			// state comes from trans_stat.
-			if(act2 == "query" && ls_code == "000000")
+			if((act2 == "query" || act2 == "refresh") && ls_code == "000000")
 				ls_code=map.GetString("trans_stat");
 			switch(ls_code)
 			{
@@ -415,7 +417,7 @@ namespace Jalmevik.OnlinePay
 					break;
 			}
 			map["retcode"]=ls_code;
-			ls_content=mapParameters.GetString("RspDesc");
+			ls_content=map.GetString("result_msg");
 			map["Message"]=ls_content;
 			map["sub_msg"]=ls_content;
 			map["PayMent"]=ls_payment;
