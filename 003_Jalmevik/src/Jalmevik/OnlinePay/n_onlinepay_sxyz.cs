@@ -84,6 +84,10 @@ namespace Jalmevik.OnlinePay
                 {
                     js["cur_pay"] = js["Total"];  ///微支付金额
                 }
+                if (ForestJson.GetItem(js, "cur_pay") == string.Empty)
+                {
+                    js["cur_pay"] = salemoney;
+                }
             }
 
             js["SaleMoney"] = js.ContainsKey("cur_pay") ? js["cur_pay"] : salemoney;
@@ -150,7 +154,7 @@ namespace Jalmevik.OnlinePay
                     yyy["goods_id"] = yyy["barcode"];
                     yyy["goods_name"] = yyy["name"];
                     yyy["quantity"] = yyy.GetDecimal("amount");
-                    yyy["price"] = Math.Round(yyy.GetDecimal("sum_sell") / yyy.GetDecimal("amount"), 2);
+                    yyy["price"] = yyy.GetDecimal("amount") == 0 ? Math.Round(yyy.GetDecimal("sum_sell"), 2) : Math.Round(yyy.GetDecimal("sum_sell") / yyy.GetDecimal("amount"), 2);
                 }
             }
             xdic jb = new xdic();
@@ -180,6 +184,8 @@ namespace Jalmevik.OnlinePay
                     data = "a,o,tn,tj,i";
                     jb["a"] = "tuikuan";
                     break;
+                default:
+                    throw new Exception("不支持的交易类型:" + type);
             }
 
             jb["i"] = "";  //交易流水号
