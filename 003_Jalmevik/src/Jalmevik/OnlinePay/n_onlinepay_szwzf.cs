@@ -57,9 +57,9 @@ namespace Jalmevik.OnlinePay
                     continue;
                 }
                 ls_parm = line.Replace("\r\n", "").Replace("\r", "").Replace("\n", "").Replace(",", "");
-                li_textfind = line.IndexOf(":");
+                li_textfind = ls_parm.IndexOf(":");
                 if (li_textfind <= 0) continue;
-                ls_parm = "\"" + line.Substring(0, li_textfind) + "\":\"" + line.Substring(li_textfind + 1) + "\",\n";
+                ls_parm = "\"" + ls_parm.Substring(0, li_textfind) + "\":\"" + ls_parm.Substring(li_textfind + 1) + "\",\n";
                 ls_buffer += ls_parm;
             }
 
@@ -231,7 +231,7 @@ namespace Jalmevik.OnlinePay
         {
             string str = string.Empty;
             str = "FAIL\n";
-            str += string.Format("Status:01,Message:" + ex.Message);
+            str += string.Format("Status:01,Message:{0}", ex.Message);
             return str;
         }
 
