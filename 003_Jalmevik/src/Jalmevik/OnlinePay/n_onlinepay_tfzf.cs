@@ -269,7 +269,7 @@ namespace Jalmevik.OnlinePay
             ld["out_trade_no"] = js["order_sn"];
             ld["transaction_id"] = (ls_func == "return" ? js["ScanPayNo"] : "");
             ld["out_refund_no"] = "";
-            ld["total_fee"] = js.GetDecimal("sum_pay");
+            ld["total_fee"] = js.GetDecimal(ls_func == "createandpay" ? "cur_pay" : "sum_pay");
             ld["refund_fee"] = "";
             ld["refund_reason"] = "";
             ld["store_id"] = ld_ss["store_id"];
@@ -661,7 +661,7 @@ namespace Jalmevik.OnlinePay
             ls_str = "FAIL" + "\n";
             // The first line is FAIL and the second is a Status:01 line with the exception
             // message, the same error status used in replies.
-            ls_str = ls_str + string.Format("Status:01,Message:" + ex.Message);
+            ls_str = ls_str + string.Format("Status:01,Message:{0}", ex.Message);
             return ls_str;
         }
         #endregion
