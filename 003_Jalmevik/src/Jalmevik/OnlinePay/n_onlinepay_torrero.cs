@@ -173,7 +173,7 @@ namespace Jalmevik.OnlinePay
                 ls_api_url = sys_config.GetString("Parm") + "/comlink-interface-boc/comlink/pay";
             }
             ls_defbillno = js.GetString("cur_pay");
-            rqs["posNo"] = js["posid"];
+            data["posNo"] = js["posid"];
             rqs["posNo"] = data["posNo"];
             rqs["txnAmt"] = ((int)(js.GetDecimal("cur_pay") * 100)).ToString();
             rqs["sysTrace"] = "";
