@@ -196,6 +196,17 @@ namespace Jalmevik.OnlinePay {
             js1["remark"] = "";
             js1["notify_url "] = "";
             js1["auth_code"] = js.GetItem("ScanPayNo");
+            if (s_actType == "return") {
+                s_cur_pay = js.GetItem("cur_pay");
+                if (s_cur_pay.IsNumber()) ldc_cur_pay = decimal.Parse(s_cur_pay);
+                js1 = new g.xdic();
+                js1["out_no"] = s_ord_sn;
+                js1["refund_out_no"] = js.GetItem("refund_out_no");
+                js1["refund_ord_name"] = s_ActType;
+                js1["refund_amount"] = Math.Truncate(ldc_cur_pay * new decimal(100));
+                js1["remark"] = "";
+                js1["shop_pass"] = js.GetItem("shop_pass");
+            }
 
             s_data = this.AesEncrypt(g.xjson.to_string(js1), this.__open_key);
 
