@@ -281,6 +281,7 @@ from sysobjects where name='sysobjects';
                     item["busdate"] = DateTime.Today.ToString("yyyy/MM/dd");
                     //键值处理，截取字符并大写
                     item["posid"] = ForestJson.GetItem(item, "posid").ToUpper().Replace("POS", "");
+                    item["returngoods"] = ForestJson.GetItem(js, "returngoods");
                     sql = ls_sql;
                     foreach (KeyValuePair<string, object> kvp in item)
                     {
@@ -328,6 +329,7 @@ from sysobjects where name='sysobjects';
                 }
                 sql = string.Format("update vip_orders set status=1,PROCTIME=getdate(),PRORESULT = '{1}' where billid='{0}';", SqlEscape(ls_billid), SqlEscape(r_text));
                 allsql += sql;
+                bool lb_committed = false;
                 using (System.Data.Common.DbTransaction tans = o_sqlca.BaseConnection.BeginTransaction())
                 {
                     try
@@ -348,12 +350,13 @@ from sysobjects where name='sysobjects';
                         }
                         //脚本执行成功，提交储值卡平台更新
                         tans.Commit();
+                        lb_committed = true;
                         cmd.Dispose();
 
                         //获取上传的要返回内容
                         sql = string.Format("select * from vip_orders where billid='{0}'", SqlEscape(ls_billid));
-                        res = o_sqlca.GetSQLJSon(sql);
-                        r_text = xjson.to_string(res[0]);
+                        List<xdic> orders = o_sqlca.GetSQLJSon(sql);
+                        r_text = xjson.to_string(orders[0]);
 
                     }
                     catch
@@ -361,6 +364,7 @@ from sysobjects where name='sysobjects';
                         //撤销sql脚本语句
 
 
+                        if (lb_committed) throw;
                         tans.Rollback();
                         //保存已经执行的sql脚本
                         File.WriteAllText(NoName.ApplicationPath + "\\Temp\\" + ls_billid + ".sql", allsql, Encoding.Default);
