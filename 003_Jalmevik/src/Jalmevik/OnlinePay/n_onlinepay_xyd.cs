@@ -101,7 +101,7 @@ namespace Jalmevik.OnlinePay
                 pay_type = ForestJson.GetItem(js, "PayType");
 
             // When cur_pay is missing or not positive, it is filled from the first non-empty of
-            // total_fee, SaleMoney, pay_total and Total, in that order.
+            // total_fee, SaleMoney, pay_total, Total and the amount read above, in that order.
             if (js.GetDecimal("cur_pay") <= 0)
             {
                 js["cur_pay"] = js["total_fee"];
@@ -119,6 +119,11 @@ namespace Jalmevik.OnlinePay
                 if (ForestJson.GetItem(js, "cur_pay") == string.Empty)
                 {
                     js["cur_pay"] = js["Total"];
+                }
+
+                if (ForestJson.GetItem(js, "cur_pay") == string.Empty)
+                {
+                    js["cur_pay"] = total_fee;
                 }
             }
 
@@ -207,8 +212,8 @@ namespace Jalmevik.OnlinePay
                     si["goods_name"] = si["name"];
                     si["quantity"] = si.GetDecimal("amount");
                     // The unit price is the line total divided by the quantity, rounded to 2
-                    // places: 10.00 over 3 gives 3.33.
-                    si["price"] = Math.Round(si.GetDecimal("sum_sell") / si.GetDecimal("amount"), 2);
+                    // places: 10.00 over 3 gives 3.33. A zero quantity takes the line total.
+                    si["price"] = si.GetDecimal("amount") == 0 ? Math.Round(si.GetDecimal("sum_sell"), 2) : Math.Round(si.GetDecimal("sum_sell") / si.GetDecimal("amount"), 2);
                 }
             }
 
@@ -264,7 +269,7 @@ namespace Jalmevik.OnlinePay
                     break;
 
                 default:
-                    break;
+                    throw new Exception("不支持的交易类型:" + pay_type);
             }
 
             //请求参数
@@ -285,8 +290,7 @@ namespace Jalmevik.OnlinePay
 
             // Commas are wrapped around both the list and each key, so only whole,
             // case-insensitive field names match. Any parameter not named for the current
-            // operation is dropped. An unknown operation has an empty list, so every parameter is
-            // dropped.
+            // operation is dropped. An unknown operation was refused above.
             ls_content = "," + ls_content.ToLower() + ",";
             foreach (string key in sParaTemp.Keys.ToList())
             {
@@ -361,7 +365,7 @@ namespace Jalmevik.OnlinePay
             //返回
             out_trade_no = dic2.GetString("respCode");
 
-            // Status stays 01 unless respCode is 00 or a successful cancel sets it to 09 further
+            // Status stays 01 unless transStatus is 02 or a successful cancel sets it to 09 further
             // down.
             dic2["Status"] = "01"; //假定下单下错了
             // When the reply has no transInfo, the replacement dictionary is not attached to dic2.
@@ -390,8 +394,9 @@ namespace Jalmevik.OnlinePay
 
             ls_err_text = ls_result.GetString("transStatus");
 
-            // The Status of 00 set for respCode 00 is not reset here. It stays 00 even when
-            // transStatus then maps to FAIL or WAIT.
+            // The Status of 00 set for respCode 00 is reset here, so only transStatus 02 leaves
+            // it at 00.
+            dic2["Status"] = "01";
             switch (ls_err_text)
             {
                 case "02": //02	已成功	受理成功-交易成功
