@@ -189,7 +189,7 @@ namespace Jalmevik.OnlinePay
                     break;
                 case "getcardmoney":
                     sign = "store_id,pos_id,card_no,card_pwd,timestamp,busi_type,sign,";
-                    url = "extapi/pay/queryCardBalance";
+                    url = "/extapi/pay/queryCardBalance";
                     break;
             }
 
@@ -247,7 +247,7 @@ namespace Jalmevik.OnlinePay
             tfm["sign"] = "";
 
             tfm["store_id"] = "";
-            tfm["out_order_id"] = hold_sn;
+            tfm["out_order_id"] = (func == "close" || func == "cancel" || func == "return") && ForestJson.GetItem(js, "refund_sn") != string.Empty ? ForestJson.GetItem(js, "refund_sn") : hold_sn;
             tfm["timestamp"] = "";
             tfm["sign"] = "";
             
@@ -256,7 +256,7 @@ namespace Jalmevik.OnlinePay
             tfm["order_id"] = hold_sn; 
             tfm["card_no"] = js["ScanPayNo"];
             tfm["card_pwd"] = js["password"];
-            tfm["order_price"] = js["sum_pay"];    
+            tfm["order_price"] = js.GetDecimal("cur_pay");    
             tfm["timestamp"] = xapi.timestamp();
             tfm["describe"] = sub;
             tfm["notify_url"] = "";
@@ -267,7 +267,7 @@ namespace Jalmevik.OnlinePay
             tfm["pos_id"] = organ;
             tfm["order_id"] = hold_sn;
             tfm["code"] = js["ScanPayNo"];
-            tfm["order_price"] = js["sum_pay"];    
+            tfm["order_price"] = js.GetDecimal("cur_pay");    
             tfm["timestamp"] = xapi.timestamp();
             tfm["describe"] = sub;
             tfm["notify_url"] = "";
@@ -386,6 +386,8 @@ namespace Jalmevik.OnlinePay
                 case "7002":    //失败
                 case "500013":    //失败
                 case "11001":    //失败
+                case "905120":    //失败
+                case "900892":    //失败
                     RealPayType = "FAIL";
                     result0["code"] = "FAIL";
                     result0["order_status"] = "FAIL";
