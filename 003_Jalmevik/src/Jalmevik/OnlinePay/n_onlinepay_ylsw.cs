@@ -339,7 +339,7 @@ namespace Jalmevik.OnlinePay
             ldic_transactionAmount["deviceType"] = "02";
             ls_body = global::g.xjson.to_string(ldic_transactionAmount);
 
-            ls_apb_body = this.GenerateSign(ls_body, ldic_configure.GetString("AppSecret"), AppID, ls_trxDate);
+            ls_apb_body = this.GenerateSign(ls_body, AppSecret, AppID, ls_trxDate);
 
             ldic_post_param = new xdic(new object[]{
                 // 提交头部方式。
@@ -407,7 +407,7 @@ namespace Jalmevik.OnlinePay
             {
                 ls_errCode = "USERPAYING";//当成支付中处理
             }
-            else if (ls_functionCode == "query" && ls_errCode == "00")
+            else if ((ls_functionCode == "query" || ls_functionCode == "refresh") && ls_errCode == "00")
             {
                 ls_errCode = ldic_out.GetString("orderStatus") == string.Empty ? ldic_out.GetString("queryResCode") : ldic_out.GetString("orderStatus");
             }
