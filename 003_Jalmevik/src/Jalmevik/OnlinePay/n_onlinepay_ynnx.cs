@@ -157,8 +157,8 @@ namespace Jalmevik.OnlinePay
                     oneitem["goods_name"] = oneitem["name"];
                     oneitem["quantity"] = oneitem.GetDecimal("amount");
                     // Unit price is sum_sell divided by amount, rounded to 2 places, e.g. 10.00 /
-                    // 3 gives 3.33. An item with amount 0 throws on the division.
-                    oneitem["price"] = Math.Round(oneitem.GetDecimal("sum_sell") / oneitem.GetDecimal("amount"), 2);
+                    // 3 gives 3.33. An item with amount 0 takes its line total as the price.
+                    oneitem["price"] = oneitem.GetDecimal("amount") == 0 ? Math.Round(oneitem.GetDecimal("sum_sell"), 2) : Math.Round(oneitem.GetDecimal("sum_sell") / oneitem.GetDecimal("amount"), 2);
                 }
             }
 
@@ -256,9 +256,9 @@ namespace Jalmevik.OnlinePay
             dic_in["businessType"] = "001";
             dic_in["tradeNo"] = (op == "cancel" || op == "close") ? dic2["seqNo"] : tn;
 
-            // Amount in fen, truncated rather than rounded, e.g. 12.345 gives 1234. It is taken
-            // from sum_pay, not from the validated cur_pay.
-            dic_in["totalAmt"] = (int)(js.GetDecimal("sum_pay") * 100);
+            // Amount in fen, truncated rather than rounded, e.g. 12.345 gives 1234. For a payment
+            // it is taken from the validated cur_pay, otherwise from sum_pay.
+            dic_in["totalAmt"] = (int)(js.GetDecimal(op == "createandpay" ? "cur_pay" : "sum_pay") * 100);
 
             dic_in["totalNum"] = "1";
             dic_in["orderDesc"] = kk;
