@@ -99,7 +99,8 @@ namespace Jalmevik.OnlinePay
             ls_organ = js.GetItem("organ");
             if (ls_organ == string.Empty)
             {
-                js.SetItem("organ", Options.GetString("Main", "Organ"));
+                ls_organ = Options.GetString("Main", "Organ");
+                js.SetItem("organ", ls_organ);
             }
             if (ls_organ == string.Empty) js.SetItem("organ", "0000");
 
@@ -210,7 +211,7 @@ namespace Jalmevik.OnlinePay
             if (ls_date != "200")
             {
                 o_result = js_this;
-                o_result["ord_status"] = "00";
+                if (o_result != null) o_result["ord_status"] = "00";
             }
             else
             {
