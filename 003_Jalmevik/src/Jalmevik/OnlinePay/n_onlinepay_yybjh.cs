@@ -164,6 +164,8 @@ namespace Jalmevik.OnlinePay
                     params1 = "merno={merno}&orderNo={orderNo}";
                     weburl = "https://www.uutianfu.com/proxy/third/cancel";
                     break;
+                case "return_query":
+                    throw new Exception("暂不支持的操作!");
             }
 
             // The host name is swapped for a fixed address, so the request does not depend on DNS.
@@ -383,7 +385,7 @@ namespace Jalmevik.OnlinePay
 
 
         /// <summary>
-        /// Forces a query. A "return_query" Func is kept as is, but OnlinePay has no case for it.
+        /// Forces a query. A "return_query" Func is kept as is, and OnlinePay refuses it.
         /// </summary>
         public override object GetOnlinePayResult(g.xdic js)
         {
@@ -414,7 +416,7 @@ namespace Jalmevik.OnlinePay
         {
             string Output = string.Empty;
             Output = "FAIL\n";
-            Output += string.Format("Status:01,Message:" + ex.Message);
+            Output += "Status:01,Message:" + ex.Message;
             return Output;
         }
         public override string ExecFunction(object ls_input)
