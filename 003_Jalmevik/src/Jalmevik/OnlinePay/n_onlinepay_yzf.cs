@@ -141,9 +141,9 @@ namespace Jalmevik.OnlinePay
                         break;
                     case "returngoods":
                         no_sign = "MERCHANTID={merchantId}&MERCHANTPWD={merchantPwd}&OLDORDERNO={oldOrderNo}&" +
-                                "OLDORDERREQNO={oldOrderReqNo}&REFUNDREQNO={billid}&REFUNDREQDATE={orderDate}&TRANSAMT={SaleMoney}&LEDGERDETAIL=&KEY={key}";
+                                "OLDORDERREQNO={oldOrderReqNo}&REFUNDREQNO={refundReqNo}&REFUNDREQDATE={orderDate}&TRANSAMT={SaleMoney}&LEDGERDETAIL=&KEY={key}";
                         params1 = "merchantId={merchantId}&subMerchantId={subMerchantId}&merchantPwd={merchantPwd}&" +
-                                "oldOrderNo={oldOrderNo}&oldOrderReqNo={oldOrderReqNo}&refundReqNo={billid}&refundReqDate={orderDate}&transAmt={SaleMoney}&" +
+                                "oldOrderNo={oldOrderNo}&oldOrderReqNo={oldOrderReqNo}&refundReqNo={refundReqNo}&refundReqDate={orderDate}&transAmt={SaleMoney}&" +
                                 "ledgerDetail=&channel=05&mac={sign}&bgUrl=";
                         weburl = "https://webpaywg.bestpay.com.cn/refund/commonRefund";
                         break;
