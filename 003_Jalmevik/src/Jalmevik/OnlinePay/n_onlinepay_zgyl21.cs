@@ -138,9 +138,9 @@ namespace Jalmevik.OnlinePay
                     row["goods_name"] = row["name"];
                     row["quantity"] = row.GetDecimal("amount");
                     // Unit price is the line total divided by quantity, rounded to 2 places. For
-                    // example, 10.00 over 3 gives 3.33. A zero amount throws
-                    // DivideByZeroException.
-                    row["price"] = System.Math.Round(row.GetDecimal("sum_sell") / row.GetDecimal("amount"), 2);
+                    // example, 10.00 over 3 gives 3.33. A zero amount takes the line total as the
+                    // price.
+                    row["price"] = row.GetDecimal("amount") == 0 ? System.Math.Round(row.GetDecimal("sum_sell"), 2) : System.Math.Round(row.GetDecimal("sum_sell") / row.GetDecimal("amount"), 2);
                 }
             }
             switch (ls_func)
@@ -407,7 +407,7 @@ namespace Jalmevik.OnlinePay
         {
             string LsReturn = string.Empty;
             LsReturn = "FAIL" + "\n";
-            LsReturn += string.Format("Status:01,Message:" + ex.Message);
+            LsReturn += string.Format("Status:01,Message:{0}", ex.Message);
             return LsReturn;
         }
         public override string ExecFunction(Object ls_input)
