@@ -132,8 +132,8 @@ select code,name,spell,'commodity' as table1 from commodity where moditime>='{0}
             finally
             {
                 if ((dr != null) && (!dr.IsClosed)) dr.Close();
+                dbcon.Close();
             }
-            dbcon.Close();
         }
         #endregion
 
@@ -418,10 +418,8 @@ select status,message from system_config where code='SELL_ACC' limit 1";
       {
         try
         {
-          // Every AutoAcc row is deleted right before its date is read. The read then finds
-          // nothing and falls back to 2000-01-01, so the first branch is always taken.
-          cmd = "delete from ms_updown where type='AutoAcc'";
-          dbconn.ExecuteTransaction(cmd);
+          // The date of this organ's last posting (written by AutoSellAccTimer) is read. A missing
+          // date falls back to 2000-01-01, so the first branch is taken.
           cmd = string.Format("select date_format(moditime,'%Y-%m-%d') from ms_updown where type='AutoAcc' and depart='{0}'", sys_config["organ"]);
           last = dbconn.GetString(cmd);
           if (!base_function.IsDateTime(last)) last = "2000-01-01";
@@ -433,6 +431,11 @@ select status,message from system_config where code='SELL_ACC' limit 1";
           {
             AutoSellAccTimer(cfg);
           }
+        }
+        catch
+        {
+          dbconn.Close();
+          throw;
         }
         finally
         {
@@ -564,7 +567,11 @@ where
             if (rowsAffacted > 100) continue;
             cmd = string.Format("execute up_set_commodity_data '{0}','{1}','system',null,null", sys_config["CorpID"], SqlText(item.GetString("code")));
             if (dbconn.ExecuteProc(cmd) < 0)
-              throw dbconn.ex;
+            {
+              Exception procErr = dbconn.ex;
+              dbconn.Close();
+              throw procErr;
+            }
           }
         }
         sys_config["SetCommodityData"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
