@@ -289,14 +289,14 @@ namespace Server
                                         // names contain a double quote or a percent sign, are
                                         // skipped because they cannot be quoted in the batch file.
                                         sql = string.Format(@"select '{6}bcp ""{7}..' + rtrim(name) + '"" out ""{0}\data\{5}\data1\{7}\' + rtrim(name) + '.txt"" -U {2} -P {3} -S {4} -c' from {1}..sysobjects where type='U' and name not like 'pb%' and charindex('""', name) = 0 and charindex('%', name) = 0 order by name asc"
-                                            , Jalmevik.NoName.ApplicationPath, synItem, con.Logid, con.LogPass, con.Server, organName, programHome, synItem.Replace("%", "%%"));
+                                            , backupZipName, synItem, con.Logid, con.LogPass, con.Server, organName, programHome, synItem.Replace("%", "%%"));
 
                                         batchProgram = con.GetSQLResult(sql);
                                         // The md line comes first so the per-database folder
                                         // exists before bcp writes into it. Bare \n from the
                                         // server become \r\n, and the second Replace collapses any
                                         // \r\r\n this produces when the result already had \r\n.
-                                        batchProgram = @"md " + QuoteBatchArgument(string.Format(@"{0}\data\{1}\data1\{2}", Jalmevik.NoName.ApplicationPath, organName, synItem)) + "\r\n" + batchProgram.Replace("\n", "\r\n").Replace("\r\r\n", "\r\n");
+                                        batchProgram = @"md " + QuoteBatchArgument(string.Format(@"{0}\data\{1}\data1\{2}", backupZipName, organName, synItem)) + "\r\n" + batchProgram.Replace("\n", "\r\n").Replace("\r\r\n", "\r\n");
 
                                         batchFile = Jalmevik.NoName.ApplicationPath + @"\Temp\backup.bat";
 
@@ -316,8 +316,9 @@ namespace Server
                                     {
                                         if (!CanQuoteBatchArgument(synItem))
                                             break;
-                                        programHome = @"D:\MariaDB\bin";
-                                        pathItem = Jalmevik.NoName.ApplicationPath + @"\data\" + organName + @"\data1\" + synItem + @"\";
+                                        if (programHome == string.Empty)
+                                            programHome = @"D:\MariaDB\bin";
+                                        pathItem = backupZipName + @"\data\" + organName + @"\data1\" + synItem + @"\";
                                         if (!Directory.Exists(pathItem))
                                             Directory.CreateDirectory(pathItem);
                                         batchFile = programHome + @"\mysqldump.exe";
