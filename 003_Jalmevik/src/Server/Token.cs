@@ -286,6 +286,7 @@ namespace Server
                                 eshopfun.UpdateOrderStatus(orders);
                                 break;
                             default:
+                                if (old_cnn != cnn) old_cnn.Close();
                                 Write("");
                                 return;
                         }
@@ -314,6 +315,7 @@ namespace Server
                     }
                 }
             }
+            if (old_cnn != cnn) old_cnn.Close();
             Write("");
         }
 
