@@ -78,10 +78,14 @@ public static class Sybase_ext
                     case "int":
                     case "double":
                     case "float":
+                    case "number":
+                    case "real":
+                    case "ulong":
                         dwo.SetItemDecimal(index, columnname, item.GetDecimal(columnname));
                         break;
                     case "datetime":
                     case "date":
+                    case "time":
                         dwo.SetItemDateTime(index, columnname, item.GetDateTime(columnname));
                         break;
                     default:
