@@ -28,6 +28,7 @@ namespace Jalmevik.Forest {
             // Disposing the zip stream finishes the archive; the caller must still read or rewind
             // sout afterwards.
             using (ZipOutputStream zout = new ZipOutputStream(sout)) {
+                zout.IsStreamOwner = false;
                 if (__password.Length > 0) {
                     zout.Password = __password;
                 }
