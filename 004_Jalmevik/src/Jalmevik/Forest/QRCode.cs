@@ -42,9 +42,9 @@ namespace Jalmevik.Forest
 		}
 		public DrawingSize GetSize(int width)
 		{
-			// The width argument is ignored; the fixed width set in the constructor is used, with
-			// no quiet zone around the code.
-			return new DrawingSize(5, _width, Gma.QrCodeNet.Encoding.Windows.Render.QuietZoneModules.Zero);
+			// The width argument is the module count; the module size is reduced so the modules fit
+			// the fixed width set in the constructor, with no quiet zone around the code.
+			return new DrawingSize(Math.Max(1, Math.Min(5, _width / width)), _width, Gma.QrCodeNet.Encoding.Windows.Render.QuietZoneModules.Zero);
 		}
 	}
 }
