@@ -155,8 +155,8 @@ namespace Jalmevik.Forest
             // and around quoted identifiers.
             ls_sql = Regex.Replace(ls_sql, "\"", "'");
             ls_sql = Regex.Replace(ls_sql, Regex.Escape("convertToStr("), "convert(char,", RegexOptions.IgnoreCase);
-            ls_sql = Regex.Replace(ls_sql, Regex.Escape("date_format(now(),'%Y-%m-%d')"), "convert(char(10),getdate(),102)", RegexOptions.IgnoreCase);
-            ls_sql = Regex.Replace(ls_sql, Regex.Escape("date_format(now(),'%H:%i:s')"), "convert(char(8),getdate(),108)", RegexOptions.IgnoreCase);
+            ls_sql = Regex.Replace(ls_sql, Regex.Escape("date_format(getdate(),'%Y-%m-%d')"), "convert(char(10),getdate(),102)", RegexOptions.IgnoreCase);
+            ls_sql = Regex.Replace(ls_sql, Regex.Escape("date_format(getdate(),'%H:%i:%s')"), "convert(char(8),getdate(),108)", RegexOptions.IgnoreCase);
             ls_sql = Regex.Replace(ls_sql, Regex.Escape("nowdate()"), "convert(char(10),getdate(),102)+' '+convert(char(8),getdate(),108)", RegexOptions.IgnoreCase);
             ls_sql = Regex.Replace(ls_sql, Regex.Escape("LOCATE("), "charindex(", RegexOptions.IgnoreCase);
 
@@ -219,8 +219,8 @@ namespace Jalmevik.Forest
             ls_sql = Regex.Replace(ls_sql, Regex.Escape(")concat"), "", RegexOptions.IgnoreCase);
             ls_sql = Regex.Replace(ls_sql, Regex.Escape("||"), "+", RegexOptions.IgnoreCase);
             ls_sql = Regex.Replace(ls_sql, Regex.Escape("convertToStr("), "convert(char,", RegexOptions.IgnoreCase);
-            ls_sql = Regex.Replace(ls_sql, Regex.Escape("date_format(now(),'%Y-%m-%d')"), "convert(char(10),getdate(),102)", RegexOptions.IgnoreCase);
-            ls_sql = Regex.Replace(ls_sql, Regex.Escape("date_format(now(),'%H:%i:s')"), "convert(char(8),getdate(),108)", RegexOptions.IgnoreCase);
+            ls_sql = Regex.Replace(ls_sql, Regex.Escape("date_format(getdate(),'%Y-%m-%d')"), "convert(char(10),getdate(),102)", RegexOptions.IgnoreCase);
+            ls_sql = Regex.Replace(ls_sql, Regex.Escape("date_format(getdate(),'%H:%i:%s')"), "convert(char(8),getdate(),108)", RegexOptions.IgnoreCase);
             ls_sql = Regex.Replace(ls_sql, Regex.Escape("nowdate()"), "convert(char(10),getdate(),102)+' '+convert(char(8),getdate(),108)", RegexOptions.IgnoreCase);
             ls_sql = Regex.Replace(ls_sql, Regex.Escape("LOCATE("), "charindex(", RegexOptions.IgnoreCase);
 
