@@ -36,7 +36,7 @@ namespace Jalmevik.Forest{
 	substring(INNODB_SYS_TABLES.name,1,LOCATE('/',INNODB_SYS_TABLES.name) - 1) as dbname,
 	INNODB_SYS_INDEXES.table_id as table_id,
 	INNODB_SYS_TABLES.name as table_name,
-	substring(INNODB_SYS_TABLES.name,LOCATE('/',INNODB_SYS_TABLES.name) + 1,20) as tbname,
+	substring(INNODB_SYS_TABLES.name,LOCATE('/',INNODB_SYS_TABLES.name) + 1) as tbname,
 	INNODB_SYS_INDEXES.index_id as index_id,
 	INNODB_SYS_INDEXES.name as index_name,
 	INNODB_SYS_INDEXES.type as index_type
@@ -116,11 +116,11 @@ where INNODB_SYS_INDEXES.table_id = INNODB_SYS_TABLES.table_id
 				if (ls_name == string.Empty) continue;
 				ls_type = lrd.IsDBNull(10) ? string.Empty : lrd.GetString(10);
 				ls_allow_null = lrd.IsDBNull(8) ? string.Empty : lrd.GetString(8);
-				ll_length = lrd.IsDBNull(12) ? 0 : int.Parse(lrd[12].ToString());
+				ll_length = lrd.IsDBNull(12) ? 0 : (int)Math.Min(long.Parse(lrd[12].ToString()), int.MaxValue);
 				ll_prec = lrd.IsDBNull(14) ? 0 : int.Parse(lrd[14].ToString());
 				ll_scale =lrd.IsDBNull(16) ? 0 : int.Parse(lrd[16].ToString());
 				ls_extra = lrd.IsDBNull(18) ? string.Empty : lrd.GetString(18);
-				ls_deflaut = lrd.IsDBNull(19) ? string.Empty : lrd.GetString(19);
+				ls_deflaut = (lrd.IsDBNull(20) ? string.Empty : " default " + lrd.GetString(20)) + (lrd.IsDBNull(19) ? string.Empty : " " + lrd.GetString(19));
 				ls_desc = lrd.IsDBNull(20) ? string.Empty : lrd.GetString(20);
 				ls_create_sql=ls_create_sql+ls_name + " " + ls_type;
 				switch (ls_type.ToLower()) {
@@ -481,7 +481,7 @@ AND SPECIFIC_SCHEMA = '{1}' ORDER BY ordinal_position",EscapeSqlString(procname)
 				if (ls_name == string.Empty) continue;
 				ls_type = lrd.IsDBNull(10) ? string.Empty : lrd.GetString(10);
 				ls_allow_null = lrd.IsDBNull(8) ? string.Empty : lrd.GetString(8);
-				ll_length = lrd.IsDBNull(12) ? 0 : int.Parse(lrd[12].ToString());
+				ll_length = lrd.IsDBNull(12) ? 0 : (int)Math.Min(long.Parse(lrd[12].ToString()), int.MaxValue);
 				ll_prec = lrd.IsDBNull(14) ? 0 : int.Parse(lrd[14].ToString());
 				ll_scale =lrd.IsDBNull(16) ? 0 : int.Parse(lrd[16].ToString());
 				ls_deflaut = lrd.IsDBNull(19) ? string.Empty : lrd.GetString(19);
