@@ -419,7 +419,7 @@ namespace Jalmevik.Forest
 	        {
 	            s1 = proc.Replace("execute ", "").Replace("dbo.", "");
 	            i = s1.IndexOf(" ");
-	            proc = s1.Substring(0, i);		//only proc name
+	            proc = i >= 0 ? s1.Substring(0, i) : s1;		//only proc name
 	        }
 			else if(proc.StartsWith("call "))
 	        {
