@@ -22,7 +22,7 @@ namespace Jalmevik.Forest
             else if (obj is double)
                 return (decimal)(double)obj;
             else
-                return (decimal)obj;
+                return Convert.ToDecimal(obj);
         }
         public decimal GetDecimal(string format, params object[] args)
         {
@@ -159,7 +159,7 @@ namespace Jalmevik.Forest
                                     value = rd.IsDBNull(j) ? "null" : (rd[j]).ToString();
                                     break;
                             }
-                            value = value.Replace("'", "").Replace("\"", "");
+                            value = value.Replace("'", "").Replace("\"", "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
                             if (value == "True") value = "1";
                             if (value == "False") value = "0";
                             value = value.Replace("\r", "").Replace("\n", "").Replace(((char)0xe813).ToString(), "").Replace(@"\", @"\\");
