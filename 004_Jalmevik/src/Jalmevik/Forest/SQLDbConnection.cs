@@ -125,6 +125,9 @@ namespace Jalmevik.Forest {
 				// Skips to the first " table " so the search below starts inside the table
 				// definition rather than at its own "create".
 				i=ls_rd.ToLower().IndexOf(" table ",0);
+				if(i<0) {
+					continue;
+				}
 				ls_rd=ls_rd.Substring(i);
 
 				// The search starts 10 characters in, past the leading " table " text. The first
@@ -153,12 +156,18 @@ namespace Jalmevik.Forest {
 						continue;
 					}
 
-					// Each remaining line must contain both "index " and " on ". The index name is
-					// the text between them, so "create index ix_a on t(a);" gives ix_a.
+					// A line without both "index " and " on " is skipped. The index name is the text
+					// between them, so "create index ix_a on t(a);" gives ix_a.
 					i=s.ToLower().IndexOf(" on ");
+					if(i<0) {
+						continue;
+					}
 					ls_rd=s.Substring(0,i);
 
 					i=ls_rd.ToLower().IndexOf("index ");
+					if(i<0) {
+						continue;
+					}
 					ss2=ls_rd.Substring(i+6);
 
 					ls_rd="alter table "+tb +" drop index if exists "+ss2+";";
@@ -221,7 +230,7 @@ namespace Jalmevik.Forest {
 					pr.Close();
 					throw new ServerWarningException("存储过程参数数量不一致");
 				}
-				ls_name=(pr.IsDBNull(1) ? string.Empty : pr.GetString(1));
+				ls_name=(pr.FieldCount<2 || pr.IsDBNull(1) ? string.Empty : pr.GetString(1));
 				var lo=cmd.CreateParameter();
 				// Only date and datetime set an explicit DbType. Other types are left for the
 				// provider to infer from the value.
