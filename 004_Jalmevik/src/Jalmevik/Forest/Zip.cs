@@ -45,14 +45,13 @@ namespace Jalmevik.Forest
                         {
                             List<string> dirFiles;
                             // A dot in the part is taken to mean a trailing wildcard pattern such
-                            // as dir\*.txt. The path and pattern are then split from the whole
-                            // sourcename, not from this part.
+                            // as dir\*.txt. The path and pattern are then split from this part.
                             if (part.IndexOf(".") > 0)
                             {
-                                int slashPos = sourcename.LastIndexOf('\\');
-                                if ((slashPos > 0) && (slashPos < sourcename.Length))
+                                int slashPos = part.LastIndexOf('\\');
+                                if ((slashPos > 0) && (slashPos < part.Length))
                                 {
-                                    pattern = sourcename.Substring(slashPos + 1);
+                                    pattern = part.Substring(slashPos + 1);
                                     // A last segment with no dot is not a pattern, so every file
                                     // is matched.
                                     if (pattern.IndexOf('.') < 0)
@@ -60,9 +59,8 @@ namespace Jalmevik.Forest
                                         pattern = "*.*";
                                     }
                                 }
-                                // If sourcename has no backslash, slashPos is -1 and Substring
-                                // throws.
-                                as_path = sourcename.Substring(0, slashPos);
+                                // If part has no backslash, the whole part is taken as the path.
+                                as_path = slashPos >= 0 ? part.Substring(0, slashPos) : part;
                             }
                             else
                             {
@@ -121,6 +119,7 @@ namespace Jalmevik.Forest
             foreach (string fileName in FileList)
             {
                 zgFile fileInfo = base_function.GetFileInfo(fileName);
+                directoryNameInZip = string.Empty;
                 if (basePath == string.Empty)
                 {
                     rootPath = fileInfo.path;
