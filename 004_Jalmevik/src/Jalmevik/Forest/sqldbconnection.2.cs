@@ -22,6 +22,7 @@ namespace Jalmevik.Forest {
             string cbasync = string.Empty;
             string ls_type;
             int li_ret;
+            keycolumn = "," + keycolumn.Trim() + ",";
 
             DbConnection c = base.BaseConnection;
             
@@ -107,6 +108,10 @@ namespace Jalmevik.Forest {
                     li_ret = cmd.ExecuteNonQuery();
                 }
                 catch {
+                    try { t.Rollback(); } catch { }
+                    t.Dispose();
+                    cmd.Dispose();
+                    try { dr.Close(); } catch { }
                     throw new Exception("语法错误:" + sb.ToString());
                 }
 
@@ -124,6 +129,8 @@ namespace Jalmevik.Forest {
                 return -1;
             }
             finally {
+                cmd.Dispose();
+                t.Dispose();
                 try
                 {
                     dr.Close();
@@ -319,8 +326,10 @@ namespace Jalmevik.Forest {
             string ls_without = string.Empty;
 
             li_pos = as_option.IndexOf("without=");
-            if (li_pos > 0)
-                ls_without = "," + as_option.Substring(li_pos).ToLower().Trim() + ",";
+            if (li_pos > 0) {
+                ls_without = "," + as_option.Substring(li_pos + "without=".Length).ToLower().Trim() + ",";
+                as_option = as_option.Substring(0, li_pos).Trim().TrimEnd(',', ';', '&').Trim();
+            }
             if (as_option.IndexOf("replace") >= 0)
                 as_option = "replace";
             if (tbname == string.Empty) return string.Empty;
@@ -412,7 +421,7 @@ namespace Jalmevik.Forest {
         }
 
         public virtual object DataReaderBuildInsertFile(IDataReader dr, string as_dbms, string as_tbname, string filename, string as_option, string as_dropcolumn, string RetType, int ai_rows) {
-            return DataReaderBuildInsertFile(dr, "MariaDB", as_tbname, filename, as_option, as_dropcolumn, "", ai_rows, "");
+            return DataReaderBuildInsertFile(dr, as_dbms, as_tbname, filename, as_option, as_dropcolumn, "", ai_rows, "");
         }
 
         // ai_rows > 0 时，每 ai_rows 行另起一个文件，文件名后加 .0001, .0002 ...
@@ -557,7 +566,7 @@ namespace Jalmevik.Forest {
         }
 
         public string DataReaderToReplaceSQL(IDataReader dr, string tbname) {
-            return BuildMariaDBInsertStatement(dr, tbname, "");
+            return BuildMariaDBInsertStatement(dr, tbname, "replace");
         }
         public string DataReaderToTableCreateSQL(IDataReader dr,string as_tbname) {
             return DataReaderToTableCreateSQL(dr,as_tbname,string.Empty);
