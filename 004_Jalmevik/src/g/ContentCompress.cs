@@ -11,7 +11,7 @@ namespace g
         public virtual void Compress(string filein, string fileout)
         {
             using (var sin = File.OpenRead(filein))
-            using (var sout = File.OpenWrite(fileout))
+            using (var sout = File.Create(fileout))
             {
                 this.Compress(sin, sout);
             }
@@ -24,7 +24,7 @@ namespace g
         public virtual void Decompress(string filein, string fileout)
         {
             using (var sin = File.OpenRead(filein))
-            using (var sout = File.OpenWrite(fileout))
+            using (var sout = File.Create(fileout))
             {
                 this.Decompress(sin, sout);
             }
