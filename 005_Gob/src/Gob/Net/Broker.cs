@@ -111,8 +111,8 @@ namespace Gob.Net
 
         }
         /// <summary>
-        /// If GetTypes fails the whole assembly is skipped silently. Only the constructor's catch
-        /// would log a failure from elsewhere.
+        /// If GetTypes fails the exception propagates, so the constructor's catch logs it along
+        /// with any other failure.
         /// </summary>
         internal static void _catch_asm(Assembly asm)
         {
@@ -123,7 +123,7 @@ namespace Gob.Net
             }
             catch
             {
-                return;
+                throw;
             }
             foreach (var t in types)
             {
