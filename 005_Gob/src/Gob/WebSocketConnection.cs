@@ -45,17 +45,28 @@ namespace Gob
         public async void Handle()
         {
             // websocket shake ...
-            if (OnShake())
+            bool shaken = false;
+            try
+            {
+                shaken = OnShake();
+            }
+            catch (Exception ex)
+            {
+                handleexplicitexception(ex);
+            }
+
+            if (shaken)
             {
                 this.LogVerbose("websocket shake succeed");
 
                 _open = true;
-                if (OnOpen != null)
-                    OnOpen(this);
 
                 // handle frame ...
                 try
                 {
+                    if (OnOpen != null)
+                        OnOpen(this);
+
                     await handleframe();
                 }
                 catch (Exception ex)
