@@ -27,10 +27,8 @@ namespace Jalmevik.FWS
         public static void deflate(string filein, string fileout)
         {
 
-            // OpenWrite does not truncate, so a shorter output over a longer existing file leaves
-            // trailing old bytes.
             using (var fsin = File.OpenRead(filein))
-            using (var fsout = File.OpenWrite(fileout))
+            using (var fsout = File.Create(fileout))
             using (var ds = new DeflateStream(fsout, CompressionMode.Compress, true))
             {
                 fsin.CopyTo(ds);
@@ -75,7 +73,7 @@ namespace Jalmevik.FWS
         public static void undeflate(string filein, string fileout)
         {
             using (var fsin = File.OpenRead(filein))
-            using (var fsout = File.OpenWrite(fileout))
+            using (var fsout = File.Create(fileout))
             using (var ds = new DeflateStream(fsin, CompressionMode.Decompress, true))
             {
                 ds.CopyTo(fsout);
@@ -166,7 +164,7 @@ namespace Jalmevik.FWS
         public static void zip1(string filein, string fileout)
         {
             using (Stream fsin = File.OpenRead(filein))
-            using (Stream zipStream = File.OpenWrite(fileout))
+            using (Stream zipStream = File.Create(fileout))
             {
                 zip1(fsin, zipStream);
             }
