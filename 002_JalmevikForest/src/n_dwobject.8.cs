@@ -89,7 +89,7 @@ namespace Jalmevik.Forest
                     ls_value = as_keycolumn.ToLower();
                     foreach (g.xdic row1 in lx_rows)//守序  
                     {
-                        ls_value = ls_value.Replace("{" + row1.GetString("name").ToLower() + "}", row.GetString(row1.GetString("name")));
+                        ls_value = ls_value.Replace("{" + row1.GetString("name").ToLower() + "}", row.GetString(row1.GetString("name")).Replace("~", "~~").Replace("'", "~'"));
                     }
 
                     // A brace left over means some placeholder had no matching config column, so
@@ -125,7 +125,7 @@ namespace Jalmevik.Forest
                                 ls_value = ls_value + string.Format(" and ({0}=datetime('{1}')", row1.GetString("name"), ls_column);
                                 break;
                             default:
-                                ls_value = ls_value + string.Format(" and ({0}='{1}'", row1.GetString("name"), ls_column);
+                                ls_value = ls_value + string.Format(" and ({0}='{1}'", row1.GetString("name"), ls_column.Replace("~", "~~").Replace("'", "~'"));
                                 break;
                         }
 
@@ -187,10 +187,13 @@ namespace Jalmevik.Forest
 						case "int64":
 						case "int32":
 						case "short":
+						case "real":
+						case "ulong":
 							dw.SetItemDouble(li_row, ls_column, row.GetDouble(ls_column));
 							break;
 						case "date":
 						case "datetime":
+						case "time":
 							ls_value = row.GetString(ls_column);
 							// A date text that does not parse writes null, so a bad value clears
 							// the cell.
