@@ -555,7 +555,7 @@ namespace Jalmevik.OnlinePay
         {
             string rtnMsg = string.Empty;
             rtnMsg = "FAIL\n";
-            rtnMsg += string.Format("Status:01,Message:" + ex.Message);
+            rtnMsg += string.Format("Status:01,Message:{0}", ex.Message);
             return rtnMsg;
         }
     }
