@@ -409,7 +409,7 @@ namespace Jalmevik.OnlinePay
             string ls_return = string.Empty;
             ls_return = "FAIL\n";
             // The message is placed after "Status:01,Message:" on the line after "FAIL".
-            ls_return += string.Format("Status:01,Message:" + ex.Message);
+            ls_return += string.Format("Status:01,Message:{0}", ex.Message);
             return ls_return;
         }
         public override string ExecFunction(object ls_input)
