@@ -123,8 +123,8 @@ namespace Jalmevik.OnlinePay
                     it["goods_id"] = it["barcode"];
                     it["goods_name"] = it["name"];
                     it["quantity"] = it.GetDecimal("amount");
-                    // A zero amount makes this division throw.
-                    it["price"] = Math.Round(it.GetDecimal("sum_sell") / it.GetDecimal("amount"), 2);
+                    // A zero amount takes the line total as the price.
+                    it["price"] = it.GetDecimal("amount") == 0 ? Math.Round(it.GetDecimal("sum_sell"), 2) : Math.Round(it.GetDecimal("sum_sell") / it.GetDecimal("amount"), 2);
                 }
             }
             js["method"] = "POST";
