@@ -44,7 +44,7 @@ namespace Jalmevik.OnlinePay
             {
                 li_textfind = str.IndexOf("=");
                 if (li_textfind < 1) continue;
-                ForestJson.SetItem(HeadJson, str.Substring(0, li_textfind), str.Substring(li_textfind + 1));
+                ForestJson.SetItem(HeadJson, str.Substring(0, li_textfind), str.Substring(li_textfind + 1).Replace("\r", ""));
             }
 
             if (Options.GetString("Main", "subject") != string.Empty)        //subject
