@@ -176,7 +176,7 @@ namespace Jalmevik.OnlinePay
                     {
                         "goodsId", ld.GetString("barcode"),
                         "goodsName", ld.GetString("name"),
-                        "price", Math.Round(ld.GetDecimal("sum_sell") / ld.GetDecimal("amount"), 2),
+                        "price", ld.GetDecimal("amount") == 0 ? Math.Round(ld.GetDecimal("sum_sell"), 2) : Math.Round(ld.GetDecimal("sum_sell") / ld.GetDecimal("amount"), 2),
                         "quantity", ld.GetDecimal("amount"),
                         "goodsFee", ld.GetDecimal("sum_sell")
                     }));
