@@ -214,7 +214,7 @@ namespace Jalmevik.OnlinePay
         {
             string LsReturn = string.Empty;
             LsReturn = "FAIL" + "\n";
-            LsReturn += string.Format("Status:01,Message:" + ex.Message);
+            LsReturn += string.Format("Status:01,Message:{0}", ex.Message);
             return LsReturn;
         }
         public override string ExecFunction(Object ls_input)
