@@ -691,9 +691,9 @@ SET GLOBAL group_concat_max_len=102400;");
 			{
 				sql = procname.Replace("execute ", "").Replace("dbo.", "");
 				i = sql.IndexOf(" ");
-				procname = sql.Substring(0, i);
-				procparm = sql.Substring(i + 1);
-				aprocparm = procparm.Replace("'", "").Split(',');
+				procname = i >= 0 ? sql.Substring(0, i) : sql;
+				procparm = i >= 0 ? sql.Substring(i + 1) : string.Empty;
+				if (i >= 0) aprocparm = procparm.Replace("'", "").Split(',');
 			}
 			else if (procname.StartsWith("call "))
 			{
@@ -728,7 +728,7 @@ SET GLOBAL group_concat_max_len=102400;");
 					var count = 0;
 					while (rs.Read())
 					{
-						s = rs.IsDBNull(1) ? string.Empty : rs.GetString(1);
+						s = rs.FieldCount < 2 || rs.IsDBNull(1) ? string.Empty : rs.GetString(1);
 						if (aprocparm != null && count < aprocparm.Length)
 						{
 							ls.Add(aprocparm[count]);
