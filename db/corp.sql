@@ -1797,7 +1797,7 @@ CREATE TABLE IF NOT EXISTS `table_lock` (
 
 -- n_onlinepay_prinelix.3.cs:210, n_eShop_xsk.cs:329, n_onlinepay_prinelix.cs:172
 CREATE TABLE IF NOT EXISTS `vip_bags` (
-  `acceptid` varchar(50),
+  `acceptid` varchar(50) DEFAULT '',
   `book_id` varchar(50),
   `card_money` decimal(18,4),
   `losedate` datetime,
