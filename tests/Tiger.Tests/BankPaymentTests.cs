@@ -175,6 +175,9 @@ namespace Tiger.Tests
                 "赣州银行 WAIT OK OK FAIL", "云南农信 WAIT OK OK 3",
                 // 天府支付 never fills in its merchant number (partner): the bank refuses every call
                 "n_onlinepay_tfzf FAIL FAIL FAIL FAIL");
+            var unpaid = t.Pay("OnlinePay", "赣州银行", DateTime.Now.ToString("ddHHmmssfff"));
+            Assert.Equal("WAIT", unpaid.GetString("retcode"));
+            Assert.Equal("01", unpaid.GetString("Status"));
         }
 
         [Fact]

@@ -81,6 +81,9 @@ insert into {d}.system_config(corpid,code,automatism_len,message,type,table_name
             Assert.Contains("参数卡号不允许为空!", Card("{\"PayType\":\"储值卡\"}"));
             var pay = tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", "{\"PayType\":\"储值卡\",\"billid\":\"B900\",\"ReturnGoods\":1,\"state\":1,\"parm\":[{\"region\":\"00\",\"sum_pay\":500,\"card_id\":\"1000000000000001\",\"acceptid\":\"\"}]}"));
             Assert.Contains("不足完成本次交易", pay.Item2);
+            tiger.Run($"update db{tiger.Corpid}.vip_cards set integral_all=100 where card_id='1000000000000009'");
+            tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", "{\"PayType\":\"积分\",\"billid\":\"BI1\",\"parm\":[{\"card_id\":\"1000000000000009\",\"integral_pay\":30,\"sum_pay\":3}]}"));
+            Assert.Equal("70.0000", tiger.Query("select integral_all from vip_cards where card_id='1000000000000009'"));
         }
 
         [Fact]
@@ -100,11 +103,14 @@ insert into {d}.system_config(corpid,code,automatism_len,message,type,table_name
         [Fact]
         public void Card_server_packages_customers_and_coupons_are_written()
         {
-            string r = tiger.Post("/Server/Token/UpdataToCardServer", CardService.Form("parm", "[{\"Func\":\"付款信息\",\"account_card\":[{\"busdate\":\"2026-01-02\",\"book_id\":\"B009\",\"card_id\":\"1000000000000009\",\"card_face\":\"88000009\",\"resume\":\"消费\",\"nature\":\"00\",\"acceptid\":\"\",\"money\":30,\"state\":-1,\"kd\":\"kc1\"}]},"
+            string r = tiger.Post("/Server/Token/UpdataToCardServer", CardService.Form("parm", "[{\"Func\":\"付款信息\",\"account_card\":[{\"busdate\":\"2026-01-02\",\"book_id\":\"B009\",\"card_id\":\"1000000000000009\",\"card_face\":\"88000009\",\"resume\":\"消费\",\"nature\":\"00\",\"acceptid\":\"\",\"money\":30,\"state\":-1,\"kd\":\"kc1\"},"
+                + "{\"busdate\":\"2026-01-02\",\"book_id\":\"B009\",\"card_id\":\"1000000000000009\",\"card_face\":\"88000009\",\"resume\":\"充值\",\"nature\":\"01\",\"acceptid\":\"\",\"money\":10,\"state\":1,\"kd\":\"kc2\"},"
+                + "{\"busdate\":\"2026-01-02\",\"book_id\":\"B009\",\"card_id\":\"1000000000000009\",\"card_face\":\"88000009\",\"resume\":\"充值\",\"nature\":\"01\",\"acceptid\":\"\",\"money\":20,\"state\":1,\"kd\":\"kc3\"}]},"
                 + "{\"Func\":\"refundment\",\"ORGAN\":\"0001\",\"OPERATOR\":\"t\",\"BillInfo\":[{\"CARD_ID\":\"1000000000000009\",\"NATURE\":\"00\",\"OP_MONEY\":-10}]}]")).Item2;
             Assert.Contains("\"Func\":\"付款信息\",\"ReturnCode\":\"OK\"", r);
             Assert.Contains("\"ReturnCode\":\"true\",\"id\":\"0000000001\"", r);
             Assert.Equal("50.0000", tiger.Query("select card_money from vip_bags where book_id='B009' and nature='00'"));
+            Assert.Equal("30.0000", tiger.Query("select card_money from vip_bags where book_id='B009' and nature='01'"));
             Assert.Equal("t", tiger.Query("select verifier from cardinput_fath"));
             using (var c = CardService.Client(tiger))
             {

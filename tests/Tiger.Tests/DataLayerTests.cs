@@ -43,6 +43,7 @@ namespace Tiger.Tests
                 var rows = cnn.GetProcJson("call p_items('P%')");
                 Assert.Equal("P1", rows[0].GetString("code"));
                 Assert.Equal(7, cnn.GetProcJson("p_items", new xdic("as_code", "P1"))[0].GetInt32("qty"));
+                Assert.Equal(7, cnn.GetProcJson("execute p_items", new xdic("as_code", "P1"))[0].GetInt32("qty"));
             }
         }
 

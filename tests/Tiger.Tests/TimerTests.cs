@@ -103,10 +103,12 @@ replace into {db}.system_config(corpid,code,status,message) values('{c.Corpid}',
         [Fact]
         public void Data_timers_write_their_rows()
         {
+            string organ = Server.Service.sys_config["organ"];
             c.Run($@"use {db};
 insert into sys_depart(corpid,code,name,organ,organ_code,nature,state) values('{c.Corpid}','01','食品部','0001','0001','M1','正常');
-insert into commodity(corpid,code,name,sort,price,state) values('{c.Corpid}','C1','苹果','01',5,'正常');
-insert into sell_waste_day(code,amount,sum_sell,depart,type,selldate,posid,receid,receipt,card_face,kd) values('C1',2,10,'01','单品销售',now(),'01','网上商城','R1','V1','k1');
+insert into commodity(corpid,code,name,sort,price,state) values('{c.Corpid}','C1','苹果','01',5,'正常'),('{c.Corpid}','C2','梨','01',3,'正常');
+insert into sell_waste_day(code,amount,sum_sell,depart,type,selldate,posid,receid,receipt,card_face,kd) values('C1',2,10,'01','单品销售',now(),'01','网上商城','R1','V1','k1'),
+ ('C2',1,4,'01','单品销售',now(),'01','网上商城','R2','V1','k2'),('C2',1,6,'01','单品销售',now(),'01','网上商城','R2','V1','k3');
 insert into vip_cards(book_id,card_id,card_face) values('B1','I1','V1');
 insert into vip_integral_set(sort,integral_line,integral) values('0',1,1);
 replace into system_config(corpid,code,status,message) values('{c.Corpid}','eShopIntegral',1,'YES');
@@ -116,7 +118,9 @@ insert into adjust_susp(corpid,id,busdate,state,susp_proc,type,kd) values('{c.Co
 insert into account_card(book_id,card_id,kd,nature,money,state) values('B1','I1','AC1','00',100,1);
 insert into vip_card_jns(book_id,card_id,billid,kd,money) values('B1','I1','SU1','J1',100);
 insert into datachange_fath(corpid,id,recdate) values('{c.Corpid}','DC1',now());
-insert into account_prov(accountdate,occur_sum,sum_price,kd) values(now(),10,12,'p1');");
+insert into account_prov(accountdate,occur_sum,sum_price,kd) values(now(),10,12,'p1');
+replace into system_config(corpid,code,status,message) values('{c.Corpid}','SELL_ACC',1,'23:59:59');
+replace into ms_updown(type,depart,tbname,moditime) values('AutoAcc','{organ}','AutoAcc',date_format(now(),'%Y-%m-%d 00:00:01'));");
             string print = Path.Combine(NoName.ApplicationPath, "bill_print", db, "A1");
             Directory.CreateDirectory(print);
             File.WriteAllText(Path.Combine(print, "bill.frx"), "<Report/>");
@@ -131,6 +135,9 @@ insert into account_prov(accountdate,occur_sum,sum_price,kd) values(now(),10,12,
             Assert.Equal("10.0000", c.Get("select sum_sell from sell_info where code='C1'"));
             Assert.Equal("12.0000", c.Get("select amount from sendapply_data where code='C1'"));
             Assert.Equal("10.0000", c.Get("select integral from account_integral where kd='R1'"));
+            Assert.Equal("10.0000", c.Get("select integral from account_integral where kd='R2'"));
+            // sales were posted today already: the stamp stays and nothing is posted again before ACC_TIME
+            Assert.Equal("00:00:01", c.Get("select date_format(moditime,'%H:%i:%s') from ms_updown where type='AutoAcc'"));
             Assert.Equal("12.0000", c.Get("select sum_price from table_info where tbname='account_prov'"));
             Assert.Equal("NO", Server.Service.sys_config["IsSystemAutoProcessRunning"]);
         }
