@@ -2,7 +2,7 @@
 -- Written for any database name: load it with `mariadb db123456 < db/corp.sql` (db/load does that).
 --
 -- What is here and why:
---   * every table, column and stored procedure that the SQL in 003_Jalmevik/src and 004_Jalmevik/src
+--   * every table, column and stored procedure that the SQL in Tiger/src
 --     reads or writes in a company database (the comment above each table names call sites);
 --   * columns typed by how the code uses them: codes/ids/text varchar, money and quantities
 --     decimal(18,4), dates datetime, counters int; "kd" is the string row key the code generates,

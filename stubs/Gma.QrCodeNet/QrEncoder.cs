@@ -1,5 +1,5 @@
 // Stand-in for the QrCode.Net library (namespace Gma.QrCodeNet.Encoding), whose package is not served:
-// the members 004_Jalmevik/src/Jalmevik/Forest/QRCode.cs uses, encoding through QRCoder (NuGet QRCoder 1.8.1).
+// the members Tiger/src/Jalmevik/Forest/QRCode.cs uses, encoding through QRCoder (NuGet QRCoder 1.8.1).
 using QRCoder;
 
 namespace Gma.QrCodeNet.Encoding
