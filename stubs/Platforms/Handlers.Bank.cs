@@ -1,4 +1,4 @@
-// Stand-in for the bank gateways Tiger's n_onlinepay providers of families C and D call (payment note §2.3): the RSA /
+// Stand-in for the bank gateways Tiger's n_onlinepay providers call: the RSA /
 // certificate banks 农行 (abc), 河南农信 (hnnx), 北京亚大 (bjyd), 陕西邮政 (sxyz), 建行 (ccb, ccbv2) in this file, and the
 // banks signing with SM2/SM3/SM4 through the vendor's SMx*.dll (成都农商, 重庆银行, 四川农信, 赣州银行/信雅达, 云南农信, 天府支付)
 // in Handlers.BankSm.cs. Each handler reads the request in the bank's format, checks its signature with the keys the test

@@ -1,5 +1,5 @@
-// Stand-in for the bank gateways of the payment providers that sign with SM2/SM3/SM4 through the vendor's SMx*.dll
-// (family D of the payment note): 成都农商 (cdns), 重庆银行 (cqyh), 四川农信 (scnx), 赣州银行/信雅达 (xyd), 云南农信 (ynnx) and
+// Stand-in for the bank gateways of the payment providers that sign with SM2/SM3/SM4 through the vendor's SMx*.dll:
+// 成都农商 (cdns), 重庆银行 (cqyh), 四川农信 (scnx), 赣州银行/信雅达 (xyd), 云南农信 (ynnx) and
 // 天府支付 (tfzf). Keys and order state as in Handlers.Bank.cs; SM2 signatures are SM3withSM2, DER, base64, user id
 // 1234567812345678 unless said otherwise (stubs/SMx/Gm.cs).
 using System;

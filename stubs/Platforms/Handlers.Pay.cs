@@ -1,5 +1,5 @@
 // Stand-in for the payment gateways Tiger's n_onlinepay providers call with JSON, form or GET requests signed with
-// MD5/HMAC/RSA against the gateway's own host (family A of the payment note): 扫呗 (sbpay), 金抖付 (jdf), 富友 (shfy),
+// MD5/HMAC/RSA against the gateway's own host: 扫呗 (sbpay), 金抖付 (jdf), 富友 (shfy),
 // 优友宝聚合支付 (yybjh), 优友宝 (yyb), 电信翼支付 (yzf), 莱米 (lamic), 自贡银行 (zgyh), 银联商务 (ylsw) and 抖音 (dy).
 // Handlers.PayRest.cs holds the gateways whose address comes from sys_token.parm, Handlers.PayXml.cs 赢商通.
 //

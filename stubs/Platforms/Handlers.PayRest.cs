@@ -1,5 +1,5 @@
-// Stand-in for the payment and card platforms whose address Tiger's n_onlinepay providers take from sys_token.parm
-// (family B of the payment note): 富必达 (fbd), 千帆科技 (qfkj), 信汇 (xh), 三江汇海/海狸宜卡通 (ykt), 和信通 (hxt),
+// Stand-in for the payment and card platforms whose address Tiger's n_onlinepay providers take from sys_token.parm:
+// 富必达 (fbd), 千帆科技 (qfkj), 信汇 (xh), 三江汇海/海狸宜卡通 (ykt), 和信通 (hxt),
 // 北京嘉利 (torrero) and 正禾刷卡 (zhsk, another Tiger's PlatformAPI). Keys and order state as in Handlers.Pay.cs:
 // the test secret is PayKit.Key; payments and queries answer unpaid unless the test marked the order paid; a cancel or
 // refund answers done; a card's balance is the one put in as kind balance ({card, balance}), else 0. 和信通's SM3

@@ -1,5 +1,5 @@
-// Stand-in for 赢商通 (api.ystpay.cn:8880/service/unitive.api), the XML payment gateway of Tiger's n_onlinepay_yst
-// (family E of the payment note). Keys and order state as in Handlers.Pay.cs: the merchant's AppSecret is PayKit.Key.
+// Stand-in for 赢商通 (api.ystpay.cn:8880/service/unitive.api), the XML payment gateway of Tiger's n_onlinepay_yst.
+// Keys and order state as in Handlers.Pay.cs: the merchant's AppSecret is PayKit.Key.
 using System;
 using System.Security.Cryptography;
 using System.Text;

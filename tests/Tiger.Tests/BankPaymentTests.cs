@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Tiger.Tests
 {
-    /// <summary>Tiger sending the banks' calls (payment families C: RSA and certificates, D: SM2/SM4 through the SMx*.dll
+    /// <summary>Tiger sending the banks' calls (RSA and certificates, or SM2/SM4 through the SMx*.dll
     /// stand-ins) to the platform stand-in, with a sys_token row for each bank; the keys are made here, put in sys_token or
     /// in files beside Tiger.exe, and given to the bank stand-in (POST /__bank/keys).</summary>
     public class BankService : TigerProcess, IDisposable
