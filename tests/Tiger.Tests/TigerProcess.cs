@@ -78,7 +78,7 @@ insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}'
             File.WriteAllText(Path.Combine(dir, "Tiger.ini"), $"[Main]\r\nDBMS=MariaDB\r\nServerName={host}\r\nPort={dbPort ?? dbport}\r\nLogid={user}\r\nLogPass={pass}\r\nDatabase=unpointx\r\ncorpid={Corpid}\r\nListenPort={Port}\r\n");
             var psi = new ProcessStartInfo("mono", "Tiger.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["TIGER_HTTP_STANDIN"] = standIn ?? (own = new StandInProcess()).Url;
+            psi.EnvironmentVariables[n_httpobject.StandInSetting] = standIn ?? (own = new StandInProcess()).Url;
             proc = Process.Start(psi);
             proc.OutputDataReceived += (s, e) => { };
             proc.BeginOutputReadLine();

@@ -216,7 +216,7 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
             File.WriteAllText(Path.Combine(dir, "backup.ini"), c.Main($"ListenPort={Peer.FreePort()}\r\nBackupList={db}\r\nBackNum=2\r\n"));
             var psi = new ProcessStartInfo("mono", "backup.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["TIGER_HTTP_STANDIN"] = c.StandIn.Url;
+            psi.EnvironmentVariables[n_httpobject.StandInSetting] = c.StandIn.Url;
             string bat = Path.Combine(dir, "Temp", "backup.bat");
             using (Process p = Process.Start(psi))
             {

@@ -22,7 +22,7 @@ namespace Talderex.Net
             }
 
             //  1    字节: 响应状态
-            if ((int)Status != 0 && Status != StapResponseStatusEnum.Error) throw new ArgumentOutOfRangeException("Status", Status, "无效状态值。");
+            if (Status != StapResponseStatusEnum.OK && Status != StapResponseStatusEnum.Error) throw new ArgumentOutOfRangeException("Status", Status, "无效状态值。");
             // Only zero and Error pass the check above. The status byte is always the first byte
             // written.
             _rawStream.WriteByte((byte)Status);

@@ -29,25 +29,25 @@ namespace Talderex.Net
                 // Hello packet layout: sync byte 0xaa, packet type 6, a 16-bit body length, then
                 // entries, ending with a 0.
                 stream.WriteByte(0xaa);
-                stream.WriteByte((byte)6);
+                stream.WriteByte((byte)SpePacketTypeEnum.Hello);
                 var p = stream.Position;
                 // Placeholder length, patched once the entries are written.
                 stream.Write((short)0);
 
                 // Each entry is a type byte, a length of 1, and one value byte.
-                stream.WriteByte((byte)1);
+                stream.WriteByte((byte)SpeHelloEntryEnum.Version);
                 stream.WriteByte((byte)1);
                 stream.WriteByte((byte)3);
 
-                stream.WriteByte((byte)2);
+                stream.WriteByte((byte)SpeHelloEntryEnum.SecuritySchema);
                 stream.WriteByte((byte)1);
-                stream.WriteByte((byte)0);
+                stream.WriteByte((byte)SpeSecuritySchemaEnum.None);
 
-                stream.WriteByte((byte)3);
+                stream.WriteByte((byte)SpeHelloEntryEnum.CompressSchema);
                 stream.WriteByte((byte)1);
-                stream.WriteByte((byte)2);
+                stream.WriteByte((byte)SpeCompressSchemaEnum.Ionic);
 
-                stream.WriteByte((byte)0);
+                stream.WriteByte((byte)SpeHelloEntryEnum.End);
 
                 stream.Position = p;
                 // The length counts bytes after the length field. Three 3-byte entries plus the
@@ -64,7 +64,7 @@ namespace Talderex.Net
                 {
                     throw new Exception("同步字错误。");
                 }
-                if (netstream.ReadByte() != 6)
+                if (netstream.ReadByte() != (int)SpePacketTypeEnum.Hello)
                 {
                     throw new Exception("无效数据包类型。");
                 }
@@ -82,7 +82,7 @@ namespace Talderex.Net
                 {
                     var titype = (SpeHelloEntryEnum)netstream.ReadByte();
                     // Reply entries carry no length byte. Type 0 or Unknown ends the list.
-                    if (titype == 0 || titype == SpeHelloEntryEnum.Unknown)
+                    if (titype == SpeHelloEntryEnum.End || titype == SpeHelloEntryEnum.Unknown)
                     {
                         break;
                     }
