@@ -79,7 +79,7 @@ namespace Jalmevik.Forest
                     // The caption goes through Tag because the form's RightMenuClicked is invoked
                     // with this control and a null event; the form reads Tag to learn which item
                     // was chosen.
-                    Tag = ls_caption as object;
+                    Tag = ls_caption;
                     methodInfo.Invoke(obj, new object[] { this,null});
                 }
                 return;

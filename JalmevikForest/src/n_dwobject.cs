@@ -473,7 +473,7 @@ namespace Jalmevik.Forest
                         // sum_cost is rewritten only when it differs from amount × costprice by
                         // more than 0.02, rounded to 2 places. For example, amount 3 and price
                         // 1.335 give 4.01.
-                        if (Math.Abs(sc - am * price) > 0.02m) this.SetItemDecimal(li_i, "sum_cost", Math.Round((decimal)(am * price), 2));
+                        if (Math.Abs(sc - am * price) > 0.02m) this.SetItemDecimal(li_i, "sum_cost", Math.Round(am * price, 2));
                     }
 
                     if (lstitem.GetString("update").ToLower() != "yes") continue;

@@ -634,7 +634,7 @@ namespace Jalmevik.Forest
                 {
                     name = xdicItem.GetString("name");
                     if (xdicItem.GetString("Type") != "column") continue;
-                    if (!(((System.Collections.Generic.Dictionary<string, object>)object_in).ContainsKey(name))) continue;
+                    if (!object_in.ContainsKey(name)) continue;
                     // A null value in the record sets the cell to null. A missing key leaves the
                     // new row's default value in place.
                     if (object_in[name] == null)

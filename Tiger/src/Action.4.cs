@@ -31,10 +31,10 @@ internal partial class Action : Gob.Net.Broker
 		code = dic.GetString("code");
 		using (cnn = new HttpConnection())
 		{
-			((BaseConnection)cnn).Open(path, "ServerConfig");
+			cnn.Open(path, "ServerConfig");
 			sSql = string.Format("select \r\n\t\t\t\tsell_waste_day.code,\r\n\t\t\t\tsum(sell_waste_day.amount)\r\n\t\t\t\t\t+ ifnull((select sum(s1.amount*commodity_chi.amount) from {0}.sell_waste_day s1,{0}.commodity_chi commodity_chi where commodity_chi.code in ({2}) and commodity_chi.code=sell_waste_day.code and s1.depart=sys_depart.code and commodity_chi.id=s1.code and s1.type in ('单品销售','退货','更正') ),0) as sell_amou \r\n\t\t\t\tfrom {0}.sell_waste_day sell_waste_day,{0}.sys_depart sys_depart \r\n\t\t\t\twhere sell_waste_day.code in ({2})\r\n\t\t\t\t\tand sell_waste_day.type in ('单品销售','退货','更正')\r\n\t\t\t\t\tand sys_depart.code=sell_waste_day.depart\r\n\t\t\t\t\tand sys_depart.organ='{1}'\r\n\t\t\t\tgroup by sell_waste_day.code", db, EscapeSqlText(organ), code);
-			List<xdic> ls_ds = ((BaseConnection)cnn).GetSQLJSon(sSql);
-			sRe = xJson.to_string((object)ls_ds);
+			List<xdic> ls_ds = cnn.GetSQLJSon(sSql);
+			sRe = xJson.to_string(ls_ds);
 			Write(sRe);
 		}
 	}
@@ -251,15 +251,15 @@ internal partial class Action : Gob.Net.Broker
 			throw new ServerWarningException("无效的选项!");
 		}
 		HttpConnection cnn = new HttpConnection();
-		((BaseConnection)cnn).Database = "db" + corpid;
-		((BaseConnection)cnn).Open(sPath, sNode);
+		cnn.Database = "db" + corpid;
+		cnn.Open(sPath, sNode);
 		try
 		{
 			switch (photo)
 			{
 			case "receiver":
 				sSql = $"select \r\n\t\t\t\t\t\t\t\treceiver.corpid,\r\n\t\t\t\t\t\t\t\t(select message from system_config where code='MS') as organ,\r\n\t\t\t\t\t\t\t\treceiver.code,\r\n\t\t\t\t\t\t\t\treceiver.password as password,\r\n\t\t\t\t\t\t\t\treceiver.password as oldpwd,\r\n\t\t\t\t\t\t\t\t'收银员' as nature\r\n\t\t\t\t\t\tfrom receiver left join operator_pass on operator_pass.code='{EscapeSqlText(card_id)}' and operator_pass.organ=(select message from system_config where code='MS') and operator_pass.nature='收银员'\r\n\t\t\t\t\t\twhere receiver.code='{EscapeSqlText(card_id)}'";
-				ls_dic = ((BaseConnection)cnn).GetSQLJSon(sSql);
+				ls_dic = cnn.GetSQLJSon(sSql);
 				if (ls_dic == null || ls_dic.Count <= 0)
 				{
 					throw new ServerWarningException("收银员编号无效!");
@@ -273,9 +273,9 @@ internal partial class Action : Gob.Net.Broker
 				dr["password"] = pwd;
 				sSql = ForestJson.to_sql(dr, "operator_pass", "replace", "corpid,organ,code,password");
 				sSql += $"update personnel set moditime=now(),password='{EscapeSqlText(pwd)}' where code='{EscapeSqlText(card_id)}';";
-				if (!((BaseConnection)cnn).ExecuteSQLTransaction(sSql))
+				if (!cnn.ExecuteSQLTransaction(sSql))
 				{
-					throw ((BaseConnection)cnn).ex ?? new Exception(((BaseConnection)cnn).ErrorMessage);
+					throw cnn.ex ?? new Exception(cnn.ErrorMessage);
 				}
 				sSql = $"update puma.receiver set password='{EscapeSqlText(pwd)}',moditime=now() where code='{EscapeSqlText(card_id)}';";
 				try
@@ -290,7 +290,7 @@ internal partial class Action : Gob.Net.Broker
 			case "vip_cards":
 			{
 				sSql = $"select card_face,ifnull(password,'') as password from vip_cards where card_id='{EscapeSqlText(card_id)}'";
-				ls_dic = ((BaseConnection)cnn).GetSQLJSon(sSql);
+				ls_dic = cnn.GetSQLJSon(sSql);
 				if (ls_dic == null || ls_dic.Count <= 0)
 				{
 					throw new ServerWarningException("未能读取会员卡信息");
@@ -311,9 +311,9 @@ internal partial class Action : Gob.Net.Broker
 					pwd = VipCard.EncodePassword(pwd);
 				}
 				sSql = $"update vip_cards set password='{EscapeSqlText(pwd)}' where card_id='{EscapeSqlText(card_id)}'";
-				if (!((BaseConnection)cnn).ExecuteSQLTransaction(sSql))
+				if (!cnn.ExecuteSQLTransaction(sSql))
 				{
-					throw ((BaseConnection)cnn).ex;
+					throw cnn.ex;
 				}
 				break;
 			}
@@ -393,7 +393,7 @@ internal partial class Action : Gob.Net.Broker
 					{
 						using (SQLDbConnection dbatemp = cnn.Clone() as SQLDbConnection)
 						{
-							((xsql)dbatemp).Open();
+							dbatemp.Open();
 							Server.Service.SuspProcess(dbatemp, null, 1);
 						}
 					}

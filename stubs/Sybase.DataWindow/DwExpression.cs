@@ -242,13 +242,12 @@ namespace Sybase.DataWindow
 		{
 			var args = new List<DwFunc>();
 			string firstName = Peek;
-			bool forAll = false;
 			if (!Accept(")"))
 			{
 				do
 				{
 					args.Add(Or());
-					if (Accept("for")) { forAll = true; while (Peek != null && Peek != ")" && Peek != ",") i++; }
+					if (Accept("for")) { while (Peek != null && Peek != ")" && Peek != ",") i++; }
 				} while (Accept(","));
 				Expect(")");
 			}

@@ -817,7 +817,7 @@ SET GLOBAL group_concat_max_len=102400;");
 						if (this.CommandTimeout != 0)
 							cmd.CommandTimeout = this.CommandTimeout;
 						xlog.d(sql, "SQL");
-						return (Object)cmd.ExecuteScalar();
+						return cmd.ExecuteScalar();
 					}
 				}
 				catch (Exception ex)

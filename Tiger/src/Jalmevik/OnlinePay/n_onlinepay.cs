@@ -185,7 +185,7 @@ namespace Jalmevik.OnlinePay
 
                 if (as_type == "和信通")
                 {
-                    var first = (from row in sys_token where (row as xdic).GetString("AgentID") == "和信通" select row as xdic).FirstOrDefault() as xdic;
+                    var first = (from row in sys_token where (row as xdic).GetString("AgentID") == "和信通" select row as xdic).FirstOrDefault();
                     service = first?.GetString("type");
                 }
 
@@ -3785,7 +3785,7 @@ namespace Jalmevik.OnlinePay
 
             if (result.GetString("PayMent") == "微支付") result["PayMent"] = "微信";
 
-            foreach (var item in result as xdic)
+            foreach (var item in result)
             {
                 if (item.Key == "discount" || item.Key == "msg" || item.Key == "errorcode" || item.Key == "transaction_id" || item.Key == "store_name" || item.Key == "pay_time" || item.Key == "order_sn")
                 {

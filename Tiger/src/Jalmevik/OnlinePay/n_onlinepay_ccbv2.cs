@@ -168,7 +168,7 @@ namespace Jalmevik.OnlinePay {
             }
             if (ls_criteriaOrder.Length < 10f) {
                 ls_criteriaOrder = DateTime.Now.Ticks.ToString();
-                ls_vcode = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, (int)(20 - ls_criteriaOrder.Length));
+                ls_vcode = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - ls_criteriaOrder.Length);
                 ls_criteriaOrder = ls_vcode + ls_criteriaOrder;
                 ForestJson.SetItem(js, "order_sn", ls_criteriaOrder);
             }

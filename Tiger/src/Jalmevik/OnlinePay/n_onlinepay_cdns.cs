@@ -692,7 +692,7 @@ namespace Jalmevik.OnlinePay
         private static xdic CopyItem(xdic src)
         {
             xdic item = new xdic();
-            foreach (KeyValuePair<string, object> kv in ((IDictionary<string, object>)src).ToArray())
+            foreach (KeyValuePair<string, object> kv in src.ToArray())
                 item[kv.Key] = kv.Value;
             return item;
         }

@@ -174,7 +174,7 @@ namespace Jalmevik.OnlinePay
 
             xdic x = new xdic();
 
-            if(((Dictionary<string, object>)js).ContainsKey("salesitems") && js["salesitems"] != null) {
+            if(js.ContainsKey("salesitems") && js["salesitems"] != null) {
                 salesitem = new List<xdic>();
                 foreach (xdic item in js["salesitems"] as object[])
                 {
@@ -195,7 +195,7 @@ namespace Jalmevik.OnlinePay
                     salesitem.Add(xitem);
                 }
             }
-            if (((Dictionary<string, object>)js).ContainsKey("salestender") && js["salestender"] != null)
+            if (js.ContainsKey("salestender") && js["salestender"] != null)
             {
                 salestender = new List<xdic>();
                 foreach (xdic item in js["salestender"] as object[])

@@ -64,18 +64,18 @@ namespace Jalmevik.OnlinePay
             // the first non-empty value.
             if (js.GetItem("cur_pay") == string.Empty)
             {
-                js["cur_pay"] = (object)js["total_fee"];
+                js["cur_pay"] = js["total_fee"];
                 if (js.GetItem("cur_pay") == string.Empty)
                 {
-                    js["cur_pay"] = (object)js["SaleMoney"];
+                    js["cur_pay"] = js["SaleMoney"];
                 }
                 if (js.GetItem("cur_pay") == string.Empty)
                 {
-                    js["cur_pay"] = (object)js["pay_total"];
+                    js["cur_pay"] = js["pay_total"];
                 }
                 if (js.GetItem("cur_pay") == string.Empty)
                 {
-                    js["cur_pay"] = (object)js["Total"];
+                    js["cur_pay"] = js["Total"];
                 }
             }
             // Order numbers shorter than 10 characters, including empty ones, are replaced by a
@@ -168,17 +168,17 @@ namespace Jalmevik.OnlinePay
                 default:
                     break;
             }
-            lds_req["store_id"] = (object)this.store_id;
-            lds_req["merchant_id"] = (object)this.merchant_id;
+            lds_req["store_id"] = this.store_id;
+            lds_req["merchant_id"] = this.merchant_id;
             lds_req["other_no"] = ls_order_sn;
             lds_req["code"] = js["ScanPayNo"];
             lds_req["total_amount"] = js["cur_pay"];
             lds_req["shop_price"] = js["cur_pay"];
-            lds_req["device_id"] = (object)this.device_id;
-            lds_req["device_type"] = (object)"face_f4";
-            lds_req["shop_name"] = (object)ls_subject;
-            lds_req["shop_desc"] = (object)ls_subject;
-            lds_req["remark"] = (object)"";
+            lds_req["device_id"] = this.device_id;
+            lds_req["device_type"] = "face_f4";
+            lds_req["shop_name"] = ls_subject;
+            lds_req["shop_desc"] = ls_subject;
+            lds_req["remark"] = "";
             lds_req["out_trade_no"] = ls_order_sn;
             //sign
             var ls_keys = lds_req.OrderBy(s => s.Key);
@@ -210,7 +210,7 @@ namespace Jalmevik.OnlinePay
             // configured key appended, hashed with MD5; "sign" is added after hashing so it never
             // signs itself.
             is_sign = GenerateSign(ls_req, this.key);
-            lds_req["sign"] = (object)is_sign;
+            lds_req["sign"] = is_sign;
             ls_req = xjson.to_string(lds_req);
             ls_api = "https://pay.gateway.example/" + ls_api;
             xdic lds_ret = null;

@@ -564,15 +564,15 @@ namespace Jalmevik.OnlinePay
 					__account_integral.RemoveAll(row => ls_integrals.Contains(row.GetString("kd")) || row.GetDateTime("moditime") < DateTime.Now.AddMinutes(-10));
 			}
 
-			((Dictionary<string, object>)lds_arg).Remove("data");
-			((Dictionary<string, object>)lds_arg).Remove("vip_orders");
-			((Dictionary<string, object>)lds_arg).Remove("account_card");
-			((Dictionary<string, object>)lds_arg).Remove("account_integral");
-			((Dictionary<string, object>)lds_arg).Remove("account_wkq");
-			((Dictionary<string, object>)lds_arg).Remove("account_coup");
+			lds_arg.Remove("data");
+			lds_arg.Remove("vip_orders");
+			lds_arg.Remove("account_card");
+			lds_arg.Remove("account_integral");
+			lds_arg.Remove("account_wkq");
+			lds_arg.Remove("account_coup");
 
-			((Dictionary<string, object>)lds_arg).Remove("supply_fath");
-			((Dictionary<string, object>)lds_arg).Remove("supply_chi");
+			lds_arg.Remove("supply_fath");
+			lds_arg.Remove("supply_chi");
 
 			lds_arg["ReturnCode"] = "OK";
 			object __spName = lds_arg;

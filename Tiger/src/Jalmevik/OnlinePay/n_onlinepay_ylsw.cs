@@ -247,11 +247,11 @@ namespace Jalmevik.OnlinePay
                         // unconverted.
                         d_detail["price"] = Math.Round(d_detail.GetDecimal("sum_sell") / d_detail.GetDecimal("amount"), 2);
 
-                        ((Dictionary<string, object>)d_detail).Remove("barcode");
-                        ((Dictionary<string, object>)d_detail).Remove("name");
-                        ((Dictionary<string, object>)d_detail).Remove("amount");
-                        ((Dictionary<string, object>)d_detail).Remove("sum_sell");
-                        ((Dictionary<string, object>)d_detail).Remove("code");
+                        d_detail.Remove("barcode");
+                        d_detail.Remove("name");
+                        d_detail.Remove("amount");
+                        d_detail.Remove("sum_sell");
+                        d_detail.Remove("code");
                     }
                 }
             }

@@ -485,7 +485,7 @@ namespace Jalmevik.OnlinePay
         /// </summary>
         public override string ExecFunction(object ls_input)
         {
-            return DllExecuteOnlinePay((object)ls_input);
+            return DllExecuteOnlinePay(ls_input);
         }
 
         /// <summary>
@@ -505,8 +505,8 @@ namespace Jalmevik.OnlinePay
                 {
                     var dll = System.Reflection.Assembly.LoadFile(filename);
                     var dal = dll.GetType("SMx.ynrcc");
-                    sobj = (object)Activator.CreateInstance(dal);
-                    __make = (System.Reflection.MethodInfo)dal.GetMethod("ynnx_SM2Sign", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.InvokeMethod, System.Type.DefaultBinder, new System.Type[] { typeof(string), typeof(string) }, null);
+                    sobj = Activator.CreateInstance(dal);
+                    __make = dal.GetMethod("ynnx_SM2Sign", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.InvokeMethod, System.Type.DefaultBinder, new System.Type[] { typeof(string), typeof(string) }, null);
                 }
                 if (__make == null) throw (new Exception("系统运行库加载失败!"));
             }

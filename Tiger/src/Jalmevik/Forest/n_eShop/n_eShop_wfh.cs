@@ -349,7 +349,7 @@ namespace Jalmevik.Forest.n_eShop
 					foreach (g.xdic item in datalist)
 					{
 						index = 1;
-						var list = (item as g.xdic)["orderItemVOList"] as object[] ;
+						var list = item["orderItemVOList"] as object[] ;
 						// Orders without item rows are skipped entirely, including their payment
 						// line, so no zero-value "付款" rows are written.
 						if(list== null || list.Count()==0) continue;

@@ -240,7 +240,7 @@ namespace Jalmevik.Forest.n_eShop
 						xdic ldo_one;
 						foreach (xdic row in la_obj)
 						{
-							ldo_row = (xdic)row;
+							ldo_row = row;
 							ldo_one = new xdic();
 							ldo_one["prodCode"] = ldo_row["code"];
 							ldo_one["productName"] = ldo_row["name"];

@@ -298,7 +298,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
                 // The adapter may move the watermark and code forward through the ref arguments.
                 // It may also return pre-SQL that must run on the source before the reads. An
                 // empty result skips the item.
-                ls_sendsql = GetShopExchangeSyntax((IForestConnection)sqlFrom, corpid, tbname, ref ls_moditime, ref ls_lastnd, ref ls_sqlpre);
+                ls_sendsql = GetShopExchangeSyntax(sqlFrom, corpid, tbname, ref ls_moditime, ref ls_lastnd, ref ls_sqlpre);
 
                 if (ls_sendsql == string.Empty) continue;
 
@@ -530,7 +530,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
                     #region "产生Exchange的SQL语句"
                     //执行查询
                     ls_sqlpre = string.Empty;
-                    ls_sendsql = GetShopExchangeSyntax((IForestConnection)sqlFrom, corpid, tbname, ref ls_lastdate, ref ls_lastnd, ref ls_sqlpre);
+                    ls_sendsql = GetShopExchangeSyntax(sqlFrom, corpid, tbname, ref ls_lastdate, ref ls_lastnd, ref ls_sqlpre);
 
                     if (ls_sendsql == string.Empty) continue;
 

@@ -275,7 +275,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 				if (req_row.GetString("depart") != string.Empty) dwsql += string.Format(" and cur_stock.depart like '{0}%' ", req_row.GetString("depart") == "卖场" ? "%" : SqlText(req_row.GetString("depart")));
 				sql = System.Text.RegularExpressions.Regex.Replace(sql, "from cur_stock where 1<>1 and", "from cur_stock where 1=1 " + dwsql + " and", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 				//取出数据
-				List<G.xdic> ds = sqlca.GetSQLJSon(sql) as List<G.xdic>;
+				List<G.xdic> ds = sqlca.GetSQLJSon(sql);
 				if (ds == null) continue;
 				if (ds.Count > 1) req_row["ab_choose"] = 1;//重大商品必须处理
 				if (ds.Count >= 1 && ds.Count < 20)
