@@ -23,7 +23,7 @@ CREATE TABLE IF NOT EXISTS `accdate` (
   `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
 );
 
--- Action.5.cs:621, ShopExchange_prinelix.6.cs:104, n_wms_hhsj.cs:606
+-- Action.CardMoneyAndCommodityInfo.cs:621, ShopExchange_prinelix.MauiReports.cs:104, n_wms_hhsj.cs:606
 CREATE TABLE IF NOT EXISTS `account` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -35,7 +35,7 @@ CREATE TABLE IF NOT EXISTS `account` (
   `resume` varchar(50)
 );
 
--- n_onlinepay_prinelix.4.cs:280, n_onlinepay_prinelix.3.cs:312, n_onlinepay_prinelix.6.cs:248
+-- n_onlinepay_prinelix.CouponRechargeAndCards.cs:280, n_onlinepay_prinelix.WeixinVipRegistration.cs:312, n_onlinepay_prinelix.PaymentProcess.cs:248
 CREATE TABLE IF NOT EXISTS `account_card` (
   `acceptid` varchar(50),
   `balance` decimal(18,4),
@@ -63,7 +63,7 @@ CREATE TABLE IF NOT EXISTS `account_card` (
   UNIQUE KEY (kd)
 );
 
--- n_onlinepay_prinelix.6.cs:342
+-- n_onlinepay_prinelix.PaymentProcess.cs:342
 CREATE TABLE IF NOT EXISTS `account_card_bak` (
   `acceptid` varchar(50),
   `balance` decimal(18,4),
@@ -88,7 +88,7 @@ CREATE TABLE IF NOT EXISTS `account_card_bak` (
   `sum_sell` decimal(18,4)
 );
 
--- n_onlinepay_prinelix.4.cs:243, n_onlinepay_prinelix.6.cs:457, n_onlinepay_PRINELIX.8.cs:62
+-- n_onlinepay_prinelix.CouponRechargeAndCards.cs:243, n_onlinepay_prinelix.PaymentProcess.cs:457, n_onlinepay_prinelix.CouponsAndVipChanges.cs:62
 CREATE TABLE IF NOT EXISTS `account_coup` (
   `acceptid` varchar(50),
   `authcode` varchar(200),
@@ -117,7 +117,7 @@ CREATE TABLE IF NOT EXISTS `account_coup` (
   `sum_sell` decimal(18,4)
 );
 
--- n_eShop_yzt.cs:815, n_eShop.cs:780, n_onlinepay_PRINELIX.8.cs:394
+-- n_eShop_yzt.cs:815, n_eShop.cs:780, n_onlinepay_prinelix.CouponsAndVipChanges.cs:394
 CREATE TABLE IF NOT EXISTS `account_integral` (
   `code` varchar(50),
   `billid` varchar(50),
@@ -143,7 +143,7 @@ CREATE TABLE IF NOT EXISTS `account_integral` (
   UNIQUE KEY (kd)
 );
 
--- Service.3.cs:226
+-- Service.FeesAndUploads.cs:226
 CREATE TABLE IF NOT EXISTS `account_prov` (
   `corpid` varchar(50),
   `accountdate` datetime,
@@ -169,7 +169,7 @@ CREATE TABLE IF NOT EXISTS `account_prov` (
   UNIQUE KEY (nd)
 );
 
--- n_onlinepay_prinelix.3.cs:353, n_onlinepay_prinelix.5.cs:757, n_onlinepay_prinelix.6.cs:399
+-- n_onlinepay_prinelix.WeixinVipRegistration.cs:353, n_onlinepay_prinelix.VipTrafficAndCustomers.cs:757, n_onlinepay_prinelix.PaymentProcess.cs:399
 CREATE TABLE IF NOT EXISTS `account_wkq` (
   `acceptid` varchar(50),
   `billid` varchar(50),
@@ -194,7 +194,7 @@ CREATE TABLE IF NOT EXISTS `account_wkq` (
   UNIQUE KEY (kd)
 );
 
--- ShopExchange_prinelix2.cs:477
+-- ShopExchange_prinelix.UpdataToServer.cs:477
 CREATE TABLE IF NOT EXISTS `adjust_chi` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -213,7 +213,7 @@ CREATE TABLE IF NOT EXISTS `adjust_chi` (
   UNIQUE KEY (nd)
 );
 
--- ShopExchange_prinelix2.cs:512, n_eShop.zgcode.cs:70, ShopExchange_prinelix.4.cs:303
+-- ShopExchange_prinelix.UpdataToServer.cs:512, n_eShop.zgcode.cs:70, ShopExchange_prinelix.ServerBills.cs:303
 CREATE TABLE IF NOT EXISTS `adjust_fath` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -233,7 +233,7 @@ CREATE TABLE IF NOT EXISTS `adjust_fath` (
   `verifier` varchar(50)
 );
 
--- Service.2.cs:339
+-- Service.AutoProcess.cs:339
 CREATE TABLE IF NOT EXISTS `adjust_susp` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -246,7 +246,7 @@ CREATE TABLE IF NOT EXISTS `adjust_susp` (
   `verifier` varchar(50)
 );
 
--- ShopExchange_prinelix.4.cs:239
+-- ShopExchange_prinelix.ServerBills.cs:239
 CREATE TABLE IF NOT EXISTS `balance_fath` (
   `id` varchar(50),
   `busdate` datetime,
@@ -264,7 +264,7 @@ CREATE TABLE IF NOT EXISTS `balance_fath` (
   UNIQUE KEY (nd)
 );
 
--- ShopExchange_prinelix2.cs:452
+-- ShopExchange_prinelix.UpdataToServer.cs:452
 CREATE TABLE IF NOT EXISTS `bar_print` (
   `code` varchar(50),
   `agio` decimal(18,4),
@@ -280,13 +280,13 @@ CREATE TABLE IF NOT EXISTS `bar_print` (
   `workstation` varchar(200)
 );
 
--- ShopExchange_prinelix.5.cs:177
+-- ShopExchange_prinelix.PlatformApi.cs:177
 CREATE TABLE IF NOT EXISTS `batch_client` (
   `code` varchar(50),
   `grade` varchar(50)
 );
 
--- SQLDbConnection.5.cs:585
+-- SQLDbConnection.ExecuteAndBillIds.cs:585
 CREATE TABLE IF NOT EXISTS `bill_lock` (
   `bill_code` varchar(50),
   `bill_len` int,
@@ -305,7 +305,7 @@ CREATE TABLE IF NOT EXISTS `bill_treasurer` (
   `verifier` varchar(50)
 );
 
--- ShopExchange_prinelix.7.cs:366, n_wms_hhsj.cs:687, ShopExchange_prinelix.4.cs:157
+-- ShopExchange_prinelix.ApplyAndProviderBills.cs:366, n_wms_hhsj.cs:687, ShopExchange_prinelix.ServerBills.cs:157
 CREATE TABLE IF NOT EXISTS `billdata_chi` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -329,7 +329,7 @@ CREATE TABLE IF NOT EXISTS `billdata_chi` (
   UNIQUE KEY (nd)
 );
 
--- ShopExchange_prinelix.4.cs:157, n_wms_hhsj.cs:519, ShopExchange_prinelix.7.cs:100
+-- ShopExchange_prinelix.ServerBills.cs:157, n_wms_hhsj.cs:519, ShopExchange_prinelix.ApplyAndProviderBills.cs:100
 CREATE TABLE IF NOT EXISTS `billdata_fath` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -368,7 +368,7 @@ CREATE TABLE IF NOT EXISTS `billdata_fath` (
   `verifier` varchar(50)
 );
 
--- ShopExchange_prinelix.6.cs:500
+-- ShopExchange_prinelix.MauiReports.cs:500
 CREATE TABLE IF NOT EXISTS `billdata_info` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -390,13 +390,13 @@ CREATE TABLE IF NOT EXISTS `billdata_info` (
   `verifier` varchar(50)
 );
 
--- Action.5.cs:131
+-- Action.CardMoneyAndCommodityInfo.cs:131
 CREATE TABLE IF NOT EXISTS `campus_list` (
   `card_face` varchar(50),
   `state` varchar(50)
 );
 
--- n_onlinepay_prinelix.5.cs:673
+-- n_onlinepay_prinelix.VipTrafficAndCustomers.cs:673
 CREATE TABLE IF NOT EXISTS `cardinput_chi` (
   `id` varchar(50),
   `card_id` varchar(50),
@@ -411,7 +411,7 @@ CREATE TABLE IF NOT EXISTS `cardinput_chi` (
   `vipcash_old` decimal(18,4)
 );
 
--- n_onlinepay_prinelix.5.cs:647
+-- n_onlinepay_prinelix.VipTrafficAndCustomers.cs:647
 CREATE TABLE IF NOT EXISTS `cardinput_fath` (
   `id` varchar(50),
   `bill_type` varchar(50),
@@ -440,7 +440,7 @@ CREATE TABLE IF NOT EXISTS `check_chi` (
   `tick` int
 );
 
--- n_wms_jderp.cs:526, Action.8.cs:433
+-- n_wms_jderp.cs:526, Action.UploadsAndUpdates.cs:433
 CREATE TABLE IF NOT EXISTS `check_fath` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -457,7 +457,7 @@ CREATE TABLE IF NOT EXISTS `check_fath` (
   `verifier` varchar(50)
 );
 
--- n_wms_jderp.cs:529, Service.2.cs:561, Service.3.cs:91
+-- n_wms_jderp.cs:529, Service.AutoProcess.cs:561, Service.FeesAndUploads.cs:91
 CREATE TABLE IF NOT EXISTS `check_stock_cur` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -473,14 +473,14 @@ CREATE TABLE IF NOT EXISTS `check_stock_cur` (
   `stock_sum` decimal(18,4)
 );
 
--- Action.7.cs:222
+-- Action.OnlinePay.cs:222
 CREATE TABLE IF NOT EXISTS `code_list` (
   `class` varchar(50),
   `option1_c` varchar(50),
   `state` varchar(50)
 );
 
--- SQLDbConnection.5.cs:649
+-- SQLDbConnection.ExecuteAndBillIds.cs:649
 CREATE TABLE IF NOT EXISTS `code_message` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -489,7 +489,7 @@ CREATE TABLE IF NOT EXISTS `code_message` (
   PRIMARY KEY (corpid, class, code)
 );
 
--- ShopExchange_prinelix.2.cs:210, ShopExchange.cs:586, Action.2.cs:405
+-- ShopExchange_prinelix.UploadSyntax.cs:210, ShopExchange.cs:586, Action.CardsCouponsOrders.cs:405
 CREATE TABLE IF NOT EXISTS `comm_barcode` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -507,7 +507,7 @@ CREATE TABLE IF NOT EXISTS `comm_barcode` (
   `state` varchar(50)
 );
 
--- Action.5.cs:588
+-- Action.CardMoneyAndCommodityInfo.cs:588
 CREATE TABLE IF NOT EXISTS `comm_lastcost` (
   `code` varchar(50),
   `costprice` decimal(18,4),
@@ -515,7 +515,7 @@ CREATE TABLE IF NOT EXISTS `comm_lastcost` (
   `provider` varchar(50)
 );
 
--- ShopExchange_prinelix.2.cs:307, Action.Jalmevik.cs:654, Action.cs:125
+-- ShopExchange_prinelix.UploadSyntax.cs:307, Action.Jalmevik.cs:654, Action.cs:125
 CREATE TABLE IF NOT EXISTS `comm_sort` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -533,7 +533,7 @@ CREATE TABLE IF NOT EXISTS `comm_sort` (
   UNIQUE KEY (nd)
 );
 
--- ShopExchange_prinelix.2.cs:141, ShopExchange_prinelix.5.cs:39, ShopExchange_prinelix.cs:4
+-- ShopExchange_prinelix.UploadSyntax.cs:141, ShopExchange_prinelix.PlatformApi.cs:39, ShopExchange_prinelix.cs:4
 CREATE TABLE IF NOT EXISTS `commodity` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -604,7 +604,7 @@ CREATE TABLE IF NOT EXISTS `commodity` (
   UNIQUE KEY (nd)
 );
 
--- ShopExchange_prinelix.2.cs:610
+-- ShopExchange_prinelix.UploadSyntax.cs:610
 CREATE TABLE IF NOT EXISTS `commodity_abc` (
   `code` varchar(50),
   `amount` decimal(18,4),
@@ -618,7 +618,7 @@ CREATE TABLE IF NOT EXISTS `commodity_acc` (
   `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
 );
 
--- ShopExchange_prinelix.2.cs:229, n_eShop_wfh.cs:88, Action.5.cs:383
+-- ShopExchange_prinelix.UploadSyntax.cs:229, n_eShop_wfh.cs:88, Action.CardMoneyAndCommodityInfo.cs:383
 CREATE TABLE IF NOT EXISTS `commodity_chi` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -637,7 +637,7 @@ CREATE TABLE IF NOT EXISTS `commodity_image` (
   `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
 );
 
--- ShopExchange_prinelix2.cs:574, ShopExchange_prinelix.4.cs:310
+-- ShopExchange_prinelix.UpdataToServer.cs:574, ShopExchange_prinelix.ServerBills.cs:310
 CREATE TABLE IF NOT EXISTS `commodity_req_chi` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -717,7 +717,7 @@ CREATE TABLE IF NOT EXISTS `commodity_req_chi` (
   UNIQUE KEY (nd)
 );
 
--- ShopExchange_prinelix2.cs:558
+-- ShopExchange_prinelix.UpdataToServer.cs:558
 CREATE TABLE IF NOT EXISTS `commodity_req_fath` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -739,7 +739,7 @@ CREATE TABLE IF NOT EXISTS `commodity_req_fath` (
   `type` varchar(50)
 );
 
--- ShopExchange_prinelix.4.cs:486, Service.3.cs:230, n_wms_hhsj.cs:455
+-- ShopExchange_prinelix.ServerBills.cs:486, Service.FeesAndUploads.cs:230, n_wms_hhsj.cs:455
 CREATE TABLE IF NOT EXISTS `contract` (
   `id` varchar(50),
   `baladay` varchar(50),
@@ -767,14 +767,14 @@ CREATE TABLE IF NOT EXISTS `contract` (
   `zgcode` varchar(50)
 );
 
--- ShopExchange_prinelix.4.cs:486
+-- ShopExchange_prinelix.ServerBills.cs:486
 CREATE TABLE IF NOT EXISTS `contract_organ` (
   `id` varchar(50),
   `organ` varchar(50),
   `state` varchar(50)
 );
 
--- ShopExchange_prinelix.4.cs:79
+-- ShopExchange_prinelix.ServerBills.cs:79
 CREATE TABLE IF NOT EXISTS `costadjust_chi` (
   `id` varchar(50),
   `amount` decimal(18,4),
@@ -782,7 +782,7 @@ CREATE TABLE IF NOT EXISTS `costadjust_chi` (
   `costprice` decimal(18,4)
 );
 
--- ShopExchange_prinelix.4.cs:79
+-- ShopExchange_prinelix.ServerBills.cs:79
 CREATE TABLE IF NOT EXISTS `costadjust_fath` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -819,7 +819,7 @@ CREATE TABLE IF NOT EXISTS `costadjust_fath` (
   `verifier` varchar(50)
 );
 
--- Action.5.cs:490, ShopExchange_prinelix.2.cs:575, Action.Jalmevik.cs:365
+-- Action.CardMoneyAndCommodityInfo.cs:490, ShopExchange_prinelix.UploadSyntax.cs:575, Action.Jalmevik.cs:365
 CREATE TABLE IF NOT EXISTS `cur_stock` (
   `code` varchar(50),
   `acceptid` varchar(50),
@@ -833,7 +833,7 @@ CREATE TABLE IF NOT EXISTS `cur_stock` (
   `sum_price` decimal(18,4)
 );
 
--- ShopExchange_prinelix.3.cs:178, Action.8.cs:563
+-- ShopExchange_prinelix.SendObjects.cs:178, Action.UploadsAndUpdates.cs:563
 CREATE TABLE IF NOT EXISTS `datachange_chi` (
   `id` varchar(50),
   `code` varchar(50),
@@ -852,7 +852,7 @@ CREATE TABLE IF NOT EXISTS `datachange_chi` (
   UNIQUE KEY (kd)
 );
 
--- ShopExchange_prinelix.3.cs:146, Action.8.cs:326
+-- ShopExchange_prinelix.SendObjects.cs:146, Action.UploadsAndUpdates.cs:326
 CREATE TABLE IF NOT EXISTS `datachange_fath` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -871,7 +871,7 @@ CREATE TABLE IF NOT EXISTS `datachange_fath` (
   PRIMARY KEY (id)
 );
 
--- n_onlinepay_prinelix.7.cs:442
+-- n_onlinepay_prinelix.CouponExchange.cs:442
 CREATE TABLE IF NOT EXISTS `encouragemen_chi` (
   `id` varchar(50),
   `card_id` varchar(50),
@@ -885,7 +885,7 @@ CREATE TABLE IF NOT EXISTS `encouragemen_chi` (
   `unit` varchar(50)
 );
 
--- n_onlinepay_prinelix.7.cs:459
+-- n_onlinepay_prinelix.CouponExchange.cs:459
 CREATE TABLE IF NOT EXISTS `encouragemen_fath` (
   `id` varchar(50),
   `bill_type` varchar(50),
@@ -901,7 +901,7 @@ CREATE TABLE IF NOT EXISTS `encouragemen_fath` (
   `verifier` varchar(50)
 );
 
--- Service.3.cs:213
+-- Service.FeesAndUploads.cs:213
 CREATE TABLE IF NOT EXISTS `fee_chi` (
   `id` varchar(50),
   `code` varchar(50),
@@ -923,7 +923,7 @@ CREATE TABLE IF NOT EXISTS `fee_chi` (
   `unit` varchar(50)
 );
 
--- Service.3.cs:216
+-- Service.FeesAndUploads.cs:216
 CREATE TABLE IF NOT EXISTS `fee_fath` (
   `id` varchar(50),
   `bill_type` varchar(50),
@@ -944,7 +944,7 @@ CREATE TABLE IF NOT EXISTS `fee_fath` (
   `verifier` varchar(50)
 );
 
--- ShopExchange_prinelix2.cs:418
+-- ShopExchange_prinelix.UpdataToServer.cs:418
 CREATE TABLE IF NOT EXISTS `frame_comm` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -964,7 +964,7 @@ CREATE TABLE IF NOT EXISTS `frame_comm` (
   UNIQUE KEY (kd)
 );
 
--- n_onlinepay_prinelix.3.cs:259, Action.3.cs:222
+-- n_onlinepay_prinelix.WeixinVipRegistration.cs:259, Action.VipRechargeAndCardPay.cs:222
 CREATE TABLE IF NOT EXISTS `integral_info` (
   `amount` decimal(18,4),
   `bill_type` varchar(50),
@@ -980,7 +980,7 @@ CREATE TABLE IF NOT EXISTS `integral_info` (
   `type` varchar(50)
 );
 
--- Service.2.cs:532, Service.3.cs:248, ShopExchange.cs:743
+-- Service.AutoProcess.cs:532, Service.FeesAndUploads.cs:248, ShopExchange.cs:743
 CREATE TABLE IF NOT EXISTS `ms_updown` (
   `depart` varchar(50),
   `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
@@ -999,7 +999,7 @@ CREATE TABLE IF NOT EXISTS `operator_log` (
   `workstation` varchar(200)
 );
 
--- Action.4.cs:261
+-- Action.SqlExecution.cs:261
 CREATE TABLE IF NOT EXISTS `operator_pass` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1009,7 +1009,7 @@ CREATE TABLE IF NOT EXISTS `operator_pass` (
   PRIMARY KEY (corpid, organ, code)
 );
 
--- ShopExchange_prinelix.3.cs:29, ShopExchange_prinelix.2.cs:108, Action.cs:139
+-- ShopExchange_prinelix.SendObjects.cs:29, ShopExchange_prinelix.UploadSyntax.cs:108, Action.cs:139
 CREATE TABLE IF NOT EXISTS `personnel` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1044,7 +1044,7 @@ CREATE TABLE IF NOT EXISTS `personnel` (
   `workphone` varchar(50)
 );
 
--- ShopExchange_prinelix.2.cs:443, Action.Jalmevik.cs:207, ShopExchange_prinelix2.cs:491
+-- ShopExchange_prinelix.UploadSyntax.cs:443, Action.Jalmevik.cs:207, ShopExchange_prinelix.UpdataToServer.cs:491
 CREATE TABLE IF NOT EXISTS `pop_info` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1070,7 +1070,7 @@ CREATE TABLE IF NOT EXISTS `pop_info` (
   `vip_type` varchar(50)
 );
 
--- ShopExchange_prinelix.2.cs:476
+-- ShopExchange_prinelix.UploadSyntax.cs:476
 CREATE TABLE IF NOT EXISTS `posetup` (
   `item` varchar(50),
   `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
@@ -1078,7 +1078,7 @@ CREATE TABLE IF NOT EXISTS `posetup` (
   `value` varchar(4000)
 );
 
--- n_pricetag_prinelix.cs:39, ShopExchange_prinelix.2.cs:476
+-- n_pricetag_prinelix.cs:39, ShopExchange_prinelix.UploadSyntax.cs:476
 CREATE TABLE IF NOT EXISTS `poslist` (
   `posid` varchar(50),
   `serverid` varchar(50),
@@ -1087,7 +1087,7 @@ CREATE TABLE IF NOT EXISTS `poslist` (
   `ipaddress` varchar(50)
 );
 
--- ShopExchange_prinelix.2.cs:323, Action.cs:133, Action.6.cs:148
+-- ShopExchange_prinelix.UploadSyntax.cs:323, Action.cs:133, Action.ListsFilesAndPayResults.cs:148
 CREATE TABLE IF NOT EXISTS `provider` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1123,12 +1123,12 @@ CREATE TABLE IF NOT EXISTS `provider` (
   `unioncode` varchar(50)
 );
 
--- ShopExchange_prinelix.3.cs:99, ShopExchange_prinelix.cs:376
+-- ShopExchange_prinelix.SendObjects.cs:99, ShopExchange_prinelix.cs:376
 CREATE TABLE IF NOT EXISTS `provider_pass` (
   `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
 );
 
--- ShopExchange_prinelix.2.cs:359, Action.5.cs:336, ShopExchange_prinelix.8.cs:119
+-- ShopExchange_prinelix.UploadSyntax.cs:359, Action.CardMoneyAndCommodityInfo.cs:336, ShopExchange_prinelix.CommodityList.cs:119
 CREATE TABLE IF NOT EXISTS `provider_price` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -1177,7 +1177,7 @@ CREATE TABLE IF NOT EXISTS `PushPlateInfo` (
   UNIQUE KEY (kd)
 );
 
--- n_eShop.fox.cs:93, ShopExchange_prinelix.5.cs:322
+-- n_eShop.fox.cs:93, ShopExchange_prinelix.PlatformApi.cs:322
 CREATE TABLE IF NOT EXISTS `receive_repo` (
   `busdate` datetime,
   `nums` decimal(18,4),
@@ -1186,14 +1186,14 @@ CREATE TABLE IF NOT EXISTS `receive_repo` (
   `sum_sell` decimal(18,4)
 );
 
--- Action.4.cs:261
+-- Action.SqlExecution.cs:261
 CREATE TABLE IF NOT EXISTS `receiver` (
   `corpid` varchar(50),
   `code` varchar(50),
   `password` varchar(200)
 );
 
--- n_onlinepay_prinelix.4.cs:154
+-- n_onlinepay_prinelix.CouponRechargeAndCards.cs:154
 CREATE TABLE IF NOT EXISTS `replacecard_chi` (
   `id` varchar(50),
   `book_id` varchar(50),
@@ -1212,7 +1212,7 @@ CREATE TABLE IF NOT EXISTS `replacecard_chi` (
   `tick` int
 );
 
--- n_onlinepay_prinelix.4.cs:177
+-- n_onlinepay_prinelix.CouponRechargeAndCards.cs:177
 CREATE TABLE IF NOT EXISTS `replacecard_fath` (
   `id` varchar(50),
   `acc_replace` varchar(50),
@@ -1229,7 +1229,7 @@ CREATE TABLE IF NOT EXISTS `replacecard_fath` (
   `verifier` varchar(50)
 );
 
--- Action.7.cs:299
+-- Action.OnlinePay.cs:299
 CREATE TABLE IF NOT EXISTS `runninginfo` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1248,7 +1248,7 @@ CREATE TABLE IF NOT EXISTS `runninginfo` (
   PRIMARY KEY (corpid, organ, class, code)
 );
 
--- ShopExchange_prinelix.2.cs:515, n_eShop_yzt.cs:134, n_eShop_xsk.cs:227
+-- ShopExchange_prinelix.UploadSyntax.cs:515, n_eShop_yzt.cs:134, n_eShop_xsk.cs:227
 CREATE TABLE IF NOT EXISTS `salefq_info` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -1278,7 +1278,7 @@ CREATE TABLE IF NOT EXISTS `salefq_info` (
   `vip_type` varchar(50)
 );
 
--- ShopExchange_prinelix2.cs:79
+-- ShopExchange_prinelix.UpdataToServer.cs:79
 CREATE TABLE IF NOT EXISTS `sell_chi` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -1296,7 +1296,7 @@ CREATE TABLE IF NOT EXISTS `sell_chi` (
   `tick` int
 );
 
--- ShopExchange_prinelix.2.cs:243, Action.5.cs:401, Action.2.cs:557
+-- ShopExchange_prinelix.UploadSyntax.cs:243, Action.CardMoneyAndCommodityInfo.cs:401, Action.CardsCouponsOrders.cs:557
 CREATE TABLE IF NOT EXISTS `sell_data` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1340,7 +1340,7 @@ CREATE TABLE IF NOT EXISTS `sell_data` (
   `sum_price` decimal(18,4)
 );
 
--- ShopExchange_prinelix2.cs:104
+-- ShopExchange_prinelix.UpdataToServer.cs:104
 CREATE TABLE IF NOT EXISTS `sell_fath` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -1362,7 +1362,7 @@ CREATE TABLE IF NOT EXISTS `sell_fath` (
   `vipno` varchar(50)
 );
 
--- ShopExchange_prinelix.2.cs:726
+-- ShopExchange_prinelix.UploadSyntax.cs:726
 CREATE TABLE IF NOT EXISTS `sell_info` (
   `code` varchar(50),
   `amount` decimal(18,4),
@@ -1372,7 +1372,7 @@ CREATE TABLE IF NOT EXISTS `sell_info` (
   `sum_sell` decimal(18,4)
 );
 
--- n_onlinepay_prinelix.9.cs:216, Action.cs:224
+-- n_onlinepay_prinelix.BrowseAndSupplyRule.cs:216, Action.cs:224
 CREATE TABLE IF NOT EXISTS `sell_waste_all` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1403,7 +1403,7 @@ CREATE TABLE IF NOT EXISTS `sell_waste_all` (
   `zg_agio` decimal(18,4)
 );
 
--- ShopExchange.cs:726, Action.2.cs:551, n_eshop.2.cs:247
+-- ShopExchange.cs:726, Action.CardsCouponsOrders.cs:551, n_eShop.platforms.cs:247
 CREATE TABLE IF NOT EXISTS `sell_waste_day` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1445,7 +1445,7 @@ CREATE TABLE IF NOT EXISTS `sell_waste_day` (
 -- with the column list of the table itself (syscolumns), built like the sell_waste_day lines
 CREATE TABLE IF NOT EXISTS `sell_waste_reced` LIKE `sell_waste_day`;
 
--- Service.3.cs:111
+-- Service.FeesAndUploads.cs:111
 CREATE TABLE IF NOT EXISTS `sell_waste_payment` (
   `selldate` datetime
 );
@@ -1484,14 +1484,14 @@ CREATE TABLE IF NOT EXISTS `sell_waste_tmp` (
   `zg_agio` decimal(18,4)
 );
 
--- Action.cs:99, ShopExchange_prinelix.7.cs:209
+-- Action.cs:99, ShopExchange_prinelix.ApplyAndProviderBills.cs:209
 CREATE TABLE IF NOT EXISTS `sendapply_data` (
   `code` varchar(50),
   `amount` decimal(18,4),
   `organ` varchar(50)
 );
 
--- ShopExchange_prinelix.2.cs:285, Action.5.cs:608, Action.6.cs:128
+-- ShopExchange_prinelix.UploadSyntax.cs:285, Action.CardMoneyAndCommodityInfo.cs:608, Action.ListsFilesAndPayResults.cs:128
 CREATE TABLE IF NOT EXISTS `sh_tld` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1511,7 +1511,7 @@ CREATE TABLE IF NOT EXISTS `sh_tld` (
   `zh` varchar(50)
 );
 
--- n_eShop_yzt.cs:127, n_eshop_wxxd.cs:74, ShopExchange_prinelix.cs:345
+-- n_eShop_yzt.cs:127, n_eShop_wxxd.cs:74, ShopExchange_prinelix.cs:345
 CREATE TABLE IF NOT EXISTS `shop_comm` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1560,7 +1560,7 @@ CREATE TABLE IF NOT EXISTS `shop_stock` (
   `organ` varchar(50)
 );
 
--- Action.5.cs:536, ShopExchange_prinelix.8.cs:351, ShopExchange_prinelix.5.cs:39
+-- Action.CardMoneyAndCommodityInfo.cs:536, ShopExchange_prinelix.CommodityList.cs:351, ShopExchange_prinelix.PlatformApi.cs:39
 CREATE TABLE IF NOT EXISTS `specicost_info` (
   `code` varchar(50),
   `contractid` varchar(50),
@@ -1572,7 +1572,7 @@ CREATE TABLE IF NOT EXISTS `specicost_info` (
   `type` varchar(50)
 );
 
--- n_onlinepay_prinelix.2.cs:264, n_onlinepay_prinelix.6.cs:200
+-- n_onlinepay_prinelix.IntegralPayAndSupply.cs:264, n_onlinepay_prinelix.PaymentProcess.cs:200
 CREATE TABLE IF NOT EXISTS `supply_chi` (
   `id` varchar(50),
   `acceptid` varchar(50),
@@ -1596,7 +1596,7 @@ CREATE TABLE IF NOT EXISTS `supply_chi` (
   `tick_pre` int
 );
 
--- n_onlinepay_prinelix.6.cs:217, n_onlinepay_prinelix.2.cs:195
+-- n_onlinepay_prinelix.PaymentProcess.cs:217, n_onlinepay_prinelix.IntegralPayAndSupply.cs:195
 CREATE TABLE IF NOT EXISTS `supply_fath` (
   `id` varchar(50),
   `bill_type` varchar(50),
@@ -1615,7 +1615,7 @@ CREATE TABLE IF NOT EXISTS `supply_fath` (
   `verifier` varchar(50)
 );
 
--- n_onlinepay_prinelix.2.cs:242, n_onlinepay_prinelix.9.cs:291
+-- n_onlinepay_prinelix.IntegralPayAndSupply.cs:242, n_onlinepay_prinelix.BrowseAndSupplyRule.cs:291
 CREATE TABLE IF NOT EXISTS `supply_info` (
   `card_type` varchar(50),
   `enddate` datetime,
@@ -1628,7 +1628,7 @@ CREATE TABLE IF NOT EXISTS `supply_info` (
   `type` varchar(50)
 );
 
--- ShopExchange_prinelix.2.cs:426, Action.cs:129, Action.3.cs:55
+-- ShopExchange_prinelix.UploadSyntax.cs:426, Action.cs:129, Action.VipRechargeAndCardPay.cs:55
 CREATE TABLE IF NOT EXISTS `sys_depart` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1646,7 +1646,7 @@ CREATE TABLE IF NOT EXISTS `sys_depart` (
   `state` varchar(50)
 );
 
--- ShopExchange_prinelix.3.cs:102, ShopExchange_prinelix.8.cs:391
+-- ShopExchange_prinelix.SendObjects.cs:102, ShopExchange_prinelix.CommodityList.cs:391
 CREATE TABLE IF NOT EXISTS `sys_device` (
   `corpid` varchar(50),
   `appname` varchar(50),
@@ -1668,7 +1668,7 @@ CREATE TABLE IF NOT EXISTS `sys_device` (
   `username` varchar(50)
 );
 
--- ShopExchange_prinelix.5.cs:234
+-- ShopExchange_prinelix.PlatformApi.cs:234
 CREATE TABLE IF NOT EXISTS `sys_module` (
   `app_code` varchar(50),
   `application` varchar(50),
@@ -1678,7 +1678,7 @@ CREATE TABLE IF NOT EXISTS `sys_module` (
   `subapp_id` varchar(50)
 );
 
--- ShopExchange_prinelix.2.cs:383, Action.cs:136, Action.5.cs:588
+-- ShopExchange_prinelix.UploadSyntax.cs:383, Action.cs:136, Action.CardMoneyAndCommodityInfo.cs:588
 CREATE TABLE IF NOT EXISTS `sys_organ` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1722,7 +1722,7 @@ CREATE TABLE IF NOT EXISTS `sys_organ` (
   `tel2` varchar(50)
 );
 
--- SQLDbConnection.5.cs:762, Action.3.cs:395, Action.6.cs:244
+-- SQLDbConnection.ExecuteAndBillIds.cs:762, Action.VipRechargeAndCardPay.cs:395, Action.ListsFilesAndPayResults.cs:244
 CREATE TABLE IF NOT EXISTS `system_config` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -1738,7 +1738,7 @@ CREATE TABLE IF NOT EXISTS `system_config` (
   PRIMARY KEY (corpid, code)
 );
 
--- Service.4.cs:158
+-- Service.Startup.cs:158
 CREATE TABLE IF NOT EXISTS `system_dws` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -1755,7 +1755,7 @@ CREATE TABLE IF NOT EXISTS `system_dws` (
   PRIMARY KEY (corpid, operator, id, code, type)
 );
 
--- Service.4.cs:153
+-- Service.Startup.cs:153
 CREATE TABLE IF NOT EXISTS `system_dws_all` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -1771,7 +1771,7 @@ CREATE TABLE IF NOT EXISTS `system_dws_all` (
   PRIMARY KEY (corpid, operator, id, code, type)
 );
 
--- SQLDbConnection.7.cs:386
+-- SQLDbConnection.TableCopyAndUpload.cs:386
 CREATE TABLE IF NOT EXISTS `table_info` (
   `amount` decimal(18,4),
   `busdate` datetime,
@@ -1795,7 +1795,7 @@ CREATE TABLE IF NOT EXISTS `table_lock` (
   PRIMARY KEY (name)
 );
 
--- n_onlinepay_prinelix.3.cs:210, n_eShop_xsk.cs:329, n_onlinepay_prinelix.cs:172
+-- n_onlinepay_prinelix.WeixinVipRegistration.cs:210, n_eShop_xsk.cs:329, n_onlinepay_prinelix.cs:172
 CREATE TABLE IF NOT EXISTS `vip_bags` (
   `acceptid` varchar(50) DEFAULT '',
   `book_id` varchar(50),
@@ -1813,7 +1813,7 @@ CREATE TABLE IF NOT EXISTS `vip_bags` (
   UNIQUE KEY (book_id, nature)
 );
 
--- n_onlinepay_xsd.cs:492, n_onlinepay_prinelix.3.cs:207
+-- n_onlinepay_xsd.cs:492, n_onlinepay_prinelix.WeixinVipRegistration.cs:207
 CREATE TABLE IF NOT EXISTS `vip_books` (
   `id` varchar(50),
   `card_stat` varchar(50),
@@ -1830,7 +1830,7 @@ CREATE TABLE IF NOT EXISTS `vip_books` (
   `vip_type` varchar(50)
 );
 
--- n_onlinepay_prinelix.4.cs:118, n_onlinepay_prinelix.3.cs:310, n_onlinepay_prinelix.6.cs:336
+-- n_onlinepay_prinelix.CouponRechargeAndCards.cs:118, n_onlinepay_prinelix.WeixinVipRegistration.cs:310, n_onlinepay_prinelix.PaymentProcess.cs:336
 CREATE TABLE IF NOT EXISTS `vip_card_jns` (
   `acceptid` varchar(50),
   `balance` decimal(18,4),
@@ -1859,7 +1859,7 @@ CREATE TABLE IF NOT EXISTS `vip_card_jns` (
   UNIQUE KEY (kd)
 );
 
--- ShopExchange_prinelix.2.cs:483, n_eShop_xsk.cs:329, n_onlinepay_xsd.cs:659
+-- ShopExchange_prinelix.UploadSyntax.cs:483, n_eShop_xsk.cs:329, n_onlinepay_xsd.cs:659
 CREATE TABLE IF NOT EXISTS `vip_cards` (
   `agent_type` varchar(50),
   `authcode` varchar(200),
@@ -1890,7 +1890,7 @@ CREATE TABLE IF NOT EXISTS `vip_cards` (
   UNIQUE KEY (nd)
 );
 
--- n_onlinepay_xsd.cs:555, n_onlinepay_prinelix.3.cs:254, Action.Jalmevik.cs:700
+-- n_onlinepay_xsd.cs:555, n_onlinepay_prinelix.WeixinVipRegistration.cs:254, Action.Jalmevik.cs:700
 CREATE TABLE IF NOT EXISTS `vip_customers` (
   `id` varchar(50),
   `address` varchar(200),
@@ -1932,7 +1932,7 @@ CREATE TABLE IF NOT EXISTS `vip_customers` (
   `workphone` varchar(50)
 );
 
--- Service.2.cs:525
+-- Service.AutoProcess.cs:525
 CREATE TABLE IF NOT EXISTS `vip_integral_pre_fath` (
   `id` varchar(50),
   `bill_type` varchar(50),
@@ -1962,7 +1962,7 @@ CREATE TABLE IF NOT EXISTS `vip_integral_set` (
   `sort` varchar(50)
 );
 
--- n_onlinepay_prinelix.5.cs:423
+-- n_onlinepay_prinelix.VipTrafficAndCustomers.cs:423
 CREATE TABLE IF NOT EXISTS `vip_issue_dts` (
   `id` varchar(50),
   `book_id` varchar(50),
@@ -1978,7 +1978,7 @@ CREATE TABLE IF NOT EXISTS `vip_issue_dts` (
   `type` varchar(50)
 );
 
--- n_onlinepay_prinelix.5.cs:408
+-- n_onlinepay_prinelix.VipTrafficAndCustomers.cs:408
 CREATE TABLE IF NOT EXISTS `vip_issue_ifo` (
   `id` varchar(50),
   `agent_type` varchar(50),
@@ -2000,7 +2000,7 @@ CREATE TABLE IF NOT EXISTS `vip_issue_ifo` (
   `vip_type` varchar(50)
 );
 
--- n_onlinepay_PRINELIX.8.cs:468, n_onlinepay_prinelix.5.cs:580
+-- n_onlinepay_prinelix.CouponsAndVipChanges.cs:468, n_onlinepay_prinelix.VipTrafficAndCustomers.cs:580
 CREATE TABLE IF NOT EXISTS `vip_modify_chi` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -2053,7 +2053,7 @@ CREATE TABLE IF NOT EXISTS `vip_modify_chi` (
   `workphone` varchar(50)
 );
 
--- n_onlinepay_PRINELIX.8.cs:478
+-- n_onlinepay_prinelix.CouponsAndVipChanges.cs:478
 CREATE TABLE IF NOT EXISTS `vip_modify_fath` (
   `corpid` varchar(50),
   `id` varchar(50),
@@ -2075,13 +2075,13 @@ CREATE TABLE IF NOT EXISTS `vip_modify_fath` (
   `vip_type` varchar(50)
 );
 
--- Action.2.cs:39
+-- Action.CardsCouponsOrders.cs:39
 CREATE TABLE IF NOT EXISTS `vip_openid` (
   `mobile` varchar(50),
   `openid` varchar(200)
 );
 
--- Token.cs:296, n_onlinepay_prinelix.2.cs:193, n_onlinepay_prinelix.cs:102
+-- Token.cs:296, n_onlinepay_prinelix.IntegralPayAndSupply.cs:193, n_onlinepay_prinelix.cs:102
 CREATE TABLE IF NOT EXISTS `vip_orders` (
   `billid` varchar(50),
   `busdate` datetime DEFAULT CURRENT_TIMESTAMP,
@@ -2107,13 +2107,13 @@ CREATE TABLE IF NOT EXISTS `vip_orders` (
   PRIMARY KEY (billid)
 );
 
--- n_onlinepay_prinelix.5.cs:380
+-- n_onlinepay_prinelix.VipTrafficAndCustomers.cs:380
 CREATE TABLE IF NOT EXISTS `vip_type` (
   `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
   `type` varchar(50)
 );
 
--- Service.2.cs:394, Service.3.cs:61, Action.8.cs:440
+-- Service.AutoProcess.cs:394, Service.FeesAndUploads.cs:61, Action.UploadsAndUpdates.cs:440
 CREATE TABLE IF NOT EXISTS `window_config` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -2127,7 +2127,7 @@ CREATE TABLE IF NOT EXISTS `window_config` (
   `window` varchar(50)
 );
 
--- n_onlinepay_prinelix.3.cs:360, n_onlinepay_prinelix.6.cs:433, n_onlinepay_prinelix.5.cs:766
+-- n_onlinepay_prinelix.WeixinVipRegistration.cs:360, n_onlinepay_prinelix.PaymentProcess.cs:433, n_onlinepay_prinelix.VipTrafficAndCustomers.cs:766
 CREATE TABLE IF NOT EXISTS `wkq_list` (
   `book_id` varchar(50),
   `card_face` varchar(50),
@@ -2146,7 +2146,7 @@ CREATE TABLE IF NOT EXISTS `wkq_list` (
   UNIQUE KEY (card_num)
 );
 
--- n_onlinepay_prinelix.7.cs:168
+-- n_onlinepay_prinelix.CouponExchange.cs:168
 CREATE TABLE IF NOT EXISTS `wkq_rule` (
   `code` varchar(50),
   `amount` decimal(18,4),
@@ -2166,7 +2166,7 @@ CREATE TABLE IF NOT EXISTS `wkq_rule` (
   `type` varchar(50)
 );
 
--- n_onlinepay_prinelix.5.cs:752, n_onlinepay_PRINELIX.8.cs:169, n_onlinepay_prinelix.3.cs:364
+-- n_onlinepay_prinelix.VipTrafficAndCustomers.cs:752, n_onlinepay_prinelix.CouponsAndVipChanges.cs:169, n_onlinepay_prinelix.WeixinVipRegistration.cs:364
 CREATE TABLE IF NOT EXISTS `wkq_type` (
   `id` varchar(50),
   `amount` decimal(18,4),
@@ -2194,7 +2194,7 @@ CREATE TABLE IF NOT EXISTS `wlface` (
   `tbname` varchar(50)
 );
 
--- SQLDbConnection.5.cs:601
+-- SQLDbConnection.ExecuteAndBillIds.cs:601
 CREATE TABLE IF NOT EXISTS `system_config_all` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -2210,7 +2210,7 @@ CREATE TABLE IF NOT EXISTS `system_config_all` (
   PRIMARY KEY (corpid, code)
 );
 
--- Service.2.cs:110
+-- Service.AutoProcess.cs:110
 CREATE TABLE IF NOT EXISTS `kd_facct` (
   `code` varchar(50),
   `moditime` datetime DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
@@ -2218,12 +2218,12 @@ CREATE TABLE IF NOT EXISTS `kd_facct` (
   `spell` varchar(50)
 );
 
--- Action.8.cs:433
+-- Action.UploadsAndUpdates.cs:433
 CREATE TABLE IF NOT EXISTS `datachange_proclog` (
   `id` varchar(50)
 );
 
--- ShopExchange_prinelix.3.cs:29
+-- ShopExchange_prinelix.SendObjects.cs:29
 CREATE TABLE IF NOT EXISTS `d_datadel` (
   `corpid` varchar(50),
   `code` varchar(50),
@@ -2232,7 +2232,7 @@ CREATE TABLE IF NOT EXISTS `d_datadel` (
   `tbname` varchar(50)
 );
 
--- ShopExchange_prinelix.5.cs:168
+-- ShopExchange_prinelix.PlatformApi.cs:168
 CREATE TABLE IF NOT EXISTS `client_comm` (
   `code` varchar(50),
   `client` varchar(50),
@@ -2275,7 +2275,7 @@ CREATE TABLE IF NOT EXISTS `balance_chi` (
   UNIQUE KEY (nd)
 );
 
--- ShopExchange_prinelix.6.cs:181
+-- ShopExchange_prinelix.MauiReports.cs:181
 CREATE TABLE IF NOT EXISTS `operator_pur` (
   `operator` varchar(50),
   `organ` varchar(50),
@@ -2287,7 +2287,7 @@ CREATE TABLE IF NOT EXISTS `operator_pur` (
 
 -- ---------------------------------------------------------------------------------------------
 -- Catalogue views. The data layer looks objects and columns up in sysobjects/syscolumns the
--- Sybase way (SQLDbConnection.5.cs ExistsObject "%", SQLDbConnection.7.cs TBColumnExists,
+-- Sybase way (SQLDbConnection.ExecuteAndBillIds.cs ExistsObject "%", SQLDbConnection.TableCopyAndUpload.cs TBColumnExists,
 -- ShopExchange_prinelix*.cs, n_eShop.cs) and the backup timer lists databases from sysdatabases
 -- (Service.cs:221). Here they are views over information_schema, bound to this database.
 -- ---------------------------------------------------------------------------------------------
@@ -2325,7 +2325,7 @@ CREATE OR REPLACE VIEW sysdatabases AS SELECT schema_name AS name FROM informati
 -- Argument order as the callers pass it; names as_<key>, which GetProcReader(proc, xdic) maps to
 -- the request keys.
 -- ---------------------------------------------------------------------------------------------
--- SQLDbConnection.7.cs:314 (UpdateTableInfo: busdate, sum_pay, nd)
+-- SQLDbConnection.TableCopyAndUpload.cs:314 (UpdateTableInfo: busdate, sum_pay, nd)
 CREATE TABLE IF NOT EXISTS `pay_record` (
   `busdate` datetime,
   `sum_pay` decimal(18,4),
@@ -2343,7 +2343,7 @@ CREATE TABLE IF NOT EXISTS `wms_process` (
 
 DELIMITER //
 
--- bills kept in billdata_fath (ShopExchange_prinelix2.cs:163-165, n_wms_hhsj.cs:372-404, Action.4.cs:441-475)
+-- bills kept in billdata_fath (ShopExchange_prinelix.UpdataToServer.cs:163-165, n_wms_hhsj.cs:372-404, Action.SqlExecution.cs:441-475)
 CREATE OR REPLACE PROCEDURE up_accept_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
   UPDATE billdata_fath SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
 CREATE OR REPLACE PROCEDURE up_order_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
@@ -2388,7 +2388,7 @@ CREATE OR REPLACE PROCEDURE up_spill_rollback(as_corpid varchar(50), as_id varch
 CREATE OR REPLACE PROCEDURE up_movein_treasurer(as_corpid varchar(50), as_id varchar(50), as_operator varchar(50), as_organ varchar(50), as_type varchar(50))
   UPDATE billdata_fath SET treasurer = as_operator, tre_date = now() WHERE id = as_id //
 
--- price bills kept in adjust_fath (ShopExchange_prinelix2.cs:160-162, 384-387)
+-- price bills kept in adjust_fath (ShopExchange_prinelix.UpdataToServer.cs:160-162, 384-387)
 CREATE OR REPLACE PROCEDURE up_msadjust_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
   UPDATE adjust_fath SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
 CREATE OR REPLACE PROCEDURE up_adjustcost_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
@@ -2408,46 +2408,46 @@ CREATE OR REPLACE PROCEDURE up_balance_verify(as_corpid varchar(50), as_id varch
   UPDATE balance_fath SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
 CREATE OR REPLACE PROCEDURE up_supply_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
   UPDATE supply_fath SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
--- n_onlinepay_prinelix.5.cs:678, after writing cardinput_fath/_chi
+-- n_onlinepay_prinelix.VipTrafficAndCustomers.cs:678, after writing cardinput_fath/_chi
 CREATE OR REPLACE PROCEDURE up_refundment_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
   UPDATE cardinput_fath SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
--- n_onlinepay_prinelix.4.cs:449, after writing replacecard_fath/_chi
+-- n_onlinepay_prinelix.CouponRechargeAndCards.cs:449, after writing replacecard_fath/_chi
 CREATE OR REPLACE PROCEDURE up_replacecard_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
   UPDATE replacecard_fath SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
--- Service.2.cs:518, after writing vip_integral_pre_fath/_chi
+-- Service.AutoProcess.cs:518, after writing vip_integral_pre_fath/_chi
 CREATE OR REPLACE PROCEDURE up_vip_integral_pre_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
   UPDATE vip_integral_pre_fath SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
--- n_onlinepay_prinelix.5.cs:432, after writing vip_issue_ifo/vip_issue_dts
+-- n_onlinepay_prinelix.VipTrafficAndCustomers.cs:432, after writing vip_issue_ifo/vip_issue_dts
 CREATE OR REPLACE PROCEDURE up_sendout_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
   UPDATE vip_issue_ifo SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
--- ShopExchange_prinelix2.cs:138, after writing sell_fath/sell_chi
+-- ShopExchange_prinelix.UpdataToServer.cs:138, after writing sell_fath/sell_chi
 CREATE OR REPLACE PROCEDURE up_sell_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50))
   UPDATE sell_fath SET verifier = as_verifier, ver_date = now() WHERE id = as_id //
 
--- verify calls whose bill table the code never names (Action.4.cs:427-428, 467)
+-- verify calls whose bill table the code never names (Action.SqlExecution.cs:427-428, 467)
 CREATE OR REPLACE PROCEDURE up_wkqff_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50)) BEGIN END //
 CREATE OR REPLACE PROCEDURE up_zgset_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50)) BEGIN END //
 CREATE OR REPLACE PROCEDURE up_eshopcomm_verify(as_corpid varchar(50), as_id varchar(50), as_verifier varchar(50)) BEGIN END //
 
--- Service.2.cs:408 execute up_system_process ''
+-- Service.AutoProcess.cs:408 execute up_system_process ''
 CREATE OR REPLACE PROCEDURE up_system_process(as_parm varchar(200)) BEGIN END //
--- Service.2.cs:623/627 execute up_sell_reced|up_sell_acc corpid, busdate, organ, ''
+-- Service.AutoProcess.cs:623/627 execute up_sell_reced|up_sell_acc corpid, busdate, organ, ''
 CREATE OR REPLACE PROCEDURE up_sell_reced(as_corpid varchar(50), as_busdate varchar(30), as_organ varchar(50), as_operator varchar(50)) BEGIN END //
 CREATE OR REPLACE PROCEDURE up_sell_acc(as_corpid varchar(50), as_busdate varchar(30), as_organ varchar(50), as_operator varchar(50)) BEGIN END //
--- Service.2.cs:565 execute up_set_commodity_data corpid, organ, 'system', null, null
+-- Service.AutoProcess.cs:565 execute up_set_commodity_data corpid, organ, 'system', null, null
 CREATE OR REPLACE PROCEDURE up_set_commodity_data(as_corpid varchar(50), as_organ varchar(50), as_operator varchar(50), as_parm4 varchar(200), as_parm5 varchar(200)) BEGIN END //
--- n_onlinepay_prinelix.3.cs:395/447 call up_auto_integral(card_face, resume, -1)
+-- n_onlinepay_prinelix.WeixinVipRegistration.cs:395/447 call up_auto_integral(card_face, resume, -1)
 CREATE OR REPLACE PROCEDURE up_auto_integral(as_card_face varchar(50), as_resume varchar(50), as_integral decimal(18,4)) BEGIN END //
 -- ShopExchange_prinelix.cs:455 execute up_exchange_process corpid, billid, ''
 CREATE OR REPLACE PROCEDURE up_exchange_process(as_corpid varchar(50), as_billid varchar(50), as_parm varchar(200)) BEGIN END //
--- n_eshop.2.cs:35 call ex_update_sellinfo()
+-- n_eShop.platforms.cs:35 call ex_update_sellinfo()
 CREATE OR REPLACE PROCEDURE ex_update_sellinfo() BEGIN END //
 
--- SQLDbConnection.4.cs:673 execute up_get_alertnum window, op_code: the caller reads one number
+-- SQLDbConnection.TableScriptsAndProcReaders.cs:673 execute up_get_alertnum window, op_code: the caller reads one number
 CREATE OR REPLACE PROCEDURE up_get_alertnum(as_window varchar(100), as_op_code varchar(50))
   SELECT 0 AS num //
 
--- Service.3.cs:125 GetProcJson(proc, {corpid, startdate, enddate, payment}): the caller reads these columns
+-- Service.FeesAndUploads.cs:125 GetProcJson(proc, {corpid, startdate, enddate, payment}): the caller reads these columns
 CREATE OR REPLACE PROCEDURE up_payment_fee_make(as_corpid varchar(50), as_startdate datetime, as_enddate datetime, as_payment varchar(1000))
   SELECT CAST(NULL AS char(50)) AS organ, CAST(NULL AS char(50)) AS provider, CAST(NULL AS char(50)) AS contractid,
          CAST(NULL AS datetime) AS feestart, CAST(NULL AS datetime) AS feeend, CAST(NULL AS char(50)) AS paystyle,

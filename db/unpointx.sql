@@ -1,10 +1,10 @@
 -- The service-wide schema of Tiger: database unpointx (load with `mariadb < db/unpointx.sql`).
 --   system_config     code='CORPID' rows name the companies the service serves: message is the
 --                     six-digit corpid whose database is db<corpid>; the row with corpid='SYSTEM' is the
---                     main one (Service.cs:133, Action.cs:195, n_onlinepay_prinelix.cs:81, Service.5.cs ReadServiceList)
+--                     main one (Service.cs:133, Action.cs:195, n_onlinepay_prinelix.cs:81, Service.ConfigAndTimers.cs ReadServiceList)
 --   system_config_fd  per-organ settings, e.g. code='PlateProvider' (Action.cs:722)
 --   sys_token         one row per outside provider and company/organ: type is the provider name, the rest
---                     its credentials and settings (Action.cs:729, Service.5.cs ReadServiceToken, n_onlinepay*.cs)
+--                     its credentials and settings (Action.cs:729, Service.ConfigAndTimers.cs ReadServiceToken, n_onlinepay*.cs)
 --   sys_backup        one row per backup run (Service.cs:390)
 --   sysdatabases      the database list the backup timer reads (Service.cs:221)
 -- gbk / gbk_chinese_ci: the code opens every session with collation_connection='gbk_chinese_ci'.
