@@ -455,7 +455,7 @@ SET GLOBAL group_concat_max_len=102400;");
 						case "MARIADB":
 							Port = "3306";
 							break;
-						case "LORREVEX":
+						case "MSS":
 						case "MSSQL":
 						case "SQLSERVER":
 							Port = "1433";
@@ -527,7 +527,7 @@ SET GLOBAL group_concat_max_len=102400;");
 					case "ASE":
 						constr = "Driver={"+(Driver==string.Empty?"SYBASE ASE ODBC Driver":Driver)+"};NetworkAddress=" + (ServerIP == string.Empty ? ServerName : ServerIP) + "," + (ServerPort == string.Empty ? "5000" : ServerPort) + ";Db=" + Database + ";Uid=" + Logid + ";Pwd=" + LogPass;
 						break;
-					case "LORREVEX":
+					case "MSS":
 						constr = "Driver={SQL Server};Server=" + ServerName + (ServerPort == string.Empty ? string.Empty : @"," + ServerPort) + ";Database=" + Database + ";Uid=" + Logid + ";Pwd=" + LogPass;
 						break;
 					case "ASA":
@@ -556,7 +556,7 @@ SET GLOBAL group_concat_max_len=102400;");
 				{
 					case "MSSQL":
 					case "SQLSERVER":
-					case "LORREVEX":
+					case "MSS":
 						if (ServerName == "(local)")
 						{
 							constr = @"server=.;database=" + Database + @";integrated security=SSPI";
@@ -607,7 +607,7 @@ SET GLOBAL group_concat_max_len=102400;");
 						case "SYC":
 						case "SQLSERVER":
 						case "MSSQL":
-						case "LORREVEX":
+						case "MSS":
 							_dbconn = typeof(OdbcConnection);
 							_dbadapter = typeof(OdbcDataAdapter);
 							break;

@@ -193,7 +193,7 @@ namespace Jalmevik.Forest
                 case "SQLite":
                     return FormatSQLiteSQLSyntax(ls_sql);
                 case "SQLSERVER":
-                case "LORREVEX":
+                case "MSS":
                 case "MSSQL":
                     return FormatSQLServerSQLSyntax(ls_sql);
                 case "ODBC":
@@ -713,7 +713,7 @@ namespace Jalmevik.Forest
                     case "MARIADB":
                         sql = "select LAST_INSERT_ID(); ";
                         break;
-                    case "LORREVEX":
+                    case "MSS":
                     case "MSSQL":
                     case "SQLSERVER":
                     default:

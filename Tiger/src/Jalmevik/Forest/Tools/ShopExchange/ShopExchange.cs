@@ -710,7 +710,7 @@ UPDATE sell_waste_day INNER JOIN commodity ON commodity.code=sell_waste_day.code
                             ls_postpath = ls_psmompath + ls_returntbname;
                             // Rows are written as plain SQL Server-style inserts in files of 2000
                             // rows each.
-                            List<string> ls_postsqlFiles = (sqlTo as SQLDbConnection).DataReaderBuildInsertFile(reader, "LORREVEX", "sell_waste_tmp", ls_postpath, "", "", "", 2000, "NO") as List<string>;
+                            List<string> ls_postsqlFiles = (sqlTo as SQLDbConnection).DataReaderBuildInsertFile(reader, "MSS", "sell_waste_tmp", ls_postpath, "", "", "", 2000, "NO") as List<string>;
 
                             Log("数据读取成功:" + xjson.to_string(ls_postsqlFiles));
                             
