@@ -9,7 +9,7 @@ namespace Jalmevik.Forest
 {
     /// <summary>
     /// BaseConnection 的默认传输：HTTP（Jalmevik.FWS.fclient，POST /Server/Token/&lt;action&gt;，表单即请求容器）。
-    /// TeroConnection_ 与 TunoConnection 以各自的协议重写 Open/PostRequest/ForestGetString/ForestGetFile。
+    /// TeroConnectionBase 与 TunoConnection 以各自的协议重写 Open/PostRequest/ForestGetString/ForestGetFile。
     /// 连接失败或服务器报错时不抛异常：ex、ErrorMessage 记下原因，IsCompleted 不为 1，返回 false 或空串。
     /// </summary>
     public partial class BaseConnection

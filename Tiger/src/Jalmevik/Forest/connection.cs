@@ -22,7 +22,7 @@ namespace Jalmevik.Forest
 	/// <summary>
 	/// Tero连接器
 	/// </summary>
-	public class TeroConnection : TeroConnection_
+	public class TeroConnection : TeroConnectionBase
     {
 		public override object Clone( )
 		{
@@ -45,14 +45,14 @@ namespace Jalmevik.Forest
 	/// <summary>
 	/// Tero连接器
 	/// </summary>
-	public class TeroConnection_ : BaseConnection
+	public class TeroConnectionBase : BaseConnection
     {
         private Tero.TeroClient _tero;
 
         /// <summary>
         /// 创建连接对象
         /// </summary>
-        public TeroConnection_()
+        public TeroConnectionBase()
         {
             this._tero = new TeroClient();
         }
@@ -266,7 +266,7 @@ namespace Jalmevik.Forest
 
 		public override object Clone()
 		{
-			TeroConnection_ c = new TeroConnection_();
+			TeroConnectionBase c = new TeroConnectionBase();
 			c.corpid = this.corpid;
 			c.ConnectionType = this.ConnectionType;
 			c.DBMS = this.DBMS;
