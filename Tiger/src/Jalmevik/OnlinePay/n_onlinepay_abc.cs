@@ -40,10 +40,10 @@ namespace Jalmevik.OnlinePay
         {
             string ls_fields = string.Empty;
             String ls_code = string.Empty;
-            string ls_new_id = string.Empty;
+            string ls_logfile = string.Empty;
             string ls_temp = string.Empty;
             string ls_order_sn = string.Empty;
-            string ls_url = string.Empty, ls_postData = "POST";
+            string ls_url = string.Empty, ls_method = "POST";
             string jsonSignData = string.Empty;
 
             string ls_body = string.Empty, ls_result = string.Empty, ls_service = string.Empty, ls_payment = js.GetItem("payment");
@@ -247,15 +247,15 @@ namespace Jalmevik.OnlinePay
             {
                 try
                 {
-                    // Log path failures are swallowed, which leaves ls_new_id empty, and the
+                    // Log path failures are swallowed, which leaves ls_logfile empty, and the
                     // finally write is then skipped.
-                    ls_new_id = NoName.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
-                    if (!System.IO.Directory.Exists(ls_new_id)) System.IO.Directory.CreateDirectory(ls_new_id);
-                    ls_new_id = ls_new_id + ls_order_sn + "_" + System.DateTime.Now.Ticks.ToString() + ".txt";
+                    ls_logfile = NoName.ApplicationPath + "\\ResultFiles\\" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\";
+                    if (!System.IO.Directory.Exists(ls_logfile)) System.IO.Directory.CreateDirectory(ls_logfile);
+                    ls_logfile = ls_logfile + ls_order_sn + "_" + System.DateTime.Now.Ticks.ToString() + ".txt";
                 }
-                catch { ls_new_id = string.Empty; }
+                catch { ls_logfile = string.Empty; }
 
-                ls_result = n_httpobject.GetWebMethodResult(ls_url, ls_postData, null, jsonData, "", "application/json", 1, Encoding.Default);
+                ls_result = n_httpobject.GetWebMethodResult(ls_url, ls_method, null, jsonData, "", "application/json", 1, Encoding.Default);
 
                 // SaleMoney is restored before the reply is checked, so it is reset even when the
                 // call fails.
@@ -318,7 +318,7 @@ namespace Jalmevik.OnlinePay
             }
             finally
             {
-                if (ls_new_id != string.Empty) System.IO.File.WriteAllText(ls_new_id, ls_url + "\r\n\r\n" + xjson.to_string(js) + "\r\n\r\n"
+                if (ls_logfile != string.Empty) System.IO.File.WriteAllText(ls_logfile, ls_url + "\r\n\r\n" + xjson.to_string(js) + "\r\n\r\n"
                     + jsonSignData + "\r\n\r\n" + ls_result, System.Text.Encoding.Default);
             }
             if (!lb_order_closed)
