@@ -249,7 +249,7 @@ namespace Jalmevik.Forest.n_eShop
 			int pageindex = 1;
 			string appsecret = string.Empty;
 			g.xdic header = new g.xdic();
-			string responeseText = string.Empty;
+			string ls_request_url = string.Empty;
 			int page = 0;
 			DateTime startdate = DateTime.Now;
 			DateTime enddate = DateTime.Now;
@@ -288,13 +288,13 @@ namespace Jalmevik.Forest.n_eShop
 				datapar["size"] = 500;
 				// Start dates older than two months are clamped to two months before today.
 				if(datapar.GetDateTime("startdate") < DateTime.Today.AddMonths(-2)) datapar["startDate"]=DateTime.Today.AddMonths(-2);
-				responeseText = string.Format("?startTime={0}&endTime={1}&current={2}&size={3}",startdate.ToString("yyyy-MM-dd HH:mm:ss"),enddate.ToString("yyyy-MM-dd HH:mm:ss"),page,500);
-				responeseText = ls_url + responeseText;
+				ls_request_url = string.Format("?startTime={0}&endTime={1}&current={2}&size={3}",startdate.ToString("yyyy-MM-dd HH:mm:ss"),enddate.ToString("yyyy-MM-dd HH:mm:ss"),page,500);
+				ls_request_url = ls_url + ls_request_url;
 
 				try
 				{
 					ls_filename = NoName.ApplicationPath + "\\Temp\\wfh_" + as_item + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".txt";
-					ls_rsp = n_httpobject.GetWebMethodResult(responeseText,"GET",null,null,null,"application/json", ProtocolType);
+					ls_rsp = n_httpobject.GetWebMethodResult(ls_request_url,"GET",null,null,null,"application/json", ProtocolType);
 					datapar = g.xjson.to_object(ls_rsp) as g.xdic;
 			
 				}
@@ -306,7 +306,7 @@ namespace Jalmevik.Forest.n_eShop
 				}
 				finally
 				{
-					File.WriteAllText(ls_filename, responeseText + "\r\n\r\n" + g.xjson.to_string(obj1) + "\r\n\r\nsign:" + ls_sign + "\r\n\r\n" + ls_rsp + "\r\n\r\n" + ProtocolType.ToString());
+					File.WriteAllText(ls_filename, ls_request_url + "\r\n\r\n" + g.xjson.to_string(obj1) + "\r\n\r\nsign:" + ls_sign + "\r\n\r\n" + ls_rsp + "\r\n\r\n" + ProtocolType.ToString());
 				}
 				if(datapar?.GetString("code") != "200") throw new WarningException(datapar?.GetString("msg"));
 				// A null result means the response held no orders; the loop stops without adding
@@ -330,7 +330,6 @@ namespace Jalmevik.Forest.n_eShop
 			object[] datalist=null;
 			g.xdic data=null;
 			int index = 0;
-			string responeseText = string.Empty;
 			string noncestr = string.Empty;
 			StringBuilder sb = new StringBuilder();
 			var rs = new List<object>();
