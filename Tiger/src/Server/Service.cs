@@ -19,11 +19,11 @@ namespace Server
 
         protected void BackupTimer()
         {
-            string appName = string.Empty;
+            string iniFile = string.Empty;
             int timer = 30;
             var op = null as OptionCarry;
-            appName = Jalmevik.NoName.ApplicationPath + @"\Backup.ini";
-            op = new OptionCarry(appName);
+            iniFile = Jalmevik.NoName.ApplicationPath + @"\Backup.ini";
+            op = new OptionCarry(iniFile);
             timer = op.GetInt32(@"Main", "Timer", 360);
             if (((base_function.DevelopmentComputer.ToLower().IndexOf(base_function.GetLocalComputerName().ToLower()) < 0)))
             {
@@ -69,7 +69,7 @@ namespace Server
         [MassTimer(TraverseCorp = false)]
         protected void BackupTimerWrapper(g.xdic cfg)
         {
-            string appName = string.Empty;
+            string iniFile = string.Empty;
             string organ = string.Empty;
             string dbms = string.Empty;
             int backNum = 30;//最多备份的天数
@@ -91,7 +91,7 @@ namespace Server
             string pathItem = string.Empty;
             string programHome = string.Empty;
             string backupList = string.Empty;
-            string backupZipName = string.Empty;
+            string backupHome = string.Empty;
             string excludeTables = string.Empty;
             string condition = string.Empty;
             string computerName = base_function.GetLocalComputerName();
@@ -112,18 +112,18 @@ namespace Server
             if (Jalmevik.NoName.ModuleFileName.ToLower() != ("backup") && DateTime.Now.Hour >= 3 && DateTime.Now.Hour < 22)
                 return;
 
-            appName = Jalmevik.NoName.ApplicationPath + @"\" + Jalmevik.NoName.ModuleFileName + ".ini";
-            op = new OptionCarry(appName);
+            iniFile = Jalmevik.NoName.ApplicationPath + @"\" + Jalmevik.NoName.ModuleFileName + ".ini";
+            op = new OptionCarry(iniFile);
             dbms = op.GetString(@"Main", "DBMS");
             syntax = op.GetString(@"Main", "Syntax");
             organ = op.GetString(@"Main", "ServerList");
             backNum = op.GetInt32(@"Main", "BackNum", 30);
-            backupZipName = op.GetString(@"Main", "BackupHome");
+            backupHome = op.GetString(@"Main", "BackupHome");
             programHome = op.GetString("Main", "ProgramHome");
             backupList = op.GetString("Main", "BackupList");
             excludeTables = op.GetString("Main", "ExcludeTable");
-            if (backupZipName == string.Empty)
-                backupZipName = Jalmevik.NoName.ApplicationPath;
+            if (backupHome == string.Empty)
+                backupHome = Jalmevik.NoName.ApplicationPath;
 
             if ((dbms == "HttpConnection") || ((dbms.ToLower()) == "httpconnection") || (dbms == "TeroConnection") || ((dbms.ToLower()) == "teroconnection"))
             {
@@ -182,14 +182,14 @@ namespace Server
                         // With no ServerList or no ini file, the single organisation comes from
                         // sys_config and the [Main] section. The loop then stops after the first
                         // pass, or at once when Organ is empty.
-                        if (organ == string.Empty || !File.Exists(appName) || organ == ",")
+                        if (organ == string.Empty || !File.Exists(iniFile) || organ == ",")
                         {
-                            appName = Jalmevik.NoName.ApplicationPath + @"\" + Jalmevik.NoName.ModuleFileName + ".ini";
+                            iniFile = Jalmevik.NoName.ApplicationPath + @"\" + Jalmevik.NoName.ModuleFileName + ".ini";
                             organName = sys_config["Organ"];
                             if (organName == string.Empty)
                                 break;
                             con.Close();
-                            con.Open(appName, "Main");
+                            con.Open(iniFile, "Main");
                         }
                         else
                         {
@@ -197,7 +197,7 @@ namespace Server
                             if (organName == string.Empty)
                                 continue;
                             con.Close();
-                            con.Open(appName, organName);
+                            con.Open(iniFile, organName);
                         }
 
                         switch (dbms.ToLower())
@@ -224,7 +224,7 @@ namespace Server
                                 }
                         }
 
-                        send(backupZipName + " " + organName);
+                        send(backupHome + " " + organName);
 
                         // Rotation runs from the oldest slot down. With backNum = 30, data30 is
                         // deleted, data29 moves into data30, and so on until data1 moves into
@@ -232,12 +232,12 @@ namespace Server
                         index = backNum - 1;
                         while (index >= 1)
                         {
-                            builder = backupZipName + @"\data\{organ}\data" + (index + 1).ToString();
+                            builder = backupHome + @"\data\{organ}\data" + (index + 1).ToString();
                             builder = Regex.Replace(builder, @"{organ}", organName, RegexOptions.IgnoreCase);
                             if (Directory.Exists(builder))
                                 base_function.DeleteDirectory(builder);
 
-                            builder1 = backupZipName + @"\data\{organ}\data" + index.ToString();
+                            builder1 = backupHome + @"\data\{organ}\data" + index.ToString();
                             builder1 = Regex.Replace(builder1, @"{organ}", organName, RegexOptions.IgnoreCase);
                             if (Directory.Exists(builder1))
                             {
@@ -267,7 +267,7 @@ namespace Server
                             index--;
                         }
 
-                        builder = backupZipName + @"\data\{organ}\data1";
+                        builder = backupHome + @"\data\{organ}\data1";
                         builder = Regex.Replace(builder, @"{organ}", organName, RegexOptions.IgnoreCase);
                         if (!Directory.Exists(builder))
                             Directory.CreateDirectory(builder);
@@ -289,14 +289,14 @@ namespace Server
                                         // names contain a double quote or a percent sign, are
                                         // skipped because they cannot be quoted in the batch file.
                                         sql = string.Format(@"select '{6}bcp ""{7}..' + rtrim(name) + '"" out ""{0}\data\{5}\data1\{7}\' + rtrim(name) + '.txt"" -U {2} -P {3} -S {4} -c' from {1}..sysobjects where type='U' and name not like 'pb%' and charindex('""', name) = 0 and charindex('%', name) = 0 order by name asc"
-                                            , backupZipName, synItem, con.Logid, con.LogPass, con.Server, organName, programHome, synItem.Replace("%", "%%"));
+                                            , backupHome, synItem, con.Logid, con.LogPass, con.Server, organName, programHome, synItem.Replace("%", "%%"));
 
                                         batchProgram = con.GetSQLResult(sql);
                                         // The md line comes first so the per-database folder
                                         // exists before bcp writes into it. Bare \n from the
                                         // server become \r\n, and the second Replace collapses any
                                         // \r\r\n this produces when the result already had \r\n.
-                                        batchProgram = @"md " + QuoteBatchArgument(string.Format(@"{0}\data\{1}\data1\{2}", backupZipName, organName, synItem)) + "\r\n" + batchProgram.Replace("\n", "\r\n").Replace("\r\r\n", "\r\n");
+                                        batchProgram = @"md " + QuoteBatchArgument(string.Format(@"{0}\data\{1}\data1\{2}", backupHome, organName, synItem)) + "\r\n" + batchProgram.Replace("\n", "\r\n").Replace("\r\r\n", "\r\n");
 
                                         batchFile = Jalmevik.NoName.ApplicationPath + @"\Temp\backup.bat";
 
@@ -318,7 +318,7 @@ namespace Server
                                             break;
                                         if (programHome == string.Empty)
                                             programHome = @"D:\MariaDB\bin";
-                                        pathItem = backupZipName + @"\data\" + organName + @"\data1\" + synItem + @"\";
+                                        pathItem = backupHome + @"\data\" + organName + @"\data1\" + synItem + @"\";
                                         if (!Directory.Exists(pathItem))
                                             Directory.CreateDirectory(pathItem);
                                         batchFile = programHome + @"\mysqldump.exe";
