@@ -23,31 +23,30 @@ namespace Jalmevik.OnlinePay
         public override object OnlinePay(xdic js)
         {
             xdic result = null;
-            var post = string.Empty;
             string ls_key = string.Empty;
-            string timestamp;
+            string ls_message;
             string ls_api_url;
             string order_sn;
-            string loginName;
-            string ls_defbillno;
-            string defbillno;
-            string ls_defsbillno = string.Empty;
-            string ls_defbillid = string.Empty;
-            string ls_bill;
-            double danwei;
+            string ls_prefix;
+            string ls_cur_pay;
+            string ls_sign;
+            string ls_request = string.Empty;
+            string ls_response = string.Empty;
+            string ls_retcode;
+            double ld_cur_pay;
             string cash_payment;
-            var orderText = string.Empty;
+            var ls_logfile = string.Empty;
             string ls_payment = ForestJson.GetItem(js, "payment");
-            string rq = string.Empty;
+            string ls_subject = string.Empty;
             xdic rqs = new xdic();
             xdic param = new xdic();
             xdic data = new xdic();
             DateTime st = DateTime.Now;
-            if (rq == string.Empty && Options != null)
-                rq = Options.GetString("WeiXin", "subject");
-            if (rq == string.Empty)
-                rq = "微信支付付款";
-            ForestJson.SetItem(js, "subject", rq);
+            if (ls_subject == string.Empty && Options != null)
+                ls_subject = Options.GetString("WeiXin", "subject");
+            if (ls_subject == string.Empty)
+                ls_subject = "微信支付付款";
+            ForestJson.SetItem(js, "subject", ls_subject);
             ForestJson.SetItem(js, "nonce_str",
             (base_function.GenerateGUID().Replace("-", "") + DateTime.Now.Ticks.ToString()).Substring(0, 32));
             cash_payment = ForestJson.GetItem(js, "SaleMoney");
@@ -61,9 +60,9 @@ namespace Jalmevik.OnlinePay
                 order_sn = ForestJson.GetItem(js, "billid");
                 js["order_sn"] = order_sn;
             }
-            string s = ForestJson.GetItem(js, "Func");
-            if (s == string.Empty)
-                s = ForestJson.GetItem(js, "PayType");
+            string ls_func = ForestJson.GetItem(js, "Func");
+            if (ls_func == string.Empty)
+                ls_func = ForestJson.GetItem(js, "PayType");
             if (ForestJson.GetItem(js, "cur_pay") == string.Empty)
             {
                 js["cur_pay"] = js["total_fee"];
@@ -83,17 +82,17 @@ namespace Jalmevik.OnlinePay
             if (order_sn.Length < 10)
             {
                 order_sn = DateTime.Now.Ticks.ToString();
-                loginName = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - order_sn.Length);
-                order_sn = loginName + order_sn;
+                ls_prefix = DateTime.Now.ToString("yyyyMMddHHmmssfff").Substring(0, 20 - order_sn.Length);
+                order_sn = ls_prefix + order_sn;
                 ForestJson.SetItem(js, "order_sn", order_sn);
             }
-            var body2 = ForestJson.GetItem(js, "organ");
-            if (body2 == string.Empty && Options != null)
+            var ls_organ = ForestJson.GetItem(js, "organ");
+            if (ls_organ == string.Empty && Options != null)
             {
 
                 ForestJson.SetItem(js, "organ", Options.GetString("Main", "Organ"));
             }
-            if (body2 == string.Empty)
+            if (ls_organ == string.Empty)
                 ForestJson.SetItem(js, "organ", "0000");
             var ls_payno = ForestJson.GetItem(js, "ScanPayNo");
             if (ls_payno != string.Empty)
@@ -127,19 +126,19 @@ namespace Jalmevik.OnlinePay
                         break;
                 }
             }
-            switch (s)
+            switch (ls_func)
             {
                 case "createandpay":
-                    ls_defbillno = ForestJson.GetItem(js, "cur_pay");
-                    if (ls_defbillno == string.Empty ||
-                        !base_function.IsNumber(ls_defbillno))
+                    ls_cur_pay = ForestJson.GetItem(js, "cur_pay");
+                    if (ls_cur_pay == string.Empty ||
+                        !base_function.IsNumber(ls_cur_pay))
                     {
                         throw new Exception("微支付不允许空刷！");
                     }
                     else
                     {
-                        danwei = double.Parse(ls_defbillno);
-                        if (danwei <= 0)
+                        ld_cur_pay = double.Parse(ls_cur_pay);
+                        if (ld_cur_pay <= 0)
                             throw new Exception("收银金额错误！");
                         rqs["tranType"] = "C";
                     }
@@ -172,7 +171,7 @@ namespace Jalmevik.OnlinePay
                 ls_key = sys_config.GetString("SecretKey");
                 ls_api_url = sys_config.GetString("Parm") + "/comlink-interface-boc/comlink/pay";
             }
-            ls_defbillno = js.GetString("cur_pay");
+            ls_cur_pay = js.GetString("cur_pay");
             data["posNo"] = js["posid"];
             rqs["posNo"] = data["posNo"];
             rqs["txnAmt"] = ((int)(js.GetDecimal("cur_pay") * 100)).ToString();
@@ -194,25 +193,25 @@ namespace Jalmevik.OnlinePay
                 if (rqs[str] == null || rqs.GetString(str) == string.Empty)
                     rqs.Remove(str);
             }
-            defbillno = GenerateSign(rqs, ls_key);
-            param["sign"] = defbillno;
+            ls_sign = GenerateSign(rqs, ls_key);
+            param["sign"] = ls_sign;
             try
             {
                 try
                 {
-                    orderText = NoName.ApplicationPath + "\\ResultFiles\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
-                    if (!Directory.Exists(orderText))
-                        Directory.CreateDirectory(orderText);
-                    orderText = orderText + order_sn + "_" + DateTime.Now.Ticks.ToString() + ".txt";
+                    ls_logfile = NoName.ApplicationPath + "\\ResultFiles\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
+                    if (!Directory.Exists(ls_logfile))
+                        Directory.CreateDirectory(ls_logfile);
+                    ls_logfile = ls_logfile + order_sn + "_" + DateTime.Now.Ticks.ToString() + ".txt";
                     st = DateTime.Now;
-                    ls_defsbillno = xjson.to_string(rqs);
-                    ls_defbillid = n_httpobject.GetWebMethodResult(ls_api_url, "POST", null, ls_defsbillno, param, "application/json");
-                    ls_defbillid = ls_defbillid.Replace("\t", "").Replace("\r\n", "").Replace("\n", "");
+                    ls_request = xjson.to_string(rqs);
+                    ls_response = n_httpobject.GetWebMethodResult(ls_api_url, "POST", null, ls_request, param, "application/json");
+                    ls_response = ls_response.Replace("\t", "").Replace("\r\n", "").Replace("\n", "");
                 }
                 catch (Exception ex)
                 {
-                    ls_defbillid = ex.Message + "\r\n\r\n" + ex.StackTrace + "\r\n\r\n" + ex.InnerException;
-                    if (s == "createandpay" && (ex.Message.StartsWith("未能解析此远程名称") || ex.Message.StartsWith("The remote name could not be resolve")))
+                    ls_response = ex.Message + "\r\n\r\n" + ex.StackTrace + "\r\n\r\n" + ex.InnerException;
+                    if (ls_func == "createandpay" && (ex.Message.StartsWith("未能解析此远程名称") || ex.Message.StartsWith("The remote name could not be resolve")))
                     {
                         result = new xdic();
                         result["code"] = "DNS Error!";
@@ -230,7 +229,7 @@ namespace Jalmevik.OnlinePay
             {
                 try
                 {
-                    File.WriteAllText(orderText, ls_api_url + "\r\n\r\n" + xjson.to_string(js) + "\r\n\r\n请求数据:\r\n" + xjson.to_string(rqs) + "\r\n\r\nStart:" + st.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\r\n\r\n" + ls_defsbillno + "\r\n\r\n" + ls_defbillid + "\r\n\r\nEnd:" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), Encoding.Default);
+                    File.WriteAllText(ls_logfile, ls_api_url + "\r\n\r\n" + xjson.to_string(js) + "\r\n\r\n请求数据:\r\n" + xjson.to_string(rqs) + "\r\n\r\nStart:" + st.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\r\n\r\n" + ls_request + "\r\n\r\n" + ls_response + "\r\n\r\nEnd:" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), Encoding.Default);
                 }
                 catch
                 {
@@ -239,15 +238,15 @@ namespace Jalmevik.OnlinePay
             if (result == null)
             {
                 ForestJson.SetItem(js, "SaleMoney", cash_payment);
-                if (ls_defbillid == null || ls_defbillid.Length < 10)
+                if (ls_response == null || ls_response.Length < 10)
                     throw new ServerWarningException("获取支付结果失败,按任意键重新获取!");
-                result = xjson.to_object(ls_defbillid) as xdic;
+                result = xjson.to_object(ls_response) as xdic;
             }
             result["Status"] = "01";
-            ls_bill = result.GetString("respCode");
-            if (ls_bill == "00")
+            ls_retcode = result.GetString("respCode");
+            if (ls_retcode == "00")
             {
-                ls_bill = "OK";
+                ls_retcode = "OK";
                 result["code"] = "SUCCESS";
                 result["Status"] = "00";
                 result["order_status"] = "SUCCESS";
@@ -255,20 +254,20 @@ namespace Jalmevik.OnlinePay
             }
             else
             {
-                ls_bill = "ORDER_FAIL";
+                ls_retcode = "ORDER_FAIL";
                 result["code"] = "ORDER_FAIL";
                 result["order_status"] = "ORDER_FAIL";
                 result["trade_status"] = "ORDER_FAIL";
             }
-            result["retcode"] = ls_bill;
-            timestamp = result.GetString("respMsg");
-            result["Message"] = timestamp;
-            result["sub_msg"] = timestamp;
+            result["retcode"] = ls_retcode;
+            ls_message = result.GetString("respMsg");
+            result["Message"] = ls_message;
+            result["sub_msg"] = ls_message;
             result["PayMent"] = ls_payment;
-            result["SaleMoney"] = ls_defbillno;
-            if (s == "cancel" || s == "close")
+            result["SaleMoney"] = ls_cur_pay;
+            if (ls_func == "cancel" || ls_func == "close")
             {
-                if (ls_bill == "OK")
+                if (ls_retcode == "OK")
                 {
                     result["Status"] = "09";
                     result["Message"] = "订单已取消!";
