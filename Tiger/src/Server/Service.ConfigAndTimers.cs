@@ -22,7 +22,7 @@ namespace Server
         /// <summary>
         /// 上传过程中传回的结果
         /// </summary>
-        public struct bl
+        public struct UploadResult
         {
             public string ls_result;
         }
@@ -131,7 +131,7 @@ namespace Server
         /// <summary>
         /// 上传一批基础资料行：head 带上 item 与 data 并签名后 POST 到服务平台，平台答复不为 OK 时抛出异常
         /// </summary>
-        static void UploadData(string item, List<xdic> rows, xdic head, string appsecret, ref bl state)
+        static void UploadData(string item, List<xdic> rows, xdic head, string appsecret, ref UploadResult state)
         {
             head["item"] = item;
             head["data"] = rows;

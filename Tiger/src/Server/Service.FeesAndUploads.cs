@@ -348,12 +348,12 @@ namespace Server
         }
         static public void UploadProviderInfoTimerWapper(xdic dic, string as_item)
         {
-            bl aa;
+            UploadResult upload;
             string ls_syntax = string.Empty;
-            string ls_error = string.Empty;
+            string ls_centerid = string.Empty;
             string ls_date = string.Empty;
             string ls_now = string.Empty;
-            aa.ls_result = string.Empty;
+            upload.ls_result = string.Empty;
             string ls_filter = string.Empty;
             int i_limits = 100;
             string ls_tablename = string.Empty;
@@ -375,11 +375,11 @@ namespace Server
             ll_sqlcnn.Database = "db" + _corpid;
             ll_sqlcnn.Open();
             ls_syntax = string.Format("select centerid from sys_organ where code='{0}'", dic.GetString("organ"));
-            ls_error = ll_sqlcnn.GetString(ls_syntax);
+            ls_centerid = ll_sqlcnn.GetString(ls_syntax);
 
             // An organ that belongs to a center uploads only staff, operators and POS lists; the
             // other base data is sent by the center.
-            if (ls_error != string.Empty)
+            if (ls_centerid != string.Empty)
             {
                 items = "personnel,operator_pur,poslist";
             }
@@ -395,12 +395,12 @@ namespace Server
             ForestJson.GenerateSign(xd, appsecret);
 
             ls_syntax = "http://api.jalmevik.example/v4_1/Service/GetUpdateCommodityInfo";
-            aa.ls_result = n_httpobject.GetWebMethodResult(ls_syntax, "POST", null, xjson.to_string(xd));
-            xdic x = xjson.to_object(aa.ls_result) as xdic;
+            upload.ls_result = n_httpobject.GetWebMethodResult(ls_syntax, "POST", null, xjson.to_string(xd));
+            xdic x = xjson.to_object(upload.ls_result) as xdic;
             // Without an OK reply nothing is uploaded and the timestamp is left as it was.
             if (x.GetString("ReturnCode") != "OK")
             {
-                Console.WriteLine(aa.ls_result);
+                Console.WriteLine(upload.ls_result);
                 return;
             }
 
@@ -451,7 +451,7 @@ namespace Server
                         {
                             try
                             {
-                                UploadData(ls_id, lsa_reader, xd, appsecret, ref aa);
+                                UploadData(ls_id, lsa_reader, xd, appsecret, ref upload);
                                 lsa_reader = new List<xdic>();
                                 rc = 0;
                             }
@@ -467,7 +467,7 @@ namespace Server
                     {
                         try
                         {
-                            UploadData(ls_id, lsa_reader, xd, appsecret, ref aa);
+                            UploadData(ls_id, lsa_reader, xd, appsecret, ref upload);
                         }
                         catch (Exception e)
                         {
@@ -487,10 +487,10 @@ namespace Server
             ls_syntax = "http://api.jalmevik.example/v4_1/Service/SetUpdateCommodityInfo";
             try
             {
-                aa.ls_result = n_httpobject.GetWebMethodResult(ls_syntax, "POST", null, xjson.to_string(xd));
-                xdic xxx = xjson.to_object(aa.ls_result) as xdic;
-                if (xxx.GetString("ReturnCode") != "OK")
-                    throw new Exception(xxx.GetString("__error_message"));
+                upload.ls_result = n_httpobject.GetWebMethodResult(ls_syntax, "POST", null, xjson.to_string(xd));
+                xdic doneReply = xjson.to_object(upload.ls_result) as xdic;
+                if (doneReply.GetString("ReturnCode") != "OK")
+                    throw new Exception(doneReply.GetString("__error_message"));
             }
             catch (Exception ex)
             {
