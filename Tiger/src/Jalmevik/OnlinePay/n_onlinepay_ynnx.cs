@@ -50,8 +50,8 @@ namespace Jalmevik.OnlinePay
             string sign = string.Empty;
             string dd = string.Empty;
             string org_id = string.Empty;
-            string kk = string.Empty;
-            string port = string.Empty;
+            string ls_subject = string.Empty;
+            string ls_service = string.Empty;
             string tn = string.Empty;
             string req = string.Empty;
             string method = "POST";
@@ -59,7 +59,7 @@ namespace Jalmevik.OnlinePay
             string total_fee;
             string cur_pay = string.Empty;
             string op = string.Empty;
-            string yhm = string.Empty;
+            string ls_message = string.Empty;
             string payment = string.Empty;
             xdic sc_in = null;
             xdic sc_out;
@@ -70,8 +70,8 @@ namespace Jalmevik.OnlinePay
             string verify_hash = string.Empty;
             bool verify_ok = false;
 
-            kk = "扫码付款";
-            js.SetItem("subject", kk);
+            ls_subject = "扫码付款";
+            js.SetItem("subject", ls_subject);
             // The nonce is a dashless GUID followed by the tick count, cut to 32 characters. A
             // 32-character GUID alone already fills it, so the ticks never survive the cut.
             js.SetItem("nonce_str", (base_function.GenerateGUID().Replace("-", "") + System.DateTime.Now.Ticks.ToString()).Substring(0, 32));
@@ -186,14 +186,14 @@ namespace Jalmevik.OnlinePay
                     srs = "service,apiVersion,merId,temId,accessProviderCode,tradeNo,seqNo,txnTime,businessType,totalAmt,totalNum,orderDesc,onlineFlag,eventFlag,ccy,authCode,notifyUrl,operatorId,operatorName,longitude,latitude,termIP,networkLicense,serialNum,encryptRandNum,secretText,appVersion";
 
                     dic_in["tranCode"] = "";
-                    port = "PassiveScan";
+                    ls_service = "PassiveScan";
                     break;
                 case "query":
 
                     srs = "service,apiVersion,tranCode,merId,temId,accessProviderCode,tradeNo,seqNo,txnTime,operatorId,operatorName,longitude,latitude,termIP";
                     dic_in["tranCode"] = "050003";
 
-                    port = "QueryTrxState";
+                    ls_service = "QueryTrxState";
                     break;
 
                 case "cancel":
@@ -203,32 +203,32 @@ namespace Jalmevik.OnlinePay
                     srs = "service,apiVersion,tranCode,merId,temId,accessProviderCode,tradeNo,seqNo,txnTime,originTradeNo,orderId,notifyUrl,operatorId,operatorName,longitude,latitude,termIP,";
 
                     dic_in["tranCode"] = "200102";
-                    port = "CloseOrder";
+                    ls_service = "CloseOrder";
                     break;
 
                 case "撤销订单":
                     srs = "service,apiVersion,tranCode,merId,temId,accessProviderCode,tradeNo,seqNo,txnTime,service,originTradeNo,orderId,notifyUrl,totalAmt,operatorId,operatorName,longitude,latitude,termIP";
                     dic_in["tranCode"] = "120123";
-                    port = "RevokeOrder";
+                    ls_service = "RevokeOrder";
                     break;
 
                 case "return":
                     srs = "service,apiVersion,tranCode,merId,temId,accessProviderCode,tradeNo,seqNo,txnTime,originTradeNo,orderId,totalAmt,refundReason,ccy,notifyUrl,operatorId,operatorName,longitude,latitude,termIP";
                     dic_in["tranCode"] = "";
-                    port = "RefundApply";
+                    ls_service = "RefundApply";
 
                     break;
                 case "return_query":
                     srs = "service,apiVersion,tranCode,merId,temId,accessProviderCode,tradeNo,seqNo,txnTime,orderId,operatorId,operatorName,longitude,latitude,termIP";
 
                     dic_in["tranCode"] = "050003";
-                    port = "RefundQuery";
+                    ls_service = "RefundQuery";
                     break;
 
             }
 
             xdic dic2 = new xdic();
-            dic2["service"] = port;
+            dic2["service"] = ls_service;
             dic2["apiVersion"] = "1.1.0";
             // seqNo is unique per request. For cancel and close it also becomes tradeNo, and the
             // till's order number moves to originTradeNo.
@@ -261,7 +261,7 @@ namespace Jalmevik.OnlinePay
             dic_in["totalAmt"] = (int)(js.GetDecimal(op == "createandpay" ? "cur_pay" : "sum_pay") * 100);
 
             dic_in["totalNum"] = "1";
-            dic_in["orderDesc"] = kk;
+            dic_in["orderDesc"] = ls_subject;
 
             //电子产品为1,非电子产品为0
             dic_in["onlineFlag"] = "0";
@@ -421,11 +421,11 @@ namespace Jalmevik.OnlinePay
 
             sc_out["retcode"] = nonce_str;
 
-            yhm = sc_out.GetString("subMsg");
+            ls_message = sc_out.GetString("subMsg");
             sc_out["posid"] = js["posid"];
             sc_out["receid"] = js["receid"];
             sc_out["receipt"] = js["receipt"];
-            sc_out["Message"] = yhm;
+            sc_out["Message"] = ls_message;
             sc_out["payment"] = payment;
             // A successful cancel is reported with Status 09 in place of 00.
             if (op == "cancel")
@@ -495,7 +495,7 @@ namespace Jalmevik.OnlinePay
         public override string GenerateSign(xdic p, string pri_key)
         {
             var a = string.Empty;
-            var pw = string.Empty;
+            var ls_request = string.Empty;
             var filename = string.Empty;
             if (__make == null)
             {
@@ -510,8 +510,8 @@ namespace Jalmevik.OnlinePay
                 }
                 if (__make == null) throw (new Exception("系统运行库加载失败!"));
             }
-            pw = g.xjson.to_string(p);
-            a = __make.Invoke(sobj, new object[] { pw, pri_key }) as string;
+            ls_request = g.xjson.to_string(p);
+            a = __make.Invoke(sobj, new object[] { ls_request, pri_key }) as string;
             return a;
         }
 
