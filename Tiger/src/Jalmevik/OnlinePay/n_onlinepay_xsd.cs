@@ -148,12 +148,12 @@ where cardno<>'' ";
                 allsql = allsql.Replace("information_schema.SCHEMATA where schema_name=database()", "master..sysdatabases where name='master'");//sql脚本转换为sqlserver语法，引用的是主数据库
 
                 string ls_billid = ForestJson.GetItem(js, "billid");
-                string ls_touch = ForestJson.GetItem(js, "returngoods");
-                if (ls_touch != "1" && ls_touch != "-1")
+                string ls_returngoods = ForestJson.GetItem(js, "returngoods");
+                if (ls_returngoods != "1" && ls_returngoods != "-1")
                 {
                     throw new ServerWarningException("无效的类型!");
                 }
-                li_retgoods = int.Parse(ls_touch);
+                li_retgoods = int.Parse(ls_returngoods);
                 if (li_retgoods != 1)
                 {
                     throw new ServerWarningException(string.Format("不支持的ReturnGoods类型!"));
@@ -439,7 +439,7 @@ from sysobjects where name='sysobjects';
         {
             string ls_sql = string.Empty;//准备执行的sql语句
             string ls_sql1 = string.Empty;//准备拼的sql语句
-            string ls_utu = string.Empty;//准备交换数据
+            string ls_script = string.Empty;//准备交换数据
             string ls_curdate = string.Empty;
             List<string> files = null;
 
@@ -466,10 +466,10 @@ from sysobjects where name='sysobjects';
 
             //材料表数据送会员积分表替换				
             ls_sql = string.Format("select BUSDATE,BOOK_ID,CARD_ID,CARD_FACE,ORGAN,DEPART,ORDERID,BILLID,RESUME,SUM_PRICE,INTEGRAL,STATE,POSID,RECEID,RECEIPT,ORGAN_CODE,KD,MODITIME from account_integral where moditime>'{0}';", ls_lastdate);
-            ls_utu = sqlca.SQLToInsertIntoTable(ls_sql, "sqlserver", "account_integral", "");
-            if (ls_utu.Length > 5)
+            ls_script = sqlca.SQLToInsertIntoTable(ls_sql, "sqlserver", "account_integral", "");
+            if (ls_script.Length > 5)
             {
-                if (!sqlra.ExecuteSQLTransaction(ls_utu)) throw sqlra.ex;
+                if (!sqlra.ExecuteSQLTransaction(ls_script)) throw sqlra.ex;
             }
             ls_sql = "execute up_integral_proc";
             sqlra.Execute(ls_sql);
@@ -671,10 +671,10 @@ where not ((sname is null or sname='' or sname='无名' or sname='未知') and i
                 files = sqlra.SQLBuildMariaDBInsertFile(ls_sql, tbname, "", "replace", 5000, "nd,moditime");
                 foreach (string file in files)
                 {
-                    ls_utu = base_function.ReadAllFormatText(file);
-                    if (ls_utu.Length > 5)
+                    ls_script = base_function.ReadAllFormatText(file);
+                    if (ls_script.Length > 5)
                     {
-                        if (!sqlca.ExecuteSQLTransaction(ls_utu)) throw sqlca.ex;
+                        if (!sqlca.ExecuteSQLTransaction(ls_script)) throw sqlca.ex;
                     }
                 }
             }
