@@ -470,8 +470,8 @@ namespace Jalmevik.OnlinePay
 
             if( __make == null )
             {
-                Assembly demo2 = Assembly.LoadFile( pathp );
-                Type tzoogoo = demo2.GetType( "SMx.hxtbank" );
+                Assembly assembly = Assembly.LoadFile( pathp );
+                Type tzoogoo = assembly.GetType( "SMx.hxtbank" );
                 sobj = Activator.CreateInstance( tzoogoo );
                 __make = tzoogoo.GetMethod( "GenerateSign", BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Static );
             }
@@ -493,8 +493,8 @@ namespace Jalmevik.OnlinePay
 
             if( __Encrypt == null )
             {
-                Assembly demo2 = Assembly.LoadFile( pathp );
-                Type tzoogoo = demo2.GetType( "SMx.cqbank" );
+                Assembly assembly = Assembly.LoadFile( pathp );
+                Type tzoogoo = assembly.GetType( "SMx.cqbank" );
                 sobj = Activator.CreateInstance( tzoogoo );
                 __Encrypt = tzoogoo.GetMethod( "Encrypt", BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Static );
             }
@@ -514,8 +514,8 @@ namespace Jalmevik.OnlinePay
 
             if( __Decrypt == null )
             {
-                Assembly demo2 = Assembly.LoadFile( pathp );
-                Type tzoogoo = demo2.GetType( "SMx.cqbank" );
+                Assembly assembly = Assembly.LoadFile( pathp );
+                Type tzoogoo = assembly.GetType( "SMx.cqbank" );
                 sobj = Activator.CreateInstance( tzoogoo );
                 __Decrypt = tzoogoo.GetMethod( "Decrypt", BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Static );
             }
