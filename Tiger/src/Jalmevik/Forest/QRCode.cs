@@ -20,7 +20,7 @@ namespace Jalmevik.Forest
 
 			// The requested width is raised to at least the module count, so each module is at
 			// least one pixel wide.
-			var render = new Gma.QrCodeNet.Encoding.Windows.Render.GraphicsRenderer(new myRender(Math.Max(width, qrCode.Matrix.Width)));
+			var render = new Gma.QrCodeNet.Encoding.Windows.Render.GraphicsRenderer(new FixedWidthSizeCalculation(Math.Max(width, qrCode.Matrix.Width)));
 
 			render.WriteToStream(qrCode.Matrix, ImageFormat.Png, stream);
 
@@ -30,13 +30,13 @@ namespace Jalmevik.Forest
 
 
 
-	internal class myRender : Gma.QrCodeNet.Encoding.Windows.Render.ISizeCalculation
+	internal class FixedWidthSizeCalculation : Gma.QrCodeNet.Encoding.Windows.Render.ISizeCalculation
 	{
 		private int _width;
-		public myRender() : this(240)
+		public FixedWidthSizeCalculation() : this(240)
 		{
 		}
-		public myRender(int width)
+		public FixedWidthSizeCalculation(int width)
 		{
 			_width = width;
 		}
