@@ -788,7 +788,7 @@ namespace Jalmevik.Forest.wms
 							sb_sql.AppendLine(ls_sql);
 							var rows5 = (from row in rows2
 										 group row by (row as xdic).GetString("code") into e
-										 select new h<string, decimal>(e.Key, e.Sum(q => (q as xdic).GetDecimal("amount"))));
+										 select new CodeAmount<string, decimal>(e.Key, e.Sum(q => (q as xdic).GetDecimal("amount"))));
 							foreach (var row in rows5)
 							{
 								xdic dto1 = new xdic(new object[] { "corpid", corpid, "id", ls_billid, "code", row.code, "amount", row.amount, "costprice", 0, "tick", 100, "kd", base_function.GenerateGUID().ToLower() });
