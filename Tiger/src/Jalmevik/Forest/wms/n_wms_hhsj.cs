@@ -358,7 +358,7 @@ namespace Jalmevik.Forest.wms
 			var ls_billid = string.Empty;
 			var ls_servicename = string.Empty;
 			var ls_billtype = string.Empty;
-			string ls_bummc = string.Empty, ls_bum = string.Empty;
+			string ls_export = string.Empty, ls_import = string.Empty;
 			var ls_account_code = string.Empty;
 			var ls_path = string.Empty;
 			var ls_moveid = string.Empty;
@@ -769,8 +769,8 @@ namespace Jalmevik.Forest.wms
 						{
 							var rows4 = new List<g.xdic>();
 							ls_billid = sqlconn.GetServerBillid(corpid, ls_account_code, xapi.right(organ, 2)+"PS");
-							ls_bummc = dto.GetString("export");
-							ls_bum = dto.GetString("import");
+							ls_export = dto.GetString("export");
+							ls_import = dto.GetString("import");
 							ls_moveid = dto.GetString("id");
 							dto["remark"] = dto.GetString("id") + "差异";
 							dto["moveid"] = dto["id"];
@@ -778,8 +778,8 @@ namespace Jalmevik.Forest.wms
 							dto["organ_code"] = organ;
 							dto["manager"] = "wms";
 							dto["organ"] = organ;
-							dto["export"] = ls_bum;
-							dto["import"] = ls_bummc;
+							dto["export"] = ls_import;
+							dto["import"] = ls_export;
 							dto["busdate"] = DateTime.Today;
 							dto["client"] = "";
 							dto["recdate"] = DateTime.Now;
