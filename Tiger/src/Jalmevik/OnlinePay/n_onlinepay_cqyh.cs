@@ -61,7 +61,7 @@ namespace Jalmevik.OnlinePay
             string s1 = string.Empty;
             string ret_code = string.Empty;
             string post_data = string.Empty;
-            string topost = string.Empty;
+            string ls_url = string.Empty;
             string result = string.Empty;
             string http_method = "POST";
 
@@ -76,20 +76,14 @@ namespace Jalmevik.OnlinePay
             string cur_pay = string.Empty;
             string str = string.Empty;
             double n_money = 0;
-            string l_source = string.Empty;
 
-            string aaa = string.Empty;
             string total_money = string.Empty;
             string puerto_name = string.Empty;
             string busdate = string.Empty;
 
             string sale = string.Empty;
             string PayType = string.Empty;
-            string work_fund = string.Empty;
-            g.xdic words = new g.xdic();
             g.xdic sql = new g.xdic();
-            string o_fund_id = string.Empty;
-            string authcode_jiubao = string.Empty;
             string ls_paySrcFlag = Jalmevik.Forest.ForestJson.GetItem(js, "payment");
             subject = Subject ?? String.Empty;
             if (subject == string.Empty && Options != null) subject = Options.GetString("WeiXin", "subject");
@@ -510,7 +504,7 @@ namespace Jalmevik.OnlinePay
 
                 // The transaction id chosen by the operation becomes the last segment of the
                 // endpoint path.
-                topost = string.Format("https://api.cqcbank.com/openapi/{0}", hxdic["_TransactionId"]); ;
+                ls_url = string.Format("https://api.cqcbank.com/openapi/{0}", hxdic["_TransactionId"]); ;
 
                 str = NoName.ApplicationPath + "\\ResultFiles\\";
                 busdate = str + DateTime.Now.ToString("yyyy-MM-dd") + "\\";
@@ -527,7 +521,7 @@ namespace Jalmevik.OnlinePay
                 // Content-Type is removed from the header dictionary because it is passed to the
                 // HTTP call as its own argument.
                 header.Remove("Content-Type");
-                result = Jalmevik.Forest.n_httpobject.GetWebMethodResult(topost, http_method, null, post_data, header, "application/json");
+                result = Jalmevik.Forest.n_httpobject.GetWebMethodResult(ls_url, http_method, null, post_data, header, "application/json");
                 retjs = global::g.xjson.to_object(result) as g.xdic;
                 // Only code "000000" carries an encrypted payload. Any other code keeps the raw
                 // reply and is mapped to a failure below.
@@ -571,7 +565,7 @@ namespace Jalmevik.OnlinePay
                 // swallowed so that it cannot hide the payment result.
                 try
                 {
-                    System.IO.File.WriteAllText(str, topost + "\r\n\r\n" +
+                    System.IO.File.WriteAllText(str, ls_url + "\r\n\r\n" +
                     global::g.xjson.to_string(js) + "\r\n\r\nheader:\r\n" +
                     global::g.xjson.to_string(hxdic) + 
                     "\r\n\r\ndata:\r\n" +
