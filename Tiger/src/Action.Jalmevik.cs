@@ -535,9 +535,9 @@ limit 100
     {
         string[] dws = null;
         xdic dic = new xdic();
-        string cmdText = dicreq.GetString("item");
-        if (cmdText != string.Empty)
-            dws = cmdText.Split(',');
+        string items = dicreq.GetString("item");
+        if (items != string.Empty)
+            dws = items.Split(',');
 
         using (SQLDbConnection cnn = (UnimassService.sqlcnn.Clone() as SQLDbConnection))
         {
