@@ -286,7 +286,7 @@ namespace Jalmevik.OnlinePay
                 {
                     xdic salesitem = (xdic)ol_s[i];
                     if (salesitem == null) continue;
-                    salesitem = CopyItem(salesitem);
+                    salesitem = ForestJson.Clone(salesitem);
                     ol_s[i] = salesitem;
                     salesitem["goods_id"] = salesitem.GetString("barcode");
                     salesitem["goods_name"] = salesitem.GetString("name");
@@ -687,14 +687,6 @@ namespace Jalmevik.OnlinePay
         public override string ExecFunction(object ls_input)
         {
             return DllExecuteOnlinePay(ls_input);
-        }
-
-        private static xdic CopyItem(xdic src)
-        {
-            xdic item = new xdic();
-            foreach (KeyValuePair<string, object> kv in src.ToArray())
-                item[kv.Key] = kv.Value;
-            return item;
         }
 
         public string PostRequest(xdic rq, string ls_func)
