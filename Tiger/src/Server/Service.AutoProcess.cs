@@ -414,6 +414,8 @@ select status,message from system_config where code='SELL_ACC' limit 1";
           throw;
         }
       }
+      try
+      {
       if (sys_config["SELL_ACC"] == "1")
       {
         try
@@ -431,11 +433,6 @@ select status,message from system_config where code='SELL_ACC' limit 1";
           {
             AutoSellAccTimer(cfg);
           }
-        }
-        catch
-        {
-          dbconn.Close();
-          throw;
         }
         finally
         {
@@ -567,19 +564,18 @@ where
             if (rowsAffacted > 100) continue;
             cmd = string.Format("execute up_set_commodity_data '{0}','{1}','system',null,null", sys_config["CorpID"], SqlText(item.GetString("code")));
             if (dbconn.ExecuteProc(cmd) < 0)
-            {
-              Exception procErr = dbconn.ex;
-              dbconn.Close();
-              throw procErr;
-            }
+              throw dbconn.ex;
           }
         }
         sys_config["SetCommodityData"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
       }
       //自动缴费
       ContractFeeMakeTimer(dbconn, "PaymentFeeMake");//PaymentFeeMake物业费用生成 WaterFeeMake自来水费生成 ElectricFeeMake电费生成 RentFeeMake房租费生成
-
-      dbconn.Close();
+      }
+      finally
+      {
+        dbconn.Close();
+      }
     }
 
     protected void AutoSellAccTimer(xdic cfg)
