@@ -32,7 +32,7 @@ internal partial class Action : Gob.Net.Broker
 		using (cnn = new HttpConnection())
 		{
 			cnn.Open(path, "ServerConfig");
-			sSql = string.Format("select \r\n\t\t\t\tsell_waste_day.code,\r\n\t\t\t\tsum(sell_waste_day.amount)\r\n\t\t\t\t\t+ ifnull((select sum(s1.amount*commodity_chi.amount) from {0}.sell_waste_day s1,{0}.commodity_chi commodity_chi where commodity_chi.code in ({2}) and commodity_chi.code=sell_waste_day.code and s1.depart=sys_depart.code and commodity_chi.id=s1.code and s1.type in ('单品销售','退货','更正') ),0) as sell_amou \r\n\t\t\t\tfrom {0}.sell_waste_day sell_waste_day,{0}.sys_depart sys_depart \r\n\t\t\t\twhere sell_waste_day.code in ({2})\r\n\t\t\t\t\tand sell_waste_day.type in ('单品销售','退货','更正')\r\n\t\t\t\t\tand sys_depart.code=sell_waste_day.depart\r\n\t\t\t\t\tand sys_depart.organ='{1}'\r\n\t\t\t\tgroup by sell_waste_day.code", db, EscapeSqlText(organ), code);
+			sSql = string.Format("select \r\n\t\t\t\tsell_waste_day.code,\r\n\t\t\t\tsum(sell_waste_day.amount)\r\n\t\t\t\t\t+ ifnull((select sum(s1.amount*commodity_chi.amount) from {0}.sell_waste_day s1,{0}.commodity_chi commodity_chi where commodity_chi.code in ({2}) and commodity_chi.code=sell_waste_day.code and s1.depart=sys_depart.code and commodity_chi.id=s1.code and s1.type in ('单品销售','退货','更正') ),0) as sell_amou \r\n\t\t\t\tfrom {0}.sell_waste_day sell_waste_day,{0}.sys_depart sys_depart \r\n\t\t\t\twhere sell_waste_day.code in ({2})\r\n\t\t\t\t\tand sell_waste_day.type in ('单品销售','退货','更正')\r\n\t\t\t\t\tand sys_depart.code=sell_waste_day.depart\r\n\t\t\t\t\tand sys_depart.organ='{1}'\r\n\t\t\t\tgroup by sell_waste_day.code", db, EscapeSqlText(organ), string.Join(",", code.Split(',').Select(c => "'" + EscapeSqlText(c.Trim().Trim('\'')) + "'")));
 			List<xdic> ls_ds = cnn.GetSQLJSon(sSql);
 			sRe = xJson.to_string(ls_ds);
 			Write(sRe);
@@ -123,6 +123,10 @@ internal partial class Action : Gob.Net.Broker
 		if (filetype?.ToUpper() == "DATA")
 		{
 			string file = NoName.ApplicationPath + "\\" + filetype + "\\" + filename;
+			if (!IsPathUnder(file, NoName.ApplicationPath + "\\" + filetype))
+			{
+				throw new Exception("未被授权的文件！(" + file + ")");
+			}
 			path = NoName.ApplicationPath + "\\temp\\" + filename + "." + DateTime.Now.Ticks;
 			File.Copy(file, path, overwrite: true);
 			filetype = "TEMP";
@@ -143,7 +147,7 @@ internal partial class Action : Gob.Net.Broker
 				bool keepCardFile = DateTime.Now < new DateTime(2025, 3, 2) && path.IndexOf("vip_cards") >= 0;
 				bool keepBackup = (Jalmevik.Forest.base_function.GetMac() == "00-00-5E-00-53-01" || Jalmevik.Forest.base_function.GetMac() == "00-00-5E-00-53-02")
 					&& path.EndsWith(".zip") && (path.IndexOf("_20") > 0 || path.IndexOf("_19") > 0);
-				if (!keepCardFile && !keepBackup)
+				if (!keepCardFile && !keepBackup && IsPathUnder(path, NoName.ApplicationPath + "\\temp"))
 				{
 					File.Delete(path);
 				}
@@ -337,7 +341,10 @@ internal partial class Action : Gob.Net.Broker
 		tmpFile = dic.GetString("ServerFile");
 		try
 		{
-			File.Delete(NoName.ApplicationPath + "\\temp\\" + tmpFile);
+			if (IsPathUnder(NoName.ApplicationPath + "\\temp\\" + tmpFile, NoName.ApplicationPath + "\\temp"))
+			{
+				File.Delete(NoName.ApplicationPath + "\\temp\\" + tmpFile);
+			}
 		}
 		catch
 		{

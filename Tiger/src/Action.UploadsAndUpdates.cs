@@ -696,6 +696,8 @@ internal partial class Action : Gob.Net.Broker
             throw new ServerWarningException("不被接受的文件类型");
 
         path = Jalmevik.NoName.ApplicationPath + "\\" + path;
+        if (!IsWithinFolder(Jalmevik.NoName.ApplicationPath, path))
+            throw new ServerWarningException("服务器目录未正确批定!");
         if (!Directory.Exists(path))
             Directory.CreateDirectory(path);
 

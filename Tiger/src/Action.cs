@@ -443,7 +443,7 @@ partial class Action : Broker
                 if (ls_AppSecrect.ToLower() != "jalmevik" && ls_AppSecrect != "garrovio"
                     && ls_AppSecrect != "正禾开放平台" && ls_AppSecrect != "正禾云平台")
                 {//权限验证,添加特殊的错误异常，在接口返回时给出友好提示
-                    if (("," + n_plat.GetActionList() + ",").ToLower().IndexOf(ls_action.ToLower()) < 0) throw new Jalmevik.WarningException("该开放平台无此接口访问权限!");
+                    if (("," + n_plat.GetActionList() + ",").ToLower().IndexOf("," + ls_action.ToLower() + ",") < 0) throw new Jalmevik.WarningException("该开放平台无此接口访问权限!");
                 }
             }
             else
@@ -816,10 +816,10 @@ partial class Action : Broker
 
                     var ls_func = CNSpell.GetSpellCode(ApiToken.name) + "_func";
                     var ls_funclist = UnimassService<ForestServer<Server.Token>>.sys_config[ls_func];
-                    if (ls_funclist != string.Empty && ls_funclist != "%" && ("," + ls_funclist + ",").IndexOf(ls_action) < 0)
+                    if (ls_funclist != string.Empty && ls_funclist != "%" && ("," + ls_funclist + ",").IndexOf("," + ls_action + ",") < 0)
                         throw new Jalmevik.WarningException("该商户未开放此接口!");
 
-                    if (("," + n_plat.ActionList + ",").ToLower().IndexOf(ls_action.ToLower()) < 0) throw new Jalmevik.WarningException("该开放平台无此接口访问权限!");
+                    if (("," + n_plat.ActionList + ",").ToLower().IndexOf("," + ls_action.ToLower() + ",") < 0) throw new Jalmevik.WarningException("该开放平台无此接口访问权限!");
                 }
 
                 if(__api_methods.ContainsKey(ls_action))

@@ -53,6 +53,9 @@ namespace Tiger.Tests
             // asked of the [ServerConfig] server (here the same Tiger): 2 sold, plus 3 of C005 holding 6 each
             Assert.Equal("[{\"code\":\"C001\",\"sell_amou\":20.00000000}]",
                 tiger.Post("/Server/Token/GetSellWasteDay", CardService.Form("parm", "{\"organ\":\"0001\",\"code\":\"'C001'\"}")).Item2);
+            // a code holding an apostrophe stays one value of the list
+            Assert.Equal("[{\"code\":\"C001\",\"sell_amou\":20.00000000}]",
+                tiger.Post("/Server/Token/GetSellWasteDay", CardService.Form("parm", "{\"organ\":\"0001\",\"code\":\"'C001','O'K'\"}")).Item2);
         }
 
         [Fact]

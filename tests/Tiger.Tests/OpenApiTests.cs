@@ -14,7 +14,7 @@ namespace Tiger.Tests
         {
             string d = "db" + Corpid;
             Run($@"insert into unpointx.sys_token(corpid,organ,type,name,appid,appsecret) values('{Corpid}','0001','正禾开放平台','jalmevik','zh{Corpid}','zh-secret'),
-('{Corpid}','0001','懒人屋','懒人屋','lrw{Corpid}','lrw-secret'),('{Corpid}','0001','合汇世纪','合汇世纪','hh{Corpid}','hh-secret');
+('{Corpid}','0001','懒人屋','懒人屋','lrw{Corpid}','lrw-secret'),('{Corpid}','0001','线上客','线上客','xsk{Corpid}','xsk-secret'),('{Corpid}','0001','合汇世纪','合汇世纪','hh{Corpid}','hh-secret');
 insert into {d}.system_config(corpid,code,status,message,type,table_name,table_column,automatism_len) values('{Corpid}','AppSecrect',1,'app-secret',null,null,null,null),
 ('{Corpid}','bill_007',1,'商品验收单','code','billdata_fath','id',10);
 insert into {d}.commodity(corpid,code,name,price,costprice,nature,main_barcode) values('{Corpid}','100001','苹果',12.5,8,'单品','6900000000011');
@@ -73,6 +73,8 @@ create or replace procedure {d}.up_repo_bmjxc(as_corpid varchar(50), as_startdat
             Assert.Contains("\"sign\":", ok);
             Assert.Contains("签名不正确", Plat($"appid=lrw{tiger.Corpid}&action=UpOrderInfo&sign=" + Sign("reqData=" + order, "other"), "{'reqData':" + order + "}"));
             Assert.Contains("该开放平台无此接口访问权限", Plat($"appid=lrw{tiger.Corpid}&action=card_list&sign=x", "{}"));
+            // card_list is only a part of the granted card_listcoupon
+            Assert.Contains("该开放平台无此接口访问权限", Plat($"appid=xsk{tiger.Corpid}&action=card_list&sign=x", "{}"));
 
             string bills = "[{'danjbh':'WMS1','wangldwid':'P001','bumid':'0101','rq':'2026-01-05','wmsSjspmxs':[{'shangpid':'100001','shul':5,'hansj':8}]}]";
             Assert.Contains("\"ReturnCode\":\"OK\"", Plat($"appid=hh{tiger.Corpid}&action=DataExchange&sign=" + Sign("datatype=商品验收单&reqData=" + bills, "hh-secret"),

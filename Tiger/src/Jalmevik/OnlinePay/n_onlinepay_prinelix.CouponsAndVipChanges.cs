@@ -351,7 +351,7 @@ where wkq_list.card_num='{1}'
                 List<g.xdic> li_Find = __db.GetSQLJSon(lsSQL);
                 if (li_Find == null || !(li_Find.Count > 0)) throw new WarningException("无效的会员卡号!");
                 lsPWD = VipCard.EncodePassword(iAparm.GetString("old_pwd"));
-                if (lsPWD != li_Find[0].GetString("password") && iAparm.GetString("old_pwd") != li_Find[0].GetString("password"))
+                if (lsPWD != li_Find[0].GetString("password") && (iAparm.GetString("old_pwd") != string.Empty || li_Find[0].GetString("password") != string.Empty))
                     throw new WarningException("旧密码校验失败!");
                 lsPWD = VipCard.EncodePassword(iAparm.GetString("new_pwd"));
                 lsSQL = string.Format(@"update {0}.vip_cards set password='{2}' where card_face='{1}';", __db.Database, SqlSafe(iAparm.GetString("card_face")), SqlSafe(lsPWD));

@@ -141,8 +141,8 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 							)
 						{
 							iv_plutm = iv_plutm.ToLower().StartsWith("plu=") ? iv_plutm.Substring(4) : iv_plutm;
-							sql_rtn = string.Format("select min(code) from sh_tld where plu={0}", iv_plutm.Replace("^", ""));
-							lv_commitem = sqlca.GetString(sql_rtn);
+							sql_rtn = "select min(code) from sh_tld where plu=?";
+							lv_commitem = sqlca.GetString(sql_rtn, iv_plutm.Replace("^", ""));
 							if (lv_commitem != string.Empty)
 							{
 								dwsql = string.Format(" and commodity.code='{0}' ", lv_commitem);
