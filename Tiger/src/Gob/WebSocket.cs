@@ -240,9 +240,16 @@ namespace Gob
             if (length == 0) return true;
             if (length < 0) return false;
 
-            buffer = new byte[length];
-
-            if (!socket.Read(buffer, 0, length)) return false;
+            // read in pieces, so memory follows the bytes that arrive and not the length the peer declares
+            var ms = new MemoryStream();
+            var piece = new byte[Math.Min(length, 65536)];
+            while (ms.Length < length)
+            {
+                int n = (int)Math.Min(piece.Length, length - ms.Length);
+                if (!socket.Read(piece, 0, n)) return false;
+                ms.Write(piece, 0, n);
+            }
+            buffer = ms.ToArray();
 
             if (mask != null)
             {
