@@ -338,12 +338,12 @@ internal partial class Action : Gob.Net.Broker
 		string parm = Request.Json.GetString("data");
 		string tmpFile = string.Empty;
 		xdic dic = xJson.to_object(parm) as xdic;
-		tmpFile = dic.GetString("ServerFile");
+		tmpFile = NoName.ApplicationPath + "\\temp\\" + dic.GetString("ServerFile");
 		try
 		{
-			if (IsPathUnder(NoName.ApplicationPath + "\\temp\\" + tmpFile, NoName.ApplicationPath + "\\temp"))
+			if (IsPathUnder(tmpFile, NoName.ApplicationPath + "\\temp"))
 			{
-				File.Delete(NoName.ApplicationPath + "\\temp\\" + tmpFile);
+				File.Delete(tmpFile);
 			}
 		}
 		catch
