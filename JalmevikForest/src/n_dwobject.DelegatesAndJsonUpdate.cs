@@ -70,7 +70,7 @@ namespace Jalmevik.Forest
 
                 // In UpdateFromJson mode with no key, records go to consecutive rows, so stop once
                 // the row counter passes ai_endrow.
-                if( li_row >ai_endrow && as_importfs=="UpdateFromJson") break;
+                if( li_row >ai_endrow && as_importfs=="UpdateFromJson" && as_keycolumn == string.Empty) break;
 
                 List<g.xdic> lx_rows = null;
                 ls_value = string.Empty;

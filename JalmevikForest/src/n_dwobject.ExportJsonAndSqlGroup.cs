@@ -440,6 +440,8 @@ namespace Jalmevik.Forest
 			
 			li_pos = ls_where.IndexOf("group by");
 			if(li_pos > 0 )ls_where = ls_where.Substring(0,li_pos);
+			li_pos = ls_from.IndexOf("group by");
+			if(li_pos > 0 )ls_from = ls_from.Substring(0,li_pos);
 
 			string[] ls_sels =__DynamicSQLGroup(ls_from_where,ls_group);
 			ls_select = "select " + ls_sels[0] + " " + ls_from + " " + ls_where  + "\r\n group by " + ls_sels[1] ;

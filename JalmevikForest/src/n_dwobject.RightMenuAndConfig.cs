@@ -451,11 +451,11 @@ namespace Jalmevik.Forest
                         li_result = this.InsertRow(il_CurrentRow);
                         if (this.DataWindowColumnExists("tick")) 
                         {
-                            // After the insert, il_CurrentRow points at the row that was pushed
-                            // down. The new row gets that row's tick minus 1, and only when the
+                            // After the insert, the row that was pushed down follows the new row.
+                            // The new row gets that row's tick minus 1, and only when the
                             // result is positive. For example, tick 5 gives the new row 4, while
                             // tick 1 or null leaves it unset.
-                            li_value = this.IsItemNull(il_CurrentRow, "tick") ? 0 : this.GetItemInt32(il_CurrentRow, "tick") - 1;
+                            li_value = this.IsItemNull(li_result + 1, "tick") ? 0 : this.GetItemInt32(li_result + 1, "tick") - 1;
                             if (li_value > 0) this.SetItemDouble(li_result, "tick", li_value);
                         }
                         this.SetRedrawOn();

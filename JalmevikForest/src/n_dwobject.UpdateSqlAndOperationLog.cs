@@ -272,7 +272,7 @@ namespace Jalmevik.Forest
         /// <param name="ai_SRow"></param>
         /// <param name="ai_ERow"></param>
         /// <param name="ai_Flag"></param>
-        public void DataWindowMultiSelectRow(int ai_Row, int ai_SRow, int ai_ERow, int ai_Flag)
+        public void DataWindowMultiSelectRow(int ai_Row, ref int ai_SRow, ref int ai_ERow, ref int ai_Flag)
         {
             int i;
             try

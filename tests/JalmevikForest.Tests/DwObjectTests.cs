@@ -135,6 +135,9 @@ namespace JalmevikForest.Tests
 			copy.UpdateOrImportFromJson(js, "kd");
 			Assert.Equal(2, copy.RowCount);
 			Assert.Equal(3m, copy.GetItemDecimal(1, "amount"));
+			// a keyed record that lands on the last row does not end the update
+			copy.UpdateFromJson(new[] { new xdic { { "kd", "k-00000002" }, { "amount", 5 } }, new xdic { { "kd", "k-00000001" }, { "amount", 6 } } }, "kd");
+			Assert.Equal(6m, copy.GetItemDecimal(1, "amount"));
 		}
 
 		[Fact]
@@ -195,6 +198,9 @@ namespace JalmevikForest.Tests
 			dw.SortArrow("code", "asc");
 			Assert.Equal("code A", dw.Describe("DataWindow.Table.Sort"));
 			Assert.StartsWith("\"250\tInteger", dw.Describe("p_sort_picture.x"));
+			// grouping a stored query that has a group by and no where
+			dw.__is_sql = "select\r\ncode,\r\namount\r\nfrom bill_item group by code";
+			Assert.Single(System.Text.RegularExpressions.Regex.Matches(dw.DynamicSQLGroup("", "", ""), "group by"));
 		}
 
 		[Fact]
@@ -227,11 +233,12 @@ namespace JalmevikForest.Tests
 			dw.OutOfRightMenu = "导出";
 			dw.OnRightMenuClicked("导出", EventArgs.Empty);
 			Assert.Equal("导出", host.Got);
-			dw.Add("code", "A");
+			dw.Add("code", "A", "tick", 5);
 			dw.ScrollToRow(1);
 			dw.OnRightMenuClicked("插入", EventArgs.Empty);
 			Assert.True(dw.IsItemNull(1, "code"));
 			Assert.Equal(2, dw.RowCount);
+			Assert.Equal(4, dw.GetItemInt32(1, "tick"));
 		}
 
 		[Fact]
