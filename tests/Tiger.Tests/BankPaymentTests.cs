@@ -161,6 +161,10 @@ namespace Tiger.Tests
                 "农行支付 WAIT OK 暂不支持的操作! OK", "河南农信 WAIT OK FAIL OK",
                 // 建行V2 signs with the bank's native SDK, whose stand-in refuses: the bank refuses every call
                 "建行支付V2 ORDER_FAIL ORDER_FAIL ORDER_FAIL ORDER_FAIL");
+            string c = DateTime.Now.ToString("ddHHmmssfff");
+            t.Pay("OnlinePay", "建行支付", c);
+            t.Bank.MarkPaid(c);
+            Assert.Equal("09", t.Pay("OnlinePayCancel", "建行支付", c).GetString("Status"));
             string b = DateTime.Now.ToString("ddHHmmssfff");
             Assert.Equal("OK", t.Pay("OnlinePay", "河南农信", b, ",\"returngoods\":-1").GetString("retcode"));
             Assert.Equal("FAIL", t.Pay("GetOnlinePayResult", "河南农信", b).GetString("retcode"));

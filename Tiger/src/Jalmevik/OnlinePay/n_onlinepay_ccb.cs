@@ -386,7 +386,7 @@ namespace Jalmevik.OnlinePay
             ls_inf["PayMent"] = ls_payment;
             if (Func1 == "cancel")
             {
-                if (ls_retcode == "Y")
+                if (ls_retcode == "OK")
                 {
                     ls_inf["Status"] = "09";
                     ls_inf["Message"] ="订单已取消!";

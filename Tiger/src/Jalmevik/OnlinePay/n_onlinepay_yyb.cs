@@ -136,6 +136,8 @@ namespace Jalmevik.OnlinePay
                     s_input = "out_order_no={out_order_no}&prd_ord_no={prd_ord_no}&app_id={app_id}";
                     httpURI = "https://www.uutianfu.com/thirdpay/pay/query";
                     break;
+                case "return_query":
+                    throw new Exception("暂不支持的操作!");
             }
             js["app_id"] = AppID;
             js["merno"] = Merno;

@@ -169,6 +169,8 @@ namespace Jalmevik.OnlinePay
                     ls_keylist = "mchntNo,orderNo,refundAmt,keyIdx,sign";
                     ls_sign_file = "/zpayapsp/api/trans/refund";
                     break;
+                case "return_query":
+                    throw new Exception("暂不支持的操作!");
             }
             g.xdic jRequest = new g.xdic();
             jRequest["mchntNo"] = mchntNo;
