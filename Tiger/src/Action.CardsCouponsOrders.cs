@@ -35,7 +35,7 @@ internal partial class Action : Gob.Net.Broker{
 			// The failure codes are set first and are overwritten only when a member row is found.
 			dicresult["result_code"] = "NOTFOUND";
 			dicresult["ReturnCode"] = "FAIL";
-			sqlstr = string.Format("select openid,mobile from vip_openid where openid in ('{0}','{1}')",sql_text(dicrequest["unionid"]),sql_text(dicrequest["openid"]));
+			sqlstr = string.Format("select vip_openid.openid,vip_openid.mobile,vip_cards.card_face,ifnull(vip_customers.name,'') as name from vip_openid left join vip_customers on vip_customers.mobile=vip_openid.mobile left join vip_cards on vip_cards.customer_id=vip_customers.id and vip_cards.state='正常' where vip_openid.openid in ('{0}','{1}')",sql_text(dicrequest["unionid"]),sql_text(dicrequest["openid"]));
 			var allrows = cnn.GetSQLJSon(sqlstr);
 			// A unionid match is taken only when a unionid was actually sent; otherwise an empty
 			// unionid could match a row whose openid is empty.

@@ -81,6 +81,17 @@ insert into {d}.system_config(corpid,code,automatism_len,message,type,table_name
             Assert.Contains("参数卡号不允许为空!", Card("{\"PayType\":\"储值卡\"}"));
             var pay = tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", "{\"PayType\":\"储值卡\",\"billid\":\"B900\",\"ReturnGoods\":1,\"state\":1,\"parm\":[{\"region\":\"00\",\"sum_pay\":500,\"card_id\":\"1000000000000001\",\"acceptid\":\"\"}]}"));
             Assert.Contains("不足完成本次交易", pay.Item2);
+            // a wallet payment draws only on the balance still valid: card 88000007 has 10 cash and 50 gift that lapsed in 2020
+            tiger.Run($@"insert into db{tiger.Corpid}.vip_cards(card_id,card_face,book_id,customer_id,state,card_money) values('1000000000000007','88000007','B007','C009','正常',60);
+insert into db{tiger.Corpid}.vip_bags(book_id,nature,state,card_money,acceptid,losedate) values('B007','03','正常',50,'','2020-01-01'),('B007','00','正常',10,'',null)");
+            using (var hc = new SQLDbConnection { iniFile = Path.Combine(tiger.Folder, "Tiger.ini") })
+            {
+                hc.Database = "db" + tiger.Corpid;
+                hc.Open();
+                var wallet = new Jalmevik.OnlinePay.n_onlinepay_prinelix { corpid = tiger.Corpid, hc = hc };
+                var lapsed = new g.xdic { ["billid"] = "W007", ["parm"] = new g.xdic { ["card_id"] = "1000000000000007", ["sum_pay"] = 30, ["ReturnGoods"] = 1, ["region"] = "03,00" } };
+                Assert.Contains("卡余额不足以完成支付", Assert.Throws<ServerWarningException>(() => wallet.VipCardPay(lapsed)).Message);
+            }
             tiger.Run($"update db{tiger.Corpid}.vip_cards set integral_all=100 where card_id='1000000000000009'");
             tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", "{\"PayType\":\"积分\",\"billid\":\"BI1\",\"parm\":[{\"card_id\":\"1000000000000009\",\"integral_pay\":30,\"sum_pay\":3}]}"));
             Assert.Equal("70.0000", tiger.Query("select integral_all from vip_cards where card_id='1000000000000009'"));

@@ -146,15 +146,19 @@ replace into ms_updown(type,depart,tbname,moditime) values('AutoAcc','{organ}','
         public void Platform_timers_reach_the_stand_in()
         {
             c.Run($@"use {db};
-replace into system_config(corpid,code,status,message) values('{c.Corpid}','eShopType',1,'正禾软件,合汇世纪'),('{c.Corpid}','MisType',1,'正禾软件'),
+replace into system_config(corpid,code,status,message) values('{c.Corpid}','eShopType',1,'正禾软件,合汇世纪,爱买特'),('{c.Corpid}','MisType',1,'正禾软件'),
   ('{c.Corpid}','wxid',1,'wx1'),('{c.Corpid}','DataHost',1,'dc.example:7299'),('{c.Corpid}','AppSecrect',1,'s1');
-insert into sys_depart(corpid,code,name,organ,organ_code,nature,state) values('{c.Corpid}','02','仓库','0001','0001','M1','正常');
+insert into sys_depart(corpid,code,name,organ,organ_code,nature,state) values('{c.Corpid}','02','仓库','0001','0001','M1','正常'),('{c.Corpid}','03','分店','0002','0002','M1','正常');
 insert into commodity(corpid,code,name,sort,price,state) values('{c.Corpid}','C2','梨','01',5,'正常');
-insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001','合汇世纪','http://wms.example/api/'),('{c.Corpid}','0001','jalmevik.cc','');");
+insert into sell_waste_day(code,amount,sum_sell,depart,type,selldate,posid,receipt,kd) values('C2',1,5,'02','单品销售',now(),'01','AM1','am1'),('C2',1,5,'03','单品销售',now(),'01','AM2','am2');
+insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001','合汇世纪','http://wms.example/api/'),('{c.Corpid}','0001','jalmevik.cc',''),('{c.Corpid}','0001','爱买特','http://amt.example/api');");
             c.Timer("ReadServiceConfigTimerWrapper", null);
             xdic cfg = c.Cfg;
             c.Timer("ReadServiceToken", cfg);
             c.StandIn.Reset();
+            // 爱买特 keeps its SQL in Temp: a link to temp, as start-tiger makes it
+            Directory.CreateDirectory(Path.Combine(NoName.ApplicationPath, "temp"));
+            if (!Directory.Exists(Path.Combine(NoName.ApplicationPath, "Temp"))) Process.Start("ln", $"-s temp {Path.Combine(NoName.ApplicationPath, "Temp")}").WaitForExit();
             foreach (string t in new[] { "SendCommodityPriceTag", "eShopSendData", "SendInfoToWms", "ReadWxRechargeTimerWrapper", "UploadProviderInfoTimerWapper", "UpdateDynamicDNSTimerWrapper" })
                 c.Timer(t, cfg);
             Record.Exception(() => c.Timer("SetInternetTimeWrapper", null));	// asks the time; the clock is set through kernel32
@@ -162,6 +166,9 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
             foreach (string call in new[] { "/Server/Token/ReceiveShopData", "dc.example:7299", "/api/infosp", "Action=GetRechargeList", "/v4_1/Service/SetUpdateCommodityInfo", "Action=DDNSUpdateIP", "www.baidu.com" })
                 Assert.Contains(call, r);
             Assert.NotEqual("", c.Get("select moditime from ms_updown where type='SendPriceTag' and tbname='正禾软件'"));
+            // 爱买特 takes the sales of the service's organ only
+            Assert.Contains("orgOrderNo\\\":\\\"AM1", r);
+            Assert.DoesNotContain("orgOrderNo\\\":\\\"AM2", r);
             Assert.NotEqual("", c.Get("select moditime from ms_updown where type='ReadWxRecharge'"));
         }
 

@@ -374,6 +374,8 @@ namespace Server
 
             ll_sqlcnn.Database = "db" + _corpid;
             ll_sqlcnn.Open();
+            try
+            {
             ls_syntax = string.Format("select centerid from sys_organ where code='{0}'", dic.GetString("organ"));
             ls_centerid = ll_sqlcnn.GetString(ls_syntax);
 
@@ -496,6 +498,11 @@ namespace Server
             {
                 Console.WriteLine(ex.Message);
             }
+            }
+            finally
+            {
+                ll_sqlcnn.Close();
+            }
         }
 
         static public void UploadBaseInfoToJalmevik(string __corpid, string item)
@@ -526,6 +533,8 @@ namespace Server
 
             lo_sqlca.Database = "db" + corpid;
             lo_sqlca.Open();
+            try
+            {
 
             ls_syntax = string.Format("select centerid from sys_organ where code='{0}'", localserver);
             ls_CentralizedServerCode = lo_sqlca.GetString(ls_syntax);
@@ -595,6 +604,11 @@ namespace Server
                 n_onlinepay_prinelix onlinePay = new n_onlinepay_prinelix();
                 onlinePay.Init(cfg["system_config"] as List<xdic>);
                 onlinePay.VipInfoTraffic(lo_sqlca, vipConn, null);
+            }
+            }
+            finally
+            {
+                lo_sqlca.Close();
             }
         }
 

@@ -259,6 +259,8 @@ namespace Jalmevik.OnlinePay
             request_data["store"] = (fir_data.GetString("store") == string.Empty ? js["organ"] : fir_data["store"] );
             request_data["serial"] = js["order_sn"];
             request_data["qrcode"] = js["ScanPayNo"];
+            request_data["cardNo"] = js["card_id"];
+            request_data["password"] = js["password"];
             request_data["amount"] = Math.Truncate( ( Func == "createandpay" ? js.GetDecimal( "cur_pay" ) : js.GetDecimal( "sum_pay" ) ) * 100 );
             request_data["goodsDetail"] = salesitems;
             request_data["remark"] = "";            

@@ -383,7 +383,7 @@ namespace Jalmevik.OnlinePay
                         if (LongSumpay <= 0) break;
                         if (LongState == 1)
                         {
-                            if (LongSumpay <= item1.GetDecimal("card_money"))
+                            if (LongSumpay <= item1.GetDecimal("vali_money"))
                             {
                                 item1["sum_pay"] = LongSumpay;
                                 item1["card_money"] = item1.GetDecimal("card_money") - LongSumpay;
@@ -392,8 +392,8 @@ namespace Jalmevik.OnlinePay
                             }
                             else
                             {
-                                item1["sum_pay"] = item1.GetString("card_money");
-                                item1["card_money"] = 0;
+                                item1["sum_pay"] = item1.GetString("vali_money");
+                                item1["card_money"] = item1.GetDecimal("card_money") - item1.GetDecimal("vali_money");
                                 item1["state"] = "正常";
                                 LongSumpay = LongSumpay - item1.GetDecimal("sum_pay");
                             }

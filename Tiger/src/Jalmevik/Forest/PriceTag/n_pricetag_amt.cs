@@ -83,7 +83,7 @@ namespace  Jalmevik.Forest.PriceTag
             {
                 case "sell_waste_day":
                     
-                    // Builds one header row per receipt per POS per day. payTime falls back to
+                    // Builds one header row per receipt per POS per day, for the organ's departments. payTime falls back to
                     // 2099-12-31 when the receipt has no payment row. orderAmount and orderCount
                     // count only sale, return and correction rows.
                     sql = string.Format(@"select 
@@ -100,6 +100,7 @@ namespace  Jalmevik.Forest.PriceTag
 					where 
 						sell_waste_day.moditime>='{1}'
 						and sell_waste_day.depart=sys_depart.code
+						and sys_depart.organ='{0}'
 						and sell_waste_day.type in ('单品销售','退货','更正','付款','找钱')
 					group by 
 						date_format(sell_waste_day.selldate,'%Y-%m-%d'),
