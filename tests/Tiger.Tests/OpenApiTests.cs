@@ -24,6 +24,7 @@ insert into {d}.sell_data(code,organ,depart,price) values('100001','0001','0101'
 insert into {d}.cur_stock(code,organ,depart,amount) values('100001','0001','0101',40);
 insert into {d}.vip_customers(id,name,mobile) values('C1','张三','13800000001');
 insert into {d}.vip_cards(card_id,card_face,customer_id,card_money,integral_all,state) values('V1','80000001','C1',100,500,'正常');
+insert into {d}.vip_openid(mobile,openid) values('13800000001','oid1');
 create or replace procedure {d}.up_repo_bmjxc(as_corpid varchar(50), as_startdate datetime, as_enddate datetime) select 100 as sum_zyxs, 60 as sum_gj1;");
             Start();
             Until(() => Post($"/Server/Token/PlatformAPI?appid=zh{Corpid}&action=-").Item2.Contains("invalid action."), "sys_token read");	// timer ReadServiceToken, 3 s after start
@@ -58,6 +59,7 @@ create or replace procedure {d}.up_repo_bmjxc(as_corpid varchar(50), as_startdat
             Assert.Contains("'name':'苹果'".Replace('\'', '"'), Plat(zh + "GetCommodityInfo", "{'reqData':[{'barcode':'6900000000011'}]}"));
             Assert.Contains("\"code\":\"100001\"", Plat(zh + "GetCommodityList", "{'startrow':0,'rownum':10}"));
             Assert.Contains("80000001", Plat(zh + "card_list", "{'mobile':'13800000001'}"));
+            Assert.Contains("\"cardnum\":\"80000001\"", Plat(zh + "card_resume", "{'openid':'oid1'}"));
             // 综合毛利额 = 销售金额 - 综合成本, 毛利率 = 毛利额 / 销售金额
             string repo = Plat(zh + "w_repo_bmjxc", "{'startdate':'2026-01-01','enddate':'2026-01-31'}");
             Assert.Contains("\"sum_zhml\":40", repo);
