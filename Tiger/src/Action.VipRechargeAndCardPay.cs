@@ -481,7 +481,8 @@ partial class Action : Gob.Net.Broker
 				sQLstr = string.Format(@"select vip_cards.book_id,vip_cards.card_id,vip_cards.card_face,vip_bags.nature as region,vip_bags.acceptid,vip_bags.card_money 
 						from {0}.vip_cards vip_cards,{0}.vip_bags vip_bags
 							where vip_cards.card_face='{1}' and vip_bags.book_id=vip_cards.book_id
-								and vip_bags.nature in ({2})", cnnsql.Database, SqlLiteral(dicrequest["card_face"]), __region);
+								and vip_bags.nature in ({2})
+								and (vip_bags.nature in ('00','01','02','05') or (ifnull(vip_bags.startdate,'1970-01-01')<=now() and ifnull(vip_bags.losedate,'2099-12-31')>=date_format(now(),'%Y-%m-%d')))", cnnsql.Database, SqlLiteral(dicrequest["card_face"]), __region);
 				l = cnnsql.GetSQLJSon(sQLstr);
 				if (l == null || !(l.Count > 0))
 				{
