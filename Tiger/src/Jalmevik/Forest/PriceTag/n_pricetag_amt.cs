@@ -83,9 +83,10 @@ namespace  Jalmevik.Forest.PriceTag
             {
                 case "sell_waste_day":
                     
-                    // Builds one header row per receipt per POS per day, for the organ's departments. payTime falls back to
-                    // 2099-12-31 when the receipt has no payment row. orderAmount and orderCount
-                    // count only sale, return and correction rows.
+                    // Builds one header row per receipt per POS per day, for the organ's
+                    // departments. payTime falls back to 2099-12-31 when the receipt has no
+                    // payment row. orderAmount and orderCount count only sale, return and
+                    // correction rows.
                     sql = string.Format(@"select 
 						min(sell_waste_day.selldate) as orderTime,
 						date_format(sell_waste_day.selldate,'%Y-%m-%d') as busdate,
