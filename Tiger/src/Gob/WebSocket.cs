@@ -240,16 +240,13 @@ namespace Gob
             if (length == 0) return true;
             if (length < 0) return false;
 
-            // read in pieces, so memory follows the bytes that arrive and not the length the peer declares
-            var ms = new MemoryStream();
-            var piece = new byte[Math.Min(length, 65536)];
-            while (ms.Length < length)
+            // the buffer doubles as bytes arrive, so memory follows what the peer sends and not the length it declares
+            buffer = new byte[Math.Min(length, 65536)];
+            for (int got = 0; got < length; got = buffer.Length)
             {
-                int n = (int)Math.Min(piece.Length, length - ms.Length);
-                if (!socket.Read(piece, 0, n)) return false;
-                ms.Write(piece, 0, n);
+                if (got > 0) Array.Resize(ref buffer, (int)Math.Min(2L * got, length));
+                if (!socket.Read(buffer, got, buffer.Length - got)) return false;
             }
-            buffer = ms.ToArray();
 
             if (mask != null)
             {
