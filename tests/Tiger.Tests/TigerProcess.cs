@@ -66,13 +66,19 @@ insert into db{Corpid}.sys_organ(corpid,code,name,centerid,state) values('{Corpi
 insert into unpointx.system_config(corpid,code,status,message) values('{Corpid}','CORPID',1,'{Corpid}');");	// served once its database is whole
         }
 
+        /// <summary>temp beside Tiger.exe, and Temp a link to it: the code writes both Temp\ and temp\, one folder on
+        /// Windows; MONO_IOMAP does not fold case.</summary>
+        public static void MakeTemp(string dir)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "temp"));
+            if (!Directory.Exists(Path.Combine(dir, "Temp"))) Process.Start("ln", $"-s temp {Path.Combine(dir, "Temp")}").WaitForExit();
+        }
+
         /// <summary>Starts Tiger.exe in a folder of its own, its outside calls sent to standIn (else to a stand-in of its own);
         /// dbPort other than the server's gives a service that cannot connect.</summary>
         public void Start(string dbPort = null, string standIn = null)
         {
-            Directory.CreateDirectory(Path.Combine(dir, "temp"));
-            // the code writes both Temp\ and temp\, one folder on Windows; MONO_IOMAP does not fold case
-            Process.Start("ln", $"-s temp {Path.Combine(dir, "Temp")}").WaitForExit();
+            MakeTemp(dir);
             foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 if (f.EndsWith(".dll") || f.EndsWith(".so") || Path.GetFileName(f).StartsWith("Tiger.exe")) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
             File.WriteAllText(Path.Combine(dir, "Tiger.ini"), $"[Main]\r\nDBMS=MariaDB\r\nServerName={host}\r\nPort={dbPort ?? dbport}\r\nLogid={user}\r\nLogPass={pass}\r\nDatabase=unpointx\r\ncorpid={Corpid}\r\nListenPort={Port}\r\n");

@@ -156,9 +156,7 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
             xdic cfg = c.Cfg;
             c.Timer("ReadServiceToken", cfg);
             c.StandIn.Reset();
-            // 爱买特 keeps its SQL in Temp: a link to temp, as start-tiger makes it
-            Directory.CreateDirectory(Path.Combine(NoName.ApplicationPath, "temp"));
-            if (!Directory.Exists(Path.Combine(NoName.ApplicationPath, "Temp"))) Process.Start("ln", $"-s temp {Path.Combine(NoName.ApplicationPath, "Temp")}").WaitForExit();
+            TigerProcess.MakeTemp(NoName.ApplicationPath);	// 爱买特 keeps its SQL in Temp
             foreach (string t in new[] { "SendCommodityPriceTag", "eShopSendData", "SendInfoToWms", "ReadWxRechargeTimerWrapper", "UploadProviderInfoTimerWapper", "UpdateDynamicDNSTimerWrapper" })
                 c.Timer(t, cfg);
             Record.Exception(() => c.Timer("SetInternetTimeWrapper", null));	// asks the time; the clock is set through kernel32
