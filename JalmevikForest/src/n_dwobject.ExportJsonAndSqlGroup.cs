@@ -133,7 +133,8 @@ namespace Jalmevik.Forest
 					// exportcolumn=column1,column2,...
 					// findstr=name:value&exportnull=yes
 					// findstr=jsonsmv:rowchange:1&exportnull=yes&exportcolumn=bankcode,entry_id
-					if( option.ToLower().StartsWith(s))
+					// A findstr followed by more options is read with them, name by name, below.
+					if( option.ToLower().StartsWith(s) && option.IndexOf("&") < 0)
 					{
 						findstr = System.Text.RegularExpressions.Regex.Replace(option,s,"",System.Text.RegularExpressions.RegexOptions.IgnoreCase);		
 						// A filter written as name:value becomes the expression name=value. For

@@ -422,10 +422,11 @@ namespace Jalmevik.Forest
                         else
                         {
                             // With Shift held, every row between the first selected row and the
-                            // current row is selected, in whichever order the two rows come.
+                            // current row is selected, in whichever order the two rows come; with
+                            // none selected yet, only the current row.
                             if ((ModifierKeys & Keys.Shift) != 0)
                             {
-                                int minLi_result = li_result < il_CurrentRow ? li_result : il_CurrentRow;
+                                int minLi_result = li_result > 0 && li_result < il_CurrentRow ? li_result : il_CurrentRow;
                                 int maxLi_result = li_result > il_CurrentRow ? li_result : il_CurrentRow;
                                 for (j = minLi_result; j <= maxLi_result; j++)
                                 {

@@ -102,7 +102,7 @@ internal partial class Action : Gob.Net.Broker
 			using TcpClient client = new TcpClient();
 			IAsyncResult ar = client.BeginConnect(host, port, null, null);
 			bool success = ar.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(timeout));
-			return success;
+			return success && client.Connected;
 		}
 		catch
 		{

@@ -673,6 +673,7 @@ partial class Action : Broker
                             cnn1.Open(tero);
                         }
                         ls_sql = string.Format("update {0}.vip_customers set PLATE_NO='{2}' where id=(select customer_id from {0}.vip_cards where card_face='{1}') and ifnull(PLATE_NO,'')='';", cnn1.Database, parms["card_face"], parms["PLATE_NO"]);
+                        cnn1.Execute(ls_sql);
                     }
                     catch
                     {

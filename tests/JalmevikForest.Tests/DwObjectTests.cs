@@ -128,6 +128,9 @@ namespace JalmevikForest.Tests
 			var js = dw.ExportJson(0, 0);
 			Assert.Equal(1.5m, js[0]["amount"]);
 			Assert.False(js[0].ContainsKey("nd"));
+			dw.Add("code", "A2", "amount", 2);
+			// a filter followed by more options filters the rows, and the other options still apply
+			Assert.Equal("code", Assert.Single(Assert.Single(dw.ExportJson(0, 0, "findstr=code:'A2'&exportcolumn=code")).Keys));
 			var copy = Grid.Bill("dw_2");
 			copy.ImportJson(js);
 			js[0]["amount"] = 3;

@@ -157,8 +157,8 @@ namespace Tiger.Tests
         {
             PayQueryCancel("北京亚大 WAIT OK OK FAIL", "陕西邮政 WAIT OK OK FAIL", "建行支付 WAIT OK OK ORDER_FAIL", "建行支付1 WAIT OK OK ORDER_FAIL",
                 "建行支付2 WAIT OK OK ORDER_FAIL", "建行支付3 WAIT OK OK ORDER_FAIL", "建行支付4 WAIT OK OK ORDER_FAIL",
-                // 农行 has no cancel; 河南农信 sends a cancel without a transaction code, which the bank refuses, but refunds
-                "农行支付 WAIT OK 暂不支持的操作! OK", "河南农信 WAIT OK FAIL OK",
+                // neither 农行 nor 河南农信 has a cancel; 河南农信 refunds
+                "农行支付 WAIT OK 暂不支持的操作! OK", "河南农信 WAIT OK 暂不支持的操作! OK",
                 // 建行V2 signs with the bank's native SDK, whose stand-in refuses: the bank refuses every call
                 "建行支付V2 ORDER_FAIL ORDER_FAIL ORDER_FAIL ORDER_FAIL");
             string c = DateTime.Now.ToString("ddHHmmssfff");

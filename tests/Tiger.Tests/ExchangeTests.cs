@@ -53,6 +53,9 @@ insert into unpointx.sys_token(corpid,organ,type,secretkey) values('{Corpid}','0
             var r = tiger.Post("/Server/Token/UpdataToServer", "Database=db" + tiger.Corpid + "&Sec=json&Data=" + System.Uri.EscapeDataString(
                 "[{\"id\":\"DX1\",\"billid\":\"B1\",\"command\":\"上传\",\"organ\":\"0001\",\"detail\":[{\"id\":\"DX1\",\"code\":\"100001\",\"amount\":2,\"costprice\":8,\"line_no\":1}]}]"));
             Assert.Contains("\"ReturnCode\":\"true\"", r.Item2);
+            // bills to save go to the bill saving even when sent as json rows
+            Assert.Contains("该单据不允许在手机上修改", tiger.Post("/Server/Token/UpdataToServer", "Database=db" + tiger.Corpid + "&Sec=json&Item=" + System.Uri.EscapeDataString("保存票据")
+                + "&Data=" + System.Uri.EscapeDataString("[{\"bill_type\":\"商品调拨单\",\"organ\":\"0001\",\"a\":1,\"b\":2}]")).Item2);
             using (var c = Client())
             {
                 Assert.Equal("DX1,0000,1", c.GetString("select kd from datachange_chi where id='DX1'"));

@@ -28,6 +28,9 @@ namespace Tiger.Tests
                 Assert.Equal("", Post("GetExcelTemplate", "Lastdate", "2099-01-01"));
                 Assert.True(c.GetPackageFolder("POS", "plugins", "2000-01-01", tiger.Local(".pkg")));
                 Assert.Contains("plugins/a.dll", File.ReadAllText(tiger.Local(".pkg")));
+                // nothing newer on the server: the package already here stays
+                Assert.False(c.GetPackageFolder("POS", "plugins", "2099-01-01", tiger.Local(".pkg")));
+                Assert.True(File.Exists(tiger.Local(".pkg")));
                 string pkg = Post("PostToServer", "Func", "GetUpdatePackage", "AppName", "POS", "LocalModitime", "2000-01-01");
                 Assert.StartsWith("POS_", pkg);
                 Assert.Equal("", Post("PostToServer", "Func", "DeleteTempFile", "data", "{\"ServerFile\":\"" + pkg + "\"}"));
@@ -53,6 +56,13 @@ namespace Tiger.Tests
                 string json = "{\"ApplicationKey\":\"YOUR_APPLICATION_KEY\",\"ServerPath\":\"picture\",\"File\":\"C:\\\\pos\\\\f.txt\"}";
                 Assert.True(c.UploadFile("picture", json, tiger.Local(".txt"), "UploadFile"));
                 Assert.Equal("打印格式", File.ReadAllText(Path.Combine(tiger.Folder, "picture", "f.txt")));
+                // the upload's answer is read, so the next request on the kept-alive socket gets its own
+                using (var f = new Jalmevik.FWS.fclient())
+                {
+                    f.Connect("127.0.0.1", tiger.Port);
+                    f.UploadFile("picture", json, tiger.Local(".txt"));
+                    Assert.Equal("update20260101;", f.PostString("GetDBUpdateScript", new g.xdicstring { ["apptime"] = "2000-01-01", ["version"] = "2025" }).Item2);
+                }
                 Assert.False(c.UploadFile("picture", json.Replace("YOUR_", "MY_"), tiger.Local(".txt"), "UploadFile"));
                 Assert.Contains("未经授权的访问", c.ErrorMessage);
                 // program upgrades are taken only on the vendor's listed machines

@@ -155,10 +155,22 @@ namespace Tiger.Tests
 
             var data = new byte[70000];
             new Random(1).NextBytes(data);
-            // a masked 64-bit-length frame, then a header with a negative length
-            var port = Serve(s => { s.Send(WebSocket.BuildFrame(WebSocketOpCode.Binary, true, data, 0, data.Length)); s.Send(new byte[] { 0x82, 0x7f, 255, 255, 255, 255, 255, 255, 255, 255 }); s.Close(); });
+            // a 101 longer than 1 KB with a masked 64-bit-length frame in the same packet, then a header with a negative length
+            var port = Serve(s =>
+            {
+                WebSocket.ReadHttpRequest(s);
+                var ok = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nSet-Cookie: " + new string('c', 1500) + "\r\n\r\n");
+                var frame = WebSocket.BuildFrame(WebSocketOpCode.Binary, true, data, 0, data.Length);
+                var both = new byte[ok.Length + frame.Length];
+                ok.CopyTo(both, 0);
+                frame.CopyTo(both, ok.Length);
+                s.Send(both);
+                s.Send(new byte[] { 0x82, 0x7f, 255, 255, 255, 255, 255, 255, 255, 255 });
+                s.Close();
+            });
             using (var s = SocketEx.Connect("127.0.0.1", port))
             {
+                Assert.True(WebSocket.ClientShake(s, new Uri("ws://127.0.0.1/")));
                 Assert.True(WebSocket.ReadHeader(s, out var fin, out var op, out var mask, out var len));
                 Assert.True(fin && op == WebSocketOpCode.Binary && mask != null && len == data.Length);
                 Assert.True(WebSocket.ReadPayload(s, len, mask, out var payload));

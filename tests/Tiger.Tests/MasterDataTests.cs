@@ -35,6 +35,7 @@ namespace Tiger.Tests
                 Assert.Contains("\"Result\":\"C001\\t奥利奥饼干\\t\\nC002\\t奥利奥夹心\\t\\n\"", c.GetCommodityList(new xdic("txtInput", "奥利奥", "sql", ListSql, "organ", "", "depart", "")));
                 r = c.GetCommodityList(new xdic("sql", ListSql, "reqData", new object[] { new xdic("reqBarCode", "#P01", "organ", "0001") }));
                 Assert.Contains("\"stock_info\":[{\"code\":\"C001\",\"stock_amou\":20.0000,\"stock_cost\":100.0000}]", r);
+                Assert.Contains("\"stock_info\":[{\"code\":\"C001\",", c.GetCommodityList(new xdic("sql", ListSql, "reqData", new object[] { new xdic("reqBarCode", "供应商=P01", "organ", "0001") })));
                 r = c.GetCommodityInfo(new xdic("code", "C001", "provider", "P01", "contractid", "HT01", "depart", "01", "organ", "0001"));
                 Assert.Contains("\"costprice\":5.2000", r);
                 Assert.Contains("\"price\":8.8000", r);

@@ -7,7 +7,7 @@ using Xunit;
 namespace Tiger.Tests
 {
     /// <summary>Tiger sending its payment gateways' calls to the platform stand-in, with sys_token rows for 扫呗支付
-    /// (and 扫呗支付1 signing with a wrong key), 北京嘉利 (address from parm), 富必达, 赢商通, 优友宝 and 自贡银行.</summary>
+    /// (and 扫呗支付1 signing with a wrong key), 北京嘉利 (address from parm), 富必达, 赢商通, 优友宝, 自贡银行, 银联商务 and n_onlinepay_xh.</summary>
     public class PayService : TigerProcess, IDisposable
     {
         public readonly StandInProcess Gateway = new StandInProcess();
@@ -18,7 +18,8 @@ namespace Tiger.Tests
             Run($@"insert into unpointx.sys_token(corpid,organ,type,appid,secretkey,openid,agentid,partnerid,logid,logpass,parm) values
 ('{Corpid}','0001','扫呗支付','wx1','{k}','T001','','M001','','loc',''),('{Corpid}','0001','扫呗支付1','wx1','WrongPayKey00016','T001','','M001','','loc',''),
 ('{Corpid}','0001','北京嘉利','','{k}','','tid1','mid1','','','{Gateway.Url}'),('{Corpid}','0001','富必达','C1','{k}','emp1','','P1','','','{Gateway.Url}'),
-('{Corpid}','0001','赢商通','','{k}','','','cus1','','pw',''),('{Corpid}','0001','优友宝','yyb1','{k}','','','M001','','',''),('{Corpid}','0001','自贡银行','','','','','','','','')");
+('{Corpid}','0001','赢商通','','{k}','','','cus1','','pw',''),('{Corpid}','0001','优友宝','yyb1','{k}','','','M001','','',''),('{Corpid}','0001','自贡银行','','','','','','','',''),
+('{Corpid}','0001','银联商务','yl1','{k}','','','M001','T001','',''),('{Corpid}','0001','n_onlinepay_xh','xh1','{k}','','','','','','{Gateway.Url}')");
             try
             {
                 Start(standIn: Gateway.Url);
@@ -111,13 +112,21 @@ namespace Tiger.Tests
         [Fact]
         public void Refund_queries_are_refused_by_gateways_without_them()
         {
-            foreach (string provider in new[] { "邮政支付 优友宝", "微信 自贡银行" })
+            foreach (string provider in new[] { "邮政支付 优友宝", "微信 自贡银行", "微信 银联商务", "微信 n_onlinepay_xh" })
             {
                 string r;
                 try { r = t.Pay("GetOnlinePayResult", provider.Split(' ')[0], provider.Split(' ')[1], "R" + DateTime.Now.Ticks.ToString().Substring(4), ",\"Func\":\"return_query\"").to_string(); }
                 catch (Exception e) { r = e.Message; }
                 Assert.Contains("暂不支持的操作!", r);
             }
+        }
+
+        [Fact]
+        public void Amounts_go_to_the_bank_in_whole_cents_for_pay_and_cancel()
+        {
+            string b = "Z" + DateTime.Now.Ticks.ToString().Substring(6);
+            Assert.Equal("29", (t.Pay("OnlinePay", "微信", "自贡银行", b, ",\"cur_pay\":0.29")["data"] as xdic).GetString("transAmt"));
+            Assert.Equal("29", (t.Pay("OnlinePayCancel", "微信", "自贡银行", b, ",\"cur_pay\":0.29")["data"] as xdic).GetString("refundAmt"));
         }
     }
 }

@@ -125,7 +125,7 @@ insert into window_config(`window`,code,message) values('w_sh_plu','PriceTagSend
             req.Method = "POST";
             req.ContentType = "application/json";
             req.Headers["corpid"] = corp ?? tiger.Corpid;
-            byte[] b = System.Text.Encoding.UTF8.GetBytes(new JObject { ["data"] = data, ["carid"] = "豫A12345X", ["type"] = type }.ToString());
+            byte[] b = System.Text.Encoding.UTF8.GetBytes(new JObject { ["data"] = data, ["carid"] = "豫A12345X", ["type"] = type, ["sync"] = "true" }.ToString());
             using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
             using (var sr = new System.IO.StreamReader(req.GetResponse().GetResponseStream())) return sr.ReadToEnd();
         }
@@ -133,7 +133,10 @@ insert into window_config(`window`,code,message) values('w_sh_plu','PriceTagSend
         [Fact]
         public void PushPlateAPI_gets_the_parking_discount_and_records_the_receipt_once()
         {
+            tiger.Run($"insert into db{tiger.Corpid}.vip_cards(card_id,card_face,book_id,customer_id,state) values('PC1','C1','PB1','PCUST1','正常'); insert into db{tiger.Corpid}.vip_customers(id,name) values('PCUST1','车主')");
             Assert.Contains("\"ReturnCode\":\"OK\"", Plate("K" + tiger.Corpid, "河南创菱"));
+            // with sync the member of card C1 gets the plate
+            TigerProcess.Until(() => tiger.Scalar("select plate_no from vip_customers where id='PCUST1'") == "豫A12345X", "plate synchronized", 10);
             Assert.Contains("\"parkingId\":\"" + PlateAccount.ParkingId + "\"", (string)tiger.Sent("/cxzn/interface/ChargeReduction", "豫A12345X").Last()["Body"]);
             Assert.Equal("豫A12345X", tiger.Scalar($"select plate_no from PushPlateInfo where kd='K{tiger.Corpid}'"));
             Assert.Contains("该张小票已经优惠过了!", Plate("K" + tiger.Corpid, "河南创菱"));

@@ -288,7 +288,9 @@ namespace Gob
                 int total = 0;
                 while (true)
                 {
-                    int rc = socket.Receive(buf, total, buf.Length - total, SocketFlags.None);
+                    // One byte at a time, so nothing after the blank line (the first frame) is taken.
+                    if (total == buf.Length) Array.Resize(ref buf, buf.Length * 2);
+                    int rc = socket.Receive(buf, total, 1, SocketFlags.None);
                     if (rc == 0)
                     {
                         logger.LogDebug("154910911", "shake read error: EOF");

@@ -245,7 +245,7 @@ namespace Jalmevik.FWS
 		public void UploadFile(string filetype, string filename, string localfilename)
 		{
 			// Writes headers and then the raw file bytes, without the ioniz1 body encoding used by
-			// get_result, and reads no response.
+			// get_result, then reads the response so the next request on the socket reads its own.
 			_dbg_ws?.WriteLine("do UploadFile " + filetype + ":" + filename + ":" + localfilename);
 			MemoryStream ms = new MemoryStream();
 			ms.write_http("{0} /{1}/{2}/{3} HTTP/1.1\r\n", "POST", "Server", "Token", "UploadFile");
@@ -268,6 +268,7 @@ namespace Jalmevik.FWS
 					_socket.Send(buf, 0, ms_readed, SocketFlags.None);
 				}
 			}
+			read_response(new MemoryStream(), read_body_string);
 		}
 		#endregion
 

@@ -757,7 +757,6 @@ namespace Jalmevik.Forest
             dic["lastdate"] = ls_lastdate;
             ok = ForestGetString("GetPackageFolder", dic);
             if (!ok) return false;
-            if (File.Exists(TargetFile)) File.Delete(TargetFile);
             string tempPath = NoName.ApplicationPath + "\\temp\\";
             string tmpFile = tempPath + DateTime.Now.Ticks.ToString() + ".tmp";
             if (!Directory.Exists(tempPath)) Directory.CreateDirectory(tempPath);
@@ -768,6 +767,7 @@ namespace Jalmevik.Forest
                 ok = GetFile(remoteFile, tmpFile);
                 if (ok) {
                     if (File.Exists(remoteFile)) File.Delete(remoteFile);
+                    if (File.Exists(TargetFile)) File.Delete(TargetFile);
                     File.Move(tmpFile, TargetFile);
                 }
             }

@@ -522,12 +522,14 @@ SET GLOBAL group_concat_max_len=102400;");
 				switch (DBMS.Substring(0, 3).ToUpper())
 				{
 					case "SYC":
+					case "SYB":
 						constr = "Driver={Sybase System 11};Srvr=" + ServerName + ";database=" + Database + ";uid=" + Logid + ";pwd=" + LogPass;
 						break;
 					case "ASE":
 						constr = "Driver={"+(Driver==string.Empty?"SYBASE ASE ODBC Driver":Driver)+"};NetworkAddress=" + (ServerIP == string.Empty ? ServerName : ServerIP) + "," + (ServerPort == string.Empty ? "5000" : ServerPort) + ";Db=" + Database + ";Uid=" + Logid + ";Pwd=" + LogPass;
 						break;
 					case "MSS":
+					case "SQL":
 						constr = "Driver={SQL Server};Server=" + ServerName + (ServerPort == string.Empty ? string.Empty : @"," + ServerPort) + ";Database=" + Database + ";Uid=" + Logid + ";Pwd=" + LogPass;
 						break;
 					case "ASA":
@@ -605,9 +607,16 @@ SET GLOBAL group_concat_max_len=102400;");
 					switch (DBMS.ToUpper())
 					{
 						case "SYC":
+						case "SYBASE":
 						case "SQLSERVER":
 						case "MSSQL":
 						case "MSS":
+						case "ASA":
+						case "ASE":
+						case "MYSQL":
+						case "MARIADB":
+						case "ORACLE":
+						case "ODBC":
 							_dbconn = typeof(OdbcConnection);
 							_dbadapter = typeof(OdbcDataAdapter);
 							break;

@@ -271,7 +271,7 @@ namespace Jalmevik.OnlinePay
                     ls_inf["err_msg"] = ex.Message.Replace("'", "");
                     lb_handled = true;
                 }
-                else if (Func1 == "query" && ls_err != null && ls_err.IndexOf("!DOCTYPE")>=0)
+                else if ((Func1 == "query" || Func1 == "refresh") && ls_err != null && ls_err.IndexOf("!DOCTYPE")>=0)
                 {
                     ls_err = ls_err + "\r\n" + ex.Message;
                     ls_inf = new xdic();
@@ -317,7 +317,7 @@ namespace Jalmevik.OnlinePay
                 case "U":
                     ls_retcode = "WAIT";
                     bool lb_timeout = false;
-                    if (Func1 == "query")
+                    if (Func1 == "query" || Func1 == "refresh")
                     {
                         ls_type = js.GetString("busdate");
                         lb_timeout = base_function.IsDateTime(ls_type) && DateTime.Now >= DateTime.Parse(ls_type).AddMinutes(3);
@@ -355,7 +355,7 @@ namespace Jalmevik.OnlinePay
                     ls_inf["trade_status"] = "ORDER_FAIL";
                     break;
                 case "":
-                    if (Func1 == "query"
+                    if ((Func1 == "query" || Func1 == "refresh")
                         && ls_retmsg.IndexOf("未查询到该订单") >= 0)
                     {
                         ls_retcode = "ORDER_FAIL";    //待确认

@@ -155,9 +155,7 @@ namespace Jalmevik.OnlinePay
             if (this.SubMerchantId == null || this.SubMerchantId == string.Empty) throw new ServerWarningException("未能获取SubMerchantId，不能完成支付！");
             if (!File.Exists(fullPfxFileName)) throw new ServerWarningException("未能获取到证书文件,不能完成支付!");
 
-            // Funcs not listed here, such as cancel or return_query, leave fields and actionUrl
-            // empty. Only the header keys then survive the filter and get signed, and transCode is
-            // sent empty.
+            // The bank's cancel and refund-query calls are not known here, so those Funcs are refused.
             switch (Func)
             {
                 case "createandpay":
@@ -183,6 +181,9 @@ namespace Jalmevik.OnlinePay
                     fields = "MerSeqNbr,OrderNbr,MerTransDateTime,OrigMerSeqNbr,OrigMerDate,OrigSubMerSeqNo,OrigSubMerDate,OrigTransAmt,SubMerchantId,SubMerSeqNo,SubMerDateTime,SubTransAmt,RefundReason,MerUrl";
                     actionUrl = "hnnx.trade.sandbox.upp.returntrans";
                     break;
+                case "cancel":
+                case "return_query":
+                    throw new Exception("暂不支持的操作!");
             }
 
             // The empty catch swallows any failure while reshaping items. A zero "amount" makes
@@ -542,8 +543,7 @@ namespace Jalmevik.OnlinePay
         public override object GetOnlinePayResult(xdic js)
         {
             ForestJson.SetItem(js, "PayType", "query");
-            // return_query is kept as it is. Everything else becomes query. Only "query" has a
-            // matching case in OnlinePay.
+            // return_query is kept as it is, and OnlinePay refuses it. Everything else becomes query.
             js["Func"] = js.GetString("Func") == "return_query" ? "return_query" : "query";
             ForestJson.SetItem(js, "order_sn", ForestJson.GetItem(js, "billid"));
 

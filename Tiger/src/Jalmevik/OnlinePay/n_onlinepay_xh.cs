@@ -164,6 +164,8 @@ namespace Jalmevik.OnlinePay {
                     s_pay_url = "out_no";
                     s_Url = "/mct1/paycancel";
                     break;
+                case "return_query":
+                    throw new Exception("暂不支持的操作!");
             }
 
             if (this.sys_config != null) {

@@ -223,6 +223,8 @@ namespace Jalmevik.OnlinePay
                     ls_input = "merchantCode,terminalCode,merchantOrderId,originalOrderId,refundRequestId,transactionAmount,limitCrossDevice,srcReserved,goods,storeId,operatorId";
                     ls_fn = "https://api-mop.chinaums.com/v2/poslink/transaction/refund";
                     break;
+                case "return_query":
+                    throw new Exception("暂不支持的操作!");
                 default:
                     break;
             }
@@ -521,7 +523,7 @@ namespace Jalmevik.OnlinePay
         public override Object GetOnlinePayResult(g.xdic js)
         {
             ForestJson.SetItem(js, "PayType", "query");
-            // return_query is kept as Func, but it matches no request case in OnlinePay.
+            // return_query is kept as Func, and OnlinePay refuses it.
             js["Func"] = js.GetString("Func") == "return_query" ? "return_query" : "query";
             ForestJson.SetItem(js, "order_sn", ForestJson.GetItem(js, "billid"));
             object ls_obj = this.OnlinePay(js);

@@ -175,13 +175,13 @@ namespace Jalmevik.OnlinePay
             g.xdic jRequest = new g.xdic();
             jRequest["mchntNo"] = mchntNo;
             jRequest["authCode"] = RSAEncrypt(js.GetString("ScanPayNo"), publicKey, false);
-            jRequest["transAmt"] = (int)(ldec_salemoney * 100);
+            jRequest["transAmt"] = (int)Math.Round(ldec_salemoney * 100);
             jRequest["orderSrc"] = 7;
             jRequest["outOrderNo"] = ls_out_trade_qrcode;
             jRequest["businessNo"] = "";
             jRequest["terminalId"] = js["posid"];
             jRequest["keyIdx"] = keyIdx;
-            jRequest["refundAmt"] = (int)(ldec_salemoney * 100);
+            jRequest["refundAmt"] = (int)Math.Round(js.GetDecimal("cur_pay") * 100);
             List<String> lstr_Keys = jRequest.Keys.ToList();
             lstr_Keys.Sort();
 

@@ -115,7 +115,7 @@ namespace Jalmevik.Forest.Tools.ShopExchange
 						iv_plutm = iv_plutm.StartsWith("#") ? iv_plutm.Substring(1) : iv_plutm;
 						iv_plutm = iv_plutm.EndsWith("#") ? iv_plutm.Substring(0, iv_plutm.Length - 1) : iv_plutm;
 						iv_plutm = iv_plutm.ToLower().StartsWith("provider=") ? iv_plutm.Substring(9) : iv_plutm;
-						iv_plutm = iv_plutm.StartsWith("供应商=") ? iv_plutm.Substring(5) : iv_plutm;
+						iv_plutm = iv_plutm.StartsWith("供应商=") ? iv_plutm.Substring(4) : iv_plutm;
 						dwsql = string.Format(" and (commodity.provider='{0}' or exists(select 1 from provider_price where provider_price.provider='{0}' and provider_price.code=commodity.code)) ", iv_plutm);
 						page_records = 10000;
 					}
