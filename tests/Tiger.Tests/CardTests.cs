@@ -91,6 +91,11 @@ insert into db{tiger.Corpid}.vip_bags(book_id,nature,state,card_money,acceptid,l
                 var wallet = new Jalmevik.OnlinePay.n_onlinepay_prinelix { corpid = tiger.Corpid, hc = hc };
                 var lapsed = new g.xdic { ["billid"] = "W007", ["parm"] = new g.xdic { ["card_id"] = "1000000000000007", ["sum_pay"] = 30, ["ReturnGoods"] = 1, ["region"] = "03,00" } };
                 Assert.Contains("卡余额不足以完成支付", Assert.Throws<ServerWarningException>(() => wallet.VipCardPay(lapsed)).Message);
+                // a page of the card's receipts holds the newest of the archive and today's sales together
+                tiger.Run($@"insert into db{tiger.Corpid}.sell_waste_all(selldate,receipt,type,cardid) values('2026-01-01','A1','销售','1000000000000007');
+insert into db{tiger.Corpid}.sell_waste_day(selldate,receipt,type,cardid) values('2026-12-17','D1','销售','1000000000000007')");
+                var page = (g.xdic)wallet.BrowserVipReceiptList(hc, new g.xdic { ["card_face"] = "88000007", ["page"] = 1, ["pagesize"] = 1 });
+                Assert.Equal("D1", Assert.Single((System.Collections.Generic.List<g.xdic>)page["Result"]).GetString("RECEIPT"));
             }
             tiger.Run($"update db{tiger.Corpid}.vip_cards set integral_all=100 where card_id='1000000000000009'");
             tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", "{\"PayType\":\"积分\",\"billid\":\"BI1\",\"parm\":[{\"card_id\":\"1000000000000009\",\"integral_pay\":30,\"sum_pay\":3}]}"));

@@ -820,13 +820,13 @@ namespace Jalmevik.Forest
             dic["Program"] = ls_appname;
             if (!ForestGetString("GetSetupPackage", dic)) return false;
             if (Result == string.Empty) return false;
-            if (File.Exists(TargetFile)) File.Delete(TargetFile);
             string tmpFile = TargetFile + "." + DateTime.Now.Ticks.ToString();
             if (File.Exists(tmpFile)) File.Delete(tmpFile);
             string remoteFile = Result;
             downloaded = GetFile(remoteFile, tmpFile);
             if (downloaded) {
                 try {
+                    if (File.Exists(TargetFile)) File.Delete(TargetFile);
                     if (!File.Exists(TargetFile)) File.Move(tmpFile, TargetFile);
                 } catch (Exception err) {
                     g.xerr.save_exception(err);

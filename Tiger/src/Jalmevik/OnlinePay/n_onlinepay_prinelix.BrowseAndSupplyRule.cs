@@ -243,7 +243,7 @@ from {0}.vip_card_jns vip_card_jns where card_id<>'' {1} order by busdate desc l
 	commodity.unit,
 	commodity.sort
 from {0}.sell_waste_all sell_waste_day left join {0}.commodity commodity on commodity.code=sell_waste_day.code
-where {1} and type not in ('作废','删除') order by sell_waste_day.selldate desc limit {2},{3}", li_sqlca.Database, ls_where,pageno*pagesize, pagesize);
+where {1} and type not in ('作废','删除') order by sell_waste_day.selldate desc limit {2},{3}", li_sqlca.Database, ls_where, 0, (pageno + 1) * pagesize);
 			
 			List<xdic> ldc_data = li_sqlca.GetSQLJSon(ls_sql);
 
@@ -251,7 +251,8 @@ where {1} and type not in ('作废','删除') order by sell_waste_day.selldate d
 			List<xdic> ldc_data2 = li_sqlca.GetSQLJSon(ls_sql);
 			if (ldc_data2 != null && ldc_data2.Count > 0)
 				ldc_data.AddRange(ldc_data2);
-			ldc_parm["Result"] = ldc_data;
+			// Both tables are read up to the end of the page, then merged by sale time and cut to the page.
+			ldc_parm["Result"] = ldc_data.OrderByDescending(row => row.GetDateTime("SELLDATE")).Skip(pageno * pagesize).Take(pagesize).ToList();
 			
 			return ldc_parm;
 			}
