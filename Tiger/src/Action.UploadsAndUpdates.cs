@@ -293,7 +293,7 @@ internal partial class Action : Gob.Net.Broker
             throw new Exception("aaaaa");
         }
 
-        if (rd != null && (Sec == "json" || (ls_app == "smart" || ls_app == "pecker" || ls_app == "elephant" || ls_app == "smartpc" || ls_app == "maxpos" || rd != null) && string.IsNullOrEmpty(sql)))
+        if (rd != null && (Sec == "json" || string.IsNullOrEmpty(sql)))
         {
             sql = string.Empty;
 
