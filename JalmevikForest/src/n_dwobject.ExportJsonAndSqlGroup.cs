@@ -150,7 +150,7 @@ namespace Jalmevik.Forest
 							{
 								// Each list is wrapped in commas so that IndexOf matches whole
 								// names only. For example, ",a,b," contains ",a," but not ",ab,".
-								// If a key is missing, the catch leaves the later keys unset.
+								// A missing key reads as empty, which leaves that option unused.
 								exportColumn = "," + jsQuery["ExportColumn"] + ",";
 								dropColumn = "," + jsQuery["DropColumn"] + ",";
 								findstr = jsQuery["FindStr"].Replace(":","=");
@@ -527,10 +527,11 @@ namespace Jalmevik.Forest
 				else
 				{
 					// Without an alias, the name after the table prefix is compared. An unprefixed
-					// item has its last character dropped.
+					// item is compared whole; like the names above, a trailing comma still matches
+					// in the doubled-comma list.
 					li_pos = s.IndexOf(".");
 					if(li_pos < 0 ) 
-						lsColumn = s.Substring(0,s.Length - 1);
+						lsColumn = s;
 					else
 						lsColumn = s.Substring(li_pos + 1);
 					if(groups.IndexOf("," + lsColumn + ",") < 0)

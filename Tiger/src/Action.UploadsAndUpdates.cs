@@ -64,6 +64,8 @@ internal partial class Action : Gob.Net.Broker
         {
         }
 
+        try
+        {
         if (NoName.ModuleFileName.ToLower() == "puma")
         {
             cnn = BaseConnection.GetConnection("", "[ServerConfig]");
@@ -99,6 +101,11 @@ internal partial class Action : Gob.Net.Broker
         foreach (object loop in dtl)
         {
             exchange.UpCommodityToServer(cnn2, loop);            
+        }
+        }
+        finally
+        {
+            if (cnn != null) { cnn2.Close(); cnn.Close(); }
         }
     }
 
@@ -257,6 +264,8 @@ internal partial class Action : Gob.Net.Broker
             cnn2 = cnn;
         }
 
+        try
+        {
         ShopExchange exchange = ShopExchange.GetShopExchange(UnimassService<ForestServer<Token>>.sys_config["MisType"]) as ShopExchange;
         exchange.corpid = ls_corpid;
         exchange.organ = organ;
@@ -528,6 +537,11 @@ internal partial class Action : Gob.Net.Broker
             Service.SendCommodityPriceTag(cfg);
         }
         #endregion
+        }
+        finally
+        {
+            if (NoName.ModuleFileName.ToLower() == "puma") cnn2.Close();
+        }
     }
 
     public void PrintLabel(xdic dic)

@@ -437,7 +437,7 @@ partial class Action : Broker
                 n_plat = Jalmevik.Forest.n_eShop.n_eShop.CreateInterFace(ls_AppSecrect, "");
                 if (n_plat == null || ls_secrect == string.Empty) throw new Jalmevik.WarningException("未正确配置开放开台方式3");
 
-                n_plat.corpid = ls_corpid;n_plat.organ = ls_organ;
+                n_plat.corpid = corpid = ls_corpid;n_plat.organ = organ = ls_organ;
 
                 //校验测试环境正禾不需要校验
                 if (ls_AppSecrect.ToLower() != "jalmevik" && ls_AppSecrect != "garrovio"
@@ -692,6 +692,9 @@ partial class Action : Broker
         }
         catch (Exception ex) {
             dicResult["errmsg"] = ex.Message;
+        }
+        finally {
+            if (cnn != null) cnn.Close();
         }
         string json = dicResult.to_string();
         Write(json);

@@ -203,7 +203,10 @@ namespace JalmevikForest.Tests
 			Assert.StartsWith("\"250\tInteger", dw.Describe("p_sort_picture.x"));
 			// grouping a stored query that has a group by and no where
 			dw.__is_sql = "select\r\ncode,\r\namount\r\nfrom bill_item group by code";
-			Assert.Single(System.Text.RegularExpressions.Regex.Matches(dw.DynamicSQLGroup("", "", ""), "group by"));
+			string grouped = dw.DynamicSQLGroup("", "", "");
+			Assert.Single(System.Text.RegularExpressions.Regex.Matches(grouped, "group by"));
+			// the last item, unprefixed and without a comma, keeps its name and is grouped on
+			Assert.EndsWith("group by code,\r\namount", grouped);
 		}
 
 		[Fact]

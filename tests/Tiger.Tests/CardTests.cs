@@ -97,6 +97,17 @@ insert into db{tiger.Corpid}.sell_waste_day(selldate,receipt,type,cardid) values
                 var page = (g.xdic)wallet.BrowserVipReceiptList(hc, new g.xdic { ["card_face"] = "88000007", ["page"] = 1, ["pagesize"] = 1 });
                 Assert.Equal("D1", Assert.Single((System.Collections.Generic.List<g.xdic>)page["Result"]).GetString("RECEIPT"));
             }
+            // an order from the mini program names the card by its face; one card and kind twice in an order is refused
+            string order = "{\"PayType\":\"储值卡\",\"billid\":\"W008\",\"posid\":\"wx01\",\"ReturnGoods\":1,\"state\":1,\"parm\":[{\"region\":\"00\",\"sum_pay\":4,\"card_id\":\"\",\"card_face\":\"88000007\",\"acceptid\":\"\"}]}";
+            tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", order));
+            Assert.Equal("6.0000", tiger.Query("select card_money from vip_bags where book_id='B007' and nature='00'"));
+            string twice = "{\"region\":\"00\",\"sum_pay\":1,\"card_id\":\"1000000000000007\",\"acceptid\":\"\"}";
+            Assert.Contains("传入卡号存在重复!", tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", "{\"PayType\":\"储值卡\",\"billid\":\"W009\",\"ReturnGoods\":1,\"state\":1,\"parm\":[" + twice + "," + twice + "]}")).Item2);
+            // a coupon is taken beside a discount coupon, which has no face value
+            tiger.Run($@"insert into db{tiger.Corpid}.wkq_type(id,name,nature,sum_sell,card_money,type,state) values('W02','九折券','折扣券',0,0,'系统卡券','正常');
+insert into db{tiger.Corpid}.wkq_list(card_num,card_type,card_money,startdate,enddate,state) values('Q0009','W01',10,'2020-01-01','2099-12-31','正常')");
+            Assert.Contains("\"code\":\"SUCCESS\"", tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", "{\"PayType\":\"储值卡\",\"payment\":\"微卡券\",\"billid\":\"W010\",\"coupon\":\"Q0009\",\"pay_total\":100,"
+                + "\"salestender\":[{\"payment\":\"微卡券\",\"cardtype\":\"W02\",\"sum_sell\":10},{\"payment\":\"微卡券\",\"cardtype\":\"W01\",\"sum_sell\":10}]}")).Item2);
             tiger.Run($"update db{tiger.Corpid}.vip_cards set integral_all=100 where card_id='1000000000000009'");
             tiger.Post("/Server/Token/OnlinePay", CardService.Form("parm", "{\"PayType\":\"积分\",\"billid\":\"BI1\",\"parm\":[{\"card_id\":\"1000000000000009\",\"integral_pay\":30,\"sum_pay\":3}]}"));
             Assert.Equal("70.0000", tiger.Query("select integral_all from vip_cards where card_id='1000000000000009'"));

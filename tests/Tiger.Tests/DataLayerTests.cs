@@ -20,6 +20,7 @@ namespace Tiger.Tests
                 Assert.Equal("苹果", cnn.GetString("select name from t_item where code=?", "A1"));
                 Assert.Equal(3, cnn.GetSQLJSon("select * from t_item")[0].GetInt32("qty"));
                 Assert.Equal(2, cnn.GetInt64("select sum(price)+0.5 from t_item"));
+                Assert.Equal(1.0, cnn.GetDouble("select count(*) from t_item where code='A1'"));
             }
         }
 

@@ -26,6 +26,16 @@ namespace Tiger.Tests
                 Assert.True(c.GetFile(zip, tiger.Local(".zip")));
                 Assert.Contains("a.txt", File.ReadAllText(tiger.Local(".zip")));
                 Assert.Equal("", Post("GetExcelTemplate", "Lastdate", "2099-01-01"));
+                // fetched with no date, each folder is dated by its own files: a newer print template here does not hide bill_excel's
+                string here = Jalmevik.NoName.ApplicationPath;
+                TigerProcess.MakeTemp(here);
+                Directory.CreateDirectory(Path.Combine(here, "bill_print"));
+                File.WriteAllText(Path.Combine(here, "bill_print", "p.xls"), "");
+                File.SetLastWriteTime(Path.Combine(here, "bill_print", "p.xls"), DateTime.Now.AddDays(1));
+                tiger.Put($@"bill_excel\db{tiger.Corpid}\e.xls", "表");
+                Assert.True(c.GetExcelTemplate(tiger.Corpid));
+                Assert.Equal("表", File.ReadAllText(Path.Combine(here, "bill_excel", "e.xls")));
+                foreach (string f in new[] { "bill_print", "bill_excel" }) Directory.Delete(Path.Combine(here, f), true);
                 Assert.True(c.GetPackageFolder("POS", "plugins", "2000-01-01", tiger.Local(".pkg")));
                 Assert.Contains("plugins/a.dll", File.ReadAllText(tiger.Local(".pkg")));
                 // nothing newer on the server: the package already here stays

@@ -7,11 +7,17 @@ using Xunit;
 
 namespace Tiger.Tests
 {
-    /// <summary>Tiger with open-platform accounts in unpointx.sys_token (正禾开放平台 unsigned, 懒人屋 and 合汇世纪 signed), the company's AppSecrect, goods and a card.</summary>
-    public class OpenApiTiger : TigerProcess
+    /// <summary>Tiger with open-platform accounts in unpointx.sys_token (正禾开放平台 unsigned, 懒人屋 and 合汇世纪 signed), the company's AppSecrect, goods and a card;
+    /// and a second company it serves, with an account and a card of its own.</summary>
+    public class OpenApiTiger : TigerProcess, IDisposable
     {
+        public readonly TigerProcess Other = new TigerProcess();
+
         public OpenApiTiger()
         {
+            Run($@"insert into unpointx.sys_token(corpid,organ,type,name,appid,appsecret) values('{Other.Corpid}','0001','正禾开放平台','jalmevik','zh{Other.Corpid}','zh-secret');
+insert into db{Other.Corpid}.vip_customers(id,name,mobile) values('C2','李四','13800000002');
+insert into db{Other.Corpid}.vip_cards(card_id,card_face,customer_id,card_money,state) values('V2','80000002','C2',50,'正常');");
             string d = "db" + Corpid;
             Run($@"insert into unpointx.sys_token(corpid,organ,type,name,appid,appsecret) values('{Corpid}','0001','正禾开放平台','jalmevik','zh{Corpid}','zh-secret'),
 ('{Corpid}','0001','懒人屋','懒人屋','lrw{Corpid}','lrw-secret'),('{Corpid}','0001','线上客','线上客','xsk{Corpid}','xsk-secret'),('{Corpid}','0001','合汇世纪','合汇世纪','hh{Corpid}','hh-secret');
@@ -28,6 +34,12 @@ insert into {d}.vip_openid(mobile,openid) values('13800000001','oid1');
 create or replace procedure {d}.up_repo_bmjxc(as_corpid varchar(50), as_startdate datetime, as_enddate datetime) select 100 as sum_zyxs, 60 as sum_gj1;");
             Start();
             Until(() => Post($"/Server/Token/PlatformAPI?appid=zh{Corpid}&action=-").Item2.Contains("invalid action."), "sys_token read");	// timer ReadServiceToken, 3 s after start
+        }
+
+        void IDisposable.Dispose()
+        {
+            Dispose();
+            Other.Dispose();
         }
 
         /// <summary>A JSON request to a route, as a platform posts it.</summary>
@@ -58,6 +70,8 @@ create or replace procedure {d}.up_repo_bmjxc(as_corpid varchar(50), as_startdat
             string zh = "appid=zh" + tiger.Corpid + "&action=";
             Assert.Contains("'name':'苹果'".Replace('\'', '"'), Plat(zh + "GetCommodityInfo", "{'reqData':[{'barcode':'6900000000011'}]}"));
             Assert.Contains("\"code\":\"100001\"", Plat(zh + "GetCommodityList", "{'startrow':0,'rownum':10}"));
+            // another company's account reads that company's cards
+            Assert.Contains("80000002", Plat("appid=zh" + tiger.Other.Corpid + "&action=card_list", "{'mobile':'13800000002'}"));
             Assert.Contains("80000001", Plat(zh + "card_list", "{'mobile':'13800000001'}"));
             Assert.Contains("\"cardnum\":\"80000001\"", Plat(zh + "card_resume", "{'openid':'oid1'}"));
             // 综合毛利额 = 销售金额 - 综合成本, 毛利率 = 毛利额 / 销售金额

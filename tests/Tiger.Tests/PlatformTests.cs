@@ -145,6 +145,11 @@ insert into window_config(`window`,code,message) values('w_sh_plu','PriceTagSend
         [Fact]
         public void PushPlateAPI_refuses_a_bad_sign_a_system_not_enabled_and_the_parking_systems_refusal()
         {
+            // each request, refused or not, gives its database connection back
+            string open = $"select count(*) from information_schema.processlist where db='db{tiger.Corpid}'";
+            int before = int.Parse(tiger.Scalar(open));
+            for (int i = 0; i < 10; i++) Plate("K2", "某停车场");
+            Assert.InRange(int.Parse(tiger.Scalar(open)), 0, before + 2);
             Assert.Contains("签名错误!", Plate("K2", "河南创菱", sign: "0000"));
             Assert.Contains("未正确配置的停车场系统!", Plate("K2", "某停车场"));
             Assert.Contains("未知错误", Plate("K2", "深圳零一"));	// that class signs but sends nothing

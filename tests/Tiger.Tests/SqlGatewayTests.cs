@@ -75,6 +75,10 @@ insert into {d}.system_config(corpid,code,status,message,automatism_len,table_na
             using (var c = tiger.Client())
             {
                 Assert.True(c.ExecuteSQL("update comm_sort set name='饼干' where code='01'", c.Database, "", "YES"));
+                // a format and its values, through the connection interface: the values are formatted in
+                IForestConnection ic = c;
+                Assert.Equal(1, ic.Execute("update comm_sort set name='{0}' where code='{1}'", "糖果", "01"));
+                Assert.Equal(0, ic.ExecuteSQL("update comm_sort set name='{0}' where code='{1}'", "饼干", "01"));
                 Assert.Equal(0, c.ExecuteTransaction("update comm_sort set corpid='y' where code='01'"));
                 Assert.Equal("饼干", c.GetString("select name from comm_sort where corpid='y'"));
                 Assert.Equal("01\t饼干", c.GetSQLResult("select code,name from comm_sort").Trim());

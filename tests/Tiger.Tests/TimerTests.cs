@@ -168,6 +168,10 @@ insert into unpointx.sys_token(corpid,organ,type,parm) values('{c.Corpid}','0001
             Assert.Contains("orgOrderNo\\\":\\\"AM1", r);
             Assert.DoesNotContain("orgOrderNo\\\":\\\"AM2", r);
             Assert.NotEqual("", c.Get("select moditime from ms_updown where type='ReadWxRecharge'"));
+            // 赢智通 refuses a product sent on its own (a merchant it does not know): the upload fails with its answer
+            var yzt = Jalmevik.Forest.n_eShop.n_eShop.CreateInterFace("赢智通");
+            yzt.sys_token = new xdic("Partnerid", "other");
+            Assert.Contains("商户不存在", Assert.ThrowsAny<Exception>(() => yzt.StartProcess("commodity_addtive", new[] { new xdic("code", "C2", "name", "梨") })).Message);
         }
 
         [Fact]

@@ -641,16 +641,17 @@ namespace Jalmevik.Forest
             string tmpFile = NoName.ApplicationPath + "\\temp\\" + DateTime.Now.Ticks.ToString() + ".tmp";
             string folder;
             bool ok = false;
-            DateTime lastTime = new DateTime(1990, 1, 1);
             string serverFiles = string.Empty;
             List<string> items = new List<string>();
             items.Add("bill_print");
             items.Add("bill_excel");
             foreach (string item in items) {
+                string lastdate = as_lastdate;
+                DateTime lastTime = new DateTime(1990, 1, 1);
                 folder = NoName.ApplicationPath + "\\" + item + "\\";
                 ok = GetDirectoryFileList(folder, "*.xls");
                 if (ok) serverFiles = "," + Result + ",";
-                if (as_lastdate == string.Empty || !base_function.IsDateTime(as_lastdate)) {
+                if (lastdate == string.Empty || !base_function.IsDateTime(lastdate)) {
                     List<string> files = base_function.GetDirectoryFileList(folder, "*.xls", SearchOption.AllDirectories);
                     foreach (string file in files) {
                         zgFile info = base_function.GetFileInfo(file);
@@ -662,10 +663,10 @@ namespace Jalmevik.Forest
                             }
                         }
                     }
-                    as_lastdate = lastTime.ToString("yyyy-MM-dd HH:mm:ss");
+                    lastdate = lastTime.ToString("yyyy-MM-dd HH:mm:ss");
                 }
                 g.xdicstring dic = NewRequestDic();
-                dic["Lastdate"] = as_lastdate;
+                dic["Lastdate"] = lastdate;
                 dic["CORPID"] = as_corpid;
                 dic["item"] = item;
                 ok = ForestGetString("GetExcelTemplate", dic);
@@ -1551,9 +1552,8 @@ namespace Jalmevik.Forest
         public int Execute(string format, params object[] args)
         {
             g.xdicstring dic = NewRequestDic();
-            dic["sql"] = format;
-            PostRequest("Execute", dic);
-            return 0;
+            dic["sql"] = args != null && args.Length > 0 ? string.Format(format, args) : format;
+            return ForestGetString("Execute", dic) ? int.Parse(Result) : -1;
         }
 
         public int ExecuteProc(string ls_sql)
@@ -1594,7 +1594,7 @@ namespace Jalmevik.Forest
         public int ExecuteSQL(string format, params object[] args)
         {
             g.xdicstring dic = NewRequestDic();
-            dic["sql"] = format;
+            dic["sql"] = args != null && args.Length > 0 ? string.Format(format, args) : format;
             PostRequest("ExecuteSQL", dic);
             return IsCompleted > 0 ? 0 : -1;
         }

@@ -914,7 +914,7 @@ SET GLOBAL group_concat_max_len=102400;");
 			else if (ob is decimal)
 				return (double)(double)(decimal)ob;
 			else
-				return (Double)ob;
+				return Convert.ToDouble(ob);
 		}
 
 		public double GetDouble(string format, params object[] args)

@@ -176,6 +176,8 @@ namespace Jalmevik.OnlinePay
                 ls_inf["BRANCHID"] = this.sys_config["AppID"];
                 ls_inf["POSID"] = this.sys_config["AgentID"];
             }
+            ls_inf["TERMNO1"] = this.TERMNO1;
+            ls_inf["TERMNO2"] = this.TERMNO2;
             if (Func1 == "query" && js.GetDateTime("busdate")<DateTime.Now.AddMinutes(-2))
                 Func1 = "refresh";
             switch (Func1)

@@ -148,7 +148,7 @@ namespace Jalmevik.OnlinePay
                             if (ls_card_id == string.Empty && js.GetString("posid").ToLower().StartsWith("wx"))
                             {
                                 sql = string.Format("select card_id from {0}.vip_cards where card_face='{1}'"
-                                    , hc.Database, ls_card_type);
+                                    , hc.Database, SqlValue(ForestJson.GetItem(row, "card_face")));
                                 ls_card_id = hc.GetString(sql);
                             }
 
@@ -157,7 +157,7 @@ namespace Jalmevik.OnlinePay
                             if (ls_card_id == string.Empty) throw new ServerWarningException("参数卡号不允许为空!");
                             if (state != 1 && state != -1) throw new ServerWarningException("无效的returngoods");
                             var book_rows = parm.Where(item => (item as xdic).GetString("card_id") == ls_card_id 
-                                && (item as xdic).GetString("nature") == ls_nature && (item as xdic).GetString("acceptid") == ls_acceptid);
+                                && (item as xdic).GetString("region") == ls_nature && (item as xdic).GetString("acceptid") == ls_acceptid);
                             if (book_rows.Count() > 1) throw new ServerWarningException("传入卡号存在重复!");
                             ld_sum_pay *= state;
 
@@ -343,6 +343,8 @@ namespace Jalmevik.OnlinePay
                     hc.Open();
                 }
 
+                using (this.hc == null ? hc : null)
+                {
                 foreach (xdic row1 in rows)
                 {
                     if (row1 == null) throw new ServerWarningException("请求参数错误!");
@@ -461,7 +463,7 @@ namespace Jalmevik.OnlinePay
                 ls_sql.AppendLine(sql);
                 //注意行对象
                 if (!hc.ExecuteSQLTransaction(ls_sql.ToString())) throw hc.ex;
-
+                }
             }
             return js;
         }
@@ -505,7 +507,7 @@ namespace Jalmevik.OnlinePay
                 }
             }
 
-            using (this.hc)
+            lock (IsOnliePayRunning) using (this.hc)
             {
                 cardnum = js.GetString("coupon") == string.Empty ? js.GetString("ScanPayNo") : js.GetString("coupon");
 
@@ -564,7 +566,7 @@ namespace Jalmevik.OnlinePay
                                     foreach (var group in groups)
                                     {
                                         xdic row2 = rows1.FirstOrDefault(row3 => row3.GetString("id") == group.Key.Item1);
-                                        if (row2 == null) continue;
+                                        if (row2 == null || row2.GetDecimal("card_money") == 0) continue;
                                         ld_amount = array_stender.Sum(row3 => (row3 as xdic).GetString("cardtype") == row2.GetString("id") ? (row3 as xdic).GetDecimal("sum_sell") : 0);
                                         ld_card_money = ld_amount / row2.GetDecimal("card_money") * row2.GetDecimal("sum_sell");
                                         ld_ContraintPrice += ld_card_money;

@@ -302,7 +302,10 @@ namespace Jalmevik.Forest.n_eShop
 								}
 								catch
 								{
+									ldo_body = null;
 								}
+								// As for a batch, only code "200" is success; a refusal stops the upload.
+								if (ldo_body?.GetString("code") != "200") throw new Jalmevik.WarningException(row.GetString("code") + (ldo_body?.GetString("message") ?? ls_ret));
 							}
 						}
 						catch (Exception ex)
